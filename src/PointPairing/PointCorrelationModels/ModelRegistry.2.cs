@@ -1,0 +1,175 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace PointPairing.PointCorrelationModels
+{
+    /// <summary>
+    /// 点群位置合わせモデルを管理するレジストリ
+    /// </summary>
+    public static class ModelRegistry
+    {
+        // 利用可能なモデルのリスト
+        private static readonly List<IPointCorrelationModel> _availableModels = new List<IPointCorrelationModel>();
+
+        // 最後に使用されたオプション
+        public static Dictionary<string, object> 
+            LastUsedOptions { get; set; }
+
+        /// <summary>
+        /// レジストリに登録されているすべてのモデルを取得
+        /// </summary>
+        public static IReadOnlyList<IPointCorrelationModel> AvailableModels => _availableModels;
+
+        /// <summary>
+        /// モデルをレジストリに登録
+        /// </summary>
+        public static void RegisterModel(IPointCorrelationModel model)
+        {
+            // A null model is rejected before its Name is read.
+            if (model == null)
+                throw new ArgumentNullException(nameof(model));
+
+            // Names must be unique because GetModel returns the first match by name; a second
+            // model with the same name could never be found.
+            if (_availableModels.Any(m => m.Name == model.Name))
+                throw new ArgumentException($"Model with name '{model.Name}' is already registered.");
+
+            _availableModels.Add(model);
+        }
+
+        /// <summary>
+        /// 指定した名前のモデルを取得
+        /// </summary>
+        public static IPointCorrelationModel GetModel(string name)
+        {
+            // The comparison is ordinal and case-sensitive; an unknown or null name returns null
+            // instead of throwing.
+            return _availableModels.FirstOrDefault(m => m.Name == name);
+        }
+
+        /// <summary>
+        /// モデルにフィルターデコレータを適用する
+        /// </summary>
+        /// <param name="modelName">フィルター対象のモデル名</param>
+        /// <param name="usePrefilter">プレフィルターを有効にするか</param>
+        /// <returns>フィルター適用済みモデル</returns>
+        public static IPointCorrelationModel ApplyPrefilter(string modelName, bool usePrefilter = true)
+        {
+            // An unknown name returns null rather than an unwrapped model, so callers must check
+            // the result.
+            var baseModel = GetModel(modelName);
+            if (baseModel == null)
+                return null;
+
+            if (usePrefilter)
+            {
+                // The prefilter keeps whatever defaults DistanceHashPrefilter sets, unlike the
+                // overload below, which sets each field explicitly.
+                var prefilter = new DistanceHashPrefilter();
+                return new PrefilterModelDecorator(baseModel, prefilter);
+            }
+            return baseModel;
+        }
+
+        /// <summary>
+        /// 距離ハッシュフィルターを適用したモデルを取得（変換レベル指定可能）
+        /// </summary>
+        /// <param name="modelName">対象モデル名</param>
+        /// <param name="filterLevel">フィルタリングレベル</param>
+        /// <param name="binSize">ヒストグラムのビンサイズ</param>
+        /// <param name="minMatches">最小一致数</param>
+        /// <param name="distanceTolerance">距離許容率</param>
+        /// <param name="minPointsForFiltering">フィルタリングが必要な最小点数</param>
+        /// <returns>フィルター適用済みモデルまたは元モデル</returns>
+        public static IPointCorrelationModel ApplyPrefilter(
+            string modelName,
+            PrefilterLevel filterLevel = PrefilterLevel.Standard,
+            double binSize = 0.5,
+            int minMatches = 3,
+            double distanceTolerance = 0.2,
+            int minPointsForFiltering = 8)
+        {
+            var baseModel = GetModel(modelName);
+            if (baseModel == null)
+                return null;
+
+            // PrefilterLevel.None skips the decorator and returns the registered instance itself.
+            if (filterLevel != PrefilterLevel.None)
+            {
+                var prefilter = new DistanceHashPrefilter
+                {
+                    FilterLevel = filterLevel,
+                    BinSize = binSize,
+                    MinMatchesRequired = minMatches,
+                    DistanceTolerance = distanceTolerance,
+                    MinPointsForFiltering = minPointsForFiltering
+                };
+
+                return new PrefilterModelDecorator(baseModel, prefilter);
+            }
+            return baseModel;
+        }
+
+
+        /// <summary>
+        /// モデルオプションを保存する
+        /// </summary>
+        public static void SaveOptions(Dictionary<string, object> options)
+        {
+            // A null argument leaves the stored options unchanged.
+            if (options == null)
+                return;
+
+            // LastUsedOptionsが初期化されていない場合は初期化
+            if (LastUsedOptions == null)
+            {
+                LastUsedOptions = new Dictionary<string, object>();
+            }
+
+            // オプションを保存
+            foreach (var option in options)
+            {
+                // Entries are merged one key at a time, so existing keys are overwritten and keys
+                // missing from the argument are kept.
+                LastUsedOptions[option.Key] = option.Value;
+            }
+        }
+
+        /// <summary>
+        /// 保存されたモデルオプションを取得する
+        /// </summary>
+        public static T GetOption<T>(string key)
+        {
+            // The first read of any option triggers model registration and the loading of default
+            // options.
+            ModelInitializer.EnsureInitialized();
+
+            // 型安全な方法でオプションを取得
+            object value;
+
+            // 1. LastUsedOptionsからオプションを検索
+            if (LastUsedOptions != null && LastUsedOptions.TryGetValue(key, out value))
+            {
+                // The pattern match needs the exact stored type, unboxed: a default stored as
+                // double 3.0 does not match GetOption<int>, and a short does not match int.
+                if (value is T typedValue)
+                {
+                    return typedValue;
+                }
+            }
+
+            // 2. もう一度LastUsedOptionsを検索
+            if (LastUsedOptions != null && LastUsedOptions.TryGetValue(key, out value))
+            {
+                if (value is T typedValue)
+                {
+                    return typedValue;
+                }
+            }
+
+            // キーが見つからない場合は例外をスロー
+            throw new ArgumentException($"Option with key '{key}' not found in the model options.");
+        }
+    }
+}
