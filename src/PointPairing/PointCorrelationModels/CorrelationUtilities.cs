@@ -30,7 +30,8 @@ namespace PointPairing.PointCorrelationModels
         public enum CorrespondenceMode
         {
             DistanceBased,
-            PatternBased
+            PatternBased,
+            Index
         }
 
         public enum PointNumberingOption
