@@ -55,16 +55,37 @@ namespace PointPairing.PointCorrelationModels
         /// <summary>
         /// Gets or sets the share (0-1) of the closest pairs the ICP part keeps for each refit.
         /// </summary>
-        public double IcpOverlapRatio { get; set; } = 1.0;
+        public double IcpOverlapRatio { get; set; } = 0.9;
 
         /// <summary>
         /// Correlates the point sets.
         /// </summary>
+        /// <param name="referencePoints">The reference points.</param>
+        /// <param name="testPoints">The test points.</param>
+        /// <returns>The closest pairs after the refined alignment, index for index.</returns>
         public (List<PointData> ReferencePoints, List<PointData> TestPoints) CorrelatePointSets(
             List<PointData> referencePoints, List<PointData> testPoints)
         {
-            ProgressChanged?.Invoke(this, new ProgressEventArgs("RANSAC-ICP", 0));
-            return (new List<PointData>(), new List<PointData>());
+            ReportProgress("RANSAC-ICP: searching for a coarse transformation...", 0);
+            var referenceTree = new KdTreeUtility(referencePoints);
+            var seed = RansacModel.FindTransformation(referencePoints, testPoints, referenceTree,
+                CorrespondenceMode, UseInitialDistanceThreshold, RansacDistanceThreshold);
+            if (seed == null)
+            {
+                ReportProgress("RANSAC-ICP: no transformation found", 100);
+                return (new List<PointData>(), new List<PointData>());
+            }
+
+            ReportProgress("RANSAC-ICP: refining by closest points...", 50);
+            var transformation = IcpModel.Refine(referencePoints, testPoints, referenceTree, seed.Value, IcpOverlapRatio);
+            var pairs = IcpModel.PairClosest(referenceTree, testPoints, transformation, RansacDistanceThreshold);
+            ReportProgress($"RANSAC-ICP: {pairs.Count} pairs", 100);
+            return IcpModel.ToResult(referencePoints, testPoints, pairs);
+        }
+
+        private void ReportProgress(string message, int percentage)
+        {
+            ProgressChanged?.Invoke(this, new ProgressEventArgs(message, percentage));
         }
     }
 }

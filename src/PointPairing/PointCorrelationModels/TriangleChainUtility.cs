@@ -1021,8 +1021,8 @@ namespace PointPairing.PointCorrelationModels
             for (int i = 0; i < refCentered.Count; i++)
             {
                 // Cross product (for sin component)
-                sinSum += refCentered[i].X * testCentered[i].Y * scale -
-                         refCentered[i].Y * testCentered[i].X * scale;
+                sinSum += testCentered[i].X * refCentered[i].Y * scale -
+                         testCentered[i].Y * refCentered[i].X * scale;
 
                 // Dot product (for cos component)
                 cosSum += refCentered[i].X * testCentered[i].X * scale +
@@ -1031,8 +1031,8 @@ namespace PointPairing.PointCorrelationModels
 
             // Atan2 of the summed cross and dot products gives the least-squares rotation for
             // centred 2D sets. The uniform scale factor in every term cancels in the ratio and
-            // does not change the angle, only the magnitudes of the sums. Note the sign: sinSum is
-            // ref × test, so the angle turns the reference set towards the test set.
+            // does not change the angle, only the magnitudes of the sums. sinSum is test × ref, so
+            // the angle turns the test set onto the reference set.
             rotation = Math.Atan2(sinSum, cosSum);
 
             // Calculate translation (offset)
