@@ -1,2 +1,0 @@
-// Stand-in for the CAD host API: placeholder until the stubs land.
-namespace Autodesk.AutoCAD.Runtime { }
