@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
@@ -20,9 +21,7 @@ namespace CadTransientGraphics
         private TransientManager _manager;
         private double _lastViewWidth;
         private System.Timers.Timer _flickerTimer;
-        private bool _flickerState;
         private List<TransientShape> _flickeringShapes;
-        private bool _isColorFlicker;
 
         public static TransientGraphicsManager Instance
         {
@@ -34,6 +33,19 @@ namespace CadTransientGraphics
                     _instance = new TransientGraphicsManager();
                 return _instance;
             }
+        }
+
+        private TransientGraphicsManager()
+        {
+            _shapes = new List<TransientShape>();
+            _manager = TransientManager.CurrentTransientManager;
+            _flickeringShapes = new List<TransientShape>();
+            _flickerTimer = new System.Timers.Timer(500);
+            _flickerTimer.Elapsed += FlickerTimer_Elapsed;
+            AcApp.DocumentManager.DocumentActivated += OnDocumentActivated;
+            AcApp.DocumentManager.DocumentToBeDeactivated += OnDocumentToBeDeactivated;
+            AcApp.Idle += OnIdle;
+            EnableViewTracking();
         }
 
         /// <summary>
@@ -160,6 +172,7 @@ namespace CadTransientGraphics
             Autodesk.AutoCAD.ApplicationServices.Core.Application.UpdateScreen();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void StartVisibilityFlicker(TransientShape shape, int intervalMs = 500)
         {
             if (shape == null)
@@ -170,18 +183,27 @@ namespace CadTransientGraphics
             {
                 _flickeringShapes.Add(shape);
             }
-            // The mode is shared by every blinking shape, so starting a visibility blink switches
-            // shapes already colour-blinking into visibility mode.
-            _isColorFlicker = false;
-            // The interval only applies when the timer is idle. While any shape is blinking, a new
-            // intervalMs is ignored.
-            if (!_flickerTimer.Enabled)
-            {
-                _flickerTimer.Interval = intervalMs;
-                _flickerTimer.Start();
-            }
+            shape.IsColorFlicker = false;
+            StartFlickerTimer(shape, intervalMs);
         }
 
+        /// <summary>
+        /// The shared timer ticks at the greatest common divisor of the intervals in use, so each
+        /// shape blinks at its own interval, e.g. 300 and 500 ms give a 100 ms tick.
+        /// </summary>
+        private void StartFlickerTimer(TransientShape shape, int intervalMs)
+        {
+            shape.FlickerIntervalMs = intervalMs;
+            int tick = _flickerTimer.Enabled ? (int)_flickerTimer.Interval : intervalMs;
+            while (intervalMs > 0)
+            {
+                (tick, intervalMs) = (intervalMs, tick % intervalMs);
+            }
+            _flickerTimer.Interval = tick;
+            _flickerTimer.Start();
+        }
+
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void StartColorFlicker(TransientShape shape, short alternateColorIndex, int intervalMs = 500)
         {
             if (shape == null)
@@ -191,19 +213,17 @@ namespace CadTransientGraphics
             {
                 _flickeringShapes.Add(shape);
             }
-            _isColorFlicker = true;
-            if (!_flickerTimer.Enabled)
-            {
-                _flickerTimer.Interval = intervalMs;
-                _flickerTimer.Start();
-            }
+            shape.IsColorFlicker = true;
+            StartFlickerTimer(shape, intervalMs);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void StopFlicker(TransientShape shape)
         {
             if (shape == null)
                 return;
             _flickeringShapes.Remove(shape);
+            shape.FlickerState = false;
             // A shape may be hidden mid-blink. It has to be re-added, or it would stay invisible
             // after the blink stops.
             if (!shape.IsVisible)
@@ -226,6 +246,7 @@ namespace CadTransientGraphics
             Autodesk.AutoCAD.ApplicationServices.Core.Application.UpdateScreen();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void StopAllFlicker()
         {
             // The timer stops before restoring, so a tick does not hide shapes again after they
@@ -233,6 +254,7 @@ namespace CadTransientGraphics
             _flickerTimer.Stop();
             foreach (TransientShape flickeringShape in _flickeringShapes)
             {
+                flickeringShape.FlickerState = false;
                 if (!flickeringShape.IsVisible)
                 {
                     flickeringShape.IsVisible = true;
@@ -249,27 +271,32 @@ namespace CadTransientGraphics
         }
 
         /// <summary>
-        /// System.Timers.Timer raises this off the UI thread. It runs against the active document's
-        /// editor and the transient manager from there.
+        /// System.Timers.Timer raises this off the UI thread; it is synchronized with the start and
+        /// stop methods and touches only the transient manager from there.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void FlickerTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            // One shared phase for all shapes. On the true phase, shapes show the alternate colour
-            // or are hidden; on false, the base colour or visible.
-            _flickerState = !_flickerState;
-            Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("闪烁中");
             foreach (TransientShape shape in _flickeringShapes)
             {
-                if (_isColorFlicker)
+                // Each shape has its own phase: it turns once per its own interval. On the true
+                // phase it shows the alternate colour or is hidden; on false, the base colour or
+                // visible.
+                shape.FlickerElapsedMs += (int)_flickerTimer.Interval;
+                if (shape.FlickerElapsedMs < shape.FlickerIntervalMs)
+                    continue;
+                shape.FlickerElapsedMs = 0;
+                shape.FlickerState = !shape.FlickerState;
+                if (shape.IsColorFlicker)
                 {
-                    short color = _flickerState ? shape.AlternateColorIndex : shape.ColorIndex;
+                    short color = shape.FlickerState ? shape.AlternateColorIndex : shape.ColorIndex;
                     foreach (Entity entity in shape.GetEntities())
                     {
                         entity.ColorIndex = color;
                         _manager.UpdateTransient(entity, new IntegerCollection());
                     }
                 }
-                else if (_flickerState)
+                else if (shape.FlickerState)
                 {
                     shape.RemoveFromTransientManager(_manager);
                     shape.IsVisible = false;

@@ -23,6 +23,32 @@ namespace CadTransientGraphics
 
         #endregion
 
+        #region Constructor
+
+        /// <summary>
+        /// Initializes a new instance of the TransientPolyline class
+        /// </summary>
+        /// <param name="points">Vertices of the polyline, at least one</param>
+        /// <param name="colorIndex">AutoCAD color index (1-255)</param>
+        public TransientPolyline(Point3dCollection points, short colorIndex = 3)
+        {
+            Points = points;
+            // The label is placed from the centre of the vertices' bounding box.
+            double minX = points[0].X, maxX = minX, minY = points[0].Y, maxY = minY;
+            foreach (Point3d point in points)
+            {
+                minX = Math.Min(minX, point.X);
+                maxX = Math.Max(maxX, point.X);
+                minY = Math.Min(minY, point.Y);
+                maxY = Math.Max(maxY, point.Y);
+            }
+            Center = new Point3d((minX + maxX) / 2, (minY + maxY) / 2, points[0].Z);
+            ColorIndex = colorIndex;
+            AlternateColorIndex = colorIndex;
+        }
+
+        #endregion
+
         #region Methods
 
         /// <summary>

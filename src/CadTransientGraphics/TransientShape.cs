@@ -20,6 +20,11 @@ namespace CadTransientGraphics
         public double TextHeightRatio { get; set; } = 0.01;
         public bool IsVisible { get; set; } = true;
         public string Tag { get; set; } = "";
+        // Blink settings and phase, kept per shape by TransientGraphicsManager.
+        public bool IsColorFlicker { get; set; }
+        public int FlickerIntervalMs { get; set; } = 500;
+        public int FlickerElapsedMs { get; set; }
+        public bool FlickerState { get; set; }
         protected List<Entity> Entities { get; set; } = new List<Entity>();
 
         public IReadOnlyList<Entity> GetEntities() => Entities.AsReadOnly();

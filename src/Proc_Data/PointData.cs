@@ -12,6 +12,22 @@ namespace Proc_Data
         public PointStatus Status { get; set; }
         public double Residual { get; set; }
 
+        /// <summary>
+        /// Id of the point this one is paired with by a correlation; null while it has no partner.
+        /// </summary>
+        public int? CorrespondingPointId { get; set; }
+
+        // Views of Status, Residual and Id under the names the tool window reads.
+        public bool Found => Status == PointStatus.Included || Status == PointStatus.Forced;
+        public bool IsIncluded => Status == PointStatus.Included;
+        public bool IsExcluded => Status == PointStatus.Removed;
+        public bool ForceInclude => Status == PointStatus.Forced;
+        public bool IsRejected => Status == PointStatus.Rejected;
+        public bool IsUncorrelated => CorrespondingPointId == null;
+        public double fResidual => Residual;
+        public int PairId => Id;
+        public int SortID => Id;
+
         public PointData(int id, Point2d coordinates)
         {
             Id = id;
@@ -31,6 +47,7 @@ namespace Proc_Data
             Coordinates = other.Coordinates;
             Status = other.Status;
             Residual = other.Residual;
+            CorrespondingPointId = other.CorrespondingPointId;
         }
 
         public override string ToString()
