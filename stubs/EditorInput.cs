@@ -66,16 +66,20 @@ namespace Autodesk.AutoCAD.EditorInput
         public KeywordCollection Keywords { get; } = new KeywordCollection();
         public bool AppendKeywordsToMessage { get; set; } = true;
 
-        /// <summary>The prompt as shown: keywords in brackets and the default in angle brackets, then ": ".</summary>
+        /// <summary>
+        /// The prompt as shown: the keywords in brackets and the default in angle brackets, where the
+        /// message does not already show them, then ": ".
+        /// </summary>
         internal string Text(string defaultValue)
         {
-            string keywords = AppendKeywordsToMessage && Keywords.Count > 0 ? " [" + Keywords.Display + "]" : "";
-            string shownDefault = defaultValue != null ? " <" + defaultValue + ">" : "";
+            string message = Message ?? "";
+            string keywords = AppendKeywordsToMessage && Keywords.Count > 0 && !message.Contains('[') ? " [" + Keywords.Display + "]" : "";
+            string shownDefault = defaultValue != null && !message.Contains('<') ? " <" + defaultValue + ">" : "";
             if (keywords.Length == 0 && shownDefault.Length == 0)
             {
-                return Message ?? "";
+                return message;
             }
-            return (Message ?? "").TrimEnd().TrimEnd(':', '：').TrimEnd() + keywords + shownDefault + ": ";
+            return message.TrimEnd().TrimEnd(':', '：').TrimEnd() + keywords + shownDefault + ": ";
         }
     }
 
