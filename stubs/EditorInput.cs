@@ -73,8 +73,8 @@ namespace Autodesk.AutoCAD.EditorInput
         internal string Text(string defaultValue)
         {
             string message = Message ?? "";
-            string keywords = AppendKeywordsToMessage && Keywords.Count > 0 && !message.Contains('[') ? " [" + Keywords.Display + "]" : "";
-            string shownDefault = defaultValue != null && !message.Contains('<') ? " <" + defaultValue + ">" : "";
+            string keywords = AppendKeywordsToMessage && Keywords.Count > 0 && !message.Contains("[" + Keywords.Display + "]") ? " [" + Keywords.Display + "]" : "";
+            string shownDefault = defaultValue != null && !message.Contains("<" + defaultValue + ">") ? " <" + defaultValue + ">" : "";
             if (keywords.Length == 0 && shownDefault.Length == 0)
             {
                 return message;
