@@ -27,6 +27,37 @@ namespace PointPairing
         private int m_idCounter = 1; // 점 ID 생성을 위한 카운터
 
         /// <summary>
+        /// 점 요소(DBPoint)를 추출에 포함할지 여부
+        /// </summary>
+        public bool IncludePoints { get; set; } = true;
+
+        /// <summary>
+        /// 점이 아닌 요소(선, 호, 폴리선 등)의 끝점, 정점, 교차점을 추출에 포함할지 여부
+        /// </summary>
+        public bool IncludeNonPoints { get; set; } = true;
+
+        /// <summary>
+        /// 활성 문서의 문서, 편집기, 데이터베이스로 추출기를 만든다
+        /// </summary>
+        public EntityPointExtraction()
+        {
+            m_doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            m_ed = m_doc?.Editor;
+            m_db = m_doc?.Database;
+        }
+
+        /// <summary>
+        /// 처리기가 있는 형식이고 점/비점 설정에 맞는 요소인지 확인
+        /// </summary>
+        private bool IsWanted(Entity ent)
+        {
+            return (ent is DBPoint ? IncludePoints : IncludeNonPoints) &&
+                (EntityTypeFilter.IsTypeInFilter(ent, EntityTypeFilter.EndpointEntities) ||
+                 EntityTypeFilter.IsTypeInFilter(ent, EntityTypeFilter.VertexEntities) ||
+                 EntityTypeFilter.IsTypeInFilter(ent, EntityTypeFilter.IntersectableEntities));
+        }
+
+        /// <summary>
         /// 선택된 요소들에서 연결선 생성을 위한 점들을 추출
         /// </summary>
         public List<PointData> ExtractPointsFromSelection(bool includeXrefs = false, double tolerance = 0.001)
@@ -68,9 +99,7 @@ namespace PointPairing
                                 LayerTableRecord layer = tr.GetObject(ent.LayerId, OpenMode.ForRead) as LayerTableRecord;
                                 if (layer != null && !layer.IsFrozen) 
                                 {
-                                    if (EntityTypeFilter.IsTypeInFilter(ent, EntityTypeFilter.EndpointEntities) ||
-                                        EntityTypeFilter.IsTypeInFilter(ent, EntityTypeFilter.VertexEntities) ||
-                                        EntityTypeFilter.IsTypeInFilter(ent, EntityTypeFilter.IntersectableEntities))
+                                    if (IsWanted(ent))
                                     {
                                         allEntities.Add(id);
                                     }
@@ -132,9 +161,7 @@ namespace PointPairing
                             LayerTableRecord layer = tr.GetObject(ent.LayerId, OpenMode.ForRead) as LayerTableRecord;
                             if (layer != null && !layer.IsFrozen) 
                             {
-                                if (EntityTypeFilter.IsTypeInFilter(ent, EntityTypeFilter.EndpointEntities) ||
-                                    EntityTypeFilter.IsTypeInFilter(ent, EntityTypeFilter.VertexEntities) ||
-                                    EntityTypeFilter.IsTypeInFilter(ent, EntityTypeFilter.IntersectableEntities))
+                                if (IsWanted(ent))
                                 {
                                     visibleEntities.Add(id);
                                 }
@@ -196,9 +223,7 @@ namespace PointPairing
                                     LayerTableRecord layer = tr.GetObject(entity.LayerId, OpenMode.ForRead) as LayerTableRecord;
                                     if (layer != null && !layer.IsFrozen) // 레이어 가시성 검사
                                     {
-                                        if (EntityTypeFilter.IsTypeInFilter(entity, EntityTypeFilter.EndpointEntities) ||
-                                            EntityTypeFilter.IsTypeInFilter(entity, EntityTypeFilter.VertexEntities) ||
-                                            EntityTypeFilter.IsTypeInFilter(entity, EntityTypeFilter.IntersectableEntities))
+                                        if (IsWanted(entity))
                                         {
                                             xrefEntities.Add(entityId);
                                         }

@@ -69,13 +69,14 @@ namespace PointPairing
                 
                 // The keyword prompt only returns one of the two listed keywords, so every other
                 // result goes to AllVisible.
+                extractor.IncludePoints = includePoints;
                 if (keywordResult.StringResult == "SelectionSet")
                 {
-                    points = extractor.ExtractPointsFromSelection(includePoints, duplicateTolerance);
+                    points = extractor.ExtractPointsFromSelection(false, duplicateTolerance);
                 }
                 else
                 {
-                    points = extractor.ExtractPointsFromAllVisible(includePoints, duplicateTolerance);
+                    points = extractor.ExtractPointsFromAllVisible(false, duplicateTolerance);
                 }
                 
                 editor.WriteMessage($"\nExtracted {points.Count} points from entities.");

@@ -16,8 +16,9 @@ namespace PointPairing
         {
             typeof(Line),
             typeof(Arc),
-            typeof(Polyline2d),
-            typeof(Polyline3d)
+            typeof(Polyline),
+            typeof(Polyline3d),
+            typeof(Spline)
         };
         
         /// <summary>
@@ -25,8 +26,11 @@ namespace PointPairing
         /// </summary>
         public static readonly Type[] VertexEntities =
         {
-            typeof(Polyline2d),
-            typeof(Polyline3d)
+            typeof(Polyline),
+            typeof(Polyline3d),
+            typeof(Spline),
+            typeof(BlockReference),
+            typeof(DBPoint)
         };
         
         /// <summary>
@@ -36,9 +40,12 @@ namespace PointPairing
         {
             typeof(Line),
             typeof(Arc),
+            typeof(Circle),
+            typeof(Ellipse),
             typeof(Polyline),
             typeof(Polyline2d),
-            typeof(Polyline3d)
+            typeof(Polyline3d),
+            typeof(Spline)
         };
         
         /// <summary>

@@ -1,3 +1,4 @@
+using Exception = System.Exception;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -5,7 +6,6 @@ using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
-using ProcUI.CADEngine;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Proc_Data;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -194,10 +194,11 @@ namespace PointPairing
                     var snapRe = ed.GetDouble(snap);
                     if (snapRe.Status == PromptStatus.OK)
                         snapTolerance = snapRe.Value;
+                    extractor.IncludeNonPoints = includeNonPoint;
                     if (result.StringResult == "WithSelection")
-                        points = extractor.ExtractPointsFromSelection(includeNonPoint, snapTolerance);
+                        points = extractor.ExtractPointsFromSelection(false, snapTolerance);
                     else
-                        points = extractor.ExtractPointsFromAllVisible(includeNonPoint, snapTolerance);
+                        points = extractor.ExtractPointsFromAllVisible(false, snapTolerance);
                     break;
                 case "ExistCivilPoints":
                     //选择图纸中已有的控制点元素
@@ -211,7 +212,8 @@ namespace PointPairing
                     break;
                 case "Oid":
 
-                    if (pointSetName == "参考点集") {
+                    // CORRELATEPOINTS and PROC ask for the reference set under these two names.
+                    if (pointSetName == "参考点集" || pointSetName == "\nSelect reference points") {
                         var sets = PointSetGenerator.GetPointSets(true);
                         var refPoints = sets.Item1;
                         var testPoints = sets.Item2;

@@ -56,22 +56,17 @@ namespace PointPairing
             if (ModelRegistry.AvailableModels.Count == 0)
             {
                 Log.Info("No models registered, registering default models", category);
-                ModelRegistry.RegisterModel(new RansacModel());
-                ModelRegistry.RegisterModel(new IcpModel());
-                ModelRegistry.RegisterModel(new RansacIcpModel());
-                ModelRegistry.RegisterModel(new APTriangleChainModel());
-                ModelRegistry.RegisterModel(new DelaunayTriangleChainModel());
-                ModelRegistry.RegisterModel(new KeypointAPTModel());
-                // These defaults are stored on the facade only; they do not feed the options
-                // argument of this call.
-                ModelRegistry.LastUsedOptions = new Dictionary<string, object>
+                ModelInitializer.EnsureInitialized();
+                // These defaults are merged into the stored options only; they do not feed the
+                // options argument of this call.
+                ModelRegistry.SaveOptions(new Dictionary<string, object>
                 {
-                    { "ModelName", "KeypointAPT" },
+                    { "ModelType", "KeypointAPT" },
                     { "UseLineMatching", true },
                     { "VerboseLogging", false },
                     { "UsePrefilter", true },
                     { "UseChainMetrics", true }
-                };
+                });
                 Log.Debug("Default models registered", category);
             }
 
@@ -103,7 +98,7 @@ namespace PointPairing
 
             // Prefiltering runs only when UsePrefilter is present and is a boxed bool true; any
             // other type or value skips it.
-            if (options != null && options.TryGetValue("UsePrefilter", out object usePrefilterValue) && usePrefilterValue is bool usePrefilter && usePrefilter)
+            if (options != null && (options.TryGetValue("UsePrefilter", out object usePrefilterValue) || options.TryGetValue("ApplyPrefilter", out usePrefilterValue)) && usePrefilterValue is bool usePrefilter && usePrefilter)
             {
                 Log.Info("Applying prefilter", category);
                 var prefilter = new PrefilterCoordinator();
@@ -197,7 +192,7 @@ namespace PointPairing
             if (options != null)
             {
                 Log.Info("Applying model options", category);
-                ApplyModelOptions(model, options);
+                UpdateModelParameters(model, options);
             }
 
             Stopwatch stopwatch = Stopwatch.StartNew();
@@ -241,7 +236,7 @@ namespace PointPairing
             // sequence.
             double averageResidual = matchedReference.Count > 0 ? matchedReference.Average(p => p.Residual) : 0d;
             double maximumResidual = matchedReference.Count > 0 ? matchedReference.Max(p => p.Residual) : 0d;
-            double residualStdDev = matchedReference.Count > 0 ? CalculateStandardDeviation(matchedReference.Select(p => p.Residual)) : 0d;
+            double residualStdDev = matchedReference.Count > 0 ? CalculateSpatialConsistency(matchedReference.Select(p => p.Residual)) : 0d;
 
             Log.Info($"Average residual: {averageResidual:F4}", category);
             Log.Info($"Maximum residual: {maximumResidual:F4}", category);
@@ -263,17 +258,17 @@ namespace PointPairing
             // decorator when present.
             if (model is APTriangleChainModel aptModel)
             {
-                ExtractChainMetrics(aptModel, result);
+                TransferChainDataToResult(aptModel, result);
                 Log.Debug("Extracted chain metrics from AP triangle chain model", category);
             }
             else if (model is DelaunayTriangleChainModel delaunayModel)
             {
-                ExtractChainMetrics(delaunayModel, result);
+                TransferChainDataToResult(delaunayModel, result);
                 Log.Debug("Extracted chain metrics from Delaunay triangle chain model", category);
             }
             else if (model is PrefilterModelDecorator decorator && (decorator.DecoratedModel is APTriangleChainModel || decorator.DecoratedModel is DelaunayTriangleChainModel))
             {
-                ExtractChainMetrics(decorator.DecoratedModel, result);
+                TransferChainDataToResult(decorator.DecoratedModel, result);
                 Log.Debug("Extracted chain metrics from decorated triangle chain model", category);
             }
 
@@ -285,7 +280,7 @@ namespace PointPairing
 
             if (usesTriangleChain)
             {
-                CalculateMappingMetrics(matchedReference, matchedTest, result);
+                TransferSpatialMetricsToResult(matchedReference, matchedTest, result);
                 Log.Debug("Calculated mapping metrics", category);
 
                 // Quality metrics read the inner model because the decorator itself holds no chain
@@ -295,7 +290,7 @@ namespace PointPairing
                 {
                     baseModel = wrapper.DecoratedModel;
                 }
-                CalculateQualityMetrics(baseModel, result);
+                TransferShapeConsistencyToResult(baseModel, result);
                 Log.Debug("Calculated quality metrics", category);
 
                 Log.ChainMetrics(result.ChainQualityScore, result.ShapeConsistency, result.MappingCoherence, result.TopologicalConsistency, category);

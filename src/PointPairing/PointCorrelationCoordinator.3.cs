@@ -121,7 +121,7 @@ namespace PointPairing
             // PointNumbering and StartNumber values are never read back.
             int startNumber = 1;
 
-            if (!ShowCorrelationDialog(
+            if (!ShowCorrelationOptionsDialog(
                 ed,
                 ref modelTypeKey,
                 ref deleteReferenceLines,

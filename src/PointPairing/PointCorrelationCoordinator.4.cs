@@ -3,12 +3,9 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
-using PointPairing.CorrelationStatistics;
-using WaitDialog;
 using System.Collections.Generic;
 using System.Windows;
 using static PointPairing.PointCorrelationModels.CorrelationUtilities;
-using CorrelationMethodEnum = ProcUI.General.Common.CorrelationMethodEnum;
 
 namespace PointPairing
 {
@@ -139,7 +136,7 @@ namespace PointPairing
 
                     case "PointNumbering":
                         // Configure point numbering setting
-                        ConfigurePointNumbering(ed, ref pointNumberingOption, ref numberingStartValue);
+                        SelectPointNumberingOption(ed, ref pointNumberingOption, ref numberingStartValue);
                         break;
 
                     case "Prefilter":
@@ -256,6 +253,16 @@ namespace PointPairing
             PointPairing.PointCorrelationModels.ModelRegistry.LastUsedOptions["UseTolerance"] = useTolerance;
 
             return true;
+        }
+
+        /// <summary>
+        /// Writes the current correlation settings to the command line
+        /// </summary>
+        private void ShowCorrelationSettingsInfo(Editor ed, string correlationMethod, bool useTolerance, bool useMaxDistance)
+        {
+            ed.WriteMessage($"\nCorrelation method: {correlationMethod}" +
+                            $"\nTolerance filtering: {(useTolerance ? "Enabled" : "Disabled")}" +
+                            $"\nMax distance filtering: {(useMaxDistance ? "Enabled" : "Disabled")}");
         }
 
         /// <summary>

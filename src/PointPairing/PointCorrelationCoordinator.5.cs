@@ -5,11 +5,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using PointPairing.PointCorrelationModels;
-using Proc_Data.models;
-using Proc_Data.Properties;
-using Proc_Data.services;
 using static PointPairing.PointCorrelationModels.CorrelationUtilities;
-using static PointPairing.PointCorrelationModels.DataHelper;
 using Log = Proc_Data.Log;
 
 namespace PointPairing
@@ -25,8 +21,8 @@ namespace PointPairing
             {
                 // The last saved choices seed the prompt defaults below, so the user can accept
                 // the previous run's settings by pressing Enter.
-                string lastOption = ModelRegistry.GetOption<string>("PointNumberingOption");
-                int lastStartNumber = ModelRegistry.GetOption<int>("StartNumber");
+                string lastOption = ModelRegistry.GetOption<string>("PointNumberingOption", "Auto");
+                int lastStartNumber = ModelRegistry.GetOption<int>("StartNumber", 1);
 
                 // Запрос опции нумерации точек
                 PromptKeywordOptions pkoNumbering = new PromptKeywordOptions("");

@@ -8,10 +8,8 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Proc_Data;
-using ProcUI.Utilities;
 using PointPairing.PointCorrelationModels;
 using static PointPairing.PointCorrelationModels.CorrelationUtilities;
-using ProcUI.Models;
 using System.Windows;
 
 namespace PointPairing
@@ -127,22 +125,22 @@ namespace PointPairing
                 // must be listed before its base type. Models with no case here get only the
                 // numbering settings.
                 case RansacModel ransacModel:
-                    PromptForRANSACModelOptions(ransacModel, editor);
+                    PromptRansacParameters(ransacModel, editor);
                     break;
                 case IcpModel icpModel:
-                    PromptForICPModelOptions(icpModel, editor);
+                    PromptIcpParameters(icpModel, editor);
                     break;
                 case RansacIcpModel hybridModel:
-                    PromptForRANSACICPModelOptions(hybridModel, editor);
+                    PromptRansacIcpParameters(hybridModel, editor);
                     break;
                 case APTriangleChainModel trianglePatternModel:
-                    PromptForTrianglePatternModelOptions(trianglePatternModel, editor);
+                    PromptApTriangleChainParameters(trianglePatternModel, editor);
                     break;
                 case DelaunayTriangleChainModel delaunayTriangleModel:
-                    PromptForDelaunayTriangleModelOptions(delaunayTriangleModel, editor);
+                    PromptForTriangleChainParameters(delaunayTriangleModel, editor);
                     break;
                 case KeypointAPTModel keypointTrianglePatternModel:
-                    PromptForKeypointTrianglePatternModelOptions(keypointTrianglePatternModel, editor);
+                    PromptForKeplerPinholeParameters(keypointTrianglePatternModel, editor);
                     break;
             }
         }

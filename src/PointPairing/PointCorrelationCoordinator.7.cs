@@ -3,12 +3,8 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using Autodesk.AutoCAD.EditorInput;
-using Proc_Menu;
-using Proc_Menu.MenuDataManage;
-using PointPairing.Models;
 using PointPairing.PointCorrelationModels;
-using PointPairing.Services;
-using PointPairing.PointCorrelationModels.CorrelationUtilities;
+using static PointPairing.PointCorrelationModels.CorrelationUtilities;
 using Autodesk.AutoCAD.DatabaseServices;
 
 namespace PointPairing

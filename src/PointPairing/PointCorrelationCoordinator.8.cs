@@ -5,13 +5,9 @@ using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Windows;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 
-using g3;
 
 using PointPairing.PointCorrelationModels;
-using PointPairing.PointCorrelationUtils;
 
-using RoundShelterDrawing.PointUtils;
-using RoundShelterDrawing.Services;
 
 
 namespace PointPairing;

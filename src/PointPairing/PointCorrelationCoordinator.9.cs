@@ -6,7 +6,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 using PointPairing.PointCorrelationModels;
 using Acad = Autodesk.AutoCAD;
-using PointPairing.PointCorrelationModels.CorrelationUtilities;
+using static PointPairing.PointCorrelationModels.CorrelationUtilities;
 using Proc_Data;
 using CadTransientGraphics;
 
@@ -46,20 +46,14 @@ namespace PointPairing
                 {
                     // Register models if none are available
                     Log.Info("Registering point correlation models...", nameof(PointCorrelationCoordinator));
-                    ModelRegistry.RegisterModel(new RansacModel());
-                    ModelRegistry.RegisterModel(new IcpModel());
-                    ModelRegistry.RegisterModel(new RansacIcpModel());
-                    ModelRegistry.RegisterModel(new APTriangleChainModel());
-                    ModelRegistry.RegisterModel(new DelaunayTriangleChainModel());
-                    var keypointAPT = new KeypointAPTModel();
-                    ModelRegistry.RegisterModel(keypointAPT);
+                    ModelInitializer.EnsureInitialized();
 
                     // Initialize basic options
                     if (ModelRegistry.LastUsedOptions == null)
                     {
                         ModelRegistry.LastUsedOptions = new Dictionary<string, object>
                         {
-                            { "Model", "APTriangleChain" },
+                            { "ModelType", "APTriangleChain" },
                             { "RequireMinimumConfidence", true },
                             { "AutoAdjust", false },
                             { "ShowProgress", true },
@@ -102,7 +96,7 @@ namespace PointPairing
                     if (selectedModel == null)
                         throw new InvalidOperationException($"Selected model '{modelResult.StringResult}' was not found in registry");
 
-                    GetModelOptions(selectedModel, ed);
+                    PromptForCommonModelOptions(selectedModel, ed);
                 }
                 else
                 {

@@ -6,14 +6,11 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
-using ProcUI.AcadGeCompat;
 using PointPairing.PointCorrelationModels;
 using static PointPairing.PointCorrelationModels.CorrelationUtilities;
 using static System.Formats.Asn1.AsnWriter;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 using PromptDistanceOptions = Autodesk.AutoCAD.EditorInput.PromptDistanceOptions;
-using Point2d = ProcUI.AcadGeCompat.Point2d; using Point3d = ProcUI.AcadGeCompat.Point3d; using Vector3d = ProcUI.AcadGeCompat.Vector3d; using Matrix3d = ProcUI.AcadGeCompat.Matrix3d;
-using ProcUI.Presentation.ViewModels.Studies;
 
 namespace PointPairing;
 

@@ -13,6 +13,14 @@ namespace PointPairing
         public double Length { get; }
         public string Hash { get; }
 
+        public PointLine(Proc_Data.PointData point1, Proc_Data.PointData point2)
+        {
+            Point1 = point1;
+            Point2 = point2;
+            Length = point1.Coordinates.GetDistanceTo(point2.Coordinates);
+            Hash = Triangle.GetEdgeHash(point1, point2);
+        }
+
         public bool ConnectsWith(PointLine other)
         {
             // True only when the lines share exactly one endpoint; two lines over the same pair,

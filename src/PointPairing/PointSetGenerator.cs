@@ -38,12 +38,13 @@ namespace PointPairing
                 {
                     var bypassPrompt = new PromptKeywordOptions("Use default transformation parameters? [Yes/No] <Yes>: ");
                     bypassPrompt.Keywords.Add("Yes", "Yes", "Yes");
+                    bypassPrompt.Keywords.Add("No", "No", "No");
                     bypassPrompt.AllowNone = true;
                     var bypassResult = ed.GetKeywords(bypassPrompt);
 
-                    // Any other outcome, including Enter with AllowNone (status None) or a cancel,
-                    // falls through to the individual prompts rather than keeping the defaults.
-                    if (bypassResult.Status == PromptStatus.OK && bypassResult.StringResult == "Yes")
+                    // Enter (status None) takes the <Yes> shown; No or a cancel falls through to
+                    // the individual prompts.
+                    if (bypassResult.Status == PromptStatus.None || (bypassResult.Status == PromptStatus.OK && bypassResult.StringResult == "Yes"))
                     {
                     }
                     else
@@ -177,6 +178,7 @@ namespace PointPairing
                 
                 var showDetailsPrompt = new PromptKeywordOptions("Show detailed point coordinates? [Yes/No] <No>: ");
                 showDetailsPrompt.Keywords.Add("Yes", "Yes", "Yes");
+                showDetailsPrompt.Keywords.Add("No", "No", "No");
                 showDetailsPrompt.AllowNone = true;
                 var showDetailsResult = ed.GetKeywords(showDetailsPrompt);
 

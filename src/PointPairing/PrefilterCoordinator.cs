@@ -4,7 +4,7 @@ using System.Linq;
 using System.Diagnostics;
 using Proc_Data;
 using PointPairing.PointCorrelationModels;
-using PointPairing.PointCorrelationModels.CorrelationUtilities;
+using static PointPairing.PointCorrelationModels.CorrelationUtilities;
 
 namespace PointPairing
 {

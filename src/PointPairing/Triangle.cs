@@ -183,6 +183,17 @@ public class Triangle
     public double[] OrderedSides { get; private set; }
 
     /// <summary>
+    ///     Creates a triangle whose first vertex is the one with the smallest angle.
+    /// </summary>
+    public Triangle(PointData p1, PointData p2, PointData p3, bool createCircumcircle)
+    {
+        OrderedPoints = new PointData[3];
+        IdentifySmallestAngleFallback(p1, p2, p3);
+        if (createCircumcircle)
+            CalculateCircumcircle();
+    }
+
+    /// <summary>
     ///     Calculates the circumcircle properties of the triangle.
     ///     The circumcircle is the unique circle that passes through all three vertices of the triangle.
     /// </summary>
@@ -672,9 +683,9 @@ public class Triangle
 
         // Use the law of cosines to calculate angles
         // cos(A) = (b² + c² - a²) / 2bc
-        double angleP1 = Math.Acos((d2 * d2 + d3 * d3 - d1 * d1) / (2 * d2 * d3));
-        double angleP2 = Math.Acos((d1 * d1 + d3 * d3 - d2 * d2) / (2 * d1 * d3));
-        double angleP3 = Math.Acos((d1 * d1 + d2 * d2 - d3 * d3) / (2 * d1 * d2));
+        double angleP1 = Math.Acos((d1 * d1 + d3 * d3 - d2 * d2) / (2 * d1 * d3));
+        double angleP2 = Math.Acos((d1 * d1 + d2 * d2 - d3 * d3) / (2 * d1 * d2));
+        double angleP3 = Math.Acos((d2 * d2 + d3 * d3 - d1 * d1) / (2 * d2 * d3));
 
         // Determine which angle is smallest and reorder accordingly
         if (angleP1 <= angleP2 && angleP1 <= angleP3)
@@ -708,8 +719,6 @@ public class Triangle
         KeyPoint = Point1;
         KeypointAngle = Angles.angle1;
         KeypointIndex = 0; // Point1 is now the keypoint in all cases
-        // This writes into OrderedPoints, which has to be allocated already; this method does not
-        // create it.
         OrderedPoints[0] = Point1; // The keypoint
         OrderedPoints[1] = Point2;
         OrderedPoints[2] = Point3;

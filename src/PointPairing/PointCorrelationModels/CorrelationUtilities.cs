@@ -3,11 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Windows.Controls.Primitives;
-using PointPairing.AlgorithmMethods;
-using PointPairing.Extensions;
-using static IFC.SAT2IFC.IfcCurveModeling;
-using static IFC.SAT2IFC.IfcGeometricModel;
-using static IFC.SAT2IFC.IfcPointPairing;
 
 namespace PointPairing.PointCorrelationModels
 {

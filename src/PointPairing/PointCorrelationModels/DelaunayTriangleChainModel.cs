@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.Geometry;
 using Proc_Data;
-using CorrelationUtilities;
+using static PointPairing.PointCorrelationModels.CorrelationUtilities;
 
 namespace PointPairing.PointCorrelationModels
 {
@@ -124,7 +124,7 @@ namespace PointPairing.PointCorrelationModels
         /// <param name="referencePoints">The reference points.</param>
         /// <param name="testPoints">The test points.</param>
         /// <returns></returns>
-        public (List<PointData> matchedReference, List<PointData> matchedTest) CorrelatePointSets(
+        public (List<PointData> ReferencePoints, List<PointData> TestPoints) CorrelatePointSets(
             List<PointData> referencePoints, List<PointData> testPoints)
         {
             ReportProgress("Constructing Delaunay triangulation...");

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using CorrelationUtilities;
+using static PointPairing.PointCorrelationModels.CorrelationUtilities;
 using Proc_Data;
 
 namespace PointPairing.PointCorrelationModels

@@ -27,7 +27,7 @@ namespace PointPairing.PointCorrelationModels
         public event EventHandler<CorrelationUtilities.ProgressEventArgs> ProgressChanged;
 
         // Properties from interface
-        public CorrelationUtilities.PointNumberingOption NumberingOption { get; set; } = CorrelationUtilities.PointNumberingOption.PreserveExisting;
+        public CorrelationUtilities.PointNumberingOption NumberingOption { get; set; } = CorrelationUtilities.PointNumberingOption.PreserveReferenceIds;
         public int AutoNumberingStartValue { get; set; } = 1;
 
         // Algorithm-specific properties with default values
@@ -790,7 +790,7 @@ namespace PointPairing.PointCorrelationModels
                 ApplyScale);
 
             // Log the transformation found
-            Log.Debug($"KD-tree transform: scale={transform.scale:F3}, rotation={transform.rotation:F3}, offset X={transform.offsetX:F3}, Y={transform.offsetY:F3}",
+            Log.Debug($"KD-tree transform: scale={transform.Scale:F3}, rotation={transform.Rotation:F3}, offset X={transform.OffsetX:F3}, Y={transform.OffsetY:F3}",
                       "KeypointAPTModel");
 
             // 2. Transform all test points

@@ -33,13 +33,17 @@ namespace PointPairing.PointCorrelationModels
             try
             {
             // モデルレジストリを初期化
+            // Models are registered once per process; a later run (after LastUsedOptions was
+            // reset) only reloads the options, as RegisterModel rejects a duplicate Name.
+            if (ModelRegistry.AvailableModels.Count == 0)
+            {
             ModelRegistry.RegisterModel(new RansacModel());
-            // RegisterModel rejects a duplicate Name, so a retry after a partial failure throws
-            // again as soon as it reaches a model that was already added.
             ModelRegistry.RegisterModel(new IcpModel());
             ModelRegistry.RegisterModel(new RansacIcpModel());
+            ModelRegistry.RegisterModel(new APTriangleChainModel());
             ModelRegistry.RegisterModel(new DelaunayTriangleChainModel());
             ModelRegistry.RegisterModel(new KeypointAPTModel());
+            }
 
                 // The dictionary assigned next replaces LastUsedOptions outright; any values
                 // already saved through SaveOptions are lost at this point.

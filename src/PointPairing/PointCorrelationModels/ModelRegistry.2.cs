@@ -39,13 +39,53 @@ namespace PointPairing.PointCorrelationModels
         }
 
         /// <summary>
+        /// 呼び出し側が使うモデルキー（コマンド、オプション、ツールウィンドウのタグ）とモデルの型
+        /// </summary>
+        private static readonly Dictionary<string, Type> _modelKeys = new Dictionary<string, Type>
+        {
+            ["RANSAC"] = typeof(RansacModel),
+            ["APT"] = typeof(APTriangleChainModel),
+            ["APTriangleChain"] = typeof(APTriangleChainModel),
+            ["KeypointAPT"] = typeof(KeypointAPTModel),
+            ["KDTreeTriangleMatching"] = typeof(APTriangleChainModel),
+            ["UnorderedTriangleMatching"] = typeof(DelaunayTriangleChainModel),
+            ["KDTreeMatching"] = typeof(IcpModel),
+            ["StepwiseMatching"] = typeof(RansacIcpModel),
+            ["ExtendedMatching"] = typeof(KeypointAPTModel)
+        };
+
+        /// <summary>
+        /// モデル名が指定されない場合（null、"Auto"、"BasicModel"）に使うモデルキー
+        /// </summary>
+        public static string DefaultModelId => "APTriangleChain";
+
+        /// <summary>
+        /// 以後の処理で使う現在のモデル（未選択ならnull）
+        /// </summary>
+        public static IPointCorrelationModel CurrentModel { get; set; }
+
+        /// <summary>
+        /// 現在有効なモデル
+        /// </summary>
+        public static IPointCorrelationModel ActiveModel => CurrentModel;
+
+        /// <summary>
+        /// 最後に選択されたモデルキー
+        /// </summary>
+        public static string ActiveTag => GetOption("ModelType", DefaultModelId);
+
+        /// <summary>
         /// 指定した名前のモデルを取得
         /// </summary>
         public static IPointCorrelationModel GetModel(string name)
         {
-            // The comparison is ordinal and case-sensitive; an unknown or null name returns null
-            // instead of throwing.
-            return _availableModels.FirstOrDefault(m => m.Name == name);
+            if (string.IsNullOrEmpty(name) || name == "Auto" || name == "BasicModel")
+                name = DefaultModelId;
+
+            // The comparison is ordinal and case-sensitive; an unknown name returns null instead
+            // of throwing. A model key finds the registered model of its type.
+            return _availableModels.FirstOrDefault(m => m.Name == name)
+                ?? (_modelKeys.TryGetValue(name, out Type modelType) ? _availableModels.FirstOrDefault(modelType.IsInstanceOfType) : null);
         }
 
         /// <summary>
@@ -64,9 +104,9 @@ namespace PointPairing.PointCorrelationModels
 
             if (usePrefilter)
             {
-                // The prefilter keeps whatever defaults DistanceHashPrefilter sets, unlike the
+                // The prefilter keeps whatever defaults PrefilterCoordinator sets, unlike the
                 // overload below, which sets each field explicitly.
-                var prefilter = new DistanceHashPrefilter();
+                var prefilter = new PrefilterCoordinator();
                 return new PrefilterModelDecorator(baseModel, prefilter);
             }
             return baseModel;
@@ -97,7 +137,7 @@ namespace PointPairing.PointCorrelationModels
             // PrefilterLevel.None skips the decorator and returns the registered instance itself.
             if (filterLevel != PrefilterLevel.None)
             {
-                var prefilter = new DistanceHashPrefilter
+                var prefilter = new PrefilterCoordinator
                 {
                     FilterLevel = filterLevel,
                     BinSize = binSize,
@@ -170,6 +210,19 @@ namespace PointPairing.PointCorrelationModels
 
             // キーが見つからない場合は例外をスロー
             throw new ArgumentException($"Option with key '{key}' not found in the model options.");
+        }
+
+        /// <summary>
+        /// 保存されたモデルオプションを取得する（見つからない場合は既定値）
+        /// </summary>
+        public static T GetOption<T>(string key, T defaultValue)
+        {
+            ModelInitializer.EnsureInitialized();
+
+            if (LastUsedOptions != null && LastUsedOptions.TryGetValue(key, out object value) && value is T typedValue)
+                return typedValue;
+
+            return defaultValue;
         }
     }
 }

@@ -1,7 +1,7 @@
 using Proc_Data;
 using System;
 using System.Collections.Generic;
-using static CorrelationUtilities;
+using static PointPairing.PointCorrelationModels.CorrelationUtilities;
 
 namespace PointPairing.PointCorrelationModels
 {
@@ -21,6 +21,16 @@ namespace PointPairing.PointCorrelationModels
         /// what LastRunStatistics reports.
         /// </summary>
         private readonly PrefilterCoordinator _prefilterCoordinator;
+
+        /// <summary>
+        /// Wraps a model so that its inputs pass through the prefilter first.
+        /// </summary>
+        public PrefilterModelDecorator(IPointCorrelationModel decoratedModel, PrefilterCoordinator prefilterCoordinator)
+        {
+            _decoratedModel = decoratedModel ?? throw new ArgumentNullException(nameof(decoratedModel));
+            _prefilterCoordinator = prefilterCoordinator ?? new PrefilterCoordinator();
+            _decoratedModel.ProgressChanged += DecoratedModel_ProgressChanged;
+        }
 
         /// <summary>
         /// Name of this decorated model.
@@ -119,7 +129,7 @@ namespace PointPairing.PointCorrelationModels
         /// <summary>
         /// Correlates points using the decorated model with prefiltering applied.
         /// </summary>
-        public (List<PointData> refPoints, List<PointData> testPoints) CorrelatePointSets(
+        public (List<PointData> ReferencePoints, List<PointData> TestPoints) CorrelatePointSets(
             List<PointData> referencePoints, List<PointData> testPoints)
         {
             // The coordinator, not this class, calls the wrapped model, so the filtered point
@@ -131,7 +141,7 @@ namespace PointPairing.PointCorrelationModels
         /// Correlates point sets using line information with prefiltering applied.
         /// Falls back to point-based filtering if the decorated model doesn't support lines.
         /// </summary>
-        public (List<PointData> refPoints, List<PointData> testPoints) CorrelatePointSets(
+        public (List<PointData> ReferencePoints, List<PointData> TestPoints) CorrelatePointSets(
             List<PointData> referencePoints, List<PointData> testPoints,
             List<PointLine> referenceLines, List<PointLine> testLines)
         {
