@@ -57,7 +57,7 @@ namespace PointPairing.PointCorrelationModels
         /// <summary>
         /// モデル名が指定されない場合（null、"Auto"、"BasicModel"）に使うモデルキー
         /// </summary>
-        public static string DefaultModelId => "APTriangleChain";
+        public static string DefaultModelId => "RANSAC";
 
         /// <summary>
         /// 以後の処理で使う現在のモデル（未選択ならnull）
