@@ -209,6 +209,13 @@ namespace PointPairing
             // Model used
             public IPointCorrelationModel UsedModel { get; set; }
 
+            // Comparison figures shown by the tool window
+            public List<(PointData Reference, PointData Test)> Matches { get; set; }
+            public string ModelId { get; set; }
+            public long ExecutionTimeMs { get; set; }
+            public string StatusMessage { get; set; }
+            public double MatchConfidence { get; set; }
+
             // Visualization elements
             private List<CadTransientGraphics.TransientShape> _graphicsElements;
 

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
+using Proc_Data;
 
 namespace PointPairing.PointCorrelationModels
 {
@@ -86,6 +88,40 @@ namespace PointPairing.PointCorrelationModels
             // of throwing. A model key finds the registered model of its type.
             return _availableModels.FirstOrDefault(m => m.Name == name)
                 ?? (_modelKeys.TryGetValue(name, out Type modelType) ? _availableModels.FirstOrDefault(modelType.IsInstanceOfType) : null);
+        }
+
+        /// <summary>
+        /// 登録済みの全モデルで点群を対応付け、対応数の多い順（同数なら平均残差の小さい順）に結果を返す
+        /// </summary>
+        public static (IComparedModel bestModel, List<ModelComparisonResult> results) CompareModels(List<PointData> referencePoints, List<PointData> testPoints)
+        {
+            ModelInitializer.EnsureInitialized();
+
+            var results = new List<ModelComparisonResult>();
+            foreach (var model in _availableModels)
+            {
+                var stopwatch = Stopwatch.StartNew();
+                try
+                {
+                    var (matchedReference, matchedTest) = model.CorrelatePointSets(referencePoints, testPoints);
+                    var matches = matchedReference.Zip(matchedTest, (r, t) => (Reference: r, Test: t)).ToList();
+                    results.Add(new ModelComparisonResult
+                    {
+                        Model = new ComparedModel(model),
+                        Matches = matches,
+                        AverageResidual = matches.Count > 0 ? matches.Average(m => m.Reference.Residual) : double.MaxValue,
+                        QualityScore = referencePoints.Count > 0 ? 100.0 * matches.Count / referencePoints.Count : 0,
+                        ProcessingTimeMs = stopwatch.Elapsed.TotalMilliseconds
+                    });
+                }
+                catch (Exception ex)
+                {
+                    Log.Warning($"Model '{model.Name}' failed in comparison: {ex.Message}", nameof(ModelRegistry));
+                }
+            }
+
+            results = results.OrderByDescending(r => r.MatchCount).ThenBy(r => r.AverageResidual).ToList();
+            return (results.FirstOrDefault(r => r.MatchCount > 0)?.Model, results);
         }
 
         /// <summary>
