@@ -3,7 +3,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.Windows;
-using Autodesk.AutoCAD.PlottingServices;
 using System.Windows.Controls;
 using System.Windows;
 using Autodesk.AutoCAD.GraphicsInterface;
