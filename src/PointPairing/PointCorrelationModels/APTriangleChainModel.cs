@@ -49,10 +49,10 @@ namespace PointPairing.PointCorrelationModels
         public bool CheckAdjacentBins { get; set; } = true;
 
         /// <summary>
-        /// This has no initializer, so it is 0 unless set. The stop check in PerformKdTreeMatching
-        /// compares against referencePoints.Count times this value.
+        /// The stop check in PerformKdTreeMatching compares against referencePoints.Count times
+        /// this value; 1 lets the K-d search pair up to every reference point.
         /// </summary>
-        public double KDTreeOverlapRatio { get; set; }
+        public double KDTreeOverlapRatio { get; set; } = 1.0;
 
         /// <summary>
         /// Zero or negative means no cap on how many test points the K-d search visits.
@@ -110,6 +110,7 @@ namespace PointPairing.PointCorrelationModels
                 Log.Debug("–ì–µ–Ω–µ—Ä–∞—Ü–∏—è —Ç—Ä–∏–∞–Ω–≥—É–ª—è—Ü–∏–æ–Ω–Ω–æ–π —Å–µ—Ç–∏ –¥–ª—è —ç—Ç–∞–ª–æ–Ω–Ω—ã—Ö —Ç–æ—á–µ–∫...", "PointPairing");
 
                 var referenceTriangles = TriangleChainUtility.GenerateTriangles(referencePoints, true);
+                TriangleChainUtility.BuildTriangleAdjacency(referenceTriangles);
                 Log.Debug($"–°–≥–µ–Ω–µ—Ä–∏—Ä–æ–≤–∞–Ω–æ {referenceTriangles.Count} —Ç—Ä–µ—É–≥–æ–ª—å–Ω–∏–∫–æ–≤ –¥–ª—è —ç—Ç–∞–ª–æ–Ω–Ω–æ–≥–æ –Ω–∞–±–æ—Ä–∞", "PointPairing");
 
                 ReportProgress("–ì–µ–Ω–µ—Ä–∞—Ü–∏—è —Ç—Ä–∏–∞–Ω–≥—É–ª—è—Ü–∏–æ–Ω–Ω–æ–π —Å–µ—Ç–∏ –¥–ª—è —Ç–µ—Å—Ç–æ–≤—ã—Ö —Ç–æ—á–µ–∫...");
@@ -333,6 +334,8 @@ namespace PointPairing.PointCorrelationModels
                     // Pairs are matched by index in the two lists. Trimming to the shorter list
                     // keeps that alignment by dropping unpaired entries from the end.
                     result = EnsureEqualLength(kdTreeMatches.Item1, kdTreeMatches.Item2);
+                    // Pairs added by the K-d search get back their original test coordinates.
+                    result.Item2 = result.Item2.Select(p => new PointData(testPoints.First(t => t.Id == p.Id)) { Residual = p.Residual }).ToList();
                     Log.Debug($"–ü–æ—Å–ª–µ –≤—ã—Ä–∞–≤–Ω–∏–≤–∞–Ω–∏—è: {result.Item1.Count} –ø–∞—Ä", "PointPairing");
 
                     // The inverse is applied only when scaling was not requested.

@@ -143,7 +143,7 @@ namespace PointPairing.PointCorrelationModels
                             cost += msac ? Math.Min(residual * residual, distanceThreshold * distanceThreshold) : (residual <= distanceThreshold ? 0 : 1);
                         }
 
-                        if (inliers >= 2 && cost < bestCost)
+                        if (inliers >= 3 && cost < bestCost)
                         {
                             best = hypothesis;
                             bestCost = cost;

@@ -642,8 +642,10 @@ namespace PointPairing.PointCorrelationModels
                 }
             }
 
-            // Find the global consistent assignments
-            var globalPointMappings = CorrelatePointsInTriangles(chain.Triangles);
+            // Find the global consistent assignments. Directions from the centroid
+            // (CorrelatePointsInTriangles) turn with the test set, so the rotation-invariant angle
+            // votes below make the assignment.
+            var globalPointMappings = new Dictionary<int, int>();
 
             LogDebug("Final point correspondence mappings:");
             foreach (var mapping in globalPointMappings)
@@ -654,8 +656,7 @@ namespace PointPairing.PointCorrelationModels
             // Ensure one-to-one mappings without duplicates
             var testPointsFixed = new HashSet<int>(globalPointMappings.Values);
 
-            // Falls back to greedy assignment by vote count when the centroid-based pass maps
-            // fewer than half the expected points. The most frequent angle-based pairs are taken
+            // Greedy assignment by vote count: the most frequent angle-based pairs are taken
             // first, each reference and each test id used at most once.
             if (globalPointMappings.Count < chain.Triangles[0].Item1.GetPoints().Count / 2)
             {
