@@ -209,6 +209,8 @@ namespace PointPairing.PointCorrelationModels
                 // Apply KD-Tree mapping with residual filtering
                 (matchedReference, matchedTest) = ApplyKDTreeMapping(
                     referencePoints, transformedTest, matchedReference, matchedTest);
+                // Pairs added by the K-d search get back their original test coordinates.
+                matchedTest = matchedTest.Select(p => new PointData(testPoints.First(t => t.Id == p.Id)) { Residual = p.Residual }).ToList();
             }
 
 

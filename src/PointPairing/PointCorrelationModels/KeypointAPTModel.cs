@@ -32,7 +32,7 @@ namespace PointPairing.PointCorrelationModels
 
         // Algorithm-specific properties with default values
         public double APRatioTolerance { get; set; } = 0.15;
-        public double MinMatchQuality { get; set; } = 30.0;
+        public double MinMatchQuality { get; set; } = 0.3;
         public bool UseTriangleChains { get; set; } = true;
         public bool ApplyScale { get; set; } = false;
         public double SideRatioWeight { get; set; } = 40.0;
@@ -48,7 +48,7 @@ namespace PointPairing.PointCorrelationModels
         public double KDTreeAdaptiveRadiusFactor { get; set; } = 1.5;
 
         // Specialized parameters for triangle binning
-        public double AngleSimilarityThreshold { get; set; } = 20.0;
+        public double AngleSimilarityThreshold { get; set; } = 0.85;
         public double TriangleBinSize { get; set; } = 0.05;
         public bool CheckAdjacentBins { get; set; } = true;
         public double LineLengthBinSize { get; set; } = 0.5;
@@ -262,7 +262,7 @@ namespace PointPairing.PointCorrelationModels
         /// </summary>
         /// <param name="triangle1">First triangle</param>
         /// <param name="triangle2">Second triangle</param>
-        /// <returns>Quality score from 0-100 where 100 is perfect match</returns>
+        /// <returns>Quality score from 0-1 where 1 is perfect match</returns>
         private double CalculateTriangleAPTQuality(Triangle triangle1, Triangle triangle2)
         {
             // Make sure keypoints are identified
@@ -887,7 +887,7 @@ namespace PointPairing.PointCorrelationModels
                         // A new pair is accepted on distance alone. Triangle votes are not
                         // consulted for pairs added here.
                         refinedRefPoints.Add(refPoint);
-                        refinedTestPoints.Add(testPoint);
+                        refinedTestPoints.Add(testPoints.First(p => p.Id == testPoint.Id));
 
                         // Track that we've used this point
                         usedRefPointIds.Add(refPoint.Id);
