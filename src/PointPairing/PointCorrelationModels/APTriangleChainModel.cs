@@ -110,7 +110,6 @@ namespace PointPairing.PointCorrelationModels
                 Log.Debug("–ì–µ–Ω–µ—Ä–∞—Ü–∏—è —Ç—Ä–∏–∞–Ω–≥—É–ª—è—Ü–∏–æ–Ω–Ω–æ–π —Å–µ—Ç–∏ –¥–ª—è —ç—Ç–∞–ª–æ–Ω–Ω—ã—Ö —Ç–æ—á–µ–∫...", "PointPairing");
 
                 var referenceTriangles = TriangleChainUtility.GenerateTriangles(referencePoints, true);
-                TriangleChainUtility.BuildTriangleAdjacency(referenceTriangles);
                 Log.Debug($"–°–≥–µ–Ω–µ—Ä–∏—Ä–æ–≤–∞–Ω–æ {referenceTriangles.Count} —Ç—Ä–µ—É–≥–æ–ª—å–Ω–∏–∫–æ–≤ –¥–ª—è —ç—Ç–∞–ª–æ–Ω–Ω–æ–≥–æ –Ω–∞–±–æ—Ä–∞", "PointPairing");
 
                 ReportProgress("–ì–µ–Ω–µ—Ä–∞—Ü–∏—è —Ç—Ä–∏–∞–Ω–≥—É–ª—è—Ü–∏–æ–Ω–Ω–æ–π —Å–µ—Ç–∏ –¥–ª—è —Ç–µ—Å—Ç–æ–≤—ã—Ö —Ç–æ—á–µ–∫...");
@@ -1156,6 +1155,9 @@ namespace PointPairing.PointCorrelationModels
             var resultRefPoints = new List<PointData>(existingRefPoints);
             var resultTestPoints = new List<PointData>(existingTestPoints);
             var usedTestIds = new HashSet<int>(resultTestPoints.Select(p => p.Id));
+            // Distances are measured with the test points placed in the reference frame by the pairs found so far.
+            var placed = TriangleChainUtility.ApplyTransformation(testPoints,
+                TriangleChainUtility.ComputeTransformation(existingRefPoints, existingTestPoints, ApplyScale)).ToDictionary(p => p.Id);
 
             bool improved = false;
             int improvedCount = 0;
@@ -1169,14 +1171,14 @@ namespace PointPairing.PointCorrelationModels
                 // point is left alone.
                 var candidate = testPoints
                     .Where(p => !usedTestIds.Contains(p.Id) || p.Id == testPoint.Id)
-                    .OrderBy(p => p.Coordinates.GetDistanceTo(refPoint.Coordinates))
+                    .OrderBy(p => placed[p.Id].Coordinates.GetDistanceTo(refPoint.Coordinates))
                     .First();
 
                 if (candidate.Id == testPoint.Id)
                     continue;
 
-                double currentDistance = refPoint.Coordinates.GetDistanceTo(testPoint.Coordinates);
-                double newDistance = refPoint.Coordinates.GetDistanceTo(candidate.Coordinates);
+                double currentDistance = refPoint.Coordinates.GetDistanceTo(placed[testPoint.Id].Coordinates);
+                double newDistance = refPoint.Coordinates.GetDistanceTo(placed[candidate.Id].Coordinates);
 
                 // A swap needs the new point to be at least 5% closer. For example, a current
                 // distance of 1.0 needs a new distance below 0.95. The negated form also rejects

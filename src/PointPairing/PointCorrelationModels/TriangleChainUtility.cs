@@ -505,6 +505,8 @@ namespace PointPairing.PointCorrelationModels
 
             // Build triangle adjacency within the matched test triangle set
             BuildTriangleAdjacency(triangleSpatialIndex.Values.SelectMany(t => t).Distinct().ToList());
+            // and within the matched reference set, so each edge leads to a neighbour that has a match
+            BuildTriangleAdjacency(refTrianglesOnly);
 
             foreach (var match in triangleMatches)
             {
@@ -571,8 +573,11 @@ namespace PointPairing.PointCorrelationModels
                             if (testTrianglesInChain.Contains(testTriangle))
                                 continue;
 
-                            // Check if these triangles share an edge with the current test triangle
-                            if (match.Item2.SharesEdgeWith(testTriangle))
+                            // Check if these triangles share an edge with the current test triangle,
+                            // the edge that matches the reference triangles' shared edge
+                            var vertexMap = MapPointsByAngle(match.Item1, match.Item2);
+                            if (match.Item2.SharesEdgeWith(testTriangle) && refAdjTriangle.GetPoints().Where(p => match.Item1.HasPoint(p))
+                                .All(p => testTriangle.GetPoints().Any(t => t.Id == vertexMap[p.Id])))
                             {
                                 // Add the new match to the chain
                                 chain.Add((refAdjTriangle, testTriangle));
