@@ -105,6 +105,12 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         {
         }
 
+        /// <summary>Stand-in only: the host waits for a command.</summary>
+        public static void RaiseIdle()
+        {
+            Idle?.Invoke(null, EventArgs.Empty);
+        }
+
         /// <summary>Stand-in only: the host is quitting.</summary>
         public static void Quit()
         {

@@ -50,15 +50,20 @@ namespace AcadHost
             var document = new Document(Path.GetFileName(drawingPath), new Database(), script, output);
             Application.DocumentManager.MdiActiveDocument = document;
             Editor editor = document.Editor;
+            LoadDrawing(drawingPath, document.Database);
             if (_commands == null)
             {
                 Load(editor);
             }
-            LoadDrawing(drawingPath, document.Database);
             var instances = new Dictionary<Type, object>();
-            string line;
-            while ((line = editor.ReadLine()) != null)
+            while (true)
             {
+                Application.RaiseIdle();
+                string line = editor.ReadLine();
+                if (line == null)
+                {
+                    break;
+                }
                 string name = line.Trim();
                 if (name.Length == 0)
                 {
