@@ -17,42 +17,49 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         DirectTopmost
     }
 
+    /// <summary>Keeps what is drawn; calls may come from a timer's thread, so they take a lock.</summary>
     public class TransientManager
     {
         private readonly List<Drawable> _drawn = new List<Drawable>();
 
         public static TransientManager CurrentTransientManager { get; } = new TransientManager();
 
-        /// <summary>What is drawn now (stand-in only).</summary>
-        internal IReadOnlyList<Drawable> Drawn => _drawn;
-
         public bool AddTransient(Drawable drawable, TransientDrawingMode mode, int subDrawingMode, IntegerCollection viewportNumbers)
         {
-            if (drawable == null || _drawn.Contains(drawable))
+            lock (_drawn)
             {
-                return false;
+                if (drawable == null || _drawn.Contains(drawable))
+                {
+                    return false;
+                }
+                _drawn.Add(drawable);
+                Report("AddTransient", drawable);
+                return true;
             }
-            _drawn.Add(drawable);
-            Report("AddTransient", drawable);
-            return true;
         }
 
         public void UpdateTransient(Drawable drawable, IntegerCollection viewportNumbers)
         {
-            if (_drawn.Contains(drawable))
+            lock (_drawn)
             {
-                Report("UpdateTransient", drawable);
+                if (_drawn.Contains(drawable))
+                {
+                    Report("UpdateTransient", drawable);
+                }
             }
         }
 
         public bool EraseTransient(Drawable drawable, IntegerCollection viewportNumbers)
         {
-            if (!_drawn.Remove(drawable))
+            lock (_drawn)
             {
-                return false;
+                if (!_drawn.Remove(drawable))
+                {
+                    return false;
+                }
+                Report("EraseTransient", drawable);
+                return true;
             }
-            Report("EraseTransient", drawable);
-            return true;
         }
 
         private static void Report(string change, Drawable drawable)
