@@ -189,9 +189,9 @@ namespace PointPairing
 
             try
             {
-                // Reads the model's private BestChain field by name. Renaming it or making it
-                // non-instance silently leaves every figure at 0.
-                var bestChainField = model.GetType().GetField("BestChain",
+                // Reads the model's private best-chain field by name (Delaunay keeps its longest
+                // chain). Renaming it or making it non-instance silently leaves every figure at 0.
+                var bestChainField = model.GetType().GetField(model is DelaunayTriangleChainModel ? "longestChain" : "_lastBestChain",
                     System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
 
                 if (bestChainField != null)
@@ -217,17 +217,15 @@ namespace PointPairing
                     if (mappingCoherenceProp != null)
                         result.MappingCoherence = (double)mappingCoherenceProp.GetValue(bestChain);
 
-                    // The chain's property is named TopologyConsistency, while the result's is
-                    // TopologicalConsistency.
-                    var topologyConsistencyProp = chainType.GetProperty("TopologyConsistency");
+                    var topologyConsistencyProp = chainType.GetProperty("TopologicalConsistency");
                     if (topologyConsistencyProp != null)
                         result.TopologicalConsistency = (double)topologyConsistencyProp.GetValue(bestChain);
 
-                    var chainQualityProp = chainType.GetProperty("ChainQuality");
+                    var chainQualityProp = chainType.GetProperty("QualityScore");
                     if (chainQualityProp != null)
                         result.ChainQualityScore = (double)chainQualityProp.GetValue(bestChain);
 
-                    var chainLengthProp = chainType.GetProperty("ChainLength");
+                    var chainLengthProp = chainType.GetProperty("Length");
                     if (chainLengthProp != null)
                         result.ChainLength = (int)chainLengthProp.GetValue(bestChain);
                 }
@@ -254,7 +252,7 @@ namespace PointPairing
             try
             {
                 // Get the BestChain field
-                var bestChainField = model.GetType().GetField("BestChain",
+                var bestChainField = model.GetType().GetField(model is DelaunayTriangleChainModel ? "longestChain" : "_lastBestChain",
                     System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
 
                 if (bestChainField != null)
@@ -269,11 +267,11 @@ namespace PointPairing
                         // Extract chain properties
                         var chainType = bestChain.GetType();
 
-                        var chainLengthProp = chainType.GetProperty("ChainLength");
+                        var chainLengthProp = chainType.GetProperty("Length");
                         if (chainLengthProp != null)
                             result.ChainLength = (int)chainLengthProp.GetValue(bestChain);
 
-                        var chainQualityProp = chainType.GetProperty("ChainQuality");
+                        var chainQualityProp = chainType.GetProperty("QualityScore");
                         if (chainQualityProp != null)
                             result.ChainQualityScore = (double)chainQualityProp.GetValue(bestChain);
 
@@ -285,7 +283,7 @@ namespace PointPairing
                         if (mappingCoherenceProp != null)
                             result.MappingCoherence = (double)mappingCoherenceProp.GetValue(bestChain);
 
-                        var topologicalConsistencyProp = chainType.GetProperty("TopologyConsistency");
+                        var topologicalConsistencyProp = chainType.GetProperty("TopologicalConsistency");
                         if (topologicalConsistencyProp != null)
                             result.TopologicalConsistency = (double)topologicalConsistencyProp.GetValue(bestChain);
                     }
