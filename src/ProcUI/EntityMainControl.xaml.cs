@@ -301,8 +301,8 @@ namespace ProcUI
                 UpdateFixedPointStatus();
 
                 // Update filter settings
-                el2O0Rf1g8.SetFilterMethod(Proc.ResidualFilter.FilterType.MAD);
-                el2O0Rf1g8.SetFilterThreshold(ModelRegistry.GetOption<double>("FilterThreshold"));
+                _procController.SetFilterMethod(Proc.ResidualFilter.FilterType.MAD);
+                _procController.SetFilterThreshold(ModelRegistry.GetOption<double>("FilterThreshold"));
 
                 Log.Info("Advanced model loaded successfully", "CmdCreateTestPointModel");
                 MessageBox.Show("✔️ Advanced model loaded successfully!\n\nMetadata and benchmark have been saved.", "Job Complete", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -163,9 +163,9 @@ namespace ProcUI
                 Log.Info("=== POPULATING CORRELATION POINTS ===", "ProcMainControl");
 
                 // Clear any existing data in the processor
-                procController.SetCorelRefPoints(new List<PointData>());
-                procController.SetCorelTestPoints(new List<PointData>());
-                procController.ClearIdMapping();
+                _procController.SetCorelRefPoints(new List<PointData>());
+                _procController.SetCorelTestPoints(new List<PointData>());
+                _procController.ClearIdMapping();
 
                 // Check that we have valid correlation results
                 if (_correlationResult == null ||
@@ -250,18 +250,18 @@ namespace ProcUI
                 }
 
                 // Now set the correlation points in the processor with ORIGINAL coordinates
-                procController.SetCorelRefPoints(originalRefPoints);
-                procController.SetCorelTestPoints(originalTestPoints);
+                _procController.SetCorelRefPoints(originalRefPoints);
+                _procController.SetCorelTestPoints(originalTestPoints);
 
                 // Apply numbering option to start with updated point IDs
                 ApplyNumberingOption();
 
                 // Count points by status
-                int finalIncluded = procController.GetCorelTestPoints().Count(p => p.Status == PointStatus.Included);
-                int finalRejected = procController.GetCorelTestPoints().Count(p => p.Status == PointStatus.Rejected);
-                int finalDiscard = procController.GetCorelTestPoints().Count(p => p.Status == PointStatus.Discard);
+                int finalIncluded = _procController.GetCorelTestPoints().Count(p => p.Status == PointStatus.Included);
+                int finalRejected = _procController.GetCorelTestPoints().Count(p => p.Status == PointStatus.Rejected);
+                int finalDiscard = _procController.GetCorelTestPoints().Count(p => p.Status == PointStatus.Discard);
 
-                Log.Info($"Populated ProcController with {procController.GetCorelRefPoints().Count} points using ORIGINAL coordinates (success: {successCount}, errors: {errorCount})", "ProcMainControl");
+                Log.Info($"Populated ProcController with {_procController.GetCorelRefPoints().Count} points using ORIGINAL coordinates (success: {successCount}, errors: {errorCount})", "ProcMainControl");
                 Log.Info($"Points by status: Included={finalIncluded}, Rejected={finalRejected}, Discard={finalDiscard}", "ProcMainControl");
 
                 return true;
@@ -282,14 +282,14 @@ namespace ProcUI
             Log.Info("ApplyNumberingOption: Preserving original point IDs", "ProcMainControl");
 
             // Clear any existing mappings
-            procController.ClearIdMapping();
+            _procController.ClearIdMapping();
 
             // Register all original point IDs as mappings from themselves for consistency
             // GetCorelTestPoints is used here because we need to get points Index as Holders of ID
-            for (int i = 0; i < procController.GetCorelTestPoints().Count; i++)
+            for (int i = 0; i < _procController.GetCorelTestPoints().Count; i++)
             {
-                int originalId = procController.GetCorelTestPoints()[i].Id;
-                procController.AddIdMapping(originalId, originalId);
+                int originalId = _procController.GetCorelTestPoints()[i].Id;
+                _procController.AddIdMapping(originalId, originalId);
             }
 
             // Get selected numbering option
@@ -326,20 +326,20 @@ namespace ProcUI
                     // Both lists were filled in parallel by PopulateCorelRefPoints, so they have
                     // the same length. Iterating over the reference count is therefore also safe
                     // for indexing the test list.
-                    for (int i = 0; i < procController.GetCorelRefPoints().Count; i++)
+                    for (int i = 0; i < _procController.GetCorelRefPoints().Count; i++)
                     {
                         // The original ID is read before either list is overwritten below. The
                         // mapping then records newId to original; for example, a test point with
                         // ID 57 at index 0 is mapped as 1 → 57.
-                        int originalId = procController.GetCorelTestPoints()[i].Id;
+                        int originalId = _procController.GetCorelTestPoints()[i].Id;
                         int newId = i + 1;
 
                         // Update the IDs in the points
-                        procController.GetCorelRefPoints()[i].Id = newId;
-                        procController.GetCorelTestPoints()[i].Id = newId;
+                        _procController.GetCorelRefPoints()[i].Id = newId;
+                        _procController.GetCorelTestPoints()[i].Id = newId;
 
                         // Map from new ID to original ID
-                        procController.AddIdMapping(newId, originalId);
+                        _procController.AddIdMapping(newId, originalId);
                     }
                     Log.Info("Applied Preserve numbering option", "ProcMainControl");
                     break;
@@ -348,16 +348,16 @@ namespace ProcUI
                 // reference ID, so the mapping key is the reference ID and the value is the
                 // original test ID.
                 case 1: // FromOne - Give the test points the IDs of their reference points
-                    for (int i = 0; i < procController.GetCorelRefPoints().Count; i++)
+                    for (int i = 0; i < _procController.GetCorelRefPoints().Count; i++)
                     {
-                        int originalId = procController.GetCorelTestPoints()[i].Id;
-                        int newId = procController.GetCorelRefPoints()[i].Id;
+                        int originalId = _procController.GetCorelTestPoints()[i].Id;
+                        int newId = _procController.GetCorelRefPoints()[i].Id;
 
                         // Update the ID in the test point to match the reference point
-                        procController.GetCorelTestPoints()[i].Id = newId;
+                        _procController.GetCorelTestPoints()[i].Id = newId;
 
                         // Map from new ID to original ID
-                        procController.AddIdMapping(newId, originalId);
+                        _procController.AddIdMapping(newId, originalId);
                     }
                     Log.Info("Applied FromOne numbering option", "ProcMainControl");
                     break;
@@ -372,20 +372,20 @@ namespace ProcUI
                         startNumber = customStart;
                     }
 
-                    for (int i = 0; i < procController.GetCorelRefPoints().Count; i++)
+                    for (int i = 0; i < _procController.GetCorelRefPoints().Count; i++)
                     {
-                        int originalId = procController.GetCorelTestPoints()[i].Id;
+                        int originalId = _procController.GetCorelTestPoints()[i].Id;
                         // Example: a start of 100 with three pairs gives IDs 100, 101 and 102. A
                         // start near int.MaxValue wraps to negative values in the default
                         // unchecked context.
                         int newId = startNumber + i;
 
                         // Update the IDs in the points
-                        procController.GetCorelRefPoints()[i].Id = newId;
-                        procController.GetCorelTestPoints()[i].Id = newId;
+                        _procController.GetCorelRefPoints()[i].Id = newId;
+                        _procController.GetCorelTestPoints()[i].Id = newId;
 
                         // Map from new ID to original ID
-                        procController.AddIdMapping(newId, originalId);
+                        _procController.AddIdMapping(newId, originalId);
                     }
                     Log.Info($"Applied Custom numbering option starting at {startNumber}", "ProcMainControl");
                     break;
@@ -403,7 +403,7 @@ namespace ProcUI
                     return;
 
                 // 1. Get the acquired result from processor
-                var iterationResults = procController.GetIterationResults();
+                var iterationResults = _procController.GetIterationResults();
                 // The integrated-cohort flag chooses which residual builder runs. Exactly one of
                 // the two builders runs on each click.
                 bool canIntegrateWithCohort = IsRunWithIntegratedCohort();

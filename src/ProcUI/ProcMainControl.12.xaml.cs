@@ -26,7 +26,7 @@ namespace ProcUI
                 if (btnForce != null) btnForce.IsEnabled = true;
 
                 // Get test points using new method
-                var points = el2O0Rf1g8.GetCorelTestPoints();
+                var points = _procController.GetCorelTestPoints();
                 if (points == null || points.Count == 0)
                 {
                     Log.Warning("No valid test points found", "UI");
@@ -34,7 +34,7 @@ namespace ProcUI
                 }
 
                 // Get current statistics from last iteration
-                var lastIteration = el2O0Rf1g8.GetIterationResults()?.Last();
+                var lastIteration = _procController.GetIterationResults()?.Last();
                 // When no iteration results exist, the grid items are built against a mean and
                 // stdDev of 0.
                 var currentMean = lastIteration?.Mean ?? 0;
@@ -135,14 +135,14 @@ namespace ProcUI
                          $"Threshold: '{txtThreshold.Text}', Numbering: {numberingOption}", "LoadConfiguration");
 
                 // Notify controller
-                if (el2O0Rf1g8 != null)
+                if (_procController != null)
                 {
                     // The filter type sent to the controller is always MAD here, whatever
                     // cboFilterModel ends up showing below.
-                    el2O0Rf1g8.SetFilterMethod(ResidualFilter.FilterType.MAD);
+                    _procController.SetFilterMethod(ResidualFilter.FilterType.MAD);
                     // The threshold is parsed back from the text formatted with "F2" above, so the
                     // controller receives the sensitivity rounded to two decimals.
-                    el2O0Rf1g8.SetFilterThreshold(double.Parse(txtThreshold.Text));
+                    _procController.SetFilterThreshold(double.Parse(txtThreshold.Text));
                 }
 
                 // Load filter method
@@ -248,11 +248,11 @@ namespace ProcUI
                 Log.Debug("Checking if can start analysis", "CanStartAnalysis");
 
                 // Basic check for correlation result existence
-                if (yW4O6yOPUp == null ||
-                    yW4O6yOPUp.ReferencePoints == null ||
-                    yW4O6yOPUp.ReferencePoints.Count < 3 ||
-                    yW4O6yOPUp.TestPoints == null ||
-                    yW4O6yOPUp.TestPoints.Count < 3)
+                if (_correlationResult == null ||
+                    _correlationResult.ReferencePoints == null ||
+                    _correlationResult.ReferencePoints.Count < 3 ||
+                    _correlationResult.TestPoints == null ||
+                    _correlationResult.TestPoints.Count < 3)
                 {
                     Log.Warning("Correlation result is invalid or insufficient data", "CanStartAnalysis");
                     return false;
@@ -313,7 +313,7 @@ namespace ProcUI
         {
             try
             {
-                var iterationResults = el2O0Rf1g8.GetIterationResults();
+                var iterationResults = _procController.GetIterationResults();
                 bool hasResults = HasIterationResults();
                 
                 // Start button needs a selection and valid analysis parameters
@@ -383,7 +383,7 @@ namespace ProcUI
             try
             {
                 // Get current data state
-                var iterationResults = el2O0Rf1g8.GetIterationResults();
+                var iterationResults = _procController.GetIterationResults();
                 bool hasResults = HasIterationResults();
                 
                 // Without results, the button states set elsewhere are left unchanged.

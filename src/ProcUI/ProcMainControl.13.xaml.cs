@@ -19,12 +19,12 @@ namespace ProcUI
             try
             {
                 // Log current options
-                var oldOptions = el2O0Rf1g8.GetFilterOptions();
+                var oldOptions = _procController.GetFilterOptions();
                 Log.Info($"Before update - Method: {oldOptions.FilterMethod}, Threshold: {oldOptions.Threshold}", GetType().FullName);
 
                 // Update include scale
                 bool includeScale = chkIncludeScale.IsChecked ?? ModelRegistry.GetOption<bool>("includeScale");
-                el2O0Rf1g8.SetIncludeScale(includeScale);
+                _procController.SetIncludeScale(includeScale);
 
                 // Update method
                 var selectedMethod = cboFilterModel.SelectedItem as ComboBoxItem;
@@ -39,17 +39,17 @@ namespace ProcUI
                     switch (methodName)
                     {
                         case "Standard Deviation":
-                            el2O0Rf1g8.SetFilterMethod(ResidualFilter.FilterType.StdDev);
+                            _procController.SetFilterMethod(ResidualFilter.FilterType.StdDev);
                             Log.Info("Mapped ComboBox selection to FilterType.StdDev", GetType().FullName);
                             break;
 
                         case "Median Absolute Deviation":
-                            el2O0Rf1g8.SetFilterMethod(ResidualFilter.FilterType.MAD);
+                            _procController.SetFilterMethod(ResidualFilter.FilterType.MAD);
                             Log.Info("Mapped ComboBox selection to FilterType.MAD", GetType().FullName);
                             break;
 
                         case "Interquartile Range":
-                            el2O0Rf1g8.SetFilterMethod(ResidualFilter.FilterType.IQR);
+                            _procController.SetFilterMethod(ResidualFilter.FilterType.IQR);
                             Log.Info("Mapped ComboBox selection to FilterType.IQR", GetType().FullName);
                             break;
                     }
@@ -57,7 +57,7 @@ namespace ProcUI
                 else
                 {
                     // Default to MAD if no selection
-                    el2O0Rf1g8.SetFilterMethod(ResidualFilter.FilterType.MAD);
+                    _procController.SetFilterMethod(ResidualFilter.FilterType.MAD);
                     Log.Info("No filter method selected, defaulting to MAD", GetType().FullName);
                 }
 
@@ -78,18 +78,18 @@ namespace ProcUI
                 }
 
                 // Then apply the threshold
-                el2O0Rf1g8.SetFilterThreshold(threshold);
+                _procController.SetFilterThreshold(threshold);
                 Log.Info($"Set threshold to {threshold}", GetType().FullName);
 
                 // Log resulting filter options
-                var newOptions = el2O0Rf1g8.GetFilterOptions();
+                var newOptions = _procController.GetFilterOptions();
                 Log.Info($"After update - Method: {newOptions.FilterMethod}, Threshold: {newOptions.Threshold}", GetType().FullName);
 
                 // Validate that the settings were actually applied
                 Log.Info("Verifying filter option changes were applied...", GetType().FullName);
                 // This reads the options a second time right after newOptions, so the warning only
                 // fires if two consecutive reads of the controller's state disagree.
-                var verifiedOptions = el2O0Rf1g8.GetFilterOptions();
+                var verifiedOptions = _procController.GetFilterOptions();
                 if (verifiedOptions.FilterMethod != newOptions.FilterMethod ||
                    Math.Abs(verifiedOptions.Threshold - newOptions.Threshold) > 0.0001)
                 {
@@ -162,7 +162,7 @@ namespace ProcUI
         {
             try
             {
-                var iterations = el2O0Rf1g8.GetIterationResults();
+                var iterations = _procController.GetIterationResults();
                 // The iteration list fetched above is not used; whether results exist is decided
                 // only by iyUOinRdJE.
                 bool hasResults = iyUOinRdJE();
@@ -173,7 +173,7 @@ namespace ProcUI
                     return;
                 }
 
-                var testPoints = el2O0Rf1g8.GetCorelTestPoints();
+                var testPoints = _procController.GetCorelTestPoints();
                 // At least one Found test point is required; null entries are skipped rather than
                 // throwing.
                 bool hasValidPoints = testPoints != null && testPoints.Any(p => p?.Found == true);
@@ -196,7 +196,7 @@ namespace ProcUI
         {
             try
             {
-                var testPoints = el2O0Rf1g8.GetCorelTestPoints();
+                var testPoints = _procController.GetCorelTestPoints();
                 if (testPoints == null)
                 {
                     JilqRV4jSx.Text = "No test points";
@@ -253,7 +253,7 @@ namespace ProcUI
 
                 if (showToUser)
                 {
-                    var iterationResults = el2O0Rf1g8.GetIterationResults();
+                    var iterationResults = _procController.GetIterationResults();
                     bool hasResults = iyUOinRdJE();
 
                     // With results still present the view is kept through aSjfp4o1B4; otherwise
@@ -343,8 +343,8 @@ namespace ProcUI
                 Log.Info("Checking target selection consistency", "HasValidTargetSelection");
 
                 // Fetch point lists from controller
-                var refPoints = el2O0Rf1g8.GetCorelRefPoints();
-                var testPoints = el2O0Rf1g8.GetCorelTestPoints();
+                var refPoints = _procController.GetCorelRefPoints();
+                var testPoints = _procController.GetCorelTestPoints();
 
                 if (refPoints == null || testPoints == null)
                 {

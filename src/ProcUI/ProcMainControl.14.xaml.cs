@@ -44,7 +44,7 @@ namespace ProcUI
                 bool hasUpdates = false;
 
                 // Get correlation test points with validation
-                var points = el2O0Rf1g8.GetCorelTestPoints();
+                var points = _procController.GetCorelTestPoints();
                 if (points == null)
                 {
                     Log.Error("Failed to get correlation test points - points list is null");
@@ -154,7 +154,7 @@ namespace ProcUI
 
                 // With no correlation, every result pane is emptied and the method returns before
                 // the controller is queried.
-                if (yW4O6yOPUp == null)
+                if (_correlationResult == null)
                 {
                     // Clear all results if no correlation exists
                     txtInitialResults.Clear();
@@ -169,7 +169,7 @@ namespace ProcUI
                 RefreshPointsDataGrid();
 
                 // iteration results from controller
-                var iterationResults = el2O0Rf1g8.GetIterationResults();
+                var iterationResults = _procController.GetIterationResults();
 
                 // Check if correlation is valid
                 bool isValid = IsSelectionBoxValid();
@@ -305,7 +305,7 @@ Provide another option for threshold and filter.";
                 {
                     // Ensure it stays selected
                     selectedItem.IsSelected = true;
-                    var points = el2O0Rf1g8.GetIterationResults();
+                    var points = _procController.GetIterationResults();
 
                     // Check if the selection box is valid
                     bool isValid = IsSelectionBoxValid();
@@ -448,7 +448,7 @@ Provide another option for threshold and filter.";
                     sender.Text = value.ToString("F2");
 
                     // Update filter threshold
-                    el2O0Rf1g8.SetFilterThreshold(value);
+                    _procController.SetFilterThreshold(value);
                     Log.Info($"Filter threshold updated to: {value:F2}");
 
                     // Enable analysis so the changed threshold can be applied

@@ -104,7 +104,7 @@ namespace ProcUI
                 cboFilterModel.IsEnabled = enabled;
 
                 // Threshold can only be changed if results exist
-                txtThreshold.IsEnabled = enabled && _corelation != null;
+                txtThreshold.IsEnabled = enabled && _correlationResult != null;
 
                 // Iterations can be changed if no results yet
                 txtIterations.IsEnabled = enabled && !hasInitialResults;

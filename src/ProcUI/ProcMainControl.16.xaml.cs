@@ -29,7 +29,7 @@ namespace ProcUI
             {
                 // The iteration list is the source for every display below; with no results
                 // nothing is touched, so earlier text stays on screen.
-                var iterationResults = el2O0Rf1g8.GetIterationResults();
+                var iterationResults = _procController.GetIterationResults();
                 if (iterationResults == null || !iterationResults.Any()) return;
 
                 // The last entry is the current state; earlier entries only feed the iteration
@@ -113,7 +113,7 @@ namespace ProcUI
                 }
 
                 // Update transform values display
-                var transform = el2O0Rf1g8.GetCurrentTransform();
+                var transform = _procController.GetCurrentTransform();
                 // A null transform means no fit exists yet; the statistics display and button
                 // state below still run so they can reflect that.
                 if (transform != null)
@@ -173,7 +173,7 @@ namespace ProcUI
                     writer.WriteLine();
 
                     // Export iteration results
-                    var iterationResults = el2O0Rf1g8.GetIterationResults();
+                    var iterationResults = _procController.GetIterationResults();
                     // Unlike the panel, every iteration is written regardless of the iteration
                     // setting, and RemovedPoints is written cumulatively.
                     writer.WriteLine("Iteration Results:");
@@ -205,7 +205,7 @@ namespace ProcUI
                     writer.WriteLine("PointID, Status, Residual");
                     // Point details come from the current point list, so statuses reflect user
                     // edits made after the last iteration.
-                    var points = el2O0Rf1g8.GetCorelTestPoints();
+                    var points = _procController.GetCorelTestPoints();
                     foreach (var point in points)
                     {
                         writer.WriteLine($"{point.Id}, {point.Status}, {point.Residual:F4}");
@@ -267,7 +267,7 @@ namespace ProcUI
                 string targetLayer = ((ComboBoxItem)cboTransformTarget.SelectedItem).Content.ToString();
 
                 // Show the transform dialog with the selected layer
-                el2O0Rf1g8.TransformObjects(reverse, targetLayer);
+                _procController.TransformObjects(reverse, targetLayer);
             }
             catch (Exception ex)
             {
@@ -286,7 +286,7 @@ namespace ProcUI
             {
                 // The button follows transform availability only, independent of
                 // SetControlsEnabled.
-                btnTransform.IsEnabled = el2O0Rf1g8.GetCurrentTransform() != null;
+                btnTransform.IsEnabled = _procController.GetCurrentTransform() != null;
             }
         }
 
@@ -332,7 +332,7 @@ namespace ProcUI
             {
                 Log.Info($"Checking operation safety for status: {newStatus}", "UI");
 
-                var acTestPointsDB = el2O0Rf1g8.GetCorelTestPoints();
+                var acTestPointsDB = _procController.GetCorelTestPoints();
                 // Without a point list the change is refused rather than allowed unchecked.
                 if (acTestPointsDB == null) return false;
 

@@ -27,11 +27,11 @@ namespace ProcUI
             try
             {
                 // בדיקה 1: האם יש לפחות 3 נקודות התחלה ב-REF וב-TEST
-                if (yW4O6yOPUp == null ||
-                    yW4O6yOPUp.ReferencePoints == null ||
-                    yW4O6yOPUp.TestPoints == null ||
-                    yW4O6yOPUp.ReferencePoints.Count < 3 ||
-                    yW4O6yOPUp.TestPoints.Count < 3)
+                if (_correlationResult == null ||
+                    _correlationResult.ReferencePoints == null ||
+                    _correlationResult.TestPoints == null ||
+                    _correlationResult.ReferencePoints.Count < 3 ||
+                    _correlationResult.TestPoints.Count < 3)
                 {
                     // The message names only REF, but the same branch is taken when TEST has fewer
                     // than 3 points or when the results object or either list is null.
@@ -40,8 +40,8 @@ namespace ProcUI
                 }
 
                 // בדיקה 2: האם נבחרו נקודות התחלה בשני הצדדים
-                if (MjWOSHVKFE == null || MjWOSHVKFE.Count == 0 ||
-                    RHIOa8ZEAi == null || RHIOa8ZEAi.Count == 0)
+                if (_referencePoints == null || _referencePoints.Count == 0 ||
+                    _testPoints == null || _testPoints.Count == 0)
                 {
                     // Here only a non-empty selection on each side is required, while the REF tab
                     // in MainTabControl_SelectionChanged asks for at least 3 on each side. A
@@ -66,7 +66,7 @@ namespace ProcUI
             {
                 // Only the results object is checked. The grid items may be null if ItemsSource is
                 // not a sequence of PointGridItem.
-                if (yW4O6yOPUp == null)
+                if (_correlationResult == null)
                 {
                     MessageBox.Show("לא ניתן להפיק דוח ללא תוצאות ניתוח",
                         "שגיאה", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -87,8 +87,8 @@ namespace ProcUI
                     var dataItems = dgPoints.ItemsSource as IEnumerable<PointGridItem>;
 
                     var reportGenerator = new CompReportGenerator(
-                        el2O0Rf1g8,
-                        yW4O6yOPUp,
+                        _procController,
+                        _correlationResult,
                         ModelRegistry.LastUsedOptions,
                         dataItems);
 
@@ -120,10 +120,10 @@ namespace ProcUI
             {
                 // Leaves the button in its current state when no results exist yet. This method
                 // never disables it in that case.
-                if (btnStartAnalysis == null || yW4O6yOPUp == null) return;
+                if (btnStartAnalysis == null || _correlationResult == null) return;
 
                 // ספירת נקודות התחלה ב-REF, ללא תלות בסטטוס
-                int refPointsCount = yW4O6yOPUp.ReferencePoints.Count(p => true);
+                int refPointsCount = _correlationResult.ReferencePoints.Count(p => true);
 
                 // הכפתור מופעל רק אם יש 3+ נקודות ואין ניתוח פעיל
                 bool isEnabled = refPointsCount >= 3 && !n4WqZsBsZh;
@@ -213,7 +213,7 @@ namespace ProcUI
             try
             {
                 // אם הגרפיקה מושבתת, מחק גרפיקה זמנית
-                if (!yHjqLbNH8E)
+                if (!_graphicsEnabled)
                 {
                     // With graphics off, leftovers are cleared on every tab change. With graphics
                     // on, nothing is redrawn here.
@@ -240,8 +240,8 @@ namespace ProcUI
                         case "נקודות REF": // טאב המקור
                             // This requires 3 points on each side, a stricter rule than the
                             // non-empty check in ValidateAnalysisConditions.
-                            if (MjWOSHVKFE == null || MjWOSHVKFE.Count < 3 ||
-                                RHIOa8ZEAi == null || RHIOa8ZEAi.Count < 3)
+                            if (_referencePoints == null || _referencePoints.Count < 3 ||
+                                _testPoints == null || _testPoints.Count < 3)
                             {
                                 UpdateStatusText("יש לבחור לפחות 3 נקודות התחלה ב-REF וב-TEST");
                             }
@@ -265,7 +265,7 @@ namespace ProcUI
 
                             // With no results, a modal message appears every time this tab is
                             // selected.
-                            if (yW4O6yOPUp == null)
+                            if (_correlationResult == null)
                             {
                                 Log.Info("אין תוצאות ניתוח לתצוגה", "MainTabControl_SelectionChanged");
                                 UpdateAnalysisStatus(false);
@@ -283,7 +283,7 @@ namespace ProcUI
                                 btnStartAnalysis.IsEnabled = isValidConditions && IsAnalysisAllowed();
 
                                 // הגדרת תוצאת ניתוח ראשוני
-                                var results = el2O0Rf1g8.GetIterationResults();
+                                var results = _procController.GetIterationResults();
                                 // Only the case with no initial alignment updates
                                 // txtInitialResults. When alignment exists, the text is left as it
                                 // was.
@@ -292,7 +292,7 @@ namespace ProcUI
                                 if (!resultInitiated)
                                 {
                                     // עדכון תוצאת ניתוח כאשר לא בוצע ניתוח ראשוני
-                                    var testPoints = el2O0Rf1g8.GetCorelTestPoints();
+                                    var testPoints = _procController.GetCorelTestPoints();
                                     bool hasTestPoints = testPoints != null && testPoints.Count > 0;
 
                                     if (hasTestPoints)
@@ -333,10 +333,10 @@ namespace ProcUI
                 // The header is changed only when both the tab and the results exist. If it
                 // matches by prefix, it still matches after a "✓" header was set… but the prefix
                 // check fails once "✓ " is prepended, so later updates find no tab.
-                if (refTab != null && yW4O6yOPUp != null)
+                if (refTab != null && _correlationResult != null)
                 {
                     // ספירת נקודות REF
-                    int refPointsCount = yW4O6yOPUp.ReferencePoints.Count(p => true);
+                    int refPointsCount = _correlationResult.ReferencePoints.Count(p => true);
 
                     if (refPointsCount > 0)
                     {
@@ -363,7 +363,7 @@ namespace ProcUI
         {
             try
             {
-                if (!yHjqLbNH8E)
+                if (!_graphicsEnabled)
                 {
                     Log.Info("updateUI: הגרפיקה מושבתת - לא מוצגות נקודות", "DisplayAnalysisGraphics");
                     return;
@@ -371,8 +371,8 @@ namespace ProcUI
 
                 Log.Info("updateUI: מציג גרפיקה זמנית לנקודות", "DisplayAnalysisGraphics");
 
-                var refPoints = el2O0Rf1g8.GetCorelRefPoints();
-                var testPoints = el2O0Rf1g8.GetCorelTestPoints();
+                var refPoints = _procController.GetCorelRefPoints();
+                var testPoints = _procController.GetCorelTestPoints();
 
                 // Nothing is drawn unless both lists have points, so REF points alone are never
                 // shown.
@@ -430,7 +430,7 @@ namespace ProcUI
             {
                 // The flag is set before anything else, so DisplayAnalysisGraphics and tab
                 // switching see the new state even if saving the options below throws.
-                yHjqLbNH8E = visible;
+                _graphicsEnabled = visible;
 
                 // The checkbox is touched only when its state differs from the requested one; an
                 // unset (null) IsChecked counts as false here.
@@ -481,7 +481,7 @@ namespace ProcUI
 
             // Same state change as SetGraphicsVisibility(true), minus the checkbox sync, because
             // the user has already changed the checkbox.
-            yHjqLbNH8E = true;
+            _graphicsEnabled = true;
             var options = ModelRegistry.LastUsedOptions ?? new Dictionary<string, object>();
             options["ShowGraphics"] = true;
             ModelRegistry.SaveOptions(options);
@@ -498,7 +498,7 @@ namespace ProcUI
 
             // Mirror of the Checked handler. This path also clears the temporary graphics right
             // away, the same as SetGraphicsVisibility(false).
-            yHjqLbNH8E = false;
+            _graphicsEnabled = false;
             var options = ModelRegistry.LastUsedOptions ?? new Dictionary<string, object>();
             options["ShowGraphics"] = false;
             ModelRegistry.SaveOptions(options);

@@ -24,7 +24,7 @@ namespace ProcUI
         {
             // Both display methods return before touching the drawing when this flag is false, so
             // nothing is cleared or regenerated either.
-            if (yHjqLbNH8E == false)
+            if (_graphicsEnabled == false)
             {
                 Log.Info("AutoRegen is disabled; skipping correlation results display.", "ProcMainControl");
                 return;
@@ -76,7 +76,7 @@ namespace ProcUI
         {
             try
             {
-                if (yHjqLbNH8E == false)
+                if (_graphicsEnabled == false)
                 {
                     Log.Info("AutoRegen is disabled; skipping extracted point display.", "ProcMainControl");
                     return;
@@ -243,17 +243,17 @@ namespace ProcUI
                     options["GraphicsSizeFactor"] = sizeFactor;
                 }
 
-                options["IncludedColor"] = goRsU7chr4(cboIncludedColor);
-                options["RemovedColor"] = goRsU7chr4(cboRemovedColor);
-                options["ForcedColor"] = goRsU7chr4(cboForcedColor);
-                options["ReferenceColor"] = goRsU7chr4(cboReferenceColor);
-                options["TestColor"] = goRsU7chr4(cboTestColor);
-                options["ConnectionColor"] = goRsU7chr4(cboConnectionColor);
-                options["IncludedShape"] = dhis42UXRO(cboIncludedShape);
-                options["RemovedShape"] = dhis42UXRO(cboRemovedShape);
-                options["ForcedShape"] = dhis42UXRO(cboForcedShape);
-                options["ReferenceShape"] = dhis42UXRO(cboReferenceShape);
-                options["TestShape"] = dhis42UXRO(cboTestShape);
+                options["IncludedColor"] = GetColorFromComboBox(cboIncludedColor);
+                options["RemovedColor"] = GetColorFromComboBox(cboRemovedColor);
+                options["ForcedColor"] = GetColorFromComboBox(cboForcedColor);
+                options["ReferenceColor"] = GetColorFromComboBox(cboReferenceColor);
+                options["TestColor"] = GetColorFromComboBox(cboTestColor);
+                options["ConnectionColor"] = GetColorFromComboBox(cboConnectionColor);
+                options["IncludedShape"] = GetShapeFromComboBox(cboIncludedShape);
+                options["RemovedShape"] = GetShapeFromComboBox(cboRemovedShape);
+                options["ForcedShape"] = GetShapeFromComboBox(cboForcedShape);
+                options["ReferenceShape"] = GetShapeFromComboBox(cboReferenceShape);
+                options["TestShape"] = GetShapeFromComboBox(cboTestShape);
                 PointPairing.PointCorrelationModels.ModelRegistry.SaveOptions(options);
                 Log.Info("Saved graphics display options.", "ProcMainControl");
             }
@@ -294,8 +294,8 @@ namespace ProcUI
         /// </summary>
         private void UpdateButtonStates()
         {
-            bool refAvailable = (MjWOSHVKFE != null && MjWOSHVKFE.Count > 0);
-            bool testAvailable = (RHIOa8ZEAi != null && RHIOa8ZEAi.Count > 0);
+            bool refAvailable = (_referencePoints != null && _referencePoints.Count > 0);
+            bool testAvailable = (_testPoints != null && _testPoints.Count > 0);
 
             btnExportRefPoints.IsEnabled = refAvailable;
             btnAddRefCogoPoints.IsEnabled = refAvailable;

@@ -27,7 +27,7 @@ namespace ProcUI
 					Log.Warning("Drawing labels NOT occurring.", "ProcMainControl");
 					MessageBox.Show("No drawing labels were found that match the project's point names.", "Drawing Labels Not Found", MessageBoxButton.OK, MessageBoxImage.Warning);
 				}
-				var testPoints = el2O0Rf1g8.GetCorelTestPoints();
+				var testPoints = _procController.GetCorelTestPoints();
 				// A null list counts as zero included points.
 				var rpCount = testPoints?.Count(tp => tp.IsIncluded) ?? 0;
 				// The header is rewritten only when at least one point is included. With zero, it
@@ -52,7 +52,7 @@ namespace ProcUI
 				Log.Info($"SetStatusAfterAnalyze called with analyzeDone={analyzeDone}", "ProcMainControl");
 
 				// Get results BEFORE clearing them
-				var results = el2O0Rf1g8.GetIterationResults();
+				var results = _procController.GetIterationResults();
 				var hasResults = HasAnalysisResults();
 
 				// The start button is enabled only once analysis has finished. Its tooltip then
@@ -91,7 +91,7 @@ namespace ProcUI
 				var refresh = false;
 				var selectedItems = dgPoints.SelectedItems;
 				Log.Info($"Selected items count: {selectedItems.Count}", "PointSelection");
-				var testPoints = el2O0Rf1g8.GetCorelTestPoints();
+				var testPoints = _procController.GetCorelTestPoints();
 				// With no test points loaded there is nothing to match the rows against, so the
 				// handler returns before touching any rows.
 				if (testPoints == null)
@@ -175,7 +175,7 @@ namespace ProcUI
 				var refresh = false;
 				var selectedItems = dgPoints.SelectedItems;
 				Log.Info($"Selected items count: {selectedItems.Count}", "PointSelection");
-				var testPoints = el2O0Rf1g8.GetCorelTestPoints();
+				var testPoints = _procController.GetCorelTestPoints();
 				// With no test points loaded there is nothing to match the rows against, so the
 				// handler returns before touching any rows.
 				if (testPoints == null)

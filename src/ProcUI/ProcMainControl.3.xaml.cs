@@ -57,7 +57,7 @@ namespace ProcUI
             LGjqYfM8cQ = ModelRegistry.GetOption<bool>("NumbersAlreadyNormalized");
             OW1qyjFY5q = ModelRegistry.GetOption<double>("RotationTolerance");
         }
-        public bool AreGraphicsEnabled() => yHjqLbNH8E;
+        public bool AreGraphicsEnabled() => _graphicsEnabled;
         /// <summary>
         /// Retrieves a value from the given dictionary if it exists and is of the expected type.
         /// Falls back to ModelRegistry if the value is not found in the dictionary.

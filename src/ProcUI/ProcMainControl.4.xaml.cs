@@ -44,19 +44,19 @@ namespace ProcUI
 
                 // Create and use the coordinator directly
                 var coordinator = new PointCorrelationCoordinator();
-                yW4O6yOPUp = coordinator.CorrelatePointsWithOptions(
-                    MjWOSHVKFE, RHIOa8ZEAi, "KDTreeTriangleMatching", currentOptions);
+                _correlationResult = coordinator.CorrelatePointsWithOptions(
+                    _referencePoints, _testPoints, "KDTreeTriangleMatching", currentOptions);
 
                 // Validate correlation results
-                if (yW4O6yOPUp == null || yW4O6yOPUp.ReferencePoints == null ||
-                    yW4O6yOPUp.ReferencePoints.Count == 0)
+                if (_correlationResult == null || _correlationResult.ReferencePoints == null ||
+                    _correlationResult.ReferencePoints.Count == 0)
                 {
                     throw new InvalidOperationException("Point correlation produced no matches.");
                 }
 
                 // Transfer results to the controller after validation
-                el2O0Rf1g8.SetCorrelationResult(yW4O6yOPUp);
-                Log.Info($"Successfully correlated {yW4O6yOPUp.ReferencePoints.Count} points using KDTreeTriangleMatching");
+                _procController.SetCorrelationResult(_correlationResult);
+                Log.Info($"Successfully correlated {_correlationResult.ReferencePoints.Count} points using KDTreeTriangleMatching");
 
                 // Continue with Procrustes only if we have valid correlation results
                 PerformProcrustesAnalysis();
@@ -90,10 +90,10 @@ namespace ProcUI
                 int iterations = PointCorrelationModels.ModelRegistry.GetOption<int>("IterationCount");
 
                 // Run the iterative analysis
-                el2O0Rf1g8.RunIterativeAnalysis(iterations);
+                _procController.RunIterativeAnalysis(iterations);
 
                 // Verify iteration results
-                List<ProcrustesResult> iterationResults = el2O0Rf1g8.GetIterationResults();
+                List<ProcrustesResult> iterationResults = _procController.GetIterationResults();
                 if (iterationResults == null || iterationResults.Count == 0)
                 {
                     throw new InvalidOperationException("ProcMainControl : PerformProcrustesAnalysis: No iteration results were generated." +
@@ -122,15 +122,15 @@ namespace ProcUI
             PointCorrelationModels.ModelInitializer.EnsureInitialized();
 
             //Set filter mode
-            el2O0Rf1g8.SetFilterMethod(ResidualFilter.FilterType.MAD);
+            _procController.SetFilterMethod(ResidualFilter.FilterType.MAD);
 
             // Get values from the registry
             bool includeScale = PointCorrelationModels.ModelRegistry.GetOption<bool>("ScaleFlag");
             double filterThreshold = PointCorrelationModels.ModelRegistry.GetOption<double>("FilterThreshold");
 
             // Apply settings
-            el2O0Rf1g8.SetIncludeScale(includeScale);
-            el2O0Rf1g8.SetFilterThreshold(filterThreshold);
+            _procController.SetIncludeScale(includeScale);
+            _procController.SetFilterThreshold(filterThreshold);
 
             Proc_Data.Log.Info($"ProcMainControl : PerformProcrustesAnalysis: ResidualFilter configuration: Filter Multiplyer = {filterThreshold} Scale = {includeScale}");
         }
@@ -152,7 +152,7 @@ namespace ProcUI
                     mainTabControl.SelectedItem = gEEquTppjV;
                 }
 
-                if (yHjqLbNH8E)
+                if (_graphicsEnabled)
                 {
                     ShowVisualizations();
                     RefreshVisualizations();
@@ -169,8 +169,8 @@ namespace ProcUI
                 // Show alert to user for confirmation
                 System.Windows.MessageBox.Show(
                     $"Analysis completed successfully!\n" +
-                    $"Points correlated: {yW4O6yOPUp.ReferencePoints.Count}\n" +
-                    $"Iterations completed: {el2O0Rf1g8.GetIterationResults().Count}",
+                    $"Points correlated: {_correlationResult.ReferencePoints.Count}\n" +
+                    $"Iterations completed: {_procController.GetIterationResults().Count}",
                     "Analysis Complete",
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);
@@ -230,24 +230,24 @@ namespace ProcUI
                     switch (modelType)
                     {
                         case "KDTreeTriangleMatching":
-                            Proc_Data.Log.Debug($"[OPTIONS] Matched KDTreeTriangleMatching - gridOptionsKDTree exists? {(Rg8q7j6SOV == null ? "null" : "not null")}");
-                            optionsGrid = Rg8q7j6SOV;
+                            Proc_Data.Log.Debug($"[OPTIONS] Matched KDTreeTriangleMatching - gridOptionsKDTree exists? {(gridOptionsKDTree == null ? "null" : "not null")}");
+                            optionsGrid = gridOptionsKDTree;
                             break;
                         case "UnorderedTriangleMatching":
-                            Proc_Data.Log.Debug($"[OPTIONS] Matched UnorderedTriangleMatching - gridOptionsUnordered exists? {(zJrqNAGZPP == null ? "null" : "not null")}");
-                            optionsGrid = zJrqNAGZPP;
+                            Proc_Data.Log.Debug($"[OPTIONS] Matched UnorderedTriangleMatching - gridOptionsUnordered exists? {(gridOptionsUnordered == null ? "null" : "not null")}");
+                            optionsGrid = gridOptionsUnordered;
                             break;
                         case "KDTreeMatching":
-                            Proc_Data.Log.Debug($"[OPTIONS] Matched KDTreeMatching - gridOptionsKDTreeOnly exists? {(lR0qTLfiRF == null ? "null" : "not null")}");
-                            optionsGrid = lR0qTLfiRF;
+                            Proc_Data.Log.Debug($"[OPTIONS] Matched KDTreeMatching - gridOptionsKDTreeOnly exists? {(gridOptionsKDTreeOnly == null ? "null" : "not null")}");
+                            optionsGrid = gridOptionsKDTreeOnly;
                             break;
                         case "StepwiseMatching":
-                            Proc_Data.Log.Debug($"[OPTIONS] Matched StepwiseMatching - gridOptionsStepwise exists? {(bvkq2ktp4F == null ? "null" : "not null")}");
-                            optionsGrid = bvkq2ktp4F;
+                            Proc_Data.Log.Debug($"[OPTIONS] Matched StepwiseMatching - gridOptionsStepwise exists? {(gridOptionsStepwise == null ? "null" : "not null")}");
+                            optionsGrid = gridOptionsStepwise;
                             break;
                         case "ExtendedMatching":
-                            Proc_Data.Log.Debug($"[OPTIONS] Matched ExtendedMatching - gridOptionsExtended exists? {(DuHqv3xdxw == null ? "null" : "not null")}");
-                            optionsGrid = DuHqv3xdxw;
+                            Proc_Data.Log.Debug($"[OPTIONS] Matched ExtendedMatching - gridOptionsExtended exists? {(gridOptionsExtended == null ? "null" : "not null")}");
+                            optionsGrid = gridOptionsExtended;
                             break;
                     }
 

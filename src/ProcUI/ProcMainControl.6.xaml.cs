@@ -242,7 +242,7 @@ namespace ProcUI
                 btnRejectPair.IsEnabled = true;
 
                 // Update visualization if enabled
-                if (_isVisualizationEnabled)
+                if (_graphicsEnabled)
                 {
                     // UpdateCorrelationResultsList has already drawn the result into the database
                     // when visualization is on, so the result is drawn twice in one click. The
@@ -504,7 +504,7 @@ namespace ProcUI
             if (txtModelType != null) txtModelType.Text = algorithmType;
 
             // Refresh visualization
-            if (_isVisualizationEnabled) VisualizeCorrelationResultsToDatabase(_correlationResult);
+            if (_graphicsEnabled) VisualizeCorrelationResultsToDatabase(_correlationResult);
 
             // Highlight the correlated pair
             HighlightCorrelatedPair();

@@ -86,7 +86,7 @@ namespace ProcUI
                         LoadCorrelatedPoints();
 
                         // Update status bar
-                        UpdateStatusBar($"Correlated point pairs: {yW4O6yOPUp.ReferencePoints.Count(p => p.Status != PointStatus.Removed)} after reinclusion");
+                        UpdateStatusBar($"Correlated point pairs: {_correlationResult.ReferencePoints.Count(p => p.Status != PointStatus.Removed)} after reinclusion");
 
                         // Restored points take part in the transformation again, so it is
                         // recomputed before the view is redrawn.
@@ -100,7 +100,7 @@ namespace ProcUI
                 }
 
                 // Check if we have sufficient points for further deletion
-                int activeCount = yW4O6yOPUp.ReferencePoints.Count(p => p.Status != PointStatus.Removed);
+                int activeCount = _correlationResult.ReferencePoints.Count(p => p.Status != PointStatus.Removed);
                 // The count covers reference points only, so one per pair; at 3 active pairs or
                 // fewer no removal is allowed, keeping at least 3 included pairs after every
                 // deletion.
@@ -174,10 +174,10 @@ namespace ProcUI
                 if (txtCorrelationStatus != null)
                 {
                     // Update active pair count based on current data
-                    if (yW4O6yOPUp != null)
+                    if (_correlationResult != null)
                     {
-                        int activePairs = yW4O6yOPUp.ReferencePoints.Count(p => p.Status != PointStatus.Removed);
-                        int removedCount = yW4O6yOPUp.ReferencePoints.Count(p => p.Status == PointStatus.Removed);
+                        int activePairs = _correlationResult.ReferencePoints.Count(p => p.Status != PointStatus.Removed);
+                        int removedCount = _correlationResult.ReferencePoints.Count(p => p.Status == PointStatus.Removed);
 
                         // Append active and removed pair counts
                         string enhancedStatus = statusText;

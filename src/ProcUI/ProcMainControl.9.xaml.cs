@@ -173,7 +173,7 @@ namespace ProcUI
                 RerunCorrelation();
 
                 // Update the results display if we have results
-                if (yW4O6yOPUp != null && yW4O6yOPUp.ReferencePoints != null && yW4O6yOPUp.ReferencePoints.Count > 0)
+                if (_correlationResult != null && _correlationResult.ReferencePoints != null && _correlationResult.ReferencePoints.Count > 0)
                 {
                     DisplayCorrelatedResults(true);
 
@@ -206,7 +206,7 @@ namespace ProcUI
                 Log.Debug($"Reference parameter checkbox {isEnabled}", "PC_Correlation");
 
                 // Enable or disable the corresponding reference parameter
-                var refTextBox = FindControl<TextBox>(DuHqv3xdxw, "txtLeafSize");
+                var refTextBox = FindControl<TextBox>(gridOptionsExtended, "txtLeafSize");
                 if (refTextBox != null)
                 {
                     refTextBox.IsEnabled = isEnabled;
@@ -306,10 +306,10 @@ namespace ProcUI
         private void AddNumberingParameters(Dictionary<string, object> result)
         {
             // Find numbering-related controls
-            if (Rg8q7j6SOV != null)
+            if (gridOptionsKDTree != null)
             {
-                var optionSelector = FindControl<ComboBox>(Rg8q7j6SOV, "cboNumberingOption");
-                var startNumberBox = FindControl<TextBox>(Rg8q7j6SOV, "txtCustomStartNumber");
+                var optionSelector = FindControl<ComboBox>(gridOptionsKDTree, "cboNumberingOption");
+                var startNumberBox = FindControl<TextBox>(gridOptionsKDTree, "txtCustomStartNumber");
 
                 if (optionSelector != null)
                 {
@@ -332,11 +332,11 @@ namespace ProcUI
         /// </summary>
         private void AddReferenceParameters(Dictionary<string, object> result)
         {
-            if (bvkq2ktp4F != null)
+            if (gridOptionsStepwise != null)
             {
                 // Get reference grid controls
-                var ngnCapture = FindControl<TextBox>(bvkq2ktp4F, "txtNGNCapture");
-                var resultTransform = FindControl<CheckBox>(bvkq2ktp4F, "chkResultTransform");
+                var ngnCapture = FindControl<TextBox>(gridOptionsStepwise, "txtNGNCapture");
+                var resultTransform = FindControl<CheckBox>(gridOptionsStepwise, "chkResultTransform");
 
                 // Add to result dictionary if values are valid
                 if (ngnCapture != null && double.TryParse(ngnCapture.Text, out var spacing))
@@ -367,18 +367,18 @@ namespace ProcUI
         /// </summary>
         private void AddBasicParameters(Dictionary<string, object> result)
         {
-            if (DuHqv3xdxw != null)
+            if (gridOptionsExtended != null)
             {
                 // Get basic grid controls
-                var UpperTolerance = FindControl<TextBox>(DuHqv3xdxw, "txtUpperTolerance");
-                var AdditionTolerance = FindControl<TextBox>(DuHqv3xdxw, "txtAdditionTolerance");
-                var XYTolerance = FindControl<TextBox>(DuHqv3xdxw, "txtXYTolerance");
-                var ZTolerance = FindControl<TextBox>(DuHqv3xdxw, "txtZTolerance");
-                var MaxPoints = FindControl<TextBox>(DuHqv3xdxw, "txtMaxLocalPoints");
-                var KDoFitRigidBody = FindControl<TextBox>(DuHqv3xdxw, "txtKDoFitRigidBody");
-                var chkVerifyOrientation = FindControl<CheckBox>(DuHqv3xdxw, "chkVerifyOrientation");
-                var chkUseNormals = FindControl<CheckBox>(DuHqv3xdxw, "chkUseNormals");
-                var chkAlgorithmSolver = FindControl<TextBox>(DuHqv3xdxw, "txtLeafSize");
+                var UpperTolerance = FindControl<TextBox>(gridOptionsExtended, "txtUpperTolerance");
+                var AdditionTolerance = FindControl<TextBox>(gridOptionsExtended, "txtAdditionTolerance");
+                var XYTolerance = FindControl<TextBox>(gridOptionsExtended, "txtXYTolerance");
+                var ZTolerance = FindControl<TextBox>(gridOptionsExtended, "txtZTolerance");
+                var MaxPoints = FindControl<TextBox>(gridOptionsExtended, "txtMaxLocalPoints");
+                var KDoFitRigidBody = FindControl<TextBox>(gridOptionsExtended, "txtKDoFitRigidBody");
+                var chkVerifyOrientation = FindControl<CheckBox>(gridOptionsExtended, "chkVerifyOrientation");
+                var chkUseNormals = FindControl<CheckBox>(gridOptionsExtended, "chkUseNormals");
+                var chkAlgorithmSolver = FindControl<TextBox>(gridOptionsExtended, "txtLeafSize");
 
 
 
@@ -453,7 +453,7 @@ namespace ProcUI
             {
                 // Without loaded results or the button there is nothing to reject. The button is
                 // disabled, and its tooltip is left untouched.
-                if (btnRejectPair == null || yW4O6yOPUp == null)
+                if (btnRejectPair == null || _correlationResult == null)
                 {
                     if (btnRejectPair != null) btnRejectPair.IsEnabled = false;
                     return;
@@ -469,7 +469,7 @@ namespace ProcUI
                 // so at least 3 active pairs always remain. For example, with 4 active pairs,
                 // rejecting is allowed and leaves 3; with 3 active pairs, the button stays
                 // disabled.
-                int activePairs = yW4O6yOPUp.ReferencePoints.Count(p => p.Status != PointStatus.Removed);
+                int activePairs = _correlationResult.ReferencePoints.Count(p => p.Status != PointStatus.Removed);
                 bool tooFewPairs = activePairs <= 3;
 
                 // Both conditions must hold. The tooltip below gives the too-few-pairs reason

@@ -40,22 +40,22 @@ public partial class ProcMainControl : UserControl
             // With no selection the source type is null and falls to the default case.
             string sourceType = (cboRefPointSource.SelectedItem as ComboBoxItem)?.Content.ToString();
 
-            MjWOSHVKFE = ProcessPointsFromSource(ed, sourceType, "REF");
+            _referencePoints = ProcessPointsFromSource(ed, sourceType, "REF");
             
             // 更新列表视图
             lvRefPoints.ItemsSource = null;
-            lvRefPoints.ItemsSource = MjWOSHVKFE;
+            lvRefPoints.ItemsSource = _referencePoints;
             
             // 更新UI状态
-            if (MjWOSHVKFE != null && MjWOSHVKFE.Count > 0)
+            if (_referencePoints != null && _referencePoints.Count > 0)
             {
-                txtRefPointsExpander.Text = $"基准点数据 ({MjWOSHVKFE.Count}个)";
+                txtRefPointsExpander.Text = $"基准点数据 ({_referencePoints.Count}个)";
                 btnExportRefPoints.IsEnabled = true;
                 btnAddRefCogoPoints.IsEnabled = true;
                 // The auto-process button is only re-evaluated on success; on an empty result it
                 // keeps its previous state.
                 UpdateAutoProcessButtonState();
-                UpdatePointSelectionStatus($"成功提取 {MjWOSHVKFE.Count} 个基准点");
+                UpdatePointSelectionStatus($"成功提取 {_referencePoints.Count} 个基准点");
             }
             else
             {
@@ -88,22 +88,22 @@ public partial class ProcMainControl : UserControl
 
             string sourceType = (cboTestPointSource.SelectedItem as ComboBoxItem)?.Content.ToString();
 
-            RHIOa8ZEAi = ProcessPointsFromSource(ed, sourceType, "TEST");
+            _testPoints = ProcessPointsFromSource(ed, sourceType, "TEST");
             
             // 更新列表视图
             lvTestPoints.ItemsSource = null;
-            lvTestPoints.ItemsSource = RHIOa8ZEAi;
+            lvTestPoints.ItemsSource = _testPoints;
             
             // 更新UI状态
-            if (RHIOa8ZEAi != null && RHIOa8ZEAi.Count > 0)
+            if (_testPoints != null && _testPoints.Count > 0)
             {
-                txtTestPointsExpander.Text = $"检验点数据 ({RHIOa8ZEAi.Count}个)";
+                txtTestPointsExpander.Text = $"检验点数据 ({_testPoints.Count}个)";
                 btnExportTestPoints.IsEnabled = true;
                 btnAddTestCogoPoints.IsEnabled = true;
                 // Same as the reference side: only a non-empty result refreshes the auto-process
                 // button.
                 UpdateAutoProcessButtonState();
-                UpdatePointSelectionStatus($"成功提取 {RHIOa8ZEAi.Count} 个检验点");
+                UpdatePointSelectionStatus($"成功提取 {_testPoints.Count} 个检验点");
             }
             else
             {
@@ -252,7 +252,7 @@ public partial class ProcMainControl : UserControl
         }
         
         // 启用自动可视化时，显示提取到的点。
-        if (yHjqLbNH8E && points.Count > 0)
+        if (_graphicsEnabled && points.Count > 0)
         {
             VisualizeExtractedPoints(points);
         }
@@ -290,14 +290,14 @@ public partial class ProcMainControl : UserControl
     {
         try
         {
-            if (MjWOSHVKFE == null || MjWOSHVKFE.Count == 0)
+            if (_referencePoints == null || _referencePoints.Count == 0)
             {
                 System.Windows.MessageBox.Show("基准点为空，请先提取点数据", "信息", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
             // 导出基准点
-            ExportPointsToFile(MjWOSHVKFE);
+            ExportPointsToFile(_referencePoints);
 
             // 更新状态
             UpdatePointSelectionStatus("基准点数据已导出");
@@ -313,14 +313,14 @@ public partial class ProcMainControl : UserControl
     {
         try
         {
-            if (RHIOa8ZEAi == null || RHIOa8ZEAi.Count == 0)
+            if (_testPoints == null || _testPoints.Count == 0)
             {
                 System.Windows.MessageBox.Show("检测点为空混和空列表，请先提取点数据", "信息", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
             // 导出检测点
-            ExportPointsToFile(RHIOa8ZEAi);
+            ExportPointsToFile(_testPoints);
 
             // 更新状态
             UpdatePointSelectionStatus("正在处理转换数据");
@@ -391,14 +391,14 @@ public partial class ProcMainControl : UserControl
     {
         try
         {
-            if (MjWOSHVKFE == null || MjWOSHVKFE.Count == 0)
+            if (_referencePoints == null || _referencePoints.Count == 0)
             {
                 System.Windows.MessageBox.Show("基准点数据为空，请先提取点数据", "信息", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
             // 检查点数据上下文
-            if (!q8XOBk089r())
+            if (!HasActiveProject())
             {
                 Log.Error("点数据上下文检查失败", "btnAddCogoPoints_Click");
                 System.Windows.MessageBox.Show("无法添加点：当前文档上下文无效", "警告", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -406,7 +406,7 @@ public partial class ProcMainControl : UserControl
             }
 
             // 将基准点添加到Civil 3D数据库
-            k5GO88Wxle(MjWOSHVKFE, "基准点");
+            PushPointsToCivil3D(_referencePoints, "基准点");
         }
         catch (System.Exception ex)
         {
@@ -428,14 +428,14 @@ public partial class ProcMainControl : UserControl
         // 添加检测点到Civil 3D数据库
         try
         {
-            if (RHIOa8ZEAi == null || RHIOa8ZEAi.Count == 0)
+            if (_testPoints == null || _testPoints.Count == 0)
             {
                 System.Windows.MessageBox.Show("检测点数据为空，请先提取点数据", "信息", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
             // 检查点数据上下文
-            if (!q8XOBk089r())
+            if (!HasActiveProject())
             {
                 Log.Error("点数据上下文检查失败", "btnAddCogoPoints_Click");
                 System.Windows.MessageBox.Show("无法添加点：当前文档上下文无效", "警告", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -443,7 +443,7 @@ public partial class ProcMainControl : UserControl
             }
 
             // 将检测点添加到Civil 3D数据库
-            k5GO88Wxle(RHIOa8ZEAi, "检测点");
+            PushPointsToCivil3D(_testPoints, "检测点");
         }
         catch (System.Exception ex)
         {
@@ -470,8 +470,8 @@ public partial class ProcMainControl : UserControl
         if (btnAutoProcess != null)
         {
             // 基准点和检测点都至少需要3个点位。
-            btnAutoProcess.IsEnabled = MjWOSHVKFE != null && MjWOSHVKFE.Count >= 3 &&
-                                       RHIOa8ZEAi != null && RHIOa8ZEAi.Count >= 3;
+            btnAutoProcess.IsEnabled = _referencePoints != null && _referencePoints.Count >= 3 &&
+                                       _testPoints != null && _testPoints.Count >= 3;
         }
     }
 
@@ -480,8 +480,8 @@ public partial class ProcMainControl : UserControl
         try
         {
             // 检查是否已经提取了基准点和检测点
-            if (MjWOSHVKFE == null || MjWOSHVKFE.Count < 3 ||
-                RHIOa8ZEAi == null || RHIOa8ZEAi.Count < 3)
+            if (_referencePoints == null || _referencePoints.Count < 3 ||
+                _testPoints == null || _testPoints.Count < 3)
             {
                 System.Windows.MessageBox.Show("请先提取基准点和检测点数据", "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -491,7 +491,7 @@ public partial class ProcMainControl : UserControl
             // failure.
             btnAutoProcess.IsEnabled = false;
             // 处理点数据并计算变换矩阵
-            Opys57KMOD();
+            CorrelatePoints();
 
             UpdatePointSelectionStatus("自动化变形计算完成");
             // 进行后续处理

@@ -21,7 +21,7 @@ namespace ProcUI
                 Proc_Data.Log.Info("Displaying analysis results", "ProcMainControl");
                 
                 // Update DataGrid with analysis results
-                var testPoints = el2O0Rf1g8.GetCorelTestPoints();
+                var testPoints = _procController.GetCorelTestPoints();
                 if (testPoints == null)
                 {
                     Proc_Data.Log.Warning("No test points available", "ProcMainControl");
@@ -45,7 +45,7 @@ namespace ProcUI
                 Proc_Data.Log.Info($"Point status counts - Included: {includedCount}, Removed: {removedCount}, Forced: {forcedCount}", "ProcMainControl");
                 
                 // Get current results from last iteration
-                var iterations = el2O0Rf1g8.GetIterationResults();
+                var iterations = _procController.GetIterationResults();
                 // Last() throws on an empty list; the catch below then logs the error and the grid
                 // is not updated. A null list instead gives mean and standard deviation 0.0.
                 var currentResults = iterations?.Last();
@@ -233,7 +233,7 @@ namespace ProcUI
                 Proc_Data.Log.Info("Starting ResetAnalysis", "ProcMainControl");
 
                 // Reset controller state
-                el2O0Rf1g8.ClearAnalysisState();
+                _procController.ClearAnalysisState();
 
                 // Clear all result text boxes
                 if (txtInitialResults != null) txtInitialResults.Clear();
@@ -324,18 +324,18 @@ namespace ProcUI
                         // Any text not listed here leaves the previous filter method in place
                         // without logging.
                         case "MAD (Median Absolute Deviation)":
-                            el2O0Rf1g8.SetFilterMethod(Proc.ResidualFilter.FilterType.MAD);
+                            _procController.SetFilterMethod(Proc.ResidualFilter.FilterType.MAD);
                             break;
                         case "Standard Deviation":
-                            el2O0Rf1g8.SetFilterMethod(Proc.ResidualFilter.FilterType.StdDev);
+                            _procController.SetFilterMethod(Proc.ResidualFilter.FilterType.StdDev);
                             break;
                         case "IQR (Interquartile Range)":
-                            el2O0Rf1g8.SetFilterMethod(Proc.ResidualFilter.FilterType.IQR);
+                            _procController.SetFilterMethod(Proc.ResidualFilter.FilterType.IQR);
                             break;
                     }
                     
                     // The result of this call is not used.
-                    var currentResults = el2O0Rf1g8.GetIterationResults();
+                    var currentResults = _procController.GetIterationResults();
                     
                     // Update button state based on point selection
                     bool hasSelection = HasValidPointSelection();

@@ -33,7 +33,7 @@ namespace ProcUI
     /// </summary>
     public partial class ProcMainControl : UserControl
     {
-        private ProcController _controller;
+        private ProcController _procController;
         // Add these fields to store the last processing results
         private List<PointData> _lastReferencePoints;
         private List<PointData> _lastTargetPoints;
@@ -76,8 +76,8 @@ namespace ProcUI
         /// Checks if we have enough iterations for analysis
         /// </summary>
         [SuppressMessage("Performance", "CA1822:Mark members as static", Justification = "<Pending>")]
-        private bool HasEnoughIterations => _controller.GetIterationResults() != null && 
-                                           _controller.GetIterationResults().Count >= 3;
+        private bool HasEnoughIterations => _procController.GetIterationResults() != null && 
+                                           _procController.GetIterationResults().Count >= 3;
 
         /// <summary>
         /// Builds the grids of the main container tabs

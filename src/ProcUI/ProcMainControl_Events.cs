@@ -304,8 +304,8 @@ namespace ProcUI
             try
             {
                 // Check if we have point data to process
-                if (_pZeroPoints == null || _pZeroPoints.Count < 3 || 
-                    _pastedPoints == null || _pastedPoints.Count < 3)
+                if (_referencePoints == null || _referencePoints.Count < 3 || 
+                    _testPoints == null || _testPoints.Count < 3)
                 {
                     // Both point sets need at least three points; fewer, or null, stops here
                     // before any window opens.
@@ -400,7 +400,7 @@ namespace ProcUI
 
                             // Run model comparison
                             var (bestModel, results) = PointPairing.PointCorrelationModels.ModelRegistry.CompareModels(
-                                _pZeroPoints, _pastedPoints);
+                                _referencePoints, _testPoints);
                             
                             // Get the overall best match count
                             int bestMatchCount = results.Count > 0 ? results[0].MatchCount : 0;

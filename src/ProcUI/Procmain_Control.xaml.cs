@@ -151,8 +151,8 @@ namespace ProcUI
                     // The stopwatch covers the whole correlation call, so TotalTimeMs includes any
                     // prefilter time reported separately as FilteringTimeMs.
                     var correlationResult = coordinator.CorrelatePointsWithOptions(
-                        mainPoints,
-                        refPoints,
+                        _referencePoints,
+                        _testPoints,
                         modelTag,
                         options);
                     timer.Stop();
