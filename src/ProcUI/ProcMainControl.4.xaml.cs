@@ -201,10 +201,6 @@ namespace ProcUI
 
         #region UI Event Handlers
 
-        private void ProcMainControl_Loaded(object sender, RoutedEventArgs e)
-        {
-        }
-
         private void SwitchModelOptionsPanel(string modelType)
             {
                 try

@@ -462,7 +462,7 @@ namespace ProcUI
             // Update statistics
             double avgResidual = correlatedRefPoints.Count > 0 ? correlatedRefPoints.Average(p => p.fResidual) : 0;
             double maxResidual = correlatedRefPoints.Count > 0 ? correlatedRefPoints.Max(p => p.fResidual) : 0;
-            double stdDev = correlatedRefPoints.Count > 0 ? CalculateStdDev(correlatedRefPoints.Select(p => p.fResidual)) : 0;
+            double stdDev = correlatedRefPoints.Count > 0 ? CalculateStandardDeviation(correlatedRefPoints.Select(p => p.fResidual)) : 0;
 
             if (txtPointsAndTime != null)
             {

@@ -151,15 +151,6 @@ namespace ProcUI
             return localMatches.Average();
         }
 
-        private double CalculateStandardDeviation(IEnumerable<double> values)
-        {
-            var avg = values.Average();
-            var sumOfSquares = values.Sum(val => Math.Pow(val - avg, 2));
-            // Dividing by N gives the population standard deviation. For example, values 1 and 3
-            // have mean 2, and sqrt(2/2) gives 1.
-            return Math.Sqrt(sumOfSquares / values.Count());
-        }
-
         #endregion
 
         private void ClearViewports()

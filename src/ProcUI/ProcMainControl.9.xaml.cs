@@ -32,7 +32,6 @@ namespace ProcUI
 {
     public partial class ProcMainControl : UserControl
     {
-        internal Button btnKDTreeAdvanced;
 
         /// <summary>
         /// Handles checkbox state changes for the chkUseKDTree toggle.

@@ -70,49 +70,6 @@ namespace ProcUI
             txtAngleSimilarityThreshold.Text = AngleSimilarityThreshold.ToString();
             txtMinChainLength.Text = MinChainLength.ToString();
         }
-        
-        /// <summary>
-        /// Event handler for OK button click
-        /// </summary>
-        private void OkButton_Click(object sender, RoutedEventArgs e)
-        {
-            // Validate values
-            if (!double.TryParse(txtBinSize.Text, out double binSize) || binSize <= 0)
-            {
-                // Bin size must parse and be greater than zero; the first failing field stops
-                // validation and keeps the dialog open.
-                MessageBox.Show("Please enter a valid positive number for Bin Size.", 
-                    "Validation Error", MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-            
-            // Any positive threshold is accepted; no upper bound is checked.
-            if (!double.TryParse(txtAngleSimilarityThreshold.Text, out double threshold) || threshold <= 0)
-            {
-                MessageBox.Show("Please enter a valid positive number for Angle Similarity Threshold.", 
-                    "Validation Error", MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-            
-            // A chain needs at least three triangles; 2 or a non-integer is rejected.
-            if (!int.TryParse(txtMinChainLength.Text, out int minChainLength) || minChainLength < 3)
-            {
-                MessageBox.Show("Please enter a valid integer value greater than or equal to 3 for Minimum Chain Length.", 
-                    "Validation Error", MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-            
-            // Set property values
-            TriangleBinningEnabled = chkTriangleBinning.IsChecked == true;
-            // Properties change only after every check passes, so a failed OK leaves them as they
-            // were.
-            BinSize = binSize;
-            CheckAdjacentBins = chkCheckAdjacentBins.IsChecked == true;
-            AngleSimilarityThreshold = threshold;
-            MinChainLength = minChainLength;
-            
-            // Setting DialogResult closes the modal dialog and makes ShowDialog return true.
-            DialogResult = true;
-        }
+
     }
 }
