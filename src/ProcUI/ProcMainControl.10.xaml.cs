@@ -88,13 +88,13 @@ namespace ProcUI
                     Log.Info($"Clearing {rejectedCount} rejected points by user request", "ProcMainControl");
 
                     // Update residuals with newly added points
-                    UpdateResidualsWithNewData();
+                    RefreshPointData();
 
                     // Show the updated point count
-                    UpdateStatusText($"Correlation reloaded with point pairs: {_correlationResult.ReferencePoints.Count}");
+                    UpdateStatus($"Correlation reloaded with point pairs: {_correlationResult.ReferencePoints.Count}");
 
                     // Refresh the point display
-                    RefreshPointDisplay();
+                    RefreshPointData();
 
                     // Reset the iteration count to indicate this is a fresh start
                     ResetIterationCount();

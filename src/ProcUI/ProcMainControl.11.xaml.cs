@@ -26,8 +26,8 @@ namespace ProcUI
                 // 记录开始计算
                 Log.Info("用户触发Procrustes转换计算", "UI层");
                 // Controls stay disabled for the whole run; every early return and the catch block
-                // must call SetAnalysisControls(true) again.
-                SetAnalysisControls(false);
+                // must call SetControlsEnabled(true) again.
+                SetControlsEnabled(false);
                 
                 // 记录当前状态
                 Log.Info($"当前配对状态: _correlationResult是否为null: {_correlationResult != null}", "UI层");
@@ -37,7 +37,7 @@ namespace ProcUI
                 }
                 
                 // 检查是否存在有效的配对数据
-                if (!CheckCorrelationResult())
+                if (!CanStartAnalysis())
                 {
                     Log.Warning("用户尝试计算但没有有效的配对数据", "UI层");
                     
@@ -45,12 +45,12 @@ namespace ProcUI
                     MessageBox.Show("请先完成点位配对，然后再进行Procrustes转换计算", 
                         "无有效数据", MessageBoxButton.OK, MessageBoxImage.Error);
                     
-                    SetAnalysisControls(true);
+                    SetControlsEnabled(true);
                     return;
                 }
                 
                 // 准备算法参数
-                UpdateAlgorithmParameters();
+                UpdateFilterOptions();
                 
                 // 记录过滤参数
                 var filterOptions = _procController.GetFilterOptions();
@@ -66,7 +66,7 @@ namespace ProcUI
                 {
                     Log.Warning("配对点数量不足，无法进行变换计算", "UI层");
                     MessageBox.Show("有效配对点数量不足，至少需要3对点", "数据不足", MessageBoxButton.OK, MessageBoxImage.Error);
-                    SetAnalysisControls(true);
+                    SetControlsEnabled(true);
                     return;
                 }
                 
@@ -100,9 +100,9 @@ namespace ProcUI
                 if (results != null && results.Count > 0)
                 {
                     // 更新残差表格
-                    UpdateResidualGrid();
+                    RefreshPointData();
                     // 更新报表
-                    UpdateReportSheets(true);
+                    UpdateMainResults();
                     // 打印匹配结果
                     PrintCorrelationResult();
                 }
@@ -125,7 +125,7 @@ namespace ProcUI
                 
                 // Controls are re-enabled before the residual-filter validation, so that
                 // validation runs while the user can interact again.
-                SetAnalysisControls(true);
+                SetControlsEnabled(true);
                 
                 // 在完成基础分析后自动运行残差过滤分析
                 Log.Info("准备在基本迭代完成后自动运行残差过滤分析", "UI层");
@@ -146,8 +146,8 @@ namespace ProcUI
             catch (Exception ex)
             {
                 Log.Error($"计算过程出错: {ex.Message}", "UI层");
-                SetAnalysisControls(true);
-                ShowError(ex, "计算Procrustes转换", true);
+                SetControlsEnabled(true);
+                HandleError(ex, "计算Procrustes转换", true);
             }
         }
         
@@ -162,7 +162,7 @@ namespace ProcUI
             try
             {
                 Log.Info("筛选模式已变化，开始重新计算", "UI层");
-                SetAnalysisControls(false);
+                SetControlsEnabled(false);
                 
                 // 获取当前过滤选项
                 var filterOptions = _procController.GetFilterOptions();
@@ -176,7 +176,7 @@ namespace ProcUI
                 }
                 
                 // 使用控制器的方法一次性设置所有参数
-                UpdateAlgorithmParameters();
+                UpdateFilterOptions();
                 
                 // 立即验证过滤选项是否正确应用
                 filterOptions = _procController.GetFilterOptions();
@@ -192,7 +192,7 @@ namespace ProcUI
                 {
                     Log.Warning("配对点数量不足，无法重新计算", "UI层");
                     MessageBox.Show("有效配对点数量不足，至少需要3对点", "数据不足", MessageBoxButton.OK, MessageBoxImage.Error);
-                    SetAnalysisControls(true);
+                    SetControlsEnabled(true);
                     return;
                 }
                 
@@ -246,7 +246,7 @@ namespace ProcUI
                     Log.Info($"[过滤结果验证] 被删除的点索引: {string.Join(", ", lastResult.RemovedPoints)}", "UI层");
                     
                     // 更新残差表格
-                    UpdateResidualGrid();
+                    RefreshPointData();
                 }
                 else
                 {
@@ -256,7 +256,7 @@ namespace ProcUI
                 }
                 
                 // 执行二次分析
-                PerformSecondaryAnalys();
+                UpdateAccuracyMetrics();
                 
                 // 如果启用了自动创建接收点，执行相应的创建逻辑
                 if (_createReceivePoint)
@@ -267,15 +267,15 @@ namespace ProcUI
                     Log.Info("已重新创建接收点测量点", "UI层");
                 }
                 
-                SetAnalysisControls(true);
+                SetControlsEnabled(true);
                 
                 Log.Info("重新计算完成", "UI层");
             }
             catch (Exception ex)
             {
                 Log.Error($"处理过滤模式变化时出错: {ex.Message}", "UI层");
-                SetAnalysisControls(true);
-                ShowError(ex, "修改过滤模式", true);
+                SetControlsEnabled(true);
+                HandleError(ex, "修改过滤模式", true);
             }
         }
         

@@ -165,7 +165,7 @@ namespace ProcUI
                 var iterations = _procController.GetIterationResults();
                 // The iteration list fetched above is not used; whether results exist is decided
                 // only by iyUOinRdJE.
-                bool hasResults = iyUOinRdJE();
+                bool hasResults = HasIterationResults();
 
                 if (!hasResults)
                 {
@@ -249,18 +249,18 @@ namespace ProcUI
                 UpdateStatus($"Error in {context}");
                 // Called with true here, the same argument ClearResults passes when it discards
                 // everything.
-                U0WfWPk6FP(true);
+                SetControlsEnabled(true);
 
                 if (showToUser)
                 {
                     var iterationResults = _procController.GetIterationResults();
-                    bool hasResults = iyUOinRdJE();
+                    bool hasResults = HasIterationResults();
 
                     // With results still present the view is kept through aSjfp4o1B4; otherwise
                     // the panes are cleared while the preserve flag is false.
                     if (hasResults)
                     {
-                        aSjfp4o1B4();
+                        RefreshPointData();
                     }
                     else
                     {
@@ -321,7 +321,7 @@ namespace ProcUI
 
                 // The flag passed is the inverse of preserveIterations, so a full clear passes
                 // true and a preserving clear passes false.
-                U0WfWPk6FP(!preserveIterations);
+                SetControlsEnabled(!preserveIterations);
             }
             catch (Exception ex)
             {

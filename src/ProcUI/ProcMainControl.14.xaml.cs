@@ -120,8 +120,8 @@ namespace ProcUI
                     Log.Info("Refreshing views due to status updates");
                     // Refresh the points view before the correlations list, which is built from
                     // the same updated statuses.
-                    RefreshPointsView();
-                    RefreshCorrelationsList();
+                    RefreshPointData();
+                    UpdateCorrelationResultsList();
                 }
                 else
                 {
@@ -166,13 +166,13 @@ namespace ProcUI
                 }
 
                 // Update correlation points info
-                RefreshPointsDataGrid();
+                RefreshPointData();
 
                 // iteration results from controller
                 var iterationResults = _procController.GetIterationResults();
 
                 // Check if correlation is valid
-                bool isValid = IsSelectionBoxValid();
+                bool isValid = CanStartAnalysis();
 
                 // An invalid selection box keeps whatever initial results are already shown. The
                 // notice text is written only when that pane is empty.
@@ -268,7 +268,7 @@ Provide another option for threshold and filter.";
                     MarkFilterStateChanged(isChanged: true);
 
                     // Update results if needed
-                    RefreshPointsDataGrid();
+                    RefreshPointData();
 
                     // user needs to click "Apply Changes" button
                     Log.Info($"Filter state changed: {hasUpdates}");
@@ -308,7 +308,7 @@ Provide another option for threshold and filter.";
                     var points = _procController.GetIterationResults();
 
                     // Check if the selection box is valid
-                    bool isValid = IsSelectionBoxValid();
+                    bool isValid = CanStartAnalysis();
 
                     // Analysis is only enabled here, never disabled. An invalid box keeps the
                     // button in its previous state.
@@ -452,7 +452,7 @@ Provide another option for threshold and filter.";
                     Log.Info($"Filter threshold updated to: {value:F2}");
 
                     // Enable analysis so the changed threshold can be applied
-                    if (IsSelectionBoxValid())
+                    if (CanStartAnalysis())
                     {
                         btnStartAnalysis.IsEnabled = true;
                         // Changing the threshold does not rerun the analysis. It only enables the

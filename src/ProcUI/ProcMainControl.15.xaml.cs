@@ -26,7 +26,7 @@ namespace ProcUI
                 Log.Info<ProcMainControl>($"Scale setting changed: {includeScale}");
 
                 var initialResults = _procController.GetIterationResults();
-                var hasInitialResults = IsInitialResultsResultsCompleted();
+                var hasInitialResults = HasIterationResults();
 
                 if (hasInitialResults)
                 {
@@ -35,7 +35,7 @@ namespace ProcUI
                 }
 
                 // Update current transformation display
-                UpdateResults(_procController.GetCurrentTransform());
+                UpdateResults();
 
                 Log.Info<ProcMainControl>("Scaling option changed successfully");
             }
@@ -65,7 +65,7 @@ namespace ProcUI
                 Log.Info<ProcMainControl>("Checking for test points (main)");
                 var initialResults = _procController.GetIterationResults();
 
-                if (IsInitialResultsResultsCompleted() && btnStartAnalysis.IsEnabled)
+                if (HasIterationResults() && btnStartAnalysis.IsEnabled)
                 {
                     var testPoints = _procController.GetCorelTestPoints();
                     // The null-conditional gives a nullable count, so a null list makes the
@@ -94,7 +94,7 @@ namespace ProcUI
 
                 // Get the current state
                 var initialResults = _procController.GetIterationResults();
-                var hasInitialResults = IsInitialResultsResultsCompleted();
+                var hasInitialResults = HasIterationResults();
 
                 // Start requires both the enabled flag and CanStartAnalysis, so enabling the panel
                 // does not by itself allow a new run.
@@ -138,7 +138,7 @@ namespace ProcUI
                 Log.Warning<ProcMainControl>($"Resetting analysis results. Reason: {reason}");
 
                 var initialResults = _procController.GetIterationResults();
-                var hasInitialResults = IsInitialResultsResultsCompleted();
+                var hasInitialResults = HasIterationResults();
 
 
                 // Clear displayed logs
@@ -163,7 +163,7 @@ namespace ProcUI
                         ClearTestPointsStatus();
 
                         // Clear visual indicators in the data grid
-                        RefreshDataGridVisualState();
+                        RefreshPointData();
                     }
                 }
 
@@ -207,7 +207,7 @@ namespace ProcUI
                 }
 
                 var iterations = _procController.GetIterationResults();
-                var hasInitialResults = IsInitialResultsResultsCompleted();
+                var hasInitialResults = HasIterationResults();
 
                 if (hasInitialResults)
                 {
@@ -256,7 +256,7 @@ namespace ProcUI
                 content.Children.Add(new TextBlock { Text = "Iteration-by-iteration details:", FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 5) });
 
                 var iterations = _procController.GetIterationResults();
-                var initialResults = IsInitialResultsResultsCompleted();
+                var initialResults = HasIterationResults();
 
                 if (initialResults)
                 {

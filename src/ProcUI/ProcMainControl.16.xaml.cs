@@ -123,14 +123,14 @@ namespace ProcUI
                 }
 
                 // Update statistics display
-                UpdateStatisticsDisplay(transform);
+                UpdateTransformationResultForMethod(transform);
 
                 // Initialize dgPoints if not already set
                 if (dgPoints != null && dgPoints.ItemsSource == null)
                 {
                     // The grid is bound only once; later updates rely on the existing binding
                     // instead of rebinding.
-                    InitializePointsDataGrid();
+                    RefreshPointData();
                 }
 
                 // Update transform button state
@@ -223,14 +223,14 @@ namespace ProcUI
             try
             {
                 // Update IsEnabled state for all controls
-                btnStartAnalysis.IsEnabled = enabled && CanMakeTransformCalculations();
+                btnStartAnalysis.IsEnabled = enabled && CanStartAnalysis();
                 // Only IsEnabled changes here; appearance is left to the controls' own styles.
                 chkIncludeScale.IsEnabled = enabled;
                 cboFilterModel.IsEnabled = enabled;
                 txtThreshold.IsEnabled = enabled;
 
                 // Update point editing button state
-                bool canEditPoints = enabled && CanEditPoints();
+                bool canEditPoints = enabled && HasIterationResults();
                 // Include, Remove and Force additionally need a grid selection; SelectedItems is
                 // read on dgPoints, so dgPoints must exist before this runs.
                 btnInclude.IsEnabled = canEditPoints && dgPoints.SelectedItems.Count > 0;

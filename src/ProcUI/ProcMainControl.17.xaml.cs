@@ -137,7 +137,7 @@ namespace ProcUI
                     btnStartAnalysis.ToolTip = "לא ניתן להפעיל ניתוח - אין מספיק נקודות התחלה";
                     // The status line is updated only when there are too few points. Reaching 3
                     // points does not clear this message here.
-                    UpdateStatusText($"נמצאו {refPointsCount} נקודות התחלה. נדרשות לפחות 3 נקודות להפעלת ניתוח.");
+                    UpdateStatus($"נמצאו {refPointsCount} נקודות התחלה. נדרשות לפחות 3 נקודות להפעלת ניתוח.");
                 }
                 else
                 {
@@ -217,7 +217,7 @@ namespace ProcUI
                 {
                     // With graphics off, leftovers are cleared on every tab change. With graphics
                     // on, nothing is redrawn here.
-                    ClearTemporaryGraphics();
+                    ClearViewports();
                     Log.Debug("updateUI: מחיקת גרפיקה זמנית בהחלפת טאב", "MainTabControl_SelectionChanged");
                 }
 
@@ -243,11 +243,11 @@ namespace ProcUI
                             if (_referencePoints == null || _referencePoints.Count < 3 ||
                                 _testPoints == null || _testPoints.Count < 3)
                             {
-                                UpdateStatusText("יש לבחור לפחות 3 נקודות התחלה ב-REF וב-TEST");
+                                UpdateStatus("יש לבחור לפחות 3 נקודות התחלה ב-REF וב-TEST");
                             }
                             else
                             {
-                                UpdateStatusText("נבחרו מספיק נקודות התחלה");
+                                UpdateStatus("נבחרו מספיק נקודות התחלה");
                             }
 
                             // עדכון ספירת נקודות בטאב המקור
@@ -268,7 +268,7 @@ namespace ProcUI
                             if (_correlationResult == null)
                             {
                                 Log.Info("אין תוצאות ניתוח לתצוגה", "MainTabControl_SelectionChanged");
-                                UpdateAnalysisStatus(false);
+                                SetStatusAfterAnalyze(false);
                                 MessageBox.Show("לא בוצע ניתוח. יש להפעיל ניתוח קודם.",
                                     "עיבוד נקודות מידע", MessageBoxButton.OK, MessageBoxImage.Information);
                             }
@@ -280,14 +280,14 @@ namespace ProcUI
                                 bool isValidConditions = ValidateAnalysisConditions();
 
                                 // עדכון כפתור המשך בהתאם לניתוח
-                                btnStartAnalysis.IsEnabled = isValidConditions && IsAnalysisAllowed();
+                                btnStartAnalysis.IsEnabled = isValidConditions && CanStartAnalysis();
 
                                 // הגדרת תוצאת ניתוח ראשוני
                                 var results = _procController.GetIterationResults();
                                 // Only the case with no initial alignment updates
                                 // txtInitialResults. When alignment exists, the text is left as it
                                 // was.
-                                bool resultInitiated = HasInitialAlignment();
+                                bool resultInitiated = HasIterationResults();
 
                                 if (!resultInitiated)
                                 {
@@ -461,7 +461,7 @@ namespace ProcUI
                 if (!visible)
                 {
                     // אם הגרפיקה מושבתת, מחק אותה מיד
-                    ClearTemporaryGraphics();
+                    ClearViewports();
                 }
 
                 Log.Info($"הגדרת מצב גרפיקה: {visible}", "SetGraphicsVisibility");
@@ -504,7 +504,7 @@ namespace ProcUI
             ModelRegistry.SaveOptions(options);
 
             // מחיקת גרפיקה זמנית בעת השבתת הטוגל
-            ClearTemporaryGraphics();
+            ClearViewports();
             Log.Info("השבתת גרפיקה זמנית", "ChkEnableGraphics_Unchecked");
         }
     }

@@ -15,11 +15,11 @@ namespace ProcUI
 			try
 			{
 				Log.Info($"UpdateRatingPointsDisplay called with clear={clear}", "ProcMainControl");
-				SetAnalyzeStatus(true);
+				SetStatusAfterAnalyze(true);
 				ClearCurrentRatingPointsGrid();
-				var hasResults = HasAnalysisResults();
-				if (clear) { UpdateStatusText("Rating points updated."); UpdateRatingPointsGrid(); }
-				else { UpdateStatusText("Rating points display reset."); }
+				var hasResults = HasIterationResults();
+				if (clear) { UpdateStatus("Rating points updated."); RefreshPointData(); }
+				else { UpdateStatus("Rating points display reset."); }
 				// This dialog is modal, so it blocks the rest of the update until the user closes
 				// it.
 				if (!CheckAndShowDrawingLabels())
@@ -53,7 +53,7 @@ namespace ProcUI
 
 				// Get results BEFORE clearing them
 				var results = _procController.GetIterationResults();
-				var hasResults = HasAnalysisResults();
+				var hasResults = HasIterationResults();
 
 				// The start button is enabled only once analysis has finished. Its tooltip then
 				// says a rerun recalculates even without point changes.
@@ -61,7 +61,7 @@ namespace ProcUI
 				if (analyzeDone)
 				{
 					btnStartAnalysis.ToolTip = "Recalculate regardless of whether the points have changed";
-					UpdateStatusText("Analysis complete.");
+					UpdateStatus("Analysis complete.");
 				}
 
 				ClearCurrentRatingPointsGrid();
@@ -152,7 +152,7 @@ namespace ProcUI
 				{
 					Log.Info("Point statuses changed, refreshing display", "PointSelection");
 					UpdateTestPointsTabHeader();
-					UpdateDataGridRating();
+					RefreshPointData();
 				}
 				else
 				{
@@ -232,7 +232,7 @@ namespace ProcUI
 				{
 					Log.Info("Point statuses changed, refreshing display", "PointSelection");
 					UpdateTestPointsTabHeader();
-					UpdateDataGridRating();
+					RefreshPointData();
 				}
 				else
 				{

@@ -142,9 +142,9 @@ namespace ProcUI
             {
                 Proc_Data.Log.Info("Starting analysis results processing");
 
-                ClearVisualizations();
-                VisualizeProcrustesResults(true);
-                UpdateOutputResults();
+                ClearViewports();
+                ApplyGraphicsConfiguration();
+                UpdateMainResults();
 
                 // Switch to Output tab
                 if (mainTabControl != null && gEEquTppjV != null)
@@ -154,8 +154,8 @@ namespace ProcUI
 
                 if (_graphicsEnabled)
                 {
-                    ShowVisualizations();
-                    RefreshVisualizations();
+                    DisplayAnalysisGraphics();
+                    RefreshPointData();
 
                     Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
 
@@ -175,7 +175,7 @@ namespace ProcUI
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);
 
-                SetStatusText("********** Analysis Process Completed Successfully **********");
+                UpdateStatus("********** Analysis Process Completed Successfully **********");
                 UpdateStatusBar();
 
                 // Log successful completion
@@ -185,7 +185,7 @@ namespace ProcUI
             {
                 Proc_Data.Log.Error($"Error processing analysis results: {ex.Message}");
 
-                SetStatusText("Error processing analysis results");
+                UpdateStatus("Error processing analysis results");
                 UpdateStatusBar();
 
                 // Show alert to user
@@ -284,7 +284,7 @@ namespace ProcUI
                     ModelRegistry.LastUsedOptions["ModelType"] = modelType;
                     Proc_Data.Log.Debug($"[OPTIONS] Updated LastUsedOptions['ModelType'] to: {modelType}");
 
-                    WriteModelTypeToStatusBar($"Switched to model options for {modelType}");
+                    UpdateStatusBar($"Switched to model options for {modelType}");
 
                     UpdateCheckboxesFromModel(modelType);
                 }
@@ -315,9 +315,9 @@ namespace ProcUI
             chkUsePrefilter.IsChecked = ModelRegistry.GetOption<bool>("UsePrefilter");
 
             // Also update the UI controls to match
-            EnabledisableTriangleChains(chkUseKDTree.IsChecked.GetValueOrDefault());
-            EnabledisablePrefilter(chkUseTriangleChains.IsChecked.GetValueOrDefault());
-            EnabledisableSearchSettings(chkUsePrefilter.IsChecked.GetValueOrDefault());
+            EnableTriangle(chkUseKDTree.IsChecked.GetValueOrDefault());
+            EnablePrefilterControls(chkUseTriangleChains.IsChecked.GetValueOrDefault());
+            EnableTextContent(chkUsePrefilter.IsChecked.GetValueOrDefault());
         }
 
         // Switches options panel when model selection changes

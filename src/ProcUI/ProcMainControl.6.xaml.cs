@@ -160,7 +160,7 @@ namespace ProcUI
                 }
 
                 // Update status
-                UpdateStatusText("Correlating points...");
+                UpdateStatus("Correlating points...");
 
                 // Get correlation model from UI
                 if (cboCorrelationModel.SelectedItem == null)
@@ -188,7 +188,7 @@ namespace ProcUI
                 };
 
                 // Add model-specific options
-                AddSelectedModelOptions(selectedModel, options);
+                AddModelSpecificOptions(selectedModel, options);
 
                 // Save options to registry for persistence
                 ModelRegistry.SaveOptions(options);
@@ -227,7 +227,7 @@ namespace ProcUI
                 _correlateStopwatch.Stop();
 
                 // Update the visualizer
-                _visualizer.SetCorrelationResult(_correlationResult);
+                _procController.SetCorrelationResult(_correlationResult);
                 // The correlated state and the visualizer are updated before the results list is
                 // filled, so the list and highlight code run against the new result.
                 SetCorrelatedState(true);
@@ -247,19 +247,19 @@ namespace ProcUI
                     // UpdateCorrelationResultsList has already drawn the result into the database
                     // when visualization is on, so the result is drawn twice in one click. The
                     // Regen that follows makes the added entities show up in the active document.
-                    VisualizeCorrelationResultsToDatabase(_correlationResult);
+                    DisplayCorrelationResults(_correlationResult);
 
                     // Ensure changes are visible
                     Application.DocumentManager.MdiActiveDocument.Editor.Regen();
                     Log.Info("Visualization displayed in drawing", @"VISUALIZATION");
                 }
 
-                UpdateStatusText("Correlation complete");
+                UpdateStatus("Correlation complete");
             }
             catch (Exception ex)
             {
                 System.Windows.MessageBox.Show("Correlation failed: " + ex.Message, "Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
-                UpdateStatusText("Correlation failed");
+                UpdateStatus("Correlation failed");
             }
         }
 
@@ -277,8 +277,8 @@ namespace ProcUI
                     // Options from the scale panel
                     if (_scaleOptionsPanel != null)
                     {
-                        ComboBox scaleCombo = FindChild<ComboBox>(_scaleOptionsPanel, "cboScaleUnits");
-                        TextBox maxDistText = FindChild<TextBox>(_scaleOptionsPanel, "txtMaxDistance");
+                        ComboBox scaleCombo = FindControl<ComboBox>(_scaleOptionsPanel, "cboScaleUnits");
+                        TextBox maxDistText = FindControl<TextBox>(_scaleOptionsPanel, "txtMaxDistance");
 
                         if (scaleCombo != null)
                         {
@@ -303,8 +303,8 @@ namespace ProcUI
                     // Options from the triangle panel
                     if (_triangleOptionsPanel != null)
                     {
-                        TextBox toleranceText = FindChild<TextBox>(_triangleOptionsPanel, "txtTriangleTolerance");
-                        CheckBox scaleInvarianceCheck = FindChild<CheckBox>(_triangleOptionsPanel, "chkUseScaleInvariance");
+                        TextBox toleranceText = FindControl<TextBox>(_triangleOptionsPanel, "txtTriangleTolerance");
+                        CheckBox scaleInvarianceCheck = FindControl<CheckBox>(_triangleOptionsPanel, "chkUseScaleInvariance");
 
                         double tolerance;
                         if (toleranceText != null && double.TryParse(toleranceText.Text, out tolerance))
@@ -334,15 +334,15 @@ namespace ProcUI
                     // Options from the residuals panel
                     if (_residualsOptionsPanel != null)
                     {
-                        TextBox residualThresholdText = FindChild<TextBox>(_residualsOptionsPanel, "txtResidualThreshold");
-                        TextBox outlierFactorText = FindChild<TextBox>(_residualsOptionsPanel, "txtOutlierFactor");
-                        TextBox minInlierRatioText = FindChild<TextBox>(_residualsOptionsPanel, "txtMinInlierRatio");
-                        TextBox convergenceText = FindChild<TextBox>(_residualsOptionsPanel, "txtConvergenceTolerance");
-                        CheckBox weightingCheck = FindChild<CheckBox>(_residualsOptionsPanel, "chkUseWeighting");
-                        TextBox structuralText = FindChild<TextBox>(_residualsOptionsPanel, "txtStructuralTolerance");
-                        TextBox angleToleranceText = FindChild<TextBox>(_residualsOptionsPanel, "txtAngleTolerance");
-                        CheckBox relaxedOptionsCheck = FindChild<CheckBox>(_residualsOptionsPanel, "chkRelaxedOptions");
-                        TextBox similarityThresholdText = FindChild<TextBox>(_residualsOptionsPanel, "txtSimilarityThreshold");
+                        TextBox residualThresholdText = FindControl<TextBox>(_residualsOptionsPanel, "txtResidualThreshold");
+                        TextBox outlierFactorText = FindControl<TextBox>(_residualsOptionsPanel, "txtOutlierFactor");
+                        TextBox minInlierRatioText = FindControl<TextBox>(_residualsOptionsPanel, "txtMinInlierRatio");
+                        TextBox convergenceText = FindControl<TextBox>(_residualsOptionsPanel, "txtConvergenceTolerance");
+                        CheckBox weightingCheck = FindControl<CheckBox>(_residualsOptionsPanel, "chkUseWeighting");
+                        TextBox structuralText = FindControl<TextBox>(_residualsOptionsPanel, "txtStructuralTolerance");
+                        TextBox angleToleranceText = FindControl<TextBox>(_residualsOptionsPanel, "txtAngleTolerance");
+                        CheckBox relaxedOptionsCheck = FindControl<CheckBox>(_residualsOptionsPanel, "chkRelaxedOptions");
+                        TextBox similarityThresholdText = FindControl<TextBox>(_residualsOptionsPanel, "txtSimilarityThreshold");
 
                         double structural;
                         if (structuralText != null && double.TryParse(structuralText.Text, out structural))
@@ -457,7 +457,7 @@ namespace ProcUI
                 .ToList();
 
             // Get the algorithm type for display
-            string algorithmType = GetModelDisplayName(_correlationResult.UsedModel);
+            string algorithmType = ExtractModelType(_correlationResult.UsedModel);
 
             // Update statistics
             double avgResidual = correlatedRefPoints.Count > 0 ? correlatedRefPoints.Average(p => p.fResidual) : 0;
@@ -504,7 +504,7 @@ namespace ProcUI
             if (txtModelType != null) txtModelType.Text = algorithmType;
 
             // Refresh visualization
-            if (_graphicsEnabled) VisualizeCorrelationResultsToDatabase(_correlationResult);
+            if (_graphicsEnabled) DisplayCorrelationResults(_correlationResult);
 
             // Highlight the correlated pair
             HighlightCorrelatedPair();

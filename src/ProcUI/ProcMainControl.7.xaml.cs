@@ -206,7 +206,7 @@ namespace ProcUI
                 }
 
                 // Zoom to selected point
-                ZoomToSelectedPoint();
+                HighlightCorrelatedPair();
             }
             catch (Exception ex)
             {

@@ -83,15 +83,15 @@ namespace ProcUI
                         Log.Info($"Reincluded points #{selectedRefPoint.Id}-#{selectedTestPoint.Id}", LogCategories.PointCorrelationUI);
 
                         // Update point lists
-                        LoadCorrelatedPoints();
+                        PopulateCorelRefPoints();
 
                         // Update status bar
                         UpdateStatusBar($"Correlated point pairs: {_correlationResult.ReferencePoints.Count(p => p.Status != PointStatus.Removed)} after reinclusion");
 
                         // Restored points take part in the transformation again, so it is
                         // recomputed before the view is redrawn.
-                        RecalculateTransformation();
-                        RefreshVisualization();
+                        CalculateTransform();
+                        RefreshPointData();
 
                         // Show success message
                         MessageBox.Show($"Reincluded point pair #{selectedRefPoint.Id}-#{selectedTestPoint.Id}", "Points Reincluded", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -138,15 +138,15 @@ namespace ProcUI
                 Log.Debug($"Active point pairs remaining: {activeCount - 1}", LogCategories.PointCorrelationUI);
 
                 // Update the displays
-                LoadCorrelatedPoints();
+                PopulateCorelRefPoints();
 
                 // Update status bar
                 UpdateStatusBar($"Correlated point pairs: {activeCount - 1} remain");
 
                 // Recalculation runs after the lists reload so it sees the new statuses, and the
                 // view is refreshed after it so it shows the recalculated result.
-                RecalculateTransformation();
-                RefreshVisualization();
+                CalculateTransform();
+                RefreshPointData();
 
                 // This second status update overwrites the one set before recalculation, so the
                 // text shown at the end is this one.

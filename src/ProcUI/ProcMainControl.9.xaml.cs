@@ -149,7 +149,7 @@ namespace ProcUI
                 Log.Info("Updating options tab", "PC_Correlation");
 
                 // Just update the generic parameters display
-                UpdateParameterDisplays(false);
+                InitialMatchPointFormValues();
             }
             catch (Exception ex)
             {
@@ -169,12 +169,12 @@ namespace ProcUI
                 Log.Info("Triggering recorrelation if results tab is selected", "PC_Correlation");
 
                 // Get current parameters and rerun correlation
-                RerunCorrelation();
+                btnCorrelate_Click(this, null);
 
                 // Update the results display if we have results
                 if (_correlationResult != null && _correlationResult.ReferencePoints != null && _correlationResult.ReferencePoints.Count > 0)
                 {
-                    DisplayCorrelatedResults(true);
+                    UpdateCorrelationResultsList();
 
                     // Update the results text
                     if (txtInitialResults != null)

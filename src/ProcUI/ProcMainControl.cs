@@ -218,7 +218,7 @@ namespace ProcUI
                 }
 
                 // This is called with true in both modes, including setup mode.
-                UpdateUIBasedOnAnalysisState(true);
+                UpdateButtonStates();
             }
             catch (Exception ex)
             {
@@ -338,7 +338,7 @@ namespace ProcUI
                     var currentResults = _procController.GetIterationResults();
                     
                     // Update button state based on point selection
-                    bool hasSelection = HasValidPointSelection();
+                    bool hasSelection = HasValidTargetSelection();
                     // A filter change can enable the Start button but never disables it.
                     if (hasSelection)
                     {
@@ -362,7 +362,7 @@ namespace ProcUI
                 Proc_Data.Log.Info($"Scale setting changed to: {isChecked}", "ProcMainControl");
                 
                 // Enable start button if points are selected
-                bool hasSelection = HasValidPointSelection();
+                bool hasSelection = HasValidTargetSelection();
                 if (hasSelection)
                 {
                     btnStartAnalysis.IsEnabled = true;

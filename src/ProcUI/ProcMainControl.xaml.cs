@@ -90,15 +90,15 @@ namespace ProcUI
                 // which builder failed. If a builder throws, the grids after it are never built
                 // and stay null, because the catch only logs.
                 Log.Debug("Initializing main container layout", "MainLayout");
-                _pointSelectionGrid = CreatePointSelectionGrid();
+                _pointSelectionGrid = CreateMissingPrefixControl();
                 Log.Debug("Point selection grid created", "MainLayout");
-                _correlationGrid = CreateCorrelationGrid();
+                _correlationGrid = CreateFallbackUI();
                 Log.Debug("Correlation grid created", "MainLayout");
-                _analysisGrid = CreateAnalysisGrid();
+                _analysisGrid = DynamicAccuracyControl();
                 Log.Debug("Analysis grid created", "MainLayout");
-                _transformGrid = CreateTransformGrid();
+                _transformGrid = ArrowsControl();
                 Log.Debug("Transform grid created", "MainLayout");
-                _optionsGrid = CreateOptionsGrid();
+                _optionsGrid = CreateFilterOptionsPanel();
                 Log.Debug("Options grid created", "MainLayout");
 
                 // Initialization is repeated here and in the Loaded handler. The code relies on
@@ -180,7 +180,7 @@ namespace ProcUI
                     return;
                 }
 
-                LogInfo("Initializing control settings");
+                Log.Info("Initializing control settings", "ProcMainControl");
                 
                 // Initialize UI elements FIRST before using them
                 InitializeUIElements();
@@ -198,9 +198,9 @@ namespace ProcUI
                     // The handlers are attached after IsChecked is set, so restoring the saved
                     // value does not raise them. The UI is then synced explicitly by
                     // UpdatePrefilterUI.
-                    chkUsePrefilter.Checked += ChkUsePrefilter_CheckedChanged;
-                    chkUsePrefilter.Unchecked += ChkUsePrefilter_CheckedChanged;
-                    UpdatePrefilterUI(prefiltering);
+                    chkUsePrefilter.Checked += chkUsePrefilter_Changed;
+                    chkUsePrefilter.Unchecked += chkUsePrefilter_Changed;
+                    EnablePrefilterControls(prefiltering);
                 }
                 
                 // Initialize prefilter dropdown
@@ -224,7 +224,7 @@ namespace ProcUI
                     }
                 
                     // Add change handler
-                    cboPrefilterLevel.SelectionChanged += cboPrefilterLevel_SelectionChanged;
+                    cboPrefilterLevel.SelectionChanged += cboPrefilterLevel_Changed;
                 }
                 
                 // Initialize triangle chains controls
@@ -237,11 +237,11 @@ namespace ProcUI
                     chkUseTriangleChains.IsChecked = useTriangles;
                     // The same ordering as the prefilter box applies: restore the value first,
                     // then subscribe, then sync the visibility by hand.
-                    chkUseTriangleChains.Checked += chkUseTriangleChains_CheckedChanged;
-                    chkUseTriangleChains.Unchecked += chkUseTriangleChains_CheckedChanged;
+                    chkUseTriangleChains.Checked += ChkUseTriangleChains_Changed;
+                    chkUseTriangleChains.Unchecked += ChkUseTriangleChains_Changed;
                     
                     // Update UI visibility
-                    UpdateTriangleChainsUI(useTriangles);
+                    EnableTriangle(useTriangles);
                 }
                 
                 // Initialize KD-tree controls
@@ -251,7 +251,7 @@ namespace ProcUI
                     chkUseKDTree.IsChecked = useKDTree;
                     chkUseKDTree.Checked += chkUseKDTree_CheckedChanged;
                     chkUseKDTree.Unchecked += chkUseKDTree_CheckedChanged;
-                    UpdateKDTreeUI(useKDTree);
+                    EnableTextContent(useKDTree);
                 }
 
                 // Set up logging checkboxes if loaded
@@ -335,10 +335,10 @@ namespace ProcUI
                 if (chkEnableGraphics != null)
                 {
                     // Unlike the matching options, the handlers are attached before IsChecked is
-                    // assigned. Restoring a true value therefore runs chkEnableGraphics_Checked
+                    // assigned. Restoring a true value therefore runs ChkEnableGraphics_Checked
                     // during load.
-                    chkEnableGraphics.Checked += chkEnableGraphics_Checked;
-                    chkEnableGraphics.Unchecked += chkEnableGraphics_Unchecked;
+                    chkEnableGraphics.Checked += ChkEnableGraphics_Checked;
+                    chkEnableGraphics.Unchecked += ChkEnableGraphics_Unchecked;
                     PointPairing.PointCorrelationModels.ModelInitializer.EnsureInitialized();
                     var graphicsEnabled = PointPairing.PointCorrelationModels.ModelRegistry
                         .GetOption<bool>("Visualization_Enabled");

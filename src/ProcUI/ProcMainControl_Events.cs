@@ -128,7 +128,7 @@ namespace ProcUI
             {
                 Margin = new Thickness(0, 5, 10, 5),
                 VerticalAlignment = VerticalAlignment.Center,
-                Text = _txtBinSize?.Text ?? defaultBinSize.ToString()
+                Text = txtBinSize?.Text ?? defaultBinSize.ToString()
             };
             Grid.SetRow(localTxtBinSize, 0);
             Grid.SetColumn(localTxtBinSize, 1);
@@ -145,7 +145,7 @@ namespace ProcUI
             {
                 Margin = new Thickness(0, 5, 10, 5),
                 VerticalAlignment = VerticalAlignment.Center,
-                Text = _txtMinMatches?.Text ?? defaultMinMatches.ToString()
+                Text = txtMinMatches?.Text ?? defaultMinMatches.ToString()
             };
             Grid.SetRow(localTxtMinMatches, 1);
             Grid.SetColumn(localTxtMinMatches, 1);
@@ -162,7 +162,7 @@ namespace ProcUI
             {
                 Margin = new Thickness(0, 5, 10, 5),
                 VerticalAlignment = VerticalAlignment.Center,
-                Text = _txtDistTolerance?.Text ?? defaultDistTol.ToString()
+                Text = txtDistTol?.Text ?? defaultDistTol.ToString()
             };
             Grid.SetRow(localTxtDistTol, 2);
             Grid.SetColumn(localTxtDistTol, 1);
@@ -179,7 +179,7 @@ namespace ProcUI
             {
                 Margin = new Thickness(0, 5, 10, 5),
                 VerticalAlignment = VerticalAlignment.Center,
-                Text = _txtMinPoints?.Text ?? defaultMinPoints.ToString()
+                Text = txtMinPoints?.Text ?? defaultMinPoints.ToString()
             };
             Grid.SetRow(localTxtMinPoints, 3);
             Grid.SetColumn(localTxtMinPoints, 1);
@@ -634,7 +634,7 @@ namespace ProcUI
             // Update visibility of triangle chain options
             bool useTriangleChains = chkUseTriangleChains.IsChecked == true;
             // Visibility follows the checkbox; an indeterminate state counts as unchecked.
-            UpdateTriangleChainOptionsVisibility(useTriangleChains);
+            EnableTriangle(useTriangleChains);
 
             // Log the change
             Log.Debug($"Use Triangle Chains changed to: {useTriangleChains}", "Point Correlation");

@@ -260,6 +260,28 @@ namespace ProcUI
         public bool IsMinimumSet { get; set; }
 
         /// <summary>
+        /// A row with no statistics to compare against, so the deltas show as "N/A"
+        /// </summary>
+        public PointGridItem(Proc_Data.PointData point)
+        {
+            Id = point.Id;
+            Residual = point.Residual;
+            Status = point.Status;
+            IsMinimumSet = true;
+        }
+
+        /// <summary>
+        /// A row compared with the current mean and standard deviation of the residuals: the
+        /// point's distance from the mean, and how far that distance exceeds the standard deviation
+        /// </summary>
+        public PointGridItem(Proc_Data.PointData point, double currentMean, double currentStdDev) : this(point)
+        {
+            DeltaMean = point.Residual - currentMean;
+            DeltaStdDev = Math.Abs(DeltaMean) - currentStdDev;
+            IsMinimumSet = currentStdDev <= 0;
+        }
+
+        /// <summary>
         /// For a minimum set the deltas are not meaningful, so "N/A" is shown. Otherwise the value
         /// has four decimals, e.g. 0.012345 becomes "0.0123".
         /// </summary>
