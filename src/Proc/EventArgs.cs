@@ -20,6 +20,13 @@ namespace Proc
         }
     }
 
+    /// <summary>
+    /// Step of the analysis that an AnalysisProgress event reports
+    /// </summary>
+    public enum AnalysisStage
+    {
+    }
+
     public class AnalysisProgressEventArgs : EventArgs
     {
         public int CurrentIteration { get; }

@@ -11,6 +11,7 @@ using static Autodesk.AutoCAD.Windows.Window;
 using Proc_Data;
 using PointPairing;
 using CadTransientGraphics;
+using Exception = System.Exception;
 
 #nullable enable
 
@@ -51,6 +52,17 @@ namespace Proc
         public event EventHandler<AnalysisCompletedEventArgs>? AnalysisCompleted;
 
         private PointCorrelationCoordinator.CorrelationResult? correlationResult;
+
+        /// <summary>
+        /// Creates a controller with empty point sets and results and the default filter options
+        /// </summary>
+        public ProcController()
+        {
+            procAnalysis = new ProcAnalysis();
+            transientShapes = new List<TransientShape>();
+            transientGraphicsManager = TransientGraphicsManager.Instance;
+            ClearAnalysisState();
+        }
 
         /// <summary>
         /// Entry point for the PROC command
@@ -159,8 +171,8 @@ namespace Proc
                     // Get test points directly from user
                     _origTestPoints = commands.GetPointsFromUser(ed, "\nSelect test points");
 
-                    // If either collection wasn't obtained, exit immediately
-                    if (_origRefPoints == null || _origTestPoints == null)
+                    // If either collection wasn't obtained (a cancelled prompt gives an empty list), exit immediately
+                    if (_origRefPoints == null || _origTestPoints == null || _origRefPoints.Count == 0 || _origTestPoints.Count == 0)
                     {
                         ed.WriteMessage("\nMissing point sets. Procrustes analysis requires both reference and test points.\n");
                         return false;
@@ -410,7 +422,7 @@ namespace Proc
             // Access Document safely without storing it
             Autodesk.AutoCAD.EditorInput.Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor;
 
-            if (iterationResults == null || iterationResults.Count == 0)
+            if (iterationResults != null && iterationResults.Count > 0)
             {
                 iterationResults.Clear();
                 Log.Info("Pre-existing iterations were cleared.", "User");
@@ -448,6 +460,7 @@ namespace Proc
 
                 // Perform analysis
                 ProcrustesResult result = procAnalysis.PerformAnalysis(_corelRefPoints, _corelTestPoints);
+                if (result == null) break;
                 result.IterationNumber = i + 1;
                 iterationResults.Add(result);
 
@@ -584,9 +597,9 @@ namespace Proc
 
                 PromptResult kwRes = ed.GetKeywords(keywordOptions);
 
-                // Cancelling the prompt leaves the dialog at once.
+                // Cancelling the prompt leaves the dialog as Exit does.
                 if (kwRes.Status != PromptStatus.OK)
-                    return;
+                    break;
 
                 if (kwRes.StringResult == "Forced")
                 {
@@ -1063,8 +1076,8 @@ namespace Proc
                 // depend on that order.
                 var cos = Math.Cos(rotation);
                 var sin = Math.Sin(rotation);
-                var x = -translation.X * cos / scale + translation.Y * sin / scale;
-                var y = -translation.X * sin / scale - translation.Y * cos / scale;
+                var x = -translation.X * cos * scale + translation.Y * sin * scale;
+                var y = -translation.X * sin * scale - translation.Y * cos * scale;
                 translation = new Vector2d(x, y);
             }
 
@@ -1276,8 +1289,9 @@ namespace Proc
                     testPoints.Add(new PointData(point.Id, new Point2d(newX, newY)) { Status = PointStatus.Included });
                 }
 
-                // Run analysis and get the result
-                ProcrustesResult? result = procAnalysis.PerformAnalysis(refPoints, testPoints);
+                // Run analysis and get the result: the fit maps its second set onto its first, so
+                // the reference points go second to give the parameters applied above
+                ProcrustesResult? result = procAnalysis.PerformAnalysis(testPoints, refPoints);
 
                 if (result != null)
                 {

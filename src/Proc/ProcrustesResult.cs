@@ -44,9 +44,7 @@ namespace Proc
 
         public string GetTransformationDescription()
         {
-            // Values are joined without separators, so this string cannot be split back into its
-            // parts.
-            return $"{Scale}{ScaleUsed}{Rotation * 180.0 / Math.PI}{Translation.X}{Translation.Y}";
+            return $"{Scale}, {ScaleUsed}, {Rotation * 180.0 / Math.PI}, {Translation.X}, {Translation.Y}";
         }
     }
 }

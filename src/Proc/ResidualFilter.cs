@@ -493,7 +493,7 @@ namespace Proc
         /// </summary>
         /// <param name="points">List of points</param>
         /// <returns>mean, standard deviation, max</returns>
-        public static (double mean, double stdDev, double max) GetResidualStatistics(IList<PointData> points)
+        public static (double Mean, double StdDev, double MaxResidual) GetResidualStatistics(IList<PointData> points)
         {
             if (points.Count == 0)
                 return (0, 0, 0);
