@@ -25,11 +25,9 @@ using AcadApp = Autodesk.AutoCAD.ApplicationServices;
 using Application = System.Windows.Application;
 using Exception = System.Exception;
 using System.Reflection.Metadata;
-using AutoCADInterfaces;
 using static PointPairing.PointCorrelationCoordinator;
 using PointPairing;
 using System.Diagnostics;
-using PointPairing.UI;
 using System.Linq;
 
 namespace ProcUI

@@ -4,7 +4,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using Proc;
-using Shared;
 using Proc_Data;
 using System.Linq;
 using static PointPairing.PointCorrelationCoordinator;

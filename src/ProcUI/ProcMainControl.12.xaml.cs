@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using Proc;
 using Proc_Data;
 using PointPairing;
+using PointCorrelationModels = PointPairing.PointCorrelationModels;
 
 namespace ProcUI
 {

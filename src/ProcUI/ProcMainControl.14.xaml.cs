@@ -13,10 +13,7 @@ using WpfPoint = System.Windows.Point;
 using AcGeometry = Autodesk.AutoCAD.Geometry;
 using Proc_Data;
 using System.Windows.Media;
-using PointPairing.PointCorrelationCoordinator;
-using static Proc_Data.Entities;
-using Proc.ViewModels;
-using Proc.Views.PointPairing.Procrustes;
+using static PointPairing.PointCorrelationCoordinator;
 using PointPairing.PointCorrelationModels;
 
 namespace ProcUI

@@ -10,7 +10,6 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Colors;
 using Proc;
 using Proc_Data;
-using Proc_Calc;
 using System.Text;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;

@@ -1,6 +1,6 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Geometry;
-using PointPairing.PointCorrelationCoordinator;
+using static PointPairing.PointCorrelationCoordinator;
 using PointPairing.PointCorrelationModels;
 using Proc;
 using Proc_Data;

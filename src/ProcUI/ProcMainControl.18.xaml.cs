@@ -5,7 +5,6 @@ using System.Windows.Media.Media3D;
 using Autodesk.AutoCAD.ApplicationServices;
 using Proc_Data;
 using ProcUI;
-using ProcAcad;
 using System.Windows;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Application;

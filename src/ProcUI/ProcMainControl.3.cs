@@ -10,7 +10,6 @@ using Autodesk.Civil.DatabaseServices;
 using Autodesk.Civil.ApplicationServices;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 using System.Windows.Threading;
-using P2P_Matching;
 
 namespace ProcUI
 {

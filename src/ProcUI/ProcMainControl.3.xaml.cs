@@ -8,7 +8,6 @@ using Proc_Data;
 using ProcUI;
 
 using PointPairing.PointCorrelationModels;
-using PointPairing.GraphicsTest;
 
 namespace ProcUI
 {

@@ -11,6 +11,7 @@ using Proc_Data;
 using Microsoft.Win32;
 using Autodesk.AutoCAD.ApplicationServices;
 using PointPairing;
+using PointCorrelationModels = PointPairing.PointCorrelationModels;
 using PointPairing.PointCorrelationModels;
 
 namespace ProcUI

@@ -1,11 +1,8 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
-using PointCatalogue;
 using PointPairing.PointCorrelationModels;
 using Proc_Data;
-using ProcUI.Services;
-using ProcUI.Sinex;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;

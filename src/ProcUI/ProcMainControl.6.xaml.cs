@@ -15,15 +15,12 @@ using Proc_Data;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 using Exception = System.Exception;
 using PointPairing;
-using PointPairing.PointCorrelationComponents;
 using Color = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;
 using Window = System.Windows.Window;
 using System.Windows.Media;
 using AdWindow = Autodesk.AutoCAD.Windows.Window;
-using PointPairing.CorrelationModels;
 using PointPairing.PointCorrelationModels;
-using PointPairing.PointCorrelationModels.Quadrilateral;
 
 namespace ProcUI
 {

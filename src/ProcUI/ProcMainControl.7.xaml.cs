@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Proc_Data;
-using Point = Proc_Data.Point;
 
 namespace ProcUI
 {

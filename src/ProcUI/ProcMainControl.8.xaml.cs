@@ -8,22 +8,14 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 
 using System.Text.Json;
-using PointNumbering;
 using ProcUI;
 using Proc_Data;
-using static Proc_Data.PointsTransformation;
-using static TableScanVerification.ScanVerification;
-using TableScanVerification;
 using PointPairing;
 using Microsoft.Win32;
 using System.Windows.Markup;
 using Autodesk.AutoCAD.EditorInput;
 using System.Diagnostics;
 using PointPairing.PointCorrelationModels;
-using RibbonControl;
-using static SortingViewControl.SortingView;
-using PointNumbering.DuplicatePointsManagement;
-using PointName = PointNumbering.PointNameModel;
 
 namespace ProcUI
 {

@@ -1,7 +1,6 @@
 using PointPairing;
-using PointPairing.PointCorrelationCoordinator;
+using static PointPairing.PointCorrelationCoordinator;
 using PointPairing.PointCorrelationModels;
-using PointPairing.PerformanceMetrics;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -14,8 +13,6 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Colors;
 using Proc_Data;
-using Proc_Command;
-using Proc_Main;
 using WpfTreeView = System.Windows.Controls.TreeView;
 using System.Text.Json;
 using WinPoint = System.Windows.Point;

@@ -12,9 +12,7 @@ using Autodesk.AutoCAD.Geometry;
 using Microsoft.Win32;
 using Proc_Data;
 using PointPairing;
-using PointPairing.Core;
 using PointPairing.PointCorrelationModels;
-using ProcUI.GUI_Styles;
 
 namespace ProcUI;
 
