@@ -302,7 +302,7 @@ namespace ProcUI
 
                 // Update filter settings
                 _procController.SetFilterMethod(Proc.ResidualFilter.FilterType.MAD);
-                _procController.SetFilterThreshold(ModelRegistry.GetOption<double>("FilterThreshold"));
+                _procController.SetFilterThreshold(ModelRegistry.GetOption<double>("AdvancedRefinementThreshold"));
 
                 Log.Info("Advanced model loaded successfully", "CmdCreateTestPointModel");
                 MessageBox.Show("✔️ Advanced model loaded successfully!\n\nMetadata and benchmark have been saved.", "Job Complete", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -61,7 +61,7 @@ namespace ProcUI {
             ModelInitializer.EnsureInitialized();
             
             // 从冲击n和冲击n+1模型加载配置
-            double sizeRatio = ModelRegistry.GetOption<double>("GraphicsCoordinator.InitialImpactSizeRatio");
+            double sizeRatio = ModelRegistry.GetOption<double>("GraphicsSizeFactor");
             // Text height is always 1.2 times the marker size, so a size ratio of 0.5 gives a text
             // height ratio of 0.6. The size ratio has no fallback, so if the option is missing the
             // exception escapes the constructor.

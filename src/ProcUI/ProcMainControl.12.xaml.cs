@@ -105,8 +105,8 @@ namespace ProcUI
 
                 // Load filter setting
                 bool filterEnabled = PointCorrelationModels.ModelRegistry.GetOption<bool>("Proc Filter On");
-                int maxIterations = PointCorrelationModels.ModelRegistry.GetOption<int>("Proc Filter Iteration Max");
-                double filterSensitivity = PointCorrelationModels.ModelRegistry.GetOption<double>("Proc Filter Sensitivity");
+                int maxIterations = PointCorrelationModels.ModelRegistry.GetOption<int>("AdvancedRefinementIterations");
+                double filterSensitivity = PointCorrelationModels.ModelRegistry.GetOption<double>("AdvancedRefinementThreshold");
 
                 Log.Debug($"Config loaded - FilterEnabled: {filterEnabled}, MaxIterations: {maxIterations}, Sensitivity: {filterSensitivity:F2}", "LoadConfiguration");
 
@@ -119,7 +119,7 @@ namespace ProcUI
                          ", Sensitivity: " + txtThreshold.Text, "LoadConfiguration");
 
                 // Store numbering option
-                string numberingOption = PointCorrelationModels.ModelRegistry.GetOption<string>("Proc Numbering Option");
+                string numberingOption = PointCorrelationModels.ModelRegistry.GetOption<string>("NumberingOption");
                 // The option string is matched against the ComboBoxItem content exactly; if
                 // nothing matches, the previous selection stays.
                 foreach (ComboBoxItem item in cboNumberingOption.Items)
@@ -147,7 +147,7 @@ namespace ProcUI
                 }
 
                 // Load filter method
-                string filterMethod = PointCorrelationModels.ModelRegistry.GetOption<string>("Proc Filter Method");
+                string filterMethod = PointCorrelationModels.ModelRegistry.GetOption<string>("FilterMode");
 
                 foreach (ComboBoxItem item in cboFilterModel.Items)
                 {
@@ -269,7 +269,7 @@ namespace ProcUI
                     if (iter == 0)
                     {
                         Log.Info("Attempting to recover by restoring previous iteration value", "CanStartAnalysis");
-                        var lastIterations = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<int>("Proc Filter Iteration Max");
+                        var lastIterations = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<int>("AdvancedRefinementIterations");
                         if (lastIterations > 0)
                         {
                             txtIterations.Text = lastIterations.ToString();

@@ -23,7 +23,7 @@ namespace ProcUI
                 Log.Info($"Before update - Method: {oldOptions.FilterMethod}, Threshold: {oldOptions.Threshold}", GetType().FullName);
 
                 // Update include scale
-                bool includeScale = chkIncludeScale.IsChecked ?? ModelRegistry.GetOption<bool>("includeScale");
+                bool includeScale = chkIncludeScale.IsChecked ?? ModelRegistry.GetOption<bool>("IncludeScale");
                 _procController.SetIncludeScale(includeScale);
 
                 // Update method
@@ -64,7 +64,7 @@ namespace ProcUI
                 Log.Debug("Checking model option value before update", GetType().FullName);
 
                 // Update threshold
-                double threshold = ModelRegistry.GetOption<double>("globalThreshold");
+                double threshold = ModelRegistry.GetOption<double>("AdvancedRefinementThreshold");
                 Log.Debug($"Current threshold from ModelRegistry: {threshold}", GetType().FullName);
 
                 // An unparsable threshold box falls back silently to the registry's

@@ -23,7 +23,7 @@ namespace ProcUI
         {
             try
             {
-                Log.Info<ProcMainControl>($"Scale setting changed: {includeScale}");
+                Log.Info($"Scale setting changed: {includeScale}", "ProcMainControl");
 
                 var initialResults = _procController.GetIterationResults();
                 var hasInitialResults = HasIterationResults();
@@ -37,11 +37,11 @@ namespace ProcUI
                 // Update current transformation display
                 UpdateResults();
 
-                Log.Info<ProcMainControl>("Scaling option changed successfully");
+                Log.Info("Scaling option changed successfully", "ProcMainControl");
             }
             catch (Exception ex)
             {
-                Log.Error<ProcMainControl>($"Error changing scaling option: {ex.Message}");
+                Log.Error($"Error changing scaling option: {ex.Message}", "ProcMainControl");
                 ModelInitializer.EnsureInitialized();
 
                 // On failure the checkbox is set back from the registry's stored option, which
@@ -62,7 +62,7 @@ namespace ProcUI
         {
             try
             {
-                Log.Info<ProcMainControl>("Checking for test points (main)");
+                Log.Info("Checking for test points (main)", "ProcMainControl");
                 var initialResults = _procController.GetIterationResults();
 
                 if (HasIterationResults() && btnStartAnalysis.IsEnabled)
@@ -73,7 +73,7 @@ namespace ProcUI
                     var unassignedCount = testPoints?.Count(p => p.Status == PointStatus.Initial);
                     if (unassignedCount > 0)
                     {
-                        Log.Warning<ProcMainControl>($"Untested points: {unassignedCount}. Are there also other test points?");
+                        Log.Warning($"Untested points: {unassignedCount}. Are there also other test points?", "ProcMainControl");
                         return false;
                     }
                 }
@@ -81,7 +81,7 @@ namespace ProcUI
             }
             catch (Exception ex)
             {
-                Log.Error<ProcMainControl>($"Error checking test points: {ex.Message}");
+                Log.Error($"Error checking test points: {ex.Message}", "ProcMainControl");
                 return true;
             }
         }
@@ -90,7 +90,7 @@ namespace ProcUI
         {
             try
             {
-                Log.Info<ProcMainControl>($"Setting point controls enabled state: {enabled}");
+                Log.Info($"Setting point controls enabled state: {enabled}", "ProcMainControl");
 
                 // Get the current state
                 var initialResults = _procController.GetIterationResults();
@@ -117,11 +117,11 @@ namespace ProcUI
                 btnForce.IsEnabled = setPointCtrlEnabled;
                 dgPoints.IsEnabled = setPointCtrlEnabled;
 
-                Log.Info<ProcMainControl>("Point controls enabled state updated successfully");
+                Log.Info("Point controls enabled state updated successfully", "ProcMainControl");
             }
             catch (Exception ex)
             {
-                Log.Error<ProcMainControl>($"Error setting point controls enabled state: {ex.Message}");
+                Log.Error($"Error setting point controls enabled state: {ex.Message}", "ProcMainControl");
                 throw;
             }
         }
@@ -135,7 +135,7 @@ namespace ProcUI
         {
             try
             {
-                Log.Warning<ProcMainControl>($"Resetting analysis results. Reason: {reason}");
+                Log.Warning($"Resetting analysis results. Reason: {reason}", "ProcMainControl");
 
                 var initialResults = _procController.GetIterationResults();
                 var hasInitialResults = HasIterationResults();
@@ -171,11 +171,11 @@ namespace ProcUI
                 SetPointControlsEnabled(true);
 
                 UpdateProgress($"Analysis reset: {reason}");
-                Log.Info<ProcMainControl>("Analysis results reset completed successfully");
+                Log.Info("Analysis results reset completed successfully", "ProcMainControl");
             }
             catch (Exception ex)
             {
-                Log.Error<ProcMainControl>($"Error resetting analysis results: {ex.Message}");
+                Log.Error($"Error resetting analysis results: {ex.Message}", "ProcMainControl");
                 throw;
             }
         }
@@ -189,7 +189,7 @@ namespace ProcUI
         {
             try
             {
-                Log.Debug<ProcMainControl>($"Creating tooltip for point ID {point.Id}");
+                Log.Debug($"Creating tooltip for point ID {point.Id}", "ProcMainControl");
 
                 var tooltip = new StringBuilder();
                 tooltip.AppendLine($"Point ID: {point.Id}");
@@ -215,11 +215,11 @@ namespace ProcUI
                 }
 
                 row.ToolTip = tooltip.ToString();
-                Log.Debug<ProcMainControl>("Point tooltip created successfully");
+                Log.Debug("Point tooltip created successfully", "ProcMainControl");
             }
             catch (Exception ex)
             {
-                Log.Error<ProcMainControl>($"Error creating point tooltip: {ex.Message}");
+                Log.Error($"Error creating point tooltip: {ex.Message}", "ProcMainControl");
                 throw;
             }
         }
@@ -234,7 +234,7 @@ namespace ProcUI
         {
             try
             {
-                Log.Info<ProcMainControl>($"Generating iteration history for point {point.Id}");
+                Log.Info($"Generating iteration history for point {point.Id}", "ProcMainControl");
 
                 // Create a popup window to display the iteration history
                 var popup = new Window
@@ -280,11 +280,11 @@ namespace ProcUI
                 // afterwards.
                 popup.ShowDialog();
 
-                Log.Info<ProcMainControl>($"Iteration history shown for point {point.Id}");
+                Log.Info($"Iteration history shown for point {point.Id}", "ProcMainControl");
             }
             catch (Exception ex)
             {
-                Log.Error<ProcMainControl>($"Error showing point history: {ex.Message}");
+                Log.Error($"Error showing point history: {ex.Message}", "ProcMainControl");
                 MessageBox.Show("Error showing iteration history: " + ex.Message, "Error",
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }

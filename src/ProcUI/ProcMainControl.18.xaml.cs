@@ -233,7 +233,7 @@ namespace ProcUI
                 // save.
                 var options = PointPairing.PointCorrelationModels.ModelRegistry.LastUsedOptions ?? new System.Collections.Generic.Dictionary<string, object>();
                 // An indeterminate check box counts as unchecked.
-                options["EnableGraphicsDisplay"] = chkEnableGraphics.IsChecked ?? false;
+                options["ShowGraphics"] = chkEnableGraphics.IsChecked ?? false;
 
                 // Text that does not parse leaves the previous size factor unchanged instead of
                 // writing zero.

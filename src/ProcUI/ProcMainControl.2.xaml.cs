@@ -30,7 +30,7 @@ namespace ProcUI
                 if (cboCorrelationModel.SelectedItem is ComboBoxItem cboItem)
                     options["ModelType"] = cboItem.Tag.ToString();
 
-                options["UseKDTreeAccelerator"] = chkUseKDTree?.IsChecked ?? false;
+                options["UseKDTree"] = chkUseKDTree?.IsChecked ?? false;
                 options["UseTriangleChains"] = chkUseTriangleChains?.IsChecked ?? false;
                 options["UsePrefilter"] = chkUsePrefilter?.IsChecked ?? false;
                 // This is stored as true regardless of any control state.
@@ -156,7 +156,7 @@ namespace ProcUI
 
                 // Graphical Options
                 if (chkEnableGraphics != null)
-                    options["EnableGraphics"] = chkEnableGraphics.IsChecked ?? false;
+                    options["ShowGraphics"] = chkEnableGraphics.IsChecked ?? false;
 
                 if (double.TryParse(txtGraphicsSizeFactor?.Text, out var graphicsSizeFactor))
                     options["GraphicsSizeFactor"] = graphicsSizeFactor;

@@ -44,7 +44,7 @@ namespace ProcUI
             // These fields mirror registry options and are loaded again at the end of
             // InitialMatchPointFormValues, so both places must read the same keys.
             lakqxFy3GG = ModelRegistry.GetOption<bool>("UseKDTreeOptimization");
-            OroOzK8AIy = ModelRegistry.GetOption<double>("KDTreeSearchDistance");
+            OroOzK8AIy = ModelRegistry.GetOption<double>("KDTreeMaxDistance");
             lL0qsascNO = ModelRegistry.GetOption<bool>("UsePartialTriangleChainsPhase2");
             // This value is read here but not in the later reload, so it keeps whatever was stored
             // when this method ran.
@@ -103,7 +103,7 @@ namespace ProcUI
             if (cboFilterModel != null && cboFilterModel.Items.Count > 0)
             {
                 // Find and select the currently selected filter model
-                string selectedModel = ModelRegistry.GetOption<string>("SelectedFilterModel");
+                string selectedModel = ModelRegistry.GetOption<string>("FilterMode");
 
                 // Loop through items to find matching model
                 foreach (object item in cboFilterModel.Items)
@@ -155,7 +155,7 @@ namespace ProcUI
                 }
                 // Initialize algorithm dropdown from ModelRegistry
                 Log.Debug("Setting correlation model dropdown...", "ProcMainControl");
-                string modelName = ModelRegistry.GetOption<string>("SelectedPointCorrelationModel");
+                string modelName = ModelRegistry.GetOption<string>("ModelType");
                 Log.Debug("Selected model name: " + modelName, "ProcMainControl");
 
                 // Try to select the model in the dropdown
@@ -208,7 +208,7 @@ namespace ProcUI
                     txtThreshold.Text = ModelRegistry.GetOption<double>(FilterModelConstants.ThresholdPercent).ToString("0.0000");
 
                 // Load selected filter model
-                string selectedFilterModel = ModelRegistry.GetOption<string>("SelectedFilterModel");
+                string selectedFilterModel = ModelRegistry.GetOption<string>("FilterMode");
 
                 // Find and select the matching item in filter model dropdown
                 foreach (System.Windows.Controls.ComboBoxItem item in cboFilterModel.Items)
@@ -250,30 +250,30 @@ namespace ProcUI
 
                 // Load reference tolerance values
                 if (txtRefTolerance != null)
-                    txtRefTolerance.Text = ModelRegistry.GetOption<double>("ReferencePoint_CloseTolerance").ToString();
+                    txtRefTolerance.Text = ModelRegistry.GetOption<double>("RefTolerance").ToString();
 
                 if (chkRefIncludeXrefs != null)
-                    chkRefIncludeXrefs.IsChecked = ModelRegistry.GetOption<bool>("ReferencePoint_IncludeXREFs");
+                    chkRefIncludeXrefs.IsChecked = ModelRegistry.GetOption<bool>("RefIncludeXrefs");
 
                 // Load test tolerance values
                 if (txtTestTolerance != null)
-                    txtTestTolerance.Text = ModelRegistry.GetOption<double>("Fuzzytest_CloseTolerance").ToString();
+                    txtTestTolerance.Text = ModelRegistry.GetOption<double>("TestTolerance").ToString();
 
                 if (chkTestIncludeXrefs != null)
-                    chkTestIncludeXrefs.IsChecked = ModelRegistry.GetOption<bool>("Fuzzytest_IncludeXREFS");
+                    chkTestIncludeXrefs.IsChecked = ModelRegistry.GetOption<bool>("TestIncludeXrefs");
 
                 if (chkEnableGraphics != null)
-                    chkEnableGraphics.IsChecked = ModelRegistry.GetOption<bool>("EnableTestGraphics");
+                    chkEnableGraphics.IsChecked = ModelRegistry.GetOption<bool>("ShowGraphics");
 
                 if (txtGraphicsSizeFactor != null)
-                    txtGraphicsSizeFactor.Text = ModelRegistry.GetOption<double>("GraphicsRadius").ToString("0.00");
+                    txtGraphicsSizeFactor.Text = ModelRegistry.GetOption<double>("GraphicsSizeFactor").ToString("0.00");
 
                 // Graphics color dropdowns
                 if (cboIncludedColor != null) cboIncludedColor.SelectedIndex = GetColorIndex("IncludedColor");
                 if (cboRemovedColor != null) cboRemovedColor.SelectedIndex = GetColorIndex("RemovedColor");
                 if (cboForcedColor != null) cboForcedColor.SelectedIndex = GetColorIndex("ForcedColor");
                 if (cboReferenceColor != null) cboReferenceColor.SelectedIndex = GetColorIndex("ReferenceColor");
-                if (cboTestColor != null) cboTestColor.SelectedIndex = GetColorIndex("TestPointColor");
+                if (cboTestColor != null) cboTestColor.SelectedIndex = GetColorIndex("TestColor");
                 // The connection colour has no matching shape dropdown; only five shapes are
                 // loaded below.
                 if (cboConnectionColor != null) cboConnectionColor.SelectedIndex = GetColorIndex("ConnectionColor");
@@ -283,7 +283,7 @@ namespace ProcUI
                 if (cboRemovedShape != null) cboRemovedShape.SelectedIndex = GetShapeIndex("RemovedShape");
                 if (cboForcedShape != null) cboForcedShape.SelectedIndex = GetShapeIndex("ForcedShape");
                 if (cboReferenceShape != null) cboReferenceShape.SelectedIndex = GetShapeIndex("ReferenceShape");
-                if (cboTestShape != null) cboTestShape.SelectedIndex = GetShapeIndex("TestPointShape");
+                if (cboTestShape != null) cboTestShape.SelectedIndex = GetShapeIndex("TestShape");
 
                 // Load logging checkbuttons & dropdown
                 if (chkEnableLogging != null)
@@ -303,19 +303,19 @@ namespace ProcUI
                 }
 
                 if (chkLogTriangleGen != null)
-                    chkLogTriangleGen.IsChecked = ModelRegistry.GetOption<bool>("LogTriangleGeneration");
+                    chkLogTriangleGen.IsChecked = ModelRegistry.GetOption<bool>("LogTriangleGenDetails");
 
                 if (chkLogTriangleMatch != null)
-                    chkLogTriangleMatch.IsChecked = ModelRegistry.GetOption<bool>("LogTriangleMatching");
+                    chkLogTriangleMatch.IsChecked = ModelRegistry.GetOption<bool>("LogTriangleMatchDetails");
 
                 if (chkLogPointVotes != null)
-                    chkLogPointVotes.IsChecked = ModelRegistry.GetOption<bool>("LogPointVotes");
+                    chkLogPointVotes.IsChecked = ModelRegistry.GetOption<bool>("LogPointToPointVotes");
 
                 if (chkLogFinalMatches != null)
                     chkLogFinalMatches.IsChecked = ModelRegistry.GetOption<bool>("LogFinalMatches");
 
                 if (chkLogChainMetrics != null)
-                    chkLogChainMetrics.IsChecked = ModelRegistry.GetOption<bool>("LogChainingMetrics");
+                    chkLogChainMetrics.IsChecked = ModelRegistry.GetOption<bool>("LogChainMetrics");
 
                 // Load values from ModelRegistry for the non-dialog controls
                 if (sSlO53dU0H != null)
@@ -332,7 +332,7 @@ namespace ProcUI
 
                 // Initialize local variables from ModelRegistry
                 lakqxFy3GG = ModelRegistry.GetOption<bool>("UseKDTreeOptimization");
-                OroOzK8AIy = ModelRegistry.GetOption<double>("KDTreeSearchDistance");
+                OroOzK8AIy = ModelRegistry.GetOption<double>("KDTreeMaxDistance");
                 lL0qsascNO = ModelRegistry.GetOption<bool>("UsePartialTriangleChainsPhase2");
                 RmqqVK7RSl = ModelRegistry.GetOption<int>("PointNumberingOption");
                 iNjqITlXGG = ModelRegistry.GetOption<int>("MaxReasonableTranslation");
@@ -376,13 +376,13 @@ namespace ProcUI
         private int GetShapeIndex(string key)
         {
             // The index order is fixed: unknown names and any first-position shape give 0,
-            // "Square" gives 1 and "Triangle" gives 2, so the shape dropdown items must stay in
+            // "Square" gives 1 and "Diamond" gives 2, so the shape dropdown items must stay in
             // that order.
             switch (ModelRegistry.GetOption<string>(key))
             {
                 case "Square":
                     return 1;
-                case "Triangle":
+                case "Diamond":
                     return 2;
                 default:
                     return 0;

@@ -88,7 +88,7 @@ namespace ProcUI
                 SetProcrustesParameters(); // Set parameters before running iterations
 
                 // Get iteration count from settings
-                int iterations = PointCorrelationModels.ModelRegistry.GetOption<int>("IterationCount");
+                int iterations = PointCorrelationModels.ModelRegistry.GetOption<int>("AdvancedRefinementIterations");
 
                 // Run the iterative analysis
                 _procController.RunIterativeAnalysis(iterations);
@@ -126,8 +126,8 @@ namespace ProcUI
             _procController.SetFilterMethod(ResidualFilter.FilterType.MAD);
 
             // Get values from the registry
-            bool includeScale = PointCorrelationModels.ModelRegistry.GetOption<bool>("ScaleFlag");
-            double filterThreshold = PointCorrelationModels.ModelRegistry.GetOption<double>("FilterThreshold");
+            bool includeScale = PointCorrelationModels.ModelRegistry.GetOption<bool>("IncludeScale");
+            double filterThreshold = PointCorrelationModels.ModelRegistry.GetOption<double>("AdvancedRefinementThreshold");
 
             // Apply settings
             _procController.SetIncludeScale(includeScale);
@@ -372,8 +372,8 @@ namespace ProcUI
     PointCorrelationModels.ModelInitializer.EnsureInitialized();
 
     // Get current values
-    string selectedMethod = PointCorrelationModels.ModelRegistry.GetOption<string>("FilterMethod");
-    double currentValue = PointCorrelationModels.ModelRegistry.GetOption<double>("FilterThreshold");
+    string selectedMethod = PointCorrelationModels.ModelRegistry.GetOption<string>("FilterMode");
+    double currentValue = PointCorrelationModels.ModelRegistry.GetOption<double>("AdvancedRefinementThreshold");
 
     // Title label
     Label titleLabel = new Label { Content = "Outlier Filter Method:", Margin = new Thickness(0, 5, 0, 0) };

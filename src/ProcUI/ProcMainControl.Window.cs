@@ -94,12 +94,57 @@ namespace ProcUI
         private double KDTreeMaxDistance { get; set; }
 
         /// <summary>
+        /// The window's own values for the options it reads, used where the registry has none
+        /// </summary>
+        private static readonly Dictionary<string, object> WindowOptionDefaults = new Dictionary<string, object>
+        {
+            ["ModelType"] = "KDTreeTriangleMatching", ["ActiveModelId"] = "KDTreeTriangleMatching", ["DefaultModel"] = "mm",
+            ["UseKDTree"] = true, ["UseTriangleChains"] = true, ["UsePrefilter"] = false, ["PrefilterLevel"] = PrefilterLevel.Standard,
+            ["KDTreeMaxDistance"] = 0.05, ["DefaultMaxDistance"] = 0.05, ["AngleSimilarityThreshold"] = 0.85,
+            ["KDTreeOverlapRatio"] = 0.8, ["KDTreeMaxPoints"] = 15, ["KDTreeUseAdaptiveRadius"] = false, ["KDTreeAdaptiveRadiusFactor"] = 5.0,
+            ["UseTriangleBinning"] = true, ["TriangleBinSize"] = 5.0, ["CheckAdjacentBins"] = true, ["MinChainLength"] = 2,
+            ["BinSize"] = 100.0, ["MinMatchesPerBin"] = 2, ["DistanceTolerance"] = 0.1, ["MinPointsForAlignment"] = 5,
+            ["IncludeScale"] = false, ["AdvancedRefinementIterations"] = 5, ["AdvancedRefinementThreshold"] = 2.5, ["Proc Filter On"] = true,
+            ["FilterMode"] = "MAD (Median Absolute Deviation)", ["NumberingOption"] = "Sequential", ["CustomStartNumber"] = 1, ["PointNumberingOption"] = 0,
+            ["RefTolerance"] = 0.01, ["RefIncludeXrefs"] = false, ["TestTolerance"] = 0.01, ["TestIncludeXrefs"] = false,
+            ["ShowGraphics"] = false, ["GraphicsSizeFactor"] = 1.0,
+            ["IncludedColor"] = (short)3, ["RemovedColor"] = (short)1, ["ForcedColor"] = (short)5, ["ReferenceColor"] = (short)2,
+            ["TestColor"] = (short)4, ["ConnectionColor"] = (short)7, ["UnassignedColor"] = (short)6,
+            ["IncludedShape"] = "Circle", ["RemovedShape"] = "Square", ["ForcedShape"] = "Diamond", ["ReferenceShape"] = "Circle", ["TestShape"] = "Square",
+            ["EnableLogging"] = false, ["LogLevel"] = "Info", ["LogTriangleGenDetails"] = false, ["LogTriangleMatchDetails"] = false,
+            ["LogPointToPointVotes"] = false, ["LogFinalMatches"] = false, ["LogChainMetrics"] = false,
+            ["FuzzyTolerance"] = 0.1, ["OrientationTolerance"] = 5, ["FuzzyMaxPointDistance"] = 10.0, ["FuzzyScaleTolerancePercent"] = 5,
+            ["UseKDTreeOptimization"] = false, ["UsePartialTriangleChainsPhase2"] = false, ["PartialChainAngleSimilarityThreshold"] = 0.85,
+            ["MaxReasonableTranslation"] = 1000, ["KDTreeTolerance"] = 0.01, ["ConfidenceThreshold"] = 0.7, ["NumbersAlreadyNormalized"] = false,
+            ["RotationTolerance"] = 1.0, ["NGNCapture"] = 0.0, ["SearchRadius"] = 10, ["MaxScaleDistortion"] = 0.01, ["CapStrength"] = 1,
+            ["SignificanceLevel"] = 0.05, ["DefaultTriangleMaxSideDistance"] = 100.0, ["DefaultMatchThreshold"] = 0.8,
+            ["MissingPointPrefix"] = 0.0, ["MissingPointDigits"] = 4.0, ["ArrowScale"] = 1.0, ["IsDynamicSheets"] = false,
+            ["DynamicEastingAccuracy"] = 0.02, ["DynamicElevationAccuracy"] = 0.02, ["DynamicNorthingAccuracy"] = 0.02, ["DynamicSouthingAccuracy"] = 0.02,
+            ["isNonSquareTraverse"] = false, ["HorzUncertantieConfivence"] = 0.95, ["LevelUncertantieConfivence"] = 0.95,
+            ["UseCustomTolerance"] = false, ["CustomTolerance"] = 0.05
+        };
+
+        /// <summary>
         /// Creates the control and the controller it works through
         /// </summary>
         public ProcMainControl()
         {
             InitializeComponent();
             _procController = new ProcController();
+            EnsureWindowOptions();
+        }
+
+        /// <summary>
+        /// Gives every option the window reads a value: the registry's own, else the window's default
+        /// </summary>
+        internal static void EnsureWindowOptions()
+        {
+            ModelInitializer.EnsureInitialized();
+            ModelRegistry.LastUsedOptions ??= new Dictionary<string, object>();
+            foreach (var option in WindowOptionDefaults)
+            {
+                if (!ModelRegistry.LastUsedOptions.ContainsKey(option.Key)) ModelRegistry.LastUsedOptions[option.Key] = option.Value;
+            }
         }
 
         #region Results and state

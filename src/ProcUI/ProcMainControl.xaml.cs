@@ -190,7 +190,7 @@ namespace ProcUI
                 if (chkUsePrefilter != null)
                 {
                     // Get the current value from registry (which should already be initialized)
-                    var prefiltering = ModelRegistry.GetOption<bool>("MinAngleMatch_Prefilter");
+                    var prefiltering = ModelRegistry.GetOption<bool>("UsePrefilter");
                     
                     chkUsePrefilter.IsChecked = prefiltering;
                     // The handlers are attached after IsChecked is set, so restoring the saved
@@ -205,7 +205,7 @@ namespace ProcUI
                 if (cboPrefilterLevel != null)
                 {
                     // Get the current value from registry
-                    var level = ModelRegistry.GetOption<PrefilterLevel>("MinAngleMatch_PrefilterLevel");
+                    var level = ModelRegistry.GetOption<PrefilterLevel>("PrefilterLevel");
                 
                     // Set the dropdown selection
                     foreach (ComboBoxItem item in cboPrefilterLevel.Items)
@@ -229,7 +229,7 @@ namespace ProcUI
                 if (chkUseTriangleChains != null)
                 {
                     // Get the current value from registry
-                    var useTriangles = ModelRegistry.GetOption<bool>("MinAngleMatch_UseTriangles");
+                    var useTriangles = ModelRegistry.GetOption<bool>("UseTriangleChains");
                     
                     // Set the checkbox state
                     chkUseTriangleChains.IsChecked = useTriangles;
@@ -245,7 +245,7 @@ namespace ProcUI
                 // Initialize KD-tree controls
                 if (chkUseKDTree != null)
                 {
-                    var useKDTree = ModelRegistry.GetOption<bool>("MinAngleMatch_UseKDTree");
+                    var useKDTree = ModelRegistry.GetOption<bool>("UseKDTree");
                     chkUseKDTree.IsChecked = useKDTree;
                     chkUseKDTree.Checked += chkUseKDTree_CheckedChanged;
                     chkUseKDTree.Unchecked += chkUseKDTree_CheckedChanged;
@@ -339,7 +339,7 @@ namespace ProcUI
                     chkEnableGraphics.Unchecked += ChkEnableGraphics_Unchecked;
                     PointPairing.PointCorrelationModels.ModelInitializer.EnsureInitialized();
                     var graphicsEnabled = PointPairing.PointCorrelationModels.ModelRegistry
-                        .GetOption<bool>("Visualization_Enabled");
+                        .GetOption<bool>("ShowGraphics");
                     // The field is set before the checkbox so that it already holds the stored
                     // value when the handlers fire.
                     _graphicsEnabled = graphicsEnabled;

@@ -49,7 +49,7 @@ namespace ProcUI
     /// </summary>
     public static class ModelConstants
     {
-        public const string UseKDTree = "UseKDTreeAccelerator";
+        public const string UseKDTree = "UseKDTree";
         public const string KDTreeSearchDist = "KDTreeMaxDistance";
         public const string UseTriangleChains = "UseTriangleChains";
         public const string AngleThreshold = "AngleSimilarityThreshold";
