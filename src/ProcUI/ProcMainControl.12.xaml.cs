@@ -104,7 +104,7 @@ namespace ProcUI
                 PointCorrelationModels.ModelInitializer.EnsureInitialized();
 
                 // Load filter setting
-                bool filterEnabled = PointCorrelationModels.ModelRegistry.GetOption<bool>("Proc Filter On");
+                bool filterEnabled = PointCorrelationModels.ModelRegistry.GetOption<bool>("IncludeScale");
                 int maxIterations = PointCorrelationModels.ModelRegistry.GetOption<int>("AdvancedRefinementIterations");
                 double filterSensitivity = PointCorrelationModels.ModelRegistry.GetOption<double>("AdvancedRefinementThreshold");
 
@@ -138,9 +138,6 @@ namespace ProcUI
                 // Notify controller
                 if (_procController != null)
                 {
-                    // The filter type sent to the controller is always MAD here, whatever
-                    // cboFilterModel ends up showing below.
-                    _procController.SetFilterMethod(ResidualFilter.FilterType.MAD);
                     // The threshold is parsed back from the text formatted with "F2" above, so the
                     // controller receives the sensitivity rounded to two decimals.
                     _procController.SetFilterThreshold(double.Parse(txtThreshold.Text));

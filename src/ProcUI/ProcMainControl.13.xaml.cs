@@ -43,12 +43,12 @@ namespace ProcUI
                             Log.Info("Mapped ComboBox selection to FilterType.StdDev", GetType().FullName);
                             break;
 
-                        case "Median Absolute Deviation":
+                        case "MAD (Median Absolute Deviation)":
                             _procController.SetFilterMethod(ResidualFilter.FilterType.MAD);
                             Log.Info("Mapped ComboBox selection to FilterType.MAD", GetType().FullName);
                             break;
 
-                        case "Interquartile Range":
+                        case "IQR (Interquartile Range)":
                             _procController.SetFilterMethod(ResidualFilter.FilterType.IQR);
                             Log.Info("Mapped ComboBox selection to FilterType.IQR", GetType().FullName);
                             break;

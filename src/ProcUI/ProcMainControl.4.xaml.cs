@@ -87,8 +87,9 @@ namespace ProcUI
 
                 SetProcrustesParameters(); // Set parameters before running iterations
 
-                // Get iteration count from settings
-                int iterations = PointCorrelationModels.ModelRegistry.GetOption<int>("AdvancedRefinementIterations");
+                // Get iteration count from the window, else from settings
+                int iterations = int.TryParse(txtIterations.Text, out int uiIterations) && uiIterations > 0
+                    ? uiIterations : PointCorrelationModels.ModelRegistry.GetOption<int>("AdvancedRefinementIterations");
 
                 // Run the iterative analysis
                 _procController.RunIterativeAnalysis(iterations);
@@ -122,18 +123,11 @@ namespace ProcUI
         {
             PointCorrelationModels.ModelInitializer.EnsureInitialized();
 
-            //Set filter mode
-            _procController.SetFilterMethod(ResidualFilter.FilterType.MAD);
+            // Set filter mode, scale and threshold from the window's controls
+            UpdateFilterOptions();
+            var filterOptions = _procController.GetFilterOptions();
 
-            // Get values from the registry
-            bool includeScale = PointCorrelationModels.ModelRegistry.GetOption<bool>("IncludeScale");
-            double filterThreshold = PointCorrelationModels.ModelRegistry.GetOption<double>("AdvancedRefinementThreshold");
-
-            // Apply settings
-            _procController.SetIncludeScale(includeScale);
-            _procController.SetFilterThreshold(filterThreshold);
-
-            Proc_Data.Log.Info($"ProcMainControl : PerformProcrustesAnalysis: ResidualFilter configuration: Filter Multiplyer = {filterThreshold} Scale = {includeScale}");
+            Proc_Data.Log.Info($"ProcMainControl : PerformProcrustesAnalysis: ResidualFilter configuration: Filter Multiplyer = {filterOptions.Threshold} Method = {filterOptions.FilterMethod}");
         }
 
         // Generates outputs and visualizations

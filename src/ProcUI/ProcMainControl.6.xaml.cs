@@ -225,6 +225,7 @@ namespace ProcUI
 
                 // Update the visualizer
                 _procController.SetCorrelationResult(_correlationResult);
+                PopulateCorelRefPoints();
                 // The correlated state and the visualizer are updated before the results list is
                 // filled, so the list and highlight code run against the new result.
                 SetCorrelatedState(true);

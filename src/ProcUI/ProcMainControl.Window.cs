@@ -104,7 +104,7 @@ namespace ProcUI
             ["KDTreeOverlapRatio"] = 0.8, ["KDTreeMaxPoints"] = 15, ["KDTreeUseAdaptiveRadius"] = false, ["KDTreeAdaptiveRadiusFactor"] = 5.0,
             ["UseTriangleBinning"] = true, ["TriangleBinSize"] = 5.0, ["CheckAdjacentBins"] = true, ["MinChainLength"] = 2,
             ["BinSize"] = 100.0, ["MinMatchesPerBin"] = 2, ["DistanceTolerance"] = 0.1, ["MinPointsForAlignment"] = 5,
-            ["IncludeScale"] = false, ["AdvancedRefinementIterations"] = 5, ["AdvancedRefinementThreshold"] = 2.5, ["Proc Filter On"] = true,
+            ["IncludeScale"] = false, ["AdvancedRefinementIterations"] = 5, ["AdvancedRefinementThreshold"] = 2.5,
             ["FilterMode"] = "MAD (Median Absolute Deviation)", ["NumberingOption"] = "Sequential", ["CustomStartNumber"] = 1, ["PointNumberingOption"] = 0,
             ["RefTolerance"] = 0.01, ["RefIncludeXrefs"] = false, ["TestTolerance"] = 0.01, ["TestIncludeXrefs"] = false,
             ["ShowGraphics"] = false, ["GraphicsSizeFactor"] = 1.0,
@@ -148,6 +148,23 @@ namespace ProcUI
         }
 
         #region Results and state
+
+        /// <summary>
+        /// Runs the Procrustes analysis on the correlated pairs, loading them into the controller first
+        /// </summary>
+        private void btnStartAnalysis_Click(object sender, RoutedEventArgs e)
+        {
+            if (_procController.GetCorelTestPoints() == null || _procController.GetCorelTestPoints().Count == 0)
+            {
+                PopulateCorelRefPoints();
+            }
+            CalculateTransform();
+            if (HasIterationResults())
+            {
+                SetUIMode(true);
+                UpdateAccuracyMetrics();
+            }
+        }
 
         private bool HasIterationResults()
         {

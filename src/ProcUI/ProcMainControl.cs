@@ -360,6 +360,7 @@ namespace ProcUI
                 // Null falls back to true, which matches the reset default of scale included.
                 bool isChecked = chkIncludeScale.IsChecked ?? true;
                 Proc_Data.Log.Info($"Scale setting changed to: {isChecked}", "ProcMainControl");
+                _procController.SetIncludeScale(isChecked);
                 
                 // Enable start button if points are selected
                 bool hasSelection = HasValidTargetSelection();
