@@ -66,6 +66,7 @@ namespace ProcUI
                     // buttons follow whatever selection state the grid reports next.
                     dgPoints.ItemsSource = gridItems;
                 }
+                if (lvPoints != null) lvPoints.ItemsSource = gridItems;
 
                 // Explicitly ensure we can select multiple items
                 if (dgPoints != null)

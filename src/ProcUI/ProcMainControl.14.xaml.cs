@@ -53,10 +53,10 @@ namespace ProcUI
                 {
                     try
                     {
-                        // Grid rows are read through dynamic, so a row without an int "id" throws
+                        // Grid rows are read through dynamic, so a row without an int "Id" throws
                         // here. That error is caught per item, and the rest of the selection is
                         // still processed.
-                        int pointId = ((dynamic)item).id;
+                        int pointId = ((dynamic)item).Id;
                         Log.Info($"Processing point ID: {pointId}");
 
                         // Rows are matched to model points by Id. A row with no matching point is

@@ -392,13 +392,13 @@ namespace ProcUI
                     switch (point.Status)
                     {
                         case PointStatus.Included:
-                            GraphicsCoordinator.Instance.DisplayPoint(point3d, "TEst", "Test", point.Id.ToString());
+                            GraphicsCoordinator.Instance.DisplayPoint(point3d, "SYSTEM_GRAPHICS", "INCLUDED_POINTS", point.Id.ToString());
                             break;
                         case PointStatus.Removed:
-                            GraphicsCoordinator.Instance.DisplayPoint(point3d, "TEst", "redtext", point.Id.ToString());
+                            GraphicsCoordinator.Instance.DisplayPoint(point3d, "SYSTEM_GRAPHICS", "REMOVED_POINTS", point.Id.ToString());
                             break;
                         case PointStatus.Forced:
-                            GraphicsCoordinator.Instance.DisplayPoint(point3d, "TEst", "Forcedtext", point.Id.ToString());
+                            GraphicsCoordinator.Instance.DisplayPoint(point3d, "SYSTEM_GRAPHICS", "FORCED_POINTS", point.Id.ToString());
                             break;
                     }
                 }
@@ -407,7 +407,7 @@ namespace ProcUI
                 foreach (var point in refPoints)
                 {
                     var point3d = new Point3d(point.Coordinates.X, point.Coordinates.Y, 0.0);
-                    GraphicsCoordinator.Instance.DisplayPoint(point3d, "TEst", "Refcritical", point.Id.ToString());
+                    GraphicsCoordinator.Instance.DisplayPoint(point3d, "SYSTEM_GRAPHICS", "REF_POINTS", point.Id.ToString());
                 }
 
                 // עדכון תצוגת הגרפיקה

@@ -120,21 +120,19 @@ namespace ProcUI
                 short testColor = GetOption("TestColor");
                 short connectionColor = GetOption("ConnectionColor");
                 short unassignedColor = GetOption("UnassignedColor");
-                GraphicsCoordinator.Instance.SetStyleConfig("SYSTEM_GRAPHICS", "INCLUDED_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = includedColor });
-                GraphicsCoordinator.Instance.SetStyleConfig("SYSTEM_GRAPHICS", "REMOVED_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = removedColor });
-                GraphicsCoordinator.Instance.SetStyleConfig("SYSTEM_GRAPHICS", "FORCED_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = forcedColor });
+                GraphicsCoordinator.Instance.ReconfigureAllStyles();
+                GraphicsCoordinator.Instance.SetStyleConfig("SYSTEM_GRAPHICS", "INCLUDED_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = includedColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("IncludedShape") });
+                GraphicsCoordinator.Instance.SetStyleConfig("SYSTEM_GRAPHICS", "REMOVED_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = removedColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("RemovedShape") });
+                GraphicsCoordinator.Instance.SetStyleConfig("SYSTEM_GRAPHICS", "FORCED_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = forcedColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("ForcedShape") });
                 // Reference colour is set under both SYSTEM_GRAPHICS and REF_CORRELATION so
                 // reference points look the same in either group.
-                GraphicsCoordinator.Instance.SetStyleConfig("SYSTEM_GRAPHICS", "REF_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = referenceColor });
-                GraphicsCoordinator.Instance.SetStyleConfig("REF_CORRELATION", "REF_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = referenceColor });
-                GraphicsCoordinator.Instance.SetStyleConfig("REF_CORRELATION", "TEST_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = testColor });
-                GraphicsCoordinator.Instance.SetStyleConfig("REF_CORRELATION", "CORRELATION_LINES", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = connectionColor });
+                GraphicsCoordinator.Instance.SetStyleConfig("SYSTEM_GRAPHICS", "REF_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = referenceColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("ReferenceShape") });
+                GraphicsCoordinator.Instance.SetStyleConfig("REF_CORRELATION", "REF_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = referenceColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("ReferenceShape") });
+                GraphicsCoordinator.Instance.SetStyleConfig("REF_CORRELATION", "TEST_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = testColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("TestShape") });
+                GraphicsCoordinator.Instance.SetStyleConfig("REF_CORRELATION", "CORRELATION_LINES", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = connectionColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("ReferenceShape") });
                 // The unassigned colour is read here but never written by SaveGraphicsOptions, so
                 // it keeps whatever value the registry already holds.
-                GraphicsCoordinator.Instance.SetStyleConfig("UNASSIGNED_POINTS", "UNASSIGNED_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = unassignedColor });
-                // Styles are stored first and then reapplied together, so already drawn entities
-                // take the new settings.
-                GraphicsCoordinator.Instance.ReconfigureAllStyles();
+                GraphicsCoordinator.Instance.SetStyleConfig("UNASSIGNED_POINTS", "UNASSIGNED_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = unassignedColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("TestShape") });
                 Log.Info($"Graphics style configuration complete: SizeRatio={sizeRatio}", "ProcMainControl");
             }
             catch (Exception ex)
@@ -192,8 +190,6 @@ namespace ProcUI
             cboRemovedColor.SelectionChanged += OnGraphicsOptionChanged;
             cboForcedColor.SelectionChanged += OnGraphicsOptionChanged;
             cboConnectionColor.SelectionChanged += OnGraphicsOptionChanged;
-            // Shape changes trigger a full save and restyle even though ApplyGraphicsConfiguration
-            // reads only colours and size.
             cboReferenceShape.SelectionChanged += OnGraphicsOptionChanged;
             cboTestShape.SelectionChanged += OnGraphicsOptionChanged;
             cboIncludedShape.SelectionChanged += OnGraphicsOptionChanged;
@@ -210,9 +206,6 @@ namespace ProcUI
             // them back from ModelRegistry and not from the controls.
             SaveGraphicsOptions();
             ApplyGraphicsConfiguration();
-            // ApplyGraphicsConfiguration already ends with this call, so styles are reconfigured
-            // twice per change.
-            GraphicsCoordinator.Instance.ReconfigureAllStyles();
 
             Log.Info("CAD表示オプションが変更されました", "ProcMainControl");
         }

@@ -359,9 +359,9 @@ namespace ProcUI
             {
                 var start = new Point3d(refPoint.Coordinates.X, refPoint.Coordinates.Y, 0.0);
                 var end = new Point3d(testPoint.Coordinates.X, testPoint.Coordinates.Y, 0.0);
-                GraphicsCoordinator.Instance.DisplayPoint(start, "TEst", "Refcritical", refPoint.Id.ToString());
-                GraphicsCoordinator.Instance.DisplayPoint(end, "TEst", "Test", testPoint.Id.ToString());
-                GraphicsCoordinator.Instance.DisplayLine(start, end, "TEst", "Test");
+                GraphicsCoordinator.Instance.DisplayPoint(start, "REF_CORRELATION", "REF_POINTS", refPoint.Id.ToString());
+                GraphicsCoordinator.Instance.DisplayPoint(end, "REF_CORRELATION", "TEST_POINTS", testPoint.Id.ToString());
+                GraphicsCoordinator.Instance.DisplayLine(start, end, "REF_CORRELATION", "CORRELATION_LINES");
             }
         }
 
@@ -485,27 +485,17 @@ namespace ProcUI
             InitialMatchPointFormValues();
             LoadConfiguration();
             InitializeGraphicsOptionHandlers();
+            ApplyGraphicsConfiguration();
         }
 
         /// <summary>
-        /// Lists the drawing's layers as transform targets after the fixed entries
+        /// Selects the first transform target and point sources where none is chosen yet
         /// </summary>
         private void PopulateLayerSelections()
         {
-            var db = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Database;
-            if (db == null || cboTransformTarget == null) return;
-            using (var tr = db.TransactionManager.StartTransaction())
+            foreach (var combo in new[] { cboTransformTarget, cboRefPointSource, cboTestPointSource })
             {
-                var layers = (Autodesk.AutoCAD.DatabaseServices.LayerTable)tr.GetObject(db.LayerTableId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
-                foreach (Autodesk.AutoCAD.DatabaseServices.ObjectId id in layers)
-                {
-                    var layer = (Autodesk.AutoCAD.DatabaseServices.LayerTableRecord)tr.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
-                    if (!cboTransformTarget.Items.OfType<ComboBoxItem>().Any(i => (string)i.Content == layer.Name))
-                    {
-                        cboTransformTarget.Items.Add(new ComboBoxItem { Content = layer.Name });
-                    }
-                }
-                tr.Commit();
+                if (combo != null && combo.SelectedIndex < 0 && combo.Items.Count > 0) combo.SelectedIndex = 0;
             }
         }
 
