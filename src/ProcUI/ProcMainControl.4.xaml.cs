@@ -35,8 +35,10 @@ namespace ProcUI
                 // Get current options from the model registry
                 var currentOptions = PointCorrelationModels.ModelRegistry.LastUsedOptions ?? new Dictionary<string, object>();
 
-                // Ensure model type is explicitly set to a value that will be recognized
-                currentOptions["ModelType"] = "KDTreeTriangleMatching";
+                // The model chosen in the window, else the one saved last
+                string modelName = (cboCorrelationModel.SelectedItem as ComboBoxItem)?.Tag?.ToString()
+                    ?? PointCorrelationModels.ModelRegistry.GetOption<string>("ModelType");
+                currentOptions["ModelType"] = modelName;
 
                 // Carry the current option flags into the options
                 currentOptions["UseKDTree"] = PointCorrelationModels.ModelRegistry.GetOption<bool>("UseKDTree");
@@ -46,7 +48,7 @@ namespace ProcUI
                 // Create and use the coordinator directly
                 var coordinator = new PointCorrelationCoordinator();
                 _correlationResult = coordinator.CorrelatePointsWithOptions(
-                    _referencePoints, _testPoints, "KDTreeTriangleMatching", currentOptions);
+                    _referencePoints, _testPoints, modelName, currentOptions);
 
                 // Validate correlation results
                 if (_correlationResult == null || _correlationResult.ReferencePoints == null ||
@@ -57,7 +59,7 @@ namespace ProcUI
 
                 // Transfer results to the controller after validation
                 _procController.SetCorrelationResult(_correlationResult);
-                Log.Info($"Successfully correlated {_correlationResult.ReferencePoints.Count} points using KDTreeTriangleMatching");
+                Log.Info($"Successfully correlated {_correlationResult.ReferencePoints.Count} points using {modelName}");
 
                 // Continue with Procrustes only if we have valid correlation results
                 PerformProcrustesAnalysis();

@@ -434,6 +434,19 @@ namespace ProcUI
                 options["KDTreePruningAngle"] = _kdTreePruningAngle;
                 options["KDTreeEarlyTermination"] = _kdTreeEarlyTermination;
                 options["KDTreeFineTuning"] = _kdTreeFineTuning;
+                options[OptionNames.KDTreeOptions.OverlapRatio] = _kdTreeOverlapRatio;
+                options[OptionNames.KDTreeOptions.MaxPointsToConsider] = _kdTreeMaxPoints;
+                options[OptionNames.KDTreeOptions.UseAdaptiveRadius] = _useAdaptiveRadius;
+                options[OptionNames.KDTreeOptions.AdaptiveRadiusFactor] = _adaptiveRadiusFactor;
+            }
+
+            // Options of the triangle chain dialog
+            if (chkUseTriangleChains.IsChecked.GetValueOrDefault())
+            {
+                options[OptionNames.TriangleChainOptions.UseTriangleBinning] = _spatialIndexingEnabled;
+                options[OptionNames.TriangleChainOptions.BinSize] = _spatialCellSize;
+                options[OptionNames.TriangleChainOptions.CheckAdjacentBins] = _checkAdjacentCells;
+                options[OptionNames.TriangleChainOptions.MinChainLength] = _minTriangleChainLength;
             }
         }
 

@@ -98,7 +98,7 @@ namespace ProcUI
         /// </summary>
         private static readonly Dictionary<string, object> WindowOptionDefaults = new Dictionary<string, object>
         {
-            ["ModelType"] = "KDTreeTriangleMatching", ["ActiveModelId"] = "KDTreeTriangleMatching", ["DefaultModel"] = "mm",
+            ["ModelType"] = "RANSAC", ["ActiveModelId"] = "RANSAC", ["DefaultModel"] = "mm",
             ["UseKDTree"] = true, ["UseTriangleChains"] = true, ["UsePrefilter"] = false, ["PrefilterLevel"] = PrefilterLevel.Standard,
             ["KDTreeMaxDistance"] = 0.05, ["DefaultMaxDistance"] = 0.05, ["AngleSimilarityThreshold"] = 0.85,
             ["KDTreeOverlapRatio"] = 0.8, ["KDTreeMaxPoints"] = 15, ["KDTreeUseAdaptiveRadius"] = false, ["KDTreeAdaptiveRadiusFactor"] = 5.0,
@@ -121,7 +121,10 @@ namespace ProcUI
             ["MissingPointPrefix"] = 0.0, ["MissingPointDigits"] = 4.0, ["ArrowScale"] = 1.0, ["IsDynamicSheets"] = false,
             ["DynamicEastingAccuracy"] = 0.02, ["DynamicElevationAccuracy"] = 0.02, ["DynamicNorthingAccuracy"] = 0.02, ["DynamicSouthingAccuracy"] = 0.02,
             ["isNonSquareTraverse"] = false, ["HorzUncertantieConfivence"] = 0.95, ["LevelUncertantieConfivence"] = 0.95,
-            ["UseCustomTolerance"] = false, ["CustomTolerance"] = 0.05
+            ["UseCustomTolerance"] = false, ["CustomTolerance"] = 0.05,
+            ["MinSharedEdges"] = 2, ["MinAvgSimilarity"] = 0.85, ["VerifyChainSimilarity"] = true, ["VerifyStructuralSimilarity"] = true,
+            ["MaximumSideDistance"] = 100.0, ["KDTreeOptimizedSearch"] = true, ["KDTreePruningAngle"] = 45.0,
+            ["KDTreeEarlyTermination"] = true, ["KDTreeFineTuning"] = false
         };
 
         /// <summary>
@@ -480,12 +483,38 @@ namespace ProcUI
 
         private void InitializeUIElements()
         {
+            AvailableModels();
             InitializeAlgorithmUI();
             InitializeFilterModels();
             InitialMatchPointFormValues();
             LoadConfiguration();
             InitializeGraphicsOptionHandlers();
             ApplyGraphicsConfiguration();
+            LoadCorrelationOptionFields();
+        }
+
+        /// <summary>
+        /// Loads the chain, KD-tree and dialog values a correlation sends from the saved options
+        /// </summary>
+        private void LoadCorrelationOptionFields()
+        {
+            _minSharedEdges = ModelRegistry.GetOption<int>("MinSharedEdges");
+            _minAvgSimilarity = ModelRegistry.GetOption<double>("MinAvgSimilarity");
+            _verifyChainSimilarity = ModelRegistry.GetOption<bool>("VerifyChainSimilarity");
+            _verifyStructuralSimilarity = ModelRegistry.GetOption<bool>("VerifyStructuralSimilarity");
+            _maximumSideDistance = ModelRegistry.GetOption<double>("MaximumSideDistance");
+            _kdTreeOptimizedSearch = ModelRegistry.GetOption<bool>("KDTreeOptimizedSearch");
+            _kdTreePruningAngle = ModelRegistry.GetOption<double>("KDTreePruningAngle");
+            _kdTreeEarlyTermination = ModelRegistry.GetOption<bool>("KDTreeEarlyTermination");
+            _kdTreeFineTuning = ModelRegistry.GetOption<bool>("KDTreeFineTuning");
+            _spatialIndexingEnabled = ModelRegistry.GetOption<bool>(OptionNames.TriangleChainOptions.UseTriangleBinning);
+            _spatialCellSize = ModelRegistry.GetOption<double>(OptionNames.TriangleChainOptions.BinSize);
+            _checkAdjacentCells = ModelRegistry.GetOption<bool>(OptionNames.TriangleChainOptions.CheckAdjacentBins);
+            _minTriangleChainLength = ModelRegistry.GetOption<int>(OptionNames.TriangleChainOptions.MinChainLength);
+            _kdTreeOverlapRatio = ModelRegistry.GetOption<double>(OptionNames.KDTreeOptions.OverlapRatio);
+            _kdTreeMaxPoints = ModelRegistry.GetOption<int>(OptionNames.KDTreeOptions.MaxPointsToConsider);
+            _useAdaptiveRadius = ModelRegistry.GetOption<bool>(OptionNames.KDTreeOptions.UseAdaptiveRadius);
+            _adaptiveRadiusFactor = ModelRegistry.GetOption<double>(OptionNames.KDTreeOptions.AdaptiveRadiusFactor);
         }
 
         /// <summary>

@@ -80,20 +80,33 @@ namespace ProcUI
             };
 
             // Handle OK click: copy values from local controls to companion controls and main global variables, then apply changes
-            var btnOk = advancedDialog.FindName("btnOk") as System.Windows.Controls.Button;
+            var btnOk = FindName("btnOk") as System.Windows.Controls.Button;
+            RoutedEventHandler onOk = null;
             if (btnOk != null)
             {
-                btnOk.Click += (s, args) =>
+                btnOk.Click += onOk = (s, args) =>
                 {
                     if (this.txtBinSize != null) this.txtBinSize.Text = localTxtBinSize.Text;
                     if (this.txtMinMatches != null) this.txtMinMatches.Text = localTxtMinMatches.Text;
                     if (this.txtDistTol != null) this.txtDistTol.Text = localTxtDistTol.Text;
                     if (this.txtMinPoints != null) this.txtMinPoints.Text = localTxtMinPoints.Text;
+                    var saved = new Dictionary<string, object>();
+                    if (double.TryParse(localTxtBinSize.Text, out double binSize)) saved["BinSize"] = binSize;
+                    if (int.TryParse(localTxtMinMatches.Text, out int minMatches)) saved["MinMatchesPerBin"] = minMatches;
+                    if (double.TryParse(localTxtDistTol.Text, out double distTol)) saved["DistanceTolerance"] = distTol;
+                    if (int.TryParse(localTxtMinPoints.Text, out int minPoints)) saved["MinPointsForAlignment"] = minPoints;
+                    PointPairing.PointCorrelationModels.ModelRegistry.SaveOptions(saved);
                     // Setting DialogResult closes a window shown with ShowDialog and reports true
                     // to the caller.
                     advancedDialog.DialogResult = true;
                 };
             }
+
+            advancedDialog.Owner = Window.GetWindow(this);
+            advancedDialog.ShowDialog();
+            // The form is a shared resource; releasing it lets the next dialog show it again.
+            advancedDialog.Content = null;
+            if (btnOk != null) btnOk.Click -= onOk;
         }
 
         /// <summary>
@@ -105,7 +118,9 @@ namespace ProcUI
         {
             // Create the comparison window
             var comparisonWindow = this.FindResource("CorrelationComparisonForm") as Window;
-            var resultsListView = comparisonWindow.FindName("lvComparisonResults") as System.Windows.Controls.ListView;
+            var resultsListView = comparisonWindow.Content as System.Windows.Controls.ListView;
+            comparisonWindow.Owner = Window.GetWindow(this);
+            comparisonWindow.Show();
 
             // Run comparison on background thread
             Task.Run(() =>
