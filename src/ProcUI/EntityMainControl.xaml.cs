@@ -160,7 +160,7 @@ namespace ProcUI
                         // The retry runs the whole creation call a second time. If the first
                         // attempt failed partway through, points it already created are not
                         // removed first.
-                        Civil3DPointUtilities.CreatePointsAndGroup(a, b, g);
+                        Civil3DPointUtilities.CreatePointsAndGroup(a, b == "EG" ? "GROUND" : "FEATURE", g);
                     }
                     catch (Exception ex2)
                     {
@@ -169,7 +169,7 @@ namespace ProcUI
                         {
                             // Short delay and retry
                             System.Threading.Thread.Sleep(500);
-                            Civil3DPointUtilities.CreatePointsAndGroup(a, b, g);
+                            Civil3DPointUtilities.CreatePointsAndGroup(a, b == "EG" ? "GROUND" : "FEATURE", g);
                         }
                         catch (Exception ex)
                         {

@@ -404,7 +404,7 @@ public partial class ProcMainControl : UserControl
             }
 
             // 将基准点添加到Civil 3D数据库
-            PushPointsToCivil3D(_referencePoints, "基准点");
+            PushPointsToCivil3D(_referencePoints, "EG");
         }
         catch (System.Exception ex)
         {
