@@ -57,6 +57,8 @@ namespace ProcUI
                     throw new InvalidOperationException("Point correlation produced no matches.");
                 }
 
+                PairCorrelatedPoints(_correlationResult);
+
                 // Transfer results to the controller after validation
                 _procController.SetCorrelationResult(_correlationResult);
                 Log.Info($"Successfully correlated {_correlationResult.ReferencePoints.Count} points using {modelName}");

@@ -217,6 +217,7 @@ namespace ProcUI
                     ResidualStdDev = result.ResidualStdDev,
                     UsedModel = result.UsedModel
                 };
+                PairCorrelatedPoints(_correlationResult);
 
                 // The stopwatch covers only the coordinator call and the copy of its result.
                 // UpdateCorrelationResultsList later reads ElapsedMilliseconds, so drawing and

@@ -350,6 +350,19 @@ namespace ProcUI
             if (_testPoints == null || _testPoints.Count == 0) btnExtractTestPoints_Click(this, null);
         }
 
+        /// <summary>
+        /// Marks each matched pair of a correlation result, which lists them index for index
+        /// </summary>
+        private static void PairCorrelatedPoints(PointCorrelationCoordinator.CorrelationResult result)
+        {
+            int count = Math.Min(result.ReferencePoints?.Count ?? 0, result.TestPoints?.Count ?? 0);
+            for (int i = 0; i < count; i++)
+            {
+                result.ReferencePoints[i].CorrespondingPointId = result.TestPoints[i].Id;
+                result.TestPoints[i].CorrespondingPointId = result.ReferencePoints[i].Id;
+            }
+        }
+
         private void CreateDebugVisualization(string selectedModel, Dictionary<string, object> options)
         {
             DiagnoseConfigOptions("Correlate " + selectedModel, options);
