@@ -175,6 +175,18 @@ namespace ProcUI
             return results != null && results.Count > 0;
         }
 
+        /// <summary>
+        /// Shows the iteration history of the point in the double-clicked row
+        /// </summary>
+        private void dgPoints_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (dgPoints.SelectedItem is PointGridItem item)
+            {
+                var point = _procController.GetCorelTestPoints()?.Find(p => p.Id == item.Id);
+                if (point != null) ShowPointIterationHistory(point);
+            }
+        }
+
         private void UpdateStatusBar()
         {
             UpdateStatusBar(jjVqAYLt6w?.Text ?? string.Empty);

@@ -334,8 +334,9 @@ namespace ProcUI
                             break;
                     }
                     
-                    // The result of this call is not used.
+                    // With results present, the fit is run again under the new method
                     var currentResults = _procController.GetIterationResults();
+                    if (HasIterationResults()) ApplyFilterModelChange();
                     
                     // Update button state based on point selection
                     bool hasSelection = HasValidTargetSelection();
