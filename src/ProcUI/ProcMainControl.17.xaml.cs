@@ -225,10 +225,9 @@ namespace ProcUI
                 var selectedTab = mainTabControl.SelectedItem as TabItem;
                 if (selectedTab != null)
                 {
-                    // Routing is by the exact header text. A header that is not a string becomes
-                    // empty and matches no case, and one with a count prefix such as "✓ נקודות REF
-                    // (n)" set by UpdateRefPointsTabHeader will no longer match "נקודות REF".
-                    string tabName = selectedTab.Header as string ?? string.Empty;
+                    // Routing is by the header's title, without the "✓ " mark and " (n)" count that
+                    // UpdateRefPointsTabHeader adds. A header that is not a string matches no case.
+                    string tabName = (selectedTab.Header as string ?? string.Empty).TrimStart('✓', ' ').Split(" (")[0];
 
                     // טיפול בהחלפת טאבים
                     switch (tabName)
@@ -328,11 +327,10 @@ namespace ProcUI
             {
                 // חיפוש הטאב המתאים
                 var refTab = mainTabControl.Items.Cast<TabItem>()
-                    .FirstOrDefault(t => (t.Header as string)?.StartsWith("נקודות REF") == true);
+                    .FirstOrDefault(t => (t.Header as string)?.Contains("נקודות REF") == true);
 
-                // The header is changed only when both the tab and the results exist. If it
-                // matches by prefix, it still matches after a "✓" header was set… but the prefix
-                // check fails once "✓ " is prepended, so later updates find no tab.
+                // The header is changed only when both the tab and the results exist. The tab is
+                // found by its title whether or not a "✓" mark and a count were added.
                 if (refTab != null && _correlationResult != null)
                 {
                     // ספירת נקודות REF
