@@ -98,7 +98,7 @@ namespace ProcUI
         /// </summary>
         private static readonly Dictionary<string, object> WindowOptionDefaults = new Dictionary<string, object>
         {
-            ["ModelType"] = "RANSAC", ["ActiveModelId"] = "RANSAC", ["DefaultModel"] = "mm",
+            ["ModelType"] = "KDTreeTriangleMatching", ["ActiveModelId"] = "KDTreeTriangleMatching", ["DefaultModel"] = "mm",
             ["UseKDTree"] = true, ["UseTriangleChains"] = true, ["UsePrefilter"] = false, ["PrefilterLevel"] = PrefilterLevel.Standard,
             ["KDTreeMaxDistance"] = 0.05, ["DefaultMaxDistance"] = 0.05, ["AngleSimilarityThreshold"] = 0.85,
             ["KDTreeOverlapRatio"] = 0.8, ["KDTreeMaxPoints"] = 15, ["KDTreeUseAdaptiveRadius"] = false, ["KDTreeAdaptiveRadiusFactor"] = 5.0,
