@@ -215,6 +215,9 @@ namespace ProcUI
         // Multi-select support for points (Ctrl+A and Delete)
         private void LvPoints_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
+            // The list shows the grid's rows, so its selection becomes the grid's for Include, Remove and Force
+            dgPoints.SelectedItems.Clear();
+            foreach (object item in lvPoints.SelectedItems) dgPoints.SelectedItems.Add(item);
         }
 
         /// <summary>
