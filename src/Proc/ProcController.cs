@@ -224,6 +224,11 @@ namespace Proc
                 _corelRefPoints = result.ReferencePoints;
                 _corelTestPoints = result.TestPoints;
 
+                // Map each correlated test point's Id to the Id of the picked test point at the same place
+                ClearIdMapping();
+                foreach (var tp in _corelTestPoints)
+                    AddIdMapping(tp.Id, _origTestPoints.FirstOrDefault(op => op.Coordinates.Equals(tp.Coordinates))?.Id ?? tp.Id);
+
                 // Log the points
                 LogIDMismatch(ed, _origRefPoints, "ORIGINAL REFERENCE POINTS BEFORE ID ASSIGNMENT");
                 LogIDMismatch(ed, _corelRefPoints, "CORELATED REFERENCE POINTS AFTER RE-ASSIGNING IDS");
