@@ -27,3 +27,4 @@ using System.Windows;
 [assembly: AssemblyFileVersion("2.0.2")]
 [assembly: System.Runtime.Versioning.TargetFramework(".NETCoreApp,Version=v8.0", FrameworkDisplayName = ".NET 8.0")]
 [assembly: ThemeInfo(ResourceDictionaryLocation.None, ResourceDictionaryLocation.SourceAssembly)]
+[assembly: Autodesk.AutoCAD.Runtime.ExtensionApplication(typeof(ProcUI.AcadUI.ProcRibbonApp))]

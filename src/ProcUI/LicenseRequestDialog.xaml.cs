@@ -49,7 +49,7 @@ namespace ProcUI
 
 				
 
-				Log.Debug(msg: "LicenseRequestDialog: Machine ID: " + machineId, tag: "licensing");
+				Log.Debug(message: "LicenseRequestDialog: Machine ID: " + machineId, source: "licensing");
 
 			}
 
@@ -61,7 +61,7 @@ namespace ProcUI
 				// or report when the lookup throws.
 				txtMachineId.Text = "Error: " + ex.Message;
 
-				Log.Error(msg: "LicenseRequestDialog: Exception getting machine ID: " + ex.Message, tag: "licensing");
+				Log.Error(message: "LicenseRequestDialog: Exception getting machine ID: " + ex.Message, source: "licensing");
 
 			}
 
@@ -185,7 +185,7 @@ namespace ProcUI
 
 				txtLicenseStatus.Text = statusText;
 
-				Log.Debug(msg: "LicenseRequestDialog: License status updated", tag: "licensing");
+				Log.Debug(message: "LicenseRequestDialog: License status updated", source: "licensing");
 
 			}
 
@@ -195,7 +195,7 @@ namespace ProcUI
 
 				txtLicenseStatus.Text = "Error checking license: " + ex.Message;
 
-				Log.Error(msg: "LicenseRequestDialog: Exception updating status: " + ex.Message, tag: "licensing");
+				Log.Error(message: "LicenseRequestDialog: Exception updating status: " + ex.Message, source: "licensing");
 
 			}
 
@@ -257,7 +257,7 @@ namespace ProcUI
 
 			{
 
-				Log.Error(msg: "LicenseRequestDialog: Exception during activation: " + ex.Message, tag: "licensing");
+				Log.Error(message: "LicenseRequestDialog: Exception during activation: " + ex.Message, source: "licensing");
 
 				MessageBox.Show(
 
@@ -293,7 +293,7 @@ namespace ProcUI
 
 				});
 
-				Log.Info(msg: "LicenseRequestDialog: Opened purchase page", tag: "licensing");
+				Log.Info(message: "LicenseRequestDialog: Opened purchase page", source: "licensing");
 
 			}
 
@@ -301,7 +301,7 @@ namespace ProcUI
 
 			{
 
-				Log.Error(msg: "LicenseRequestDialog: Exception opening purchase page: " + ex.Message, tag: "licensing");
+				Log.Error(message: "LicenseRequestDialog: Exception opening purchase page: " + ex.Message, source: "licensing");
 
 				// If the shell cannot open the page, the same address is shown so the user can
 				// open it by hand.

@@ -121,10 +121,31 @@ namespace ProcUI.AcadUI
         [CommandMethod("PROCHELP")]
         public static void ShowHelp()
         {
+            Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            try
+            {
+                string docPath = Path.Combine(
+                    Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
+                    "Documentation", "מדריך_טכני.htm");
+
+                if (File.Exists(docPath))
+                {
+                    doc?.Editor.WriteMessage($"\nOpening technical manual: {docPath}\n");
+                    Process.Start(new ProcessStartInfo { FileName = docPath, UseShellExecute = true });
+                }
+                else
+                {
+                    doc?.Editor.WriteMessage($"\nTechnical manual not found: {docPath}\n");
+                }
+            }
+            catch (System.Exception ex)
+            {
+                doc?.Editor.WriteMessage($"\nError opening technical manual: {ex.Message}\n");
+            }
         }
     }
 
-    public class ProcRibbonApp
+    public class ProcRibbonApp : IExtensionApplication
     {
         public void Initialize()
         {
