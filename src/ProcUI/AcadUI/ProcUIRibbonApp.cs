@@ -149,6 +149,22 @@ namespace ProcUI.AcadUI
     {
         public void Initialize()
         {
+            // AutoCAD may load the plug-in before its ribbon exists; the tab is then built on the
+            // first idle after the ribbon is there.
+            if (ComponentManager.Ribbon != null)
+            {
+                RibbonManager.Initialize();
+            }
+            else
+            {
+                Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle += OnIdle;
+            }
+        }
+
+        private void OnIdle(object sender, EventArgs e)
+        {
+            if (ComponentManager.Ribbon == null) return;
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle -= OnIdle;
             RibbonManager.Initialize();
         }
 
