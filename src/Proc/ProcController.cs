@@ -1256,6 +1256,9 @@ namespace Proc
         public void SetCorelTestPoints(List<PointData> points)
         {
             _corelTestPoints = points ?? new List<PointData>();
+            // Copies keep the Ids as given; the tool window renumbers the points afterwards and maps
+            // the new Ids back to these through AddIdMapping.
+            _origTestPoints = _corelTestPoints.Select(p => new PointData(p)).ToList();
         }
 
         public void ValidateTransformationWithTestData()
