@@ -132,9 +132,11 @@ namespace ProcUI
         /// </summary>
         public ProcMainControl()
         {
-            InitializeComponent();
+            // The options and the controller come first: selecting the first tab while the
+            // controls are built already runs MainTabControl_SelectionChanged.
             _procController = new ProcController();
             EnsureWindowOptions();
+            InitializeComponent();
         }
 
         /// <summary>
