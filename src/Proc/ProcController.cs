@@ -224,10 +224,14 @@ namespace Proc
                 _corelRefPoints = result.ReferencePoints;
                 _corelTestPoints = result.TestPoints;
 
-                // Map each correlated test point's Id to the Id of the picked test point at the same place
+                // The fit pairs points by Id: number the correlated pairs 1, 2, 3... and map each new
+                // Id to the picked test point's Id, as the tool window does
                 ClearIdMapping();
-                foreach (var tp in _corelTestPoints)
-                    AddIdMapping(tp.Id, _origTestPoints.FirstOrDefault(op => op.Coordinates.Equals(tp.Coordinates))?.Id ?? tp.Id);
+                for (int i = 0; i < _corelTestPoints.Count; i++)
+                {
+                    AddIdMapping(i + 1, _corelTestPoints[i].Id);
+                    _corelRefPoints[i].Id = _corelTestPoints[i].Id = i + 1;
+                }
 
                 // Log the points
                 LogIDMismatch(ed, _origRefPoints, "ORIGINAL REFERENCE POINTS BEFORE ID ASSIGNMENT");

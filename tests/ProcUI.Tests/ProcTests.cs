@@ -34,21 +34,21 @@ namespace ProcUI.Tests
         [Fact]
         public void ProcFitsTheTestSetFiltersTheOutlierAndEditsStatuses()
         {
-            // Test set, then the reference set: the test set rotated 30° and shifted by (100, 50);
-            // the last pair is an outlier 0.6 off.
-            string drawing = "POINT 0 0\nPOINT 10 0\nPOINT 10 10\nPOINT 0 10\nPOINT 5 3\nPOINT 14 4\n"
+            // Test set (in another order), then the reference set: the test set rotated 30° and
+            // shifted by (100, 50); (14, 4) and the last reference point are an outlier 0.6 off.
+            string drawing = "POINT 10 10\nPOINT 0 0\nPOINT 14 4\nPOINT 5 3\nPOINT 10 0\nPOINT 0 10\n"
                 + "POINT 100 50\nPOINT 108.660254 55\nPOINT 103.660254 63.660254\nPOINT 95 58.660254\n"
                 + "POINT 102.830127 55.098076\nPOINT 110.724356 60.464102\n";
             string pick = "PickEntities\nWithSelection\nNo\n\n";
             string output = Run(drawing, "PROC\nThreshold\n0.2\nFilter\nIQR\nAnalyze\n" + pick + "W 90,40 120,70\n"
-                + pick + "W -1,-1 15,11\nYes\nResults\n3\nForced\n3\n");
+                + pick + "W -1,-1 15,11\nYes\nResults\n4\nForced\n4\n");
             Assert.Contains("Rotation: 30.0000 degrees", output);
             Assert.Contains("Translation X: 100.0000", output);
             Assert.Contains("Translation Y: 50.0000", output);
             Assert.DoesNotContain("Insufficient points", output);
-            Assert.Contains("PointData ID 6: Status=Removed, Residual=0.60", output);
-            Assert.Contains("PointData ID 3 status set to Removed.", output);
-            Assert.Contains("PointData ID 3: Status=Forced, Residual=0.00", output);
+            Assert.Contains("PointData ID 3: Status=Removed, Residual=0.60", output);
+            Assert.Contains("PointData ID 4 status set to Removed.", output);
+            Assert.Contains("PointData ID 4: Status=Forced, Residual=0.00", output);
             // The script ends at the dialog: the cancel leaves as Exit does and erases every marker.
             Assert.Equal(output.Split("[AddTransient]").Length, output.Split("[EraseTransient]").Length);
         }
