@@ -160,7 +160,7 @@ namespace ProcUI
                         // The retry runs the whole creation call a second time. If the first
                         // attempt failed partway through, points it already created are not
                         // removed first.
-                        Civil3DPointUtilities.CreatePointsAndGroup(a, b, g);
+                        Civil3DPointUtilities.CreatePointsAndGroup(a, b == "EG" ? "GROUND" : "FEATURE", g);
                     }
                     catch (Exception ex2)
                     {
@@ -169,7 +169,7 @@ namespace ProcUI
                         {
                             // Short delay and retry
                             System.Threading.Thread.Sleep(500);
-                            Civil3DPointUtilities.CreatePointsAndGroup(a, b, g);
+                            Civil3DPointUtilities.CreatePointsAndGroup(a, b == "EG" ? "GROUND" : "FEATURE", g);
                         }
                         catch (Exception ex)
                         {
@@ -301,8 +301,8 @@ namespace ProcUI
                 UpdateFixedPointStatus();
 
                 // Update filter settings
-                el2O0Rf1g8.SetFilterMethod(Proc.ResidualFilter.FilterType.MAD);
-                el2O0Rf1g8.SetFilterThreshold(ModelRegistry.GetOption<double>("FilterThreshold"));
+                _procController.SetFilterMethod(Proc.ResidualFilter.FilterType.MAD);
+                _procController.SetFilterThreshold(ModelRegistry.GetOption<double>("AdvancedRefinementThreshold"));
 
                 Log.Info("Advanced model loaded successfully", "CmdCreateTestPointModel");
                 MessageBox.Show("✔️ Advanced model loaded successfully!\n\nMetadata and benchmark have been saved.", "Job Complete", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -5,7 +5,6 @@ using System.Windows.Media.Media3D;
 using Autodesk.AutoCAD.ApplicationServices;
 using Proc_Data;
 using ProcUI;
-using ProcAcad;
 using System.Windows;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Application;
@@ -24,7 +23,7 @@ namespace ProcUI
         {
             // Both display methods return before touching the drawing when this flag is false, so
             // nothing is cleared or regenerated either.
-            if (yHjqLbNH8E == false)
+            if (_graphicsEnabled == false)
             {
                 Log.Info("AutoRegen is disabled; skipping correlation results display.", "ProcMainControl");
                 return;
@@ -76,7 +75,7 @@ namespace ProcUI
         {
             try
             {
-                if (yHjqLbNH8E == false)
+                if (_graphicsEnabled == false)
                 {
                     Log.Info("AutoRegen is disabled; skipping extracted point display.", "ProcMainControl");
                     return;
@@ -121,21 +120,19 @@ namespace ProcUI
                 short testColor = GetOption("TestColor");
                 short connectionColor = GetOption("ConnectionColor");
                 short unassignedColor = GetOption("UnassignedColor");
-                GraphicsCoordinator.Instance.SetStyleConfig("SYSTEM_GRAPHICS", "INCLUDED_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = includedColor });
-                GraphicsCoordinator.Instance.SetStyleConfig("SYSTEM_GRAPHICS", "REMOVED_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = removedColor });
-                GraphicsCoordinator.Instance.SetStyleConfig("SYSTEM_GRAPHICS", "FORCED_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = forcedColor });
+                GraphicsCoordinator.Instance.ReconfigureAllStyles();
+                GraphicsCoordinator.Instance.SetStyleConfig("SYSTEM_GRAPHICS", "INCLUDED_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = includedColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("IncludedShape") });
+                GraphicsCoordinator.Instance.SetStyleConfig("SYSTEM_GRAPHICS", "REMOVED_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = removedColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("RemovedShape") });
+                GraphicsCoordinator.Instance.SetStyleConfig("SYSTEM_GRAPHICS", "FORCED_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = forcedColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("ForcedShape") });
                 // Reference colour is set under both SYSTEM_GRAPHICS and REF_CORRELATION so
                 // reference points look the same in either group.
-                GraphicsCoordinator.Instance.SetStyleConfig("SYSTEM_GRAPHICS", "REF_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = referenceColor });
-                GraphicsCoordinator.Instance.SetStyleConfig("REF_CORRELATION", "REF_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = referenceColor });
-                GraphicsCoordinator.Instance.SetStyleConfig("REF_CORRELATION", "TEST_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = testColor });
-                GraphicsCoordinator.Instance.SetStyleConfig("REF_CORRELATION", "CORRELATION_LINES", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = connectionColor });
+                GraphicsCoordinator.Instance.SetStyleConfig("SYSTEM_GRAPHICS", "REF_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = referenceColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("ReferenceShape") });
+                GraphicsCoordinator.Instance.SetStyleConfig("REF_CORRELATION", "REF_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = referenceColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("ReferenceShape") });
+                GraphicsCoordinator.Instance.SetStyleConfig("REF_CORRELATION", "TEST_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = testColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("TestShape") });
+                GraphicsCoordinator.Instance.SetStyleConfig("REF_CORRELATION", "CORRELATION_LINES", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = connectionColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("ReferenceShape") });
                 // The unassigned colour is read here but never written by SaveGraphicsOptions, so
                 // it keeps whatever value the registry already holds.
-                GraphicsCoordinator.Instance.SetStyleConfig("UNASSIGNED_POINTS", "UNASSIGNED_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = unassignedColor });
-                // Styles are stored first and then reapplied together, so already drawn entities
-                // take the new settings.
-                GraphicsCoordinator.Instance.ReconfigureAllStyles();
+                GraphicsCoordinator.Instance.SetStyleConfig("UNASSIGNED_POINTS", "UNASSIGNED_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = unassignedColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("TestShape") });
                 Log.Info($"Graphics style configuration complete: SizeRatio={sizeRatio}", "ProcMainControl");
             }
             catch (Exception ex)
@@ -193,8 +190,6 @@ namespace ProcUI
             cboRemovedColor.SelectionChanged += OnGraphicsOptionChanged;
             cboForcedColor.SelectionChanged += OnGraphicsOptionChanged;
             cboConnectionColor.SelectionChanged += OnGraphicsOptionChanged;
-            // Shape changes trigger a full save and restyle even though ApplyGraphicsConfiguration
-            // reads only colours and size.
             cboReferenceShape.SelectionChanged += OnGraphicsOptionChanged;
             cboTestShape.SelectionChanged += OnGraphicsOptionChanged;
             cboIncludedShape.SelectionChanged += OnGraphicsOptionChanged;
@@ -211,9 +206,6 @@ namespace ProcUI
             // them back from ModelRegistry and not from the controls.
             SaveGraphicsOptions();
             ApplyGraphicsConfiguration();
-            // ApplyGraphicsConfiguration already ends with this call, so styles are reconfigured
-            // twice per change.
-            GraphicsCoordinator.Instance.ReconfigureAllStyles();
 
             Log.Info("CAD表示オプションが変更されました", "ProcMainControl");
         }
@@ -234,7 +226,7 @@ namespace ProcUI
                 // save.
                 var options = PointPairing.PointCorrelationModels.ModelRegistry.LastUsedOptions ?? new System.Collections.Generic.Dictionary<string, object>();
                 // An indeterminate check box counts as unchecked.
-                options["EnableGraphicsDisplay"] = chkEnableGraphics.IsChecked ?? false;
+                options["ShowGraphics"] = chkEnableGraphics.IsChecked ?? false;
 
                 // Text that does not parse leaves the previous size factor unchanged instead of
                 // writing zero.
@@ -243,17 +235,17 @@ namespace ProcUI
                     options["GraphicsSizeFactor"] = sizeFactor;
                 }
 
-                options["IncludedColor"] = goRsU7chr4(cboIncludedColor);
-                options["RemovedColor"] = goRsU7chr4(cboRemovedColor);
-                options["ForcedColor"] = goRsU7chr4(cboForcedColor);
-                options["ReferenceColor"] = goRsU7chr4(cboReferenceColor);
-                options["TestColor"] = goRsU7chr4(cboTestColor);
-                options["ConnectionColor"] = goRsU7chr4(cboConnectionColor);
-                options["IncludedShape"] = dhis42UXRO(cboIncludedShape);
-                options["RemovedShape"] = dhis42UXRO(cboRemovedShape);
-                options["ForcedShape"] = dhis42UXRO(cboForcedShape);
-                options["ReferenceShape"] = dhis42UXRO(cboReferenceShape);
-                options["TestShape"] = dhis42UXRO(cboTestShape);
+                options["IncludedColor"] = GetColorFromComboBox(cboIncludedColor);
+                options["RemovedColor"] = GetColorFromComboBox(cboRemovedColor);
+                options["ForcedColor"] = GetColorFromComboBox(cboForcedColor);
+                options["ReferenceColor"] = GetColorFromComboBox(cboReferenceColor);
+                options["TestColor"] = GetColorFromComboBox(cboTestColor);
+                options["ConnectionColor"] = GetColorFromComboBox(cboConnectionColor);
+                options["IncludedShape"] = GetShapeFromComboBox(cboIncludedShape);
+                options["RemovedShape"] = GetShapeFromComboBox(cboRemovedShape);
+                options["ForcedShape"] = GetShapeFromComboBox(cboForcedShape);
+                options["ReferenceShape"] = GetShapeFromComboBox(cboReferenceShape);
+                options["TestShape"] = GetShapeFromComboBox(cboTestShape);
                 PointPairing.PointCorrelationModels.ModelRegistry.SaveOptions(options);
                 Log.Info("Saved graphics display options.", "ProcMainControl");
             }
@@ -294,8 +286,8 @@ namespace ProcUI
         /// </summary>
         private void UpdateButtonStates()
         {
-            bool refAvailable = (MjWOSHVKFE != null && MjWOSHVKFE.Count > 0);
-            bool testAvailable = (RHIOa8ZEAi != null && RHIOa8ZEAi.Count > 0);
+            bool refAvailable = (_referencePoints != null && _referencePoints.Count > 0);
+            bool testAvailable = (_testPoints != null && _testPoints.Count > 0);
 
             btnExportRefPoints.IsEnabled = refAvailable;
             btnAddRefCogoPoints.IsEnabled = refAvailable;

@@ -15,11 +15,11 @@ namespace ProcUI
 			try
 			{
 				Log.Info($"UpdateRatingPointsDisplay called with clear={clear}", "ProcMainControl");
-				SetAnalyzeStatus(true);
+				SetStatusAfterAnalyze(true);
 				ClearCurrentRatingPointsGrid();
-				var hasResults = HasAnalysisResults();
-				if (clear) { UpdateStatusText("Rating points updated."); UpdateRatingPointsGrid(); }
-				else { UpdateStatusText("Rating points display reset."); }
+				var hasResults = HasIterationResults();
+				if (clear) { UpdateStatus("Rating points updated."); RefreshPointData(); }
+				else { UpdateStatus("Rating points display reset."); }
 				// This dialog is modal, so it blocks the rest of the update until the user closes
 				// it.
 				if (!CheckAndShowDrawingLabels())
@@ -27,7 +27,7 @@ namespace ProcUI
 					Log.Warning("Drawing labels NOT occurring.", "ProcMainControl");
 					MessageBox.Show("No drawing labels were found that match the project's point names.", "Drawing Labels Not Found", MessageBoxButton.OK, MessageBoxImage.Warning);
 				}
-				var testPoints = el2O0Rf1g8.GetCorelTestPoints();
+				var testPoints = _procController.GetCorelTestPoints();
 				// A null list counts as zero included points.
 				var rpCount = testPoints?.Count(tp => tp.IsIncluded) ?? 0;
 				// The header is rewritten only when at least one point is included. With zero, it
@@ -52,8 +52,8 @@ namespace ProcUI
 				Log.Info($"SetStatusAfterAnalyze called with analyzeDone={analyzeDone}", "ProcMainControl");
 
 				// Get results BEFORE clearing them
-				var results = el2O0Rf1g8.GetIterationResults();
-				var hasResults = HasAnalysisResults();
+				var results = _procController.GetIterationResults();
+				var hasResults = HasIterationResults();
 
 				// The start button is enabled only once analysis has finished. Its tooltip then
 				// says a rerun recalculates even without point changes.
@@ -61,7 +61,7 @@ namespace ProcUI
 				if (analyzeDone)
 				{
 					btnStartAnalysis.ToolTip = "Recalculate regardless of whether the points have changed";
-					UpdateStatusText("Analysis complete.");
+					UpdateStatus("Analysis complete.");
 				}
 
 				ClearCurrentRatingPointsGrid();
@@ -91,7 +91,7 @@ namespace ProcUI
 				var refresh = false;
 				var selectedItems = dgPoints.SelectedItems;
 				Log.Info($"Selected items count: {selectedItems.Count}", "PointSelection");
-				var testPoints = el2O0Rf1g8.GetCorelTestPoints();
+				var testPoints = _procController.GetCorelTestPoints();
 				// With no test points loaded there is nothing to match the rows against, so the
 				// handler returns before touching any rows.
 				if (testPoints == null)
@@ -152,7 +152,7 @@ namespace ProcUI
 				{
 					Log.Info("Point statuses changed, refreshing display", "PointSelection");
 					UpdateTestPointsTabHeader();
-					UpdateDataGridRating();
+					RefreshPointData();
 				}
 				else
 				{
@@ -175,7 +175,7 @@ namespace ProcUI
 				var refresh = false;
 				var selectedItems = dgPoints.SelectedItems;
 				Log.Info($"Selected items count: {selectedItems.Count}", "PointSelection");
-				var testPoints = el2O0Rf1g8.GetCorelTestPoints();
+				var testPoints = _procController.GetCorelTestPoints();
 				// With no test points loaded there is nothing to match the rows against, so the
 				// handler returns before touching any rows.
 				if (testPoints == null)
@@ -232,7 +232,7 @@ namespace ProcUI
 				{
 					Log.Info("Point statuses changed, refreshing display", "PointSelection");
 					UpdateTestPointsTabHeader();
-					UpdateDataGridRating();
+					RefreshPointData();
 				}
 				else
 				{

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Proc_Data;
-using Point = Proc_Data.Point;
 
 namespace ProcUI
 {
@@ -151,15 +150,6 @@ namespace ProcUI
             return localMatches.Average();
         }
 
-        private double CalculateStandardDeviation(IEnumerable<double> values)
-        {
-            var avg = values.Average();
-            var sumOfSquares = values.Sum(val => Math.Pow(val - avg, 2));
-            // Dividing by N gives the population standard deviation. For example, values 1 and 3
-            // have mean 2, and sqrt(2/2) gives 1.
-            return Math.Sqrt(sumOfSquares / values.Count());
-        }
-
         #endregion
 
         private void ClearViewports()
@@ -215,7 +205,7 @@ namespace ProcUI
                 }
 
                 // Zoom to selected point
-                ZoomToSelectedPoint();
+                HighlightCorrelatedPair();
             }
             catch (Exception ex)
             {
