@@ -103,23 +103,21 @@ namespace ProcUI.Tests
             Assert.Contains(discarded, d => d.Item1 == 4);
         }
 
-        [Theory]
-        [InlineData("RANSAC", "RansacModel")]
-        [InlineData("APT", "APTriangleChainModel")]
-        [InlineData("APTriangleChain", "APTriangleChainModel")]
-        [InlineData("KeypointAPT", "KeypointAPTModel")]
-        [InlineData(null, "RansacModel")]
-        [InlineData("Auto", "RansacModel")]
-        [InlineData("KDTreeTriangleMatching", "APTriangleChainModel")]
-        [InlineData("UnorderedTriangleMatching", "DelaunayTriangleChainModel")]
-        [InlineData("KDTreeMatching", "IcpModel")]
-        [InlineData("StepwiseMatching", "RansacIcpModel")]
-        [InlineData("ExtendedMatching", "KeypointAPTModel")]
-        [InlineData("Delaunay Pattern Recognition", "DelaunayTriangleChainModel")]
-        public void RegistryFindsModelByEachName(string name, string expected)
+        [Fact]
+        public void RegistryFindsTheModelEachCallerNames()
         {
             ModelInitializer.EnsureInitialized();
-            Assert.Equal(expected, ModelRegistry.GetModel(name).GetType().Name);
+            var expected = new Dictionary<string, string>
+            {
+                ["RANSAC"] = "RansacModel", ["APT"] = "APTriangleChainModel", ["APTriangleChain"] = "APTriangleChainModel",
+                ["KeypointAPT"] = "KeypointAPTModel", ["Auto"] = "RansacModel", ["KDTreeTriangleMatching"] = "APTriangleChainModel",
+                ["UnorderedTriangleMatching"] = "DelaunayTriangleChainModel", ["KDTreeMatching"] = "IcpModel",
+                ["StepwiseMatching"] = "RansacIcpModel", ["ExtendedMatching"] = "KeypointAPTModel",
+                ["Delaunay Pattern Recognition"] = "DelaunayTriangleChainModel"
+            };
+            foreach (var pair in expected)
+                Assert.Equal(pair.Value, ModelRegistry.GetModel(pair.Key).GetType().Name);
+            Assert.IsType<RansacModel>(ModelRegistry.GetModel(null));
             Assert.Null(ModelRegistry.GetModel("NoSuchModel"));
         }
 
