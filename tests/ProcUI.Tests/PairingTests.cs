@@ -107,6 +107,10 @@ namespace ProcUI.Tests
         public void RegistryFindsTheModelEachCallerNames()
         {
             ModelInitializer.EnsureInitialized();
+            // Reloading the options after they were dropped does not register the models twice.
+            ModelRegistry.LastUsedOptions = null;
+            ModelInitializer.EnsureInitialized();
+            Assert.Equal(6, ModelRegistry.AvailableModels.Count);
             var expected = new Dictionary<string, string>
             {
                 ["RANSAC"] = "RansacModel", ["APT"] = "APTriangleChainModel", ["APTriangleChain"] = "APTriangleChainModel",
