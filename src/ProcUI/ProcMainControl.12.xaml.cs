@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using Proc;
 using Proc_Data;
 using PointPairing;
+using PointCorrelationModels = PointPairing.PointCorrelationModels;
 
 namespace ProcUI
 {
@@ -26,7 +27,7 @@ namespace ProcUI
                 if (btnForce != null) btnForce.IsEnabled = true;
 
                 // Get test points using new method
-                var points = el2O0Rf1g8.GetCorelTestPoints();
+                var points = _procController.GetCorelTestPoints();
                 if (points == null || points.Count == 0)
                 {
                     Log.Warning("No valid test points found", "UI");
@@ -34,7 +35,7 @@ namespace ProcUI
                 }
 
                 // Get current statistics from last iteration
-                var lastIteration = el2O0Rf1g8.GetIterationResults()?.Last();
+                var lastIteration = _procController.GetIterationResults()?.Last();
                 // When no iteration results exist, the grid items are built against a mean and
                 // stdDev of 0.
                 var currentMean = lastIteration?.Mean ?? 0;
@@ -65,6 +66,7 @@ namespace ProcUI
                     // buttons follow whatever selection state the grid reports next.
                     dgPoints.ItemsSource = gridItems;
                 }
+                if (lvPoints != null) lvPoints.ItemsSource = gridItems;
 
                 // Explicitly ensure we can select multiple items
                 if (dgPoints != null)
@@ -103,9 +105,9 @@ namespace ProcUI
                 PointCorrelationModels.ModelInitializer.EnsureInitialized();
 
                 // Load filter setting
-                bool filterEnabled = PointCorrelationModels.ModelRegistry.GetOption<bool>("Proc Filter On");
-                int maxIterations = PointCorrelationModels.ModelRegistry.GetOption<int>("Proc Filter Iteration Max");
-                double filterSensitivity = PointCorrelationModels.ModelRegistry.GetOption<double>("Proc Filter Sensitivity");
+                bool filterEnabled = PointCorrelationModels.ModelRegistry.GetOption<bool>("IncludeScale");
+                int maxIterations = PointCorrelationModels.ModelRegistry.GetOption<int>("AdvancedRefinementIterations");
+                double filterSensitivity = PointCorrelationModels.ModelRegistry.GetOption<double>("AdvancedRefinementThreshold");
 
                 Log.Debug($"Config loaded - FilterEnabled: {filterEnabled}, MaxIterations: {maxIterations}, Sensitivity: {filterSensitivity:F2}", "LoadConfiguration");
 
@@ -118,7 +120,7 @@ namespace ProcUI
                          ", Sensitivity: " + txtThreshold.Text, "LoadConfiguration");
 
                 // Store numbering option
-                string numberingOption = PointCorrelationModels.ModelRegistry.GetOption<string>("Proc Numbering Option");
+                string numberingOption = PointCorrelationModels.ModelRegistry.GetOption<string>("NumberingOption");
                 // The option string is matched against the ComboBoxItem content exactly; if
                 // nothing matches, the previous selection stays.
                 foreach (ComboBoxItem item in cboNumberingOption.Items)
@@ -135,18 +137,15 @@ namespace ProcUI
                          $"Threshold: '{txtThreshold.Text}', Numbering: {numberingOption}", "LoadConfiguration");
 
                 // Notify controller
-                if (el2O0Rf1g8 != null)
+                if (_procController != null)
                 {
-                    // The filter type sent to the controller is always MAD here, whatever
-                    // cboFilterModel ends up showing below.
-                    el2O0Rf1g8.SetFilterMethod(ResidualFilter.FilterType.MAD);
                     // The threshold is parsed back from the text formatted with "F2" above, so the
                     // controller receives the sensitivity rounded to two decimals.
-                    el2O0Rf1g8.SetFilterThreshold(double.Parse(txtThreshold.Text));
+                    _procController.SetFilterThreshold(double.Parse(txtThreshold.Text));
                 }
 
                 // Load filter method
-                string filterMethod = PointCorrelationModels.ModelRegistry.GetOption<string>("Proc Filter Method");
+                string filterMethod = PointCorrelationModels.ModelRegistry.GetOption<string>("FilterMode");
 
                 foreach (ComboBoxItem item in cboFilterModel.Items)
                 {
@@ -248,11 +247,11 @@ namespace ProcUI
                 Log.Debug("Checking if can start analysis", "CanStartAnalysis");
 
                 // Basic check for correlation result existence
-                if (yW4O6yOPUp == null ||
-                    yW4O6yOPUp.ReferencePoints == null ||
-                    yW4O6yOPUp.ReferencePoints.Count < 3 ||
-                    yW4O6yOPUp.TestPoints == null ||
-                    yW4O6yOPUp.TestPoints.Count < 3)
+                if (_correlationResult == null ||
+                    _correlationResult.ReferencePoints == null ||
+                    _correlationResult.ReferencePoints.Count < 3 ||
+                    _correlationResult.TestPoints == null ||
+                    _correlationResult.TestPoints.Count < 3)
                 {
                     Log.Warning("Correlation result is invalid or insufficient data", "CanStartAnalysis");
                     return false;
@@ -268,7 +267,7 @@ namespace ProcUI
                     if (iter == 0)
                     {
                         Log.Info("Attempting to recover by restoring previous iteration value", "CanStartAnalysis");
-                        var lastIterations = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<int>("Proc Filter Iteration Max");
+                        var lastIterations = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<int>("AdvancedRefinementIterations");
                         if (lastIterations > 0)
                         {
                             txtIterations.Text = lastIterations.ToString();
@@ -313,7 +312,7 @@ namespace ProcUI
         {
             try
             {
-                var iterationResults = el2O0Rf1g8.GetIterationResults();
+                var iterationResults = _procController.GetIterationResults();
                 bool hasResults = HasIterationResults();
                 
                 // Start button needs a selection and valid analysis parameters
@@ -383,7 +382,7 @@ namespace ProcUI
             try
             {
                 // Get current data state
-                var iterationResults = el2O0Rf1g8.GetIterationResults();
+                var iterationResults = _procController.GetIterationResults();
                 bool hasResults = HasIterationResults();
                 
                 // Without results, the button states set elsewhere are left unchanged.

@@ -23,10 +23,10 @@ namespace ProcUI
         {
             try
             {
-                Log.Info<ProcMainControl>($"Scale setting changed: {includeScale}");
+                Log.Info($"Scale setting changed: {includeScale}", "ProcMainControl");
 
                 var initialResults = _procController.GetIterationResults();
-                var hasInitialResults = IsInitialResultsResultsCompleted();
+                var hasInitialResults = HasIterationResults();
 
                 if (hasInitialResults)
                 {
@@ -35,13 +35,13 @@ namespace ProcUI
                 }
 
                 // Update current transformation display
-                UpdateResults(_procController.GetCurrentTransform());
+                UpdateResults();
 
-                Log.Info<ProcMainControl>("Scaling option changed successfully");
+                Log.Info("Scaling option changed successfully", "ProcMainControl");
             }
             catch (Exception ex)
             {
-                Log.Error<ProcMainControl>($"Error changing scaling option: {ex.Message}");
+                Log.Error($"Error changing scaling option: {ex.Message}", "ProcMainControl");
                 ModelInitializer.EnsureInitialized();
 
                 // On failure the checkbox is set back from the registry's stored option, which
@@ -62,10 +62,10 @@ namespace ProcUI
         {
             try
             {
-                Log.Info<ProcMainControl>("Checking for test points (main)");
+                Log.Info("Checking for test points (main)", "ProcMainControl");
                 var initialResults = _procController.GetIterationResults();
 
-                if (IsInitialResultsResultsCompleted() && btnStartAnalysis.IsEnabled)
+                if (HasIterationResults() && btnStartAnalysis.IsEnabled)
                 {
                     var testPoints = _procController.GetCorelTestPoints();
                     // The null-conditional gives a nullable count, so a null list makes the
@@ -73,7 +73,7 @@ namespace ProcUI
                     var unassignedCount = testPoints?.Count(p => p.Status == PointStatus.Initial);
                     if (unassignedCount > 0)
                     {
-                        Log.Warning<ProcMainControl>($"Untested points: {unassignedCount}. Are there also other test points?");
+                        Log.Warning($"Untested points: {unassignedCount}. Are there also other test points?", "ProcMainControl");
                         return false;
                     }
                 }
@@ -81,7 +81,7 @@ namespace ProcUI
             }
             catch (Exception ex)
             {
-                Log.Error<ProcMainControl>($"Error checking test points: {ex.Message}");
+                Log.Error($"Error checking test points: {ex.Message}", "ProcMainControl");
                 return true;
             }
         }
@@ -90,11 +90,11 @@ namespace ProcUI
         {
             try
             {
-                Log.Info<ProcMainControl>($"Setting point controls enabled state: {enabled}");
+                Log.Info($"Setting point controls enabled state: {enabled}", "ProcMainControl");
 
                 // Get the current state
                 var initialResults = _procController.GetIterationResults();
-                var hasInitialResults = IsInitialResultsResultsCompleted();
+                var hasInitialResults = HasIterationResults();
 
                 // Start requires both the enabled flag and CanStartAnalysis, so enabling the panel
                 // does not by itself allow a new run.
@@ -104,7 +104,7 @@ namespace ProcUI
                 cboFilterModel.IsEnabled = enabled;
 
                 // Threshold can only be changed if results exist
-                txtThreshold.IsEnabled = enabled && _corelation != null;
+                txtThreshold.IsEnabled = enabled && _correlationResult != null;
 
                 // Iterations can be changed if no results yet
                 txtIterations.IsEnabled = enabled && !hasInitialResults;
@@ -117,11 +117,11 @@ namespace ProcUI
                 btnForce.IsEnabled = setPointCtrlEnabled;
                 dgPoints.IsEnabled = setPointCtrlEnabled;
 
-                Log.Info<ProcMainControl>("Point controls enabled state updated successfully");
+                Log.Info("Point controls enabled state updated successfully", "ProcMainControl");
             }
             catch (Exception ex)
             {
-                Log.Error<ProcMainControl>($"Error setting point controls enabled state: {ex.Message}");
+                Log.Error($"Error setting point controls enabled state: {ex.Message}", "ProcMainControl");
                 throw;
             }
         }
@@ -135,10 +135,10 @@ namespace ProcUI
         {
             try
             {
-                Log.Warning<ProcMainControl>($"Resetting analysis results. Reason: {reason}");
+                Log.Warning($"Resetting analysis results. Reason: {reason}", "ProcMainControl");
 
                 var initialResults = _procController.GetIterationResults();
-                var hasInitialResults = IsInitialResultsResultsCompleted();
+                var hasInitialResults = HasIterationResults();
 
 
                 // Clear displayed logs
@@ -163,7 +163,7 @@ namespace ProcUI
                         ClearTestPointsStatus();
 
                         // Clear visual indicators in the data grid
-                        RefreshDataGridVisualState();
+                        RefreshPointData();
                     }
                 }
 
@@ -171,11 +171,11 @@ namespace ProcUI
                 SetPointControlsEnabled(true);
 
                 UpdateProgress($"Analysis reset: {reason}");
-                Log.Info<ProcMainControl>("Analysis results reset completed successfully");
+                Log.Info("Analysis results reset completed successfully", "ProcMainControl");
             }
             catch (Exception ex)
             {
-                Log.Error<ProcMainControl>($"Error resetting analysis results: {ex.Message}");
+                Log.Error($"Error resetting analysis results: {ex.Message}", "ProcMainControl");
                 throw;
             }
         }
@@ -189,7 +189,7 @@ namespace ProcUI
         {
             try
             {
-                Log.Debug<ProcMainControl>($"Creating tooltip for point ID {point.Id}");
+                Log.Debug($"Creating tooltip for point ID {point.Id}", "ProcMainControl");
 
                 var tooltip = new StringBuilder();
                 tooltip.AppendLine($"Point ID: {point.Id}");
@@ -207,7 +207,7 @@ namespace ProcUI
                 }
 
                 var iterations = _procController.GetIterationResults();
-                var hasInitialResults = IsInitialResultsResultsCompleted();
+                var hasInitialResults = HasIterationResults();
 
                 if (hasInitialResults)
                 {
@@ -215,11 +215,11 @@ namespace ProcUI
                 }
 
                 row.ToolTip = tooltip.ToString();
-                Log.Debug<ProcMainControl>("Point tooltip created successfully");
+                Log.Debug("Point tooltip created successfully", "ProcMainControl");
             }
             catch (Exception ex)
             {
-                Log.Error<ProcMainControl>($"Error creating point tooltip: {ex.Message}");
+                Log.Error($"Error creating point tooltip: {ex.Message}", "ProcMainControl");
                 throw;
             }
         }
@@ -234,7 +234,7 @@ namespace ProcUI
         {
             try
             {
-                Log.Info<ProcMainControl>($"Generating iteration history for point {point.Id}");
+                Log.Info($"Generating iteration history for point {point.Id}", "ProcMainControl");
 
                 // Create a popup window to display the iteration history
                 var popup = new Window
@@ -256,7 +256,7 @@ namespace ProcUI
                 content.Children.Add(new TextBlock { Text = "Iteration-by-iteration details:", FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 5) });
 
                 var iterations = _procController.GetIterationResults();
-                var initialResults = IsInitialResultsResultsCompleted();
+                var initialResults = HasIterationResults();
 
                 if (initialResults)
                 {
@@ -280,11 +280,11 @@ namespace ProcUI
                 // afterwards.
                 popup.ShowDialog();
 
-                Log.Info<ProcMainControl>($"Iteration history shown for point {point.Id}");
+                Log.Info($"Iteration history shown for point {point.Id}", "ProcMainControl");
             }
             catch (Exception ex)
             {
-                Log.Error<ProcMainControl>($"Error showing point history: {ex.Message}");
+                Log.Error($"Error showing point history: {ex.Message}", "ProcMainControl");
                 MessageBox.Show("Error showing iteration history: " + ex.Message, "Error",
                     MessageBoxButton.OK, MessageBoxImage.Error);
             }

@@ -10,7 +10,6 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Colors;
 using Proc;
 using Proc_Data;
-using Proc_Calc;
 using System.Text;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
@@ -29,7 +28,7 @@ namespace ProcUI
             {
                 // The iteration list is the source for every display below; with no results
                 // nothing is touched, so earlier text stays on screen.
-                var iterationResults = el2O0Rf1g8.GetIterationResults();
+                var iterationResults = _procController.GetIterationResults();
                 if (iterationResults == null || !iterationResults.Any()) return;
 
                 // The last entry is the current state; earlier entries only feed the iteration
@@ -113,7 +112,7 @@ namespace ProcUI
                 }
 
                 // Update transform values display
-                var transform = el2O0Rf1g8.GetCurrentTransform();
+                var transform = _procController.GetCurrentTransform();
                 // A null transform means no fit exists yet; the statistics display and button
                 // state below still run so they can reflect that.
                 if (transform != null)
@@ -123,14 +122,14 @@ namespace ProcUI
                 }
 
                 // Update statistics display
-                UpdateStatisticsDisplay(transform);
+                UpdateTransformationResultForMethod(transform);
 
                 // Initialize dgPoints if not already set
                 if (dgPoints != null && dgPoints.ItemsSource == null)
                 {
                     // The grid is bound only once; later updates rely on the existing binding
                     // instead of rebinding.
-                    InitializePointsDataGrid();
+                    RefreshPointData();
                 }
 
                 // Update transform button state
@@ -173,7 +172,7 @@ namespace ProcUI
                     writer.WriteLine();
 
                     // Export iteration results
-                    var iterationResults = el2O0Rf1g8.GetIterationResults();
+                    var iterationResults = _procController.GetIterationResults();
                     // Unlike the panel, every iteration is written regardless of the iteration
                     // setting, and RemovedPoints is written cumulatively.
                     writer.WriteLine("Iteration Results:");
@@ -205,7 +204,7 @@ namespace ProcUI
                     writer.WriteLine("PointID, Status, Residual");
                     // Point details come from the current point list, so statuses reflect user
                     // edits made after the last iteration.
-                    var points = el2O0Rf1g8.GetCorelTestPoints();
+                    var points = _procController.GetCorelTestPoints();
                     foreach (var point in points)
                     {
                         writer.WriteLine($"{point.Id}, {point.Status}, {point.Residual:F4}");
@@ -223,14 +222,14 @@ namespace ProcUI
             try
             {
                 // Update IsEnabled state for all controls
-                btnStartAnalysis.IsEnabled = enabled && CanMakeTransformCalculations();
+                btnStartAnalysis.IsEnabled = enabled && CanStartAnalysis();
                 // Only IsEnabled changes here; appearance is left to the controls' own styles.
                 chkIncludeScale.IsEnabled = enabled;
                 cboFilterModel.IsEnabled = enabled;
                 txtThreshold.IsEnabled = enabled;
 
                 // Update point editing button state
-                bool canEditPoints = enabled && CanEditPoints();
+                bool canEditPoints = enabled && HasIterationResults();
                 // Include, Remove and Force additionally need a grid selection; SelectedItems is
                 // read on dgPoints, so dgPoints must exist before this runs.
                 btnInclude.IsEnabled = canEditPoints && dgPoints.SelectedItems.Count > 0;
@@ -267,7 +266,7 @@ namespace ProcUI
                 string targetLayer = ((ComboBoxItem)cboTransformTarget.SelectedItem).Content.ToString();
 
                 // Show the transform dialog with the selected layer
-                el2O0Rf1g8.TransformObjects(reverse, targetLayer);
+                _procController.TransformObjects(reverse, targetLayer);
             }
             catch (Exception ex)
             {
@@ -286,7 +285,7 @@ namespace ProcUI
             {
                 // The button follows transform availability only, independent of
                 // SetControlsEnabled.
-                btnTransform.IsEnabled = el2O0Rf1g8.GetCurrentTransform() != null;
+                btnTransform.IsEnabled = _procController.GetCurrentTransform() != null;
             }
         }
 
@@ -332,7 +331,7 @@ namespace ProcUI
             {
                 Log.Info($"Checking operation safety for status: {newStatus}", "UI");
 
-                var acTestPointsDB = el2O0Rf1g8.GetCorelTestPoints();
+                var acTestPointsDB = _procController.GetCorelTestPoints();
                 // Without a point list the change is refused rather than allowed unchecked.
                 if (acTestPointsDB == null) return false;
 

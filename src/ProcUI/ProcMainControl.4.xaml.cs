@@ -11,6 +11,7 @@ using Proc_Data;
 using Microsoft.Win32;
 using Autodesk.AutoCAD.ApplicationServices;
 using PointPairing;
+using PointCorrelationModels = PointPairing.PointCorrelationModels;
 using PointPairing.PointCorrelationModels;
 
 namespace ProcUI
@@ -34,8 +35,10 @@ namespace ProcUI
                 // Get current options from the model registry
                 var currentOptions = PointCorrelationModels.ModelRegistry.LastUsedOptions ?? new Dictionary<string, object>();
 
-                // Ensure model type is explicitly set to a value that will be recognized
-                currentOptions["ModelType"] = "KDTreeTriangleMatching";
+                // The model chosen in the window, else the one saved last
+                string modelName = (cboCorrelationModel.SelectedItem as ComboBoxItem)?.Tag?.ToString()
+                    ?? PointCorrelationModels.ModelRegistry.GetOption<string>("ModelType");
+                currentOptions["ModelType"] = modelName;
 
                 // Carry the current option flags into the options
                 currentOptions["UseKDTree"] = PointCorrelationModels.ModelRegistry.GetOption<bool>("UseKDTree");
@@ -44,19 +47,21 @@ namespace ProcUI
 
                 // Create and use the coordinator directly
                 var coordinator = new PointCorrelationCoordinator();
-                yW4O6yOPUp = coordinator.CorrelatePointsWithOptions(
-                    MjWOSHVKFE, RHIOa8ZEAi, "KDTreeTriangleMatching", currentOptions);
+                _correlationResult = coordinator.CorrelatePointsWithOptions(
+                    _referencePoints, _testPoints, modelName, currentOptions);
 
                 // Validate correlation results
-                if (yW4O6yOPUp == null || yW4O6yOPUp.ReferencePoints == null ||
-                    yW4O6yOPUp.ReferencePoints.Count == 0)
+                if (_correlationResult == null || _correlationResult.ReferencePoints == null ||
+                    _correlationResult.ReferencePoints.Count == 0)
                 {
                     throw new InvalidOperationException("Point correlation produced no matches.");
                 }
 
+                PairCorrelatedPoints(_correlationResult);
+
                 // Transfer results to the controller after validation
-                el2O0Rf1g8.SetCorrelationResult(yW4O6yOPUp);
-                Log.Info($"Successfully correlated {yW4O6yOPUp.ReferencePoints.Count} points using KDTreeTriangleMatching");
+                _procController.SetCorrelationResult(_correlationResult);
+                Log.Info($"Successfully correlated {_correlationResult.ReferencePoints.Count} points using {modelName}");
 
                 // Continue with Procrustes only if we have valid correlation results
                 PerformProcrustesAnalysis();
@@ -86,14 +91,15 @@ namespace ProcUI
 
                 SetProcrustesParameters(); // Set parameters before running iterations
 
-                // Get iteration count from settings
-                int iterations = PointCorrelationModels.ModelRegistry.GetOption<int>("IterationCount");
+                // Get iteration count from the window, else from settings
+                int iterations = int.TryParse(txtIterations.Text, out int uiIterations) && uiIterations > 0
+                    ? uiIterations : PointCorrelationModels.ModelRegistry.GetOption<int>("AdvancedRefinementIterations");
 
                 // Run the iterative analysis
-                el2O0Rf1g8.RunIterativeAnalysis(iterations);
+                _procController.RunIterativeAnalysis(iterations);
 
                 // Verify iteration results
-                List<ProcrustesResult> iterationResults = el2O0Rf1g8.GetIterationResults();
+                List<ProcrustesResult> iterationResults = _procController.GetIterationResults();
                 if (iterationResults == null || iterationResults.Count == 0)
                 {
                     throw new InvalidOperationException("ProcMainControl : PerformProcrustesAnalysis: No iteration results were generated." +
@@ -121,18 +127,11 @@ namespace ProcUI
         {
             PointCorrelationModels.ModelInitializer.EnsureInitialized();
 
-            //Set filter mode
-            el2O0Rf1g8.SetFilterMethod(ResidualFilter.FilterType.MAD);
+            // Set filter mode, scale and threshold from the window's controls
+            UpdateFilterOptions();
+            var filterOptions = _procController.GetFilterOptions();
 
-            // Get values from the registry
-            bool includeScale = PointCorrelationModels.ModelRegistry.GetOption<bool>("ScaleFlag");
-            double filterThreshold = PointCorrelationModels.ModelRegistry.GetOption<double>("FilterThreshold");
-
-            // Apply settings
-            el2O0Rf1g8.SetIncludeScale(includeScale);
-            el2O0Rf1g8.SetFilterThreshold(filterThreshold);
-
-            Proc_Data.Log.Info($"ProcMainControl : PerformProcrustesAnalysis: ResidualFilter configuration: Filter Multiplyer = {filterThreshold} Scale = {includeScale}");
+            Proc_Data.Log.Info($"ProcMainControl : PerformProcrustesAnalysis: ResidualFilter configuration: Filter Multiplyer = {filterOptions.Threshold} Method = {filterOptions.FilterMethod}");
         }
 
         // Generates outputs and visualizations
@@ -142,9 +141,9 @@ namespace ProcUI
             {
                 Proc_Data.Log.Info("Starting analysis results processing");
 
-                ClearVisualizations();
-                VisualizeProcrustesResults(true);
-                UpdateOutputResults();
+                ClearViewports();
+                ApplyGraphicsConfiguration();
+                UpdateMainResults();
 
                 // Switch to Output tab
                 if (mainTabControl != null && gEEquTppjV != null)
@@ -152,10 +151,10 @@ namespace ProcUI
                     mainTabControl.SelectedItem = gEEquTppjV;
                 }
 
-                if (yHjqLbNH8E)
+                if (_graphicsEnabled)
                 {
-                    ShowVisualizations();
-                    RefreshVisualizations();
+                    DisplayAnalysisGraphics();
+                    RefreshPointData();
 
                     Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
 
@@ -169,13 +168,13 @@ namespace ProcUI
                 // Show alert to user for confirmation
                 System.Windows.MessageBox.Show(
                     $"Analysis completed successfully!\n" +
-                    $"Points correlated: {yW4O6yOPUp.ReferencePoints.Count}\n" +
-                    $"Iterations completed: {el2O0Rf1g8.GetIterationResults().Count}",
+                    $"Points correlated: {_correlationResult.ReferencePoints.Count}\n" +
+                    $"Iterations completed: {_procController.GetIterationResults().Count}",
                     "Analysis Complete",
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);
 
-                SetStatusText("********** Analysis Process Completed Successfully **********");
+                UpdateStatus("********** Analysis Process Completed Successfully **********");
                 UpdateStatusBar();
 
                 // Log successful completion
@@ -185,7 +184,7 @@ namespace ProcUI
             {
                 Proc_Data.Log.Error($"Error processing analysis results: {ex.Message}");
 
-                SetStatusText("Error processing analysis results");
+                UpdateStatus("Error processing analysis results");
                 UpdateStatusBar();
 
                 // Show alert to user
@@ -200,10 +199,6 @@ namespace ProcUI
         #endregion
 
         #region UI Event Handlers
-
-        private void ProcMainControl_Loaded(object sender, RoutedEventArgs e)
-        {
-        }
 
         private void SwitchModelOptionsPanel(string modelType)
             {
@@ -230,24 +225,24 @@ namespace ProcUI
                     switch (modelType)
                     {
                         case "KDTreeTriangleMatching":
-                            Proc_Data.Log.Debug($"[OPTIONS] Matched KDTreeTriangleMatching - gridOptionsKDTree exists? {(Rg8q7j6SOV == null ? "null" : "not null")}");
-                            optionsGrid = Rg8q7j6SOV;
+                            Proc_Data.Log.Debug($"[OPTIONS] Matched KDTreeTriangleMatching - gridOptionsKDTree exists? {(gridOptionsKDTree == null ? "null" : "not null")}");
+                            optionsGrid = gridOptionsKDTree;
                             break;
                         case "UnorderedTriangleMatching":
-                            Proc_Data.Log.Debug($"[OPTIONS] Matched UnorderedTriangleMatching - gridOptionsUnordered exists? {(zJrqNAGZPP == null ? "null" : "not null")}");
-                            optionsGrid = zJrqNAGZPP;
+                            Proc_Data.Log.Debug($"[OPTIONS] Matched UnorderedTriangleMatching - gridOptionsUnordered exists? {(gridOptionsUnordered == null ? "null" : "not null")}");
+                            optionsGrid = gridOptionsUnordered;
                             break;
                         case "KDTreeMatching":
-                            Proc_Data.Log.Debug($"[OPTIONS] Matched KDTreeMatching - gridOptionsKDTreeOnly exists? {(lR0qTLfiRF == null ? "null" : "not null")}");
-                            optionsGrid = lR0qTLfiRF;
+                            Proc_Data.Log.Debug($"[OPTIONS] Matched KDTreeMatching - gridOptionsKDTreeOnly exists? {(gridOptionsKDTreeOnly == null ? "null" : "not null")}");
+                            optionsGrid = gridOptionsKDTreeOnly;
                             break;
                         case "StepwiseMatching":
-                            Proc_Data.Log.Debug($"[OPTIONS] Matched StepwiseMatching - gridOptionsStepwise exists? {(bvkq2ktp4F == null ? "null" : "not null")}");
-                            optionsGrid = bvkq2ktp4F;
+                            Proc_Data.Log.Debug($"[OPTIONS] Matched StepwiseMatching - gridOptionsStepwise exists? {(gridOptionsStepwise == null ? "null" : "not null")}");
+                            optionsGrid = gridOptionsStepwise;
                             break;
                         case "ExtendedMatching":
-                            Proc_Data.Log.Debug($"[OPTIONS] Matched ExtendedMatching - gridOptionsExtended exists? {(DuHqv3xdxw == null ? "null" : "not null")}");
-                            optionsGrid = DuHqv3xdxw;
+                            Proc_Data.Log.Debug($"[OPTIONS] Matched ExtendedMatching - gridOptionsExtended exists? {(gridOptionsExtended == null ? "null" : "not null")}");
+                            optionsGrid = gridOptionsExtended;
                             break;
                     }
 
@@ -288,7 +283,7 @@ namespace ProcUI
                     ModelRegistry.LastUsedOptions["ModelType"] = modelType;
                     Proc_Data.Log.Debug($"[OPTIONS] Updated LastUsedOptions['ModelType'] to: {modelType}");
 
-                    WriteModelTypeToStatusBar($"Switched to model options for {modelType}");
+                    UpdateStatusBar($"Switched to model options for {modelType}");
 
                     UpdateCheckboxesFromModel(modelType);
                 }
@@ -319,9 +314,9 @@ namespace ProcUI
             chkUsePrefilter.IsChecked = ModelRegistry.GetOption<bool>("UsePrefilter");
 
             // Also update the UI controls to match
-            EnabledisableTriangleChains(chkUseKDTree.IsChecked.GetValueOrDefault());
-            EnabledisablePrefilter(chkUseTriangleChains.IsChecked.GetValueOrDefault());
-            EnabledisableSearchSettings(chkUsePrefilter.IsChecked.GetValueOrDefault());
+            EnableTriangle(chkUseKDTree.IsChecked.GetValueOrDefault());
+            EnablePrefilterControls(chkUseTriangleChains.IsChecked.GetValueOrDefault());
+            EnableTextContent(chkUsePrefilter.IsChecked.GetValueOrDefault());
         }
 
         // Switches options panel when model selection changes
@@ -375,8 +370,8 @@ namespace ProcUI
     PointCorrelationModels.ModelInitializer.EnsureInitialized();
 
     // Get current values
-    string selectedMethod = PointCorrelationModels.ModelRegistry.GetOption<string>("FilterMethod");
-    double currentValue = PointCorrelationModels.ModelRegistry.GetOption<double>("FilterThreshold");
+    string selectedMethod = PointCorrelationModels.ModelRegistry.GetOption<string>("FilterMode");
+    double currentValue = PointCorrelationModels.ModelRegistry.GetOption<double>("AdvancedRefinementThreshold");
 
     // Title label
     Label titleLabel = new Label { Content = "Outlier Filter Method:", Margin = new Thickness(0, 5, 0, 0) };
