@@ -13,10 +13,7 @@ using WpfPoint = System.Windows.Point;
 using AcGeometry = Autodesk.AutoCAD.Geometry;
 using Proc_Data;
 using System.Windows.Media;
-using PointPairing.PointCorrelationCoordinator;
-using static Proc_Data.Entities;
-using Proc.ViewModels;
-using Proc.Views.PointPairing.Procrustes;
+using static PointPairing.PointCorrelationCoordinator;
 using PointPairing.PointCorrelationModels;
 
 namespace ProcUI
@@ -44,7 +41,7 @@ namespace ProcUI
                 bool hasUpdates = false;
 
                 // Get correlation test points with validation
-                var points = el2O0Rf1g8.GetCorelTestPoints();
+                var points = _procController.GetCorelTestPoints();
                 if (points == null)
                 {
                     Log.Error("Failed to get correlation test points - points list is null");
@@ -56,10 +53,10 @@ namespace ProcUI
                 {
                     try
                     {
-                        // Grid rows are read through dynamic, so a row without an int "id" throws
+                        // Grid rows are read through dynamic, so a row without an int "Id" throws
                         // here. That error is caught per item, and the rest of the selection is
                         // still processed.
-                        int pointId = ((dynamic)item).id;
+                        int pointId = ((dynamic)item).Id;
                         Log.Info($"Processing point ID: {pointId}");
 
                         // Rows are matched to model points by Id. A row with no matching point is
@@ -120,8 +117,8 @@ namespace ProcUI
                     Log.Info("Refreshing views due to status updates");
                     // Refresh the points view before the correlations list, which is built from
                     // the same updated statuses.
-                    RefreshPointsView();
-                    RefreshCorrelationsList();
+                    RefreshPointData();
+                    UpdateCorrelationResultsList();
                 }
                 else
                 {
@@ -154,7 +151,7 @@ namespace ProcUI
 
                 // With no correlation, every result pane is emptied and the method returns before
                 // the controller is queried.
-                if (yW4O6yOPUp == null)
+                if (_correlationResult == null)
                 {
                     // Clear all results if no correlation exists
                     txtInitialResults.Clear();
@@ -166,13 +163,13 @@ namespace ProcUI
                 }
 
                 // Update correlation points info
-                RefreshPointsDataGrid();
+                RefreshPointData();
 
                 // iteration results from controller
-                var iterationResults = el2O0Rf1g8.GetIterationResults();
+                var iterationResults = _procController.GetIterationResults();
 
                 // Check if correlation is valid
-                bool isValid = IsSelectionBoxValid();
+                bool isValid = CanStartAnalysis();
 
                 // An invalid selection box keeps whatever initial results are already shown. The
                 // notice text is written only when that pane is empty.
@@ -268,7 +265,7 @@ Provide another option for threshold and filter.";
                     MarkFilterStateChanged(isChanged: true);
 
                     // Update results if needed
-                    RefreshPointsDataGrid();
+                    RefreshPointData();
 
                     // user needs to click "Apply Changes" button
                     Log.Info($"Filter state changed: {hasUpdates}");
@@ -305,10 +302,10 @@ Provide another option for threshold and filter.";
                 {
                     // Ensure it stays selected
                     selectedItem.IsSelected = true;
-                    var points = el2O0Rf1g8.GetIterationResults();
+                    var points = _procController.GetIterationResults();
 
                     // Check if the selection box is valid
-                    bool isValid = IsSelectionBoxValid();
+                    bool isValid = CanStartAnalysis();
 
                     // Analysis is only enabled here, never disabled. An invalid box keeps the
                     // button in its previous state.
@@ -448,11 +445,11 @@ Provide another option for threshold and filter.";
                     sender.Text = value.ToString("F2");
 
                     // Update filter threshold
-                    el2O0Rf1g8.SetFilterThreshold(value);
+                    _procController.SetFilterThreshold(value);
                     Log.Info($"Filter threshold updated to: {value:F2}");
 
                     // Enable analysis so the changed threshold can be applied
-                    if (IsSelectionBoxValid())
+                    if (CanStartAnalysis())
                     {
                         btnStartAnalysis.IsEnabled = true;
                         // Changing the threshold does not rerun the analysis. It only enables the

@@ -10,7 +10,6 @@ using Autodesk.Civil.DatabaseServices;
 using Autodesk.Civil.ApplicationServices;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 using System.Windows.Threading;
-using P2P_Matching;
 
 namespace ProcUI
 {
@@ -55,6 +54,8 @@ namespace ProcUI
             public bool WasEnabled { get; set; }
             public bool WasVisible { get; set; }
             public bool WasSelected { get; set; }
+            public void coiVStHDJT(TabItem tab) => Tab = tab;
+            public TabItem eOJV0GgVWI() => Tab;
         }
     }
 }

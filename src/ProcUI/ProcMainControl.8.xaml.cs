@@ -8,22 +8,14 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 
 using System.Text.Json;
-using PointNumbering;
 using ProcUI;
 using Proc_Data;
-using static Proc_Data.PointsTransformation;
-using static TableScanVerification.ScanVerification;
-using TableScanVerification;
 using PointPairing;
 using Microsoft.Win32;
 using System.Windows.Markup;
 using Autodesk.AutoCAD.EditorInput;
 using System.Diagnostics;
 using PointPairing.PointCorrelationModels;
-using RibbonControl;
-using static SortingViewControl.SortingView;
-using PointNumbering.DuplicatePointsManagement;
-using PointName = PointNumbering.PointNameModel;
 
 namespace ProcUI
 {
@@ -83,15 +75,15 @@ namespace ProcUI
                         Log.Info($"Reincluded points #{selectedRefPoint.Id}-#{selectedTestPoint.Id}", LogCategories.PointCorrelationUI);
 
                         // Update point lists
-                        LoadCorrelatedPoints();
+                        PopulateCorelRefPoints();
 
                         // Update status bar
-                        UpdateStatusBar($"Correlated point pairs: {yW4O6yOPUp.ReferencePoints.Count(p => p.Status != PointStatus.Removed)} after reinclusion");
+                        UpdateStatusBar($"Correlated point pairs: {_correlationResult.ReferencePoints.Count(p => p.Status != PointStatus.Removed)} after reinclusion");
 
                         // Restored points take part in the transformation again, so it is
                         // recomputed before the view is redrawn.
-                        RecalculateTransformation();
-                        RefreshVisualization();
+                        CalculateTransform();
+                        RefreshPointData();
 
                         // Show success message
                         MessageBox.Show($"Reincluded point pair #{selectedRefPoint.Id}-#{selectedTestPoint.Id}", "Points Reincluded", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -100,7 +92,7 @@ namespace ProcUI
                 }
 
                 // Check if we have sufficient points for further deletion
-                int activeCount = yW4O6yOPUp.ReferencePoints.Count(p => p.Status != PointStatus.Removed);
+                int activeCount = _correlationResult.ReferencePoints.Count(p => p.Status != PointStatus.Removed);
                 // The count covers reference points only, so one per pair; at 3 active pairs or
                 // fewer no removal is allowed, keeping at least 3 included pairs after every
                 // deletion.
@@ -138,15 +130,15 @@ namespace ProcUI
                 Log.Debug($"Active point pairs remaining: {activeCount - 1}", LogCategories.PointCorrelationUI);
 
                 // Update the displays
-                LoadCorrelatedPoints();
+                PopulateCorelRefPoints();
 
                 // Update status bar
                 UpdateStatusBar($"Correlated point pairs: {activeCount - 1} remain");
 
                 // Recalculation runs after the lists reload so it sees the new statuses, and the
                 // view is refreshed after it so it shows the recalculated result.
-                RecalculateTransformation();
-                RefreshVisualization();
+                CalculateTransform();
+                RefreshPointData();
 
                 // This second status update overwrites the one set before recalculation, so the
                 // text shown at the end is this one.
@@ -174,10 +166,10 @@ namespace ProcUI
                 if (txtCorrelationStatus != null)
                 {
                     // Update active pair count based on current data
-                    if (yW4O6yOPUp != null)
+                    if (_correlationResult != null)
                     {
-                        int activePairs = yW4O6yOPUp.ReferencePoints.Count(p => p.Status != PointStatus.Removed);
-                        int removedCount = yW4O6yOPUp.ReferencePoints.Count(p => p.Status == PointStatus.Removed);
+                        int activePairs = _correlationResult.ReferencePoints.Count(p => p.Status != PointStatus.Removed);
+                        int removedCount = _correlationResult.ReferencePoints.Count(p => p.Status == PointStatus.Removed);
 
                         // Append active and removed pair counts
                         string enhancedStatus = statusText;

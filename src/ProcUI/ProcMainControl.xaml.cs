@@ -7,14 +7,12 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using ProcUI.RansacAnalysis;
 using Proc_Data;
 using Line = System.Windows.Shapes.Line;
 using System.Diagnostics.CodeAnalysis;
 using ProcUI.Licensing;
 using System.Security.Cryptography;
 using PointPairing;
-using PointPairing.Visualization;
 using PointPairing.PointCorrelationModels;
 using Application = System.Windows.Application;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
@@ -33,7 +31,7 @@ namespace ProcUI
     /// </summary>
     public partial class ProcMainControl : UserControl
     {
-        private ProcController _controller;
+        private ProcController _procController;
         // Add these fields to store the last processing results
         private List<PointData> _lastReferencePoints;
         private List<PointData> _lastTargetPoints;
@@ -76,8 +74,8 @@ namespace ProcUI
         /// Checks if we have enough iterations for analysis
         /// </summary>
         [SuppressMessage("Performance", "CA1822:Mark members as static", Justification = "<Pending>")]
-        private bool HasEnoughIterations => _controller.GetIterationResults() != null && 
-                                           _controller.GetIterationResults().Count >= 3;
+        private bool HasEnoughIterations => _procController.GetIterationResults() != null && 
+                                           _procController.GetIterationResults().Count >= 3;
 
         /// <summary>
         /// Builds the grids of the main container tabs
@@ -90,15 +88,15 @@ namespace ProcUI
                 // which builder failed. If a builder throws, the grids after it are never built
                 // and stay null, because the catch only logs.
                 Log.Debug("Initializing main container layout", "MainLayout");
-                _pointSelectionGrid = CreatePointSelectionGrid();
+                _pointSelectionGrid = CreateMissingPrefixControl();
                 Log.Debug("Point selection grid created", "MainLayout");
-                _correlationGrid = CreateCorrelationGrid();
+                _correlationGrid = CreateFallbackUI();
                 Log.Debug("Correlation grid created", "MainLayout");
-                _analysisGrid = CreateAnalysisGrid();
+                _analysisGrid = DynamicAccuracyControl();
                 Log.Debug("Analysis grid created", "MainLayout");
-                _transformGrid = CreateTransformGrid();
+                _transformGrid = ArrowsControl();
                 Log.Debug("Transform grid created", "MainLayout");
-                _optionsGrid = CreateOptionsGrid();
+                _optionsGrid = CreateFilterOptionsPanel();
                 Log.Debug("Options grid created", "MainLayout");
 
                 // Initialization is repeated here and in the Loaded handler. The code relies on
@@ -180,7 +178,7 @@ namespace ProcUI
                     return;
                 }
 
-                LogInfo("Initializing control settings");
+                Log.Info("Initializing control settings", "ProcMainControl");
                 
                 // Initialize UI elements FIRST before using them
                 InitializeUIElements();
@@ -192,22 +190,22 @@ namespace ProcUI
                 if (chkUsePrefilter != null)
                 {
                     // Get the current value from registry (which should already be initialized)
-                    var prefiltering = ModelRegistry.GetOption<bool>("MinAngleMatch_Prefilter");
+                    var prefiltering = ModelRegistry.GetOption<bool>("UsePrefilter");
                     
                     chkUsePrefilter.IsChecked = prefiltering;
                     // The handlers are attached after IsChecked is set, so restoring the saved
                     // value does not raise them. The UI is then synced explicitly by
                     // UpdatePrefilterUI.
-                    chkUsePrefilter.Checked += ChkUsePrefilter_CheckedChanged;
-                    chkUsePrefilter.Unchecked += ChkUsePrefilter_CheckedChanged;
-                    UpdatePrefilterUI(prefiltering);
+                    chkUsePrefilter.Checked += chkUsePrefilter_Changed;
+                    chkUsePrefilter.Unchecked += chkUsePrefilter_Changed;
+                    EnablePrefilterControls(prefiltering);
                 }
                 
                 // Initialize prefilter dropdown
                 if (cboPrefilterLevel != null)
                 {
                     // Get the current value from registry
-                    var level = ModelRegistry.GetOption<PrefilterLevel>("MinAngleMatch_PrefilterLevel");
+                    var level = ModelRegistry.GetOption<PrefilterLevel>("PrefilterLevel");
                 
                     // Set the dropdown selection
                     foreach (ComboBoxItem item in cboPrefilterLevel.Items)
@@ -224,34 +222,34 @@ namespace ProcUI
                     }
                 
                     // Add change handler
-                    cboPrefilterLevel.SelectionChanged += cboPrefilterLevel_SelectionChanged;
+                    cboPrefilterLevel.SelectionChanged += cboPrefilterLevel_Changed;
                 }
                 
                 // Initialize triangle chains controls
                 if (chkUseTriangleChains != null)
                 {
                     // Get the current value from registry
-                    var useTriangles = ModelRegistry.GetOption<bool>("MinAngleMatch_UseTriangles");
+                    var useTriangles = ModelRegistry.GetOption<bool>("UseTriangleChains");
                     
                     // Set the checkbox state
                     chkUseTriangleChains.IsChecked = useTriangles;
                     // The same ordering as the prefilter box applies: restore the value first,
                     // then subscribe, then sync the visibility by hand.
-                    chkUseTriangleChains.Checked += chkUseTriangleChains_CheckedChanged;
-                    chkUseTriangleChains.Unchecked += chkUseTriangleChains_CheckedChanged;
+                    chkUseTriangleChains.Checked += ChkUseTriangleChains_Changed;
+                    chkUseTriangleChains.Unchecked += ChkUseTriangleChains_Changed;
                     
                     // Update UI visibility
-                    UpdateTriangleChainsUI(useTriangles);
+                    EnableTriangle(useTriangles);
                 }
                 
                 // Initialize KD-tree controls
                 if (chkUseKDTree != null)
                 {
-                    var useKDTree = ModelRegistry.GetOption<bool>("MinAngleMatch_UseKDTree");
+                    var useKDTree = ModelRegistry.GetOption<bool>("UseKDTree");
                     chkUseKDTree.IsChecked = useKDTree;
                     chkUseKDTree.Checked += chkUseKDTree_CheckedChanged;
                     chkUseKDTree.Unchecked += chkUseKDTree_CheckedChanged;
-                    UpdateKDTreeUI(useKDTree);
+                    EnableTextContent(useKDTree);
                 }
 
                 // Set up logging checkboxes if loaded
@@ -335,13 +333,13 @@ namespace ProcUI
                 if (chkEnableGraphics != null)
                 {
                     // Unlike the matching options, the handlers are attached before IsChecked is
-                    // assigned. Restoring a true value therefore runs chkEnableGraphics_Checked
+                    // assigned. Restoring a true value therefore runs ChkEnableGraphics_Checked
                     // during load.
-                    chkEnableGraphics.Checked += chkEnableGraphics_Checked;
-                    chkEnableGraphics.Unchecked += chkEnableGraphics_Unchecked;
+                    chkEnableGraphics.Checked += ChkEnableGraphics_Checked;
+                    chkEnableGraphics.Unchecked += ChkEnableGraphics_Unchecked;
                     PointPairing.PointCorrelationModels.ModelInitializer.EnsureInitialized();
                     var graphicsEnabled = PointPairing.PointCorrelationModels.ModelRegistry
-                        .GetOption<bool>("Visualization_Enabled");
+                        .GetOption<bool>("ShowGraphics");
                     // The field is set before the checkbox so that it already holds the stored
                     // value when the handlers fire.
                     _graphicsEnabled = graphicsEnabled;

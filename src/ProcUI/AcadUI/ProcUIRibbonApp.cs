@@ -121,13 +121,50 @@ namespace ProcUI.AcadUI
         [CommandMethod("PROCHELP")]
         public static void ShowHelp()
         {
+            Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            try
+            {
+                string docPath = Path.Combine(
+                    Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
+                    "Documentation", "מדריך_טכני.htm");
+
+                if (File.Exists(docPath))
+                {
+                    doc?.Editor.WriteMessage($"\nOpening technical manual: {docPath}\n");
+                    Process.Start(new ProcessStartInfo { FileName = docPath, UseShellExecute = true });
+                }
+                else
+                {
+                    doc?.Editor.WriteMessage($"\nTechnical manual not found: {docPath}\n");
+                }
+            }
+            catch (System.Exception ex)
+            {
+                doc?.Editor.WriteMessage($"\nError opening technical manual: {ex.Message}\n");
+            }
         }
     }
 
-    public class ProcRibbonApp
+    public class ProcRibbonApp : IExtensionApplication
     {
         public void Initialize()
         {
+            // AutoCAD may load the plug-in before its ribbon exists; the tab is then built on the
+            // first idle after the ribbon is there.
+            if (ComponentManager.Ribbon != null)
+            {
+                RibbonManager.Initialize();
+            }
+            else
+            {
+                Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle += OnIdle;
+            }
+        }
+
+        private void OnIdle(object sender, EventArgs e)
+        {
+            if (ComponentManager.Ribbon == null) return;
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle -= OnIdle;
             RibbonManager.Initialize();
         }
 
