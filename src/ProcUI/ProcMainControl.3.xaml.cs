@@ -44,7 +44,7 @@ namespace ProcUI
             // These fields mirror registry options and are loaded again at the end of
             // InitialMatchPointFormValues, so both places must read the same keys.
             lakqxFy3GG = ModelRegistry.GetOption<bool>("UseKDTreeOptimization");
-            OroOzK8AIy = ModelRegistry.GetOption<double>("KDTreeMaxDistance");
+            KDTreeMaxDistance = ModelRegistry.GetOption<double>("KDTreeMaxDistance");
             lL0qsascNO = ModelRegistry.GetOption<bool>("UsePartialTriangleChainsPhase2");
             // This value is read here but not in the later reload, so it keeps whatever was stored
             // when this method ran.
@@ -332,7 +332,7 @@ namespace ProcUI
 
                 // Initialize local variables from ModelRegistry
                 lakqxFy3GG = ModelRegistry.GetOption<bool>("UseKDTreeOptimization");
-                OroOzK8AIy = ModelRegistry.GetOption<double>("KDTreeMaxDistance");
+                KDTreeMaxDistance = ModelRegistry.GetOption<double>("KDTreeMaxDistance");
                 lL0qsascNO = ModelRegistry.GetOption<bool>("UsePartialTriangleChainsPhase2");
                 RmqqVK7RSl = ModelRegistry.GetOption<int>("PointNumberingOption");
                 iNjqITlXGG = ModelRegistry.GetOption<int>("MaxReasonableTranslation");

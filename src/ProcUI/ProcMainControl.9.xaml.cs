@@ -353,7 +353,7 @@ namespace ProcUI
                 result["TriagChainUseSignedAngles"] = lakqxFy3GG; // useSignedAngles
                 // Replaces any NGNCapture read from txtNGNCapture just above whenever triangle
                 // chains are on.
-                result["NGNCapture"] = OroOzK8AIy; // spacing
+                result["NGNCapture"] = KDTreeMaxDistance; // spacing
                 result["TriagChainUseLengthRatios"] = lL0qsascNO; // useLengthRatios
             }
         }
@@ -432,7 +432,7 @@ namespace ProcUI
                 result["TriagChainUseSignedAngles"] = lakqxFy3GG; // useSignedAngles
                 // Replaces the NGNCapture read from txtUpperTolerance above when triangle chains
                 // are on.
-                result["NGNCapture"] = OroOzK8AIy; // spacing
+                result["NGNCapture"] = KDTreeMaxDistance; // spacing
                 result["TriagChainUseLengthRatios"] = lL0qsascNO; // useLengthRatios
             }
             else

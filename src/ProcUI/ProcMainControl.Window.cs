@@ -69,7 +69,6 @@ namespace ProcUI
 
         // Option mirrors loaded from the registry
         private bool lakqxFy3GG;
-        private double OroOzK8AIy;
         private bool lL0qsascNO;
         private double CA5qfmsPEN;
         private int iNjqITlXGG;
