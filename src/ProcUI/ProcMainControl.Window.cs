@@ -50,7 +50,6 @@ namespace ProcUI
         private bool _checkAdjacentCells;
         private double _angleSimilarityThreshold;
         private int _minTriangleChainLength;
-        private double _kdTreeDistanceThreshold;
         private double _kdTreeOverlapRatio;
         private int _kdTreeMaxPoints;
         private bool _useAdaptiveRadius;

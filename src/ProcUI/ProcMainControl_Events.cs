@@ -603,20 +603,20 @@ namespace ProcUI
             // everything unchanged.
             if (dialog.ShowDialog() == true)
             {
-                _kdTreeDistanceThreshold = dialog.DistanceThreshold;
+                KDTreeMaxDistance = dialog.DistanceThreshold;
                 _kdTreeOverlapRatio = dialog.OverlapRatio;
                 _kdTreeMaxPoints = dialog.MaxPointsToConsider;
                 _useAdaptiveRadius = dialog.UseAdaptiveRadius;
                 _adaptiveRadiusFactor = dialog.AdaptiveRadiusFactor;
 
                 // The panel shows the distance threshold with two decimals.
-                txtKDTreeDistance.Text = _kdTreeDistanceThreshold.ToString("F2");
+                txtKDTreeDistance.Text = KDTreeMaxDistance.ToString("F2");
 
                 // Remember the options for the next run
-                ModelRegistry.LastUsedOptions[OptionNames.KDTreeOptions.DistanceThreshold] = _kdTreeDistanceThreshold;
+                ModelRegistry.LastUsedOptions[OptionNames.KDTreeOptions.DistanceThreshold] = KDTreeMaxDistance;
                 // The same distance is stored under both the KD-tree key and the common
                 // maximum-distance key so either lookup sees it.
-                ModelRegistry.LastUsedOptions[OptionNames.CommonOptions.MaxDistance] = _kdTreeDistanceThreshold;
+                ModelRegistry.LastUsedOptions[OptionNames.CommonOptions.MaxDistance] = KDTreeMaxDistance;
                 ModelRegistry.LastUsedOptions[OptionNames.KDTreeOptions.OverlapRatio] = _kdTreeOverlapRatio;
                 ModelRegistry.LastUsedOptions[OptionNames.KDTreeOptions.MaxPointsToConsider] = _kdTreeMaxPoints;
                 ModelRegistry.LastUsedOptions[OptionNames.KDTreeOptions.UseAdaptiveRadius] = _useAdaptiveRadius;
