@@ -449,6 +449,16 @@ namespace ProcUI
                 options[OptionNames.TriangleChainOptions.CheckAdjacentBins] = _checkAdjacentCells;
                 options[OptionNames.TriangleChainOptions.MinChainLength] = _minTriangleChainLength;
             }
+
+            // The prefilter level and the values of its advanced settings dialog
+            if (chkUsePrefilter.IsChecked.GetValueOrDefault())
+            {
+                options["PrefilterLevel"] = Enum.Parse<PrefilterLevel>(((ComboBoxItem)cboPrefilterLevel.SelectedItem).Tag.ToString());
+                options["PrefilterBinSize"] = ModelRegistry.GetOption<double>(OptionNames.LShapeOptions.BinSize);
+                options["PrefilterMinMatches"] = ModelRegistry.GetOption<int>(OptionNames.CommonOptions.MinimumMatches);
+                options["PrefilterDistanceTolerance"] = ModelRegistry.GetOption<double>(OptionNames.LShapeOptions.DistanceTolerance);
+                options["PrefilterMinPoints"] = ModelRegistry.GetOption<int>(OptionNames.CommonOptions.MinPoints);
+            }
         }
 
         /// <summary>
