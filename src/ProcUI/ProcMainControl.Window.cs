@@ -99,7 +99,7 @@ namespace ProcUI
             ["ModelType"] = "KDTreeTriangleMatching", ["ActiveModelId"] = "KDTreeTriangleMatching", ["DefaultModel"] = "mm",
             ["UseKDTree"] = true, ["UseTriangleChains"] = true, ["UsePrefilter"] = false, ["PrefilterLevel"] = PrefilterLevel.Standard,
             ["KDTreeMaxDistance"] = 0.05, ["DefaultMaxDistance"] = 0.05, ["AngleSimilarityThreshold"] = 0.85,
-            ["KDTreeOverlapRatio"] = 0.8, ["KDTreeMaxPoints"] = 15, ["KDTreeUseAdaptiveRadius"] = false, ["KDTreeAdaptiveRadiusFactor"] = 5.0,
+            ["KDTreeOverlapRatio"] = 0.8, ["KDTreeMaxPointsToConsider"] = 15, ["KDTreeUseAdaptiveRadius"] = false, ["KDTreeAdaptiveRadiusFactor"] = 5.0,
             ["UseTriangleBinning"] = true, ["TriangleBinSize"] = 5.0, ["CheckAdjacentBins"] = true, ["MinChainLength"] = 2,
             ["BinSize"] = 100.0, ["MinMatchesPerBin"] = 2, ["DistanceTolerance"] = 0.1, ["MinPointsForAlignment"] = 5,
             ["IncludeScale"] = false, ["AdvancedRefinementIterations"] = 5, ["AdvancedRefinementThreshold"] = 2.5,

@@ -114,7 +114,7 @@ namespace ProcUI
         {
             public const string DistanceThreshold = ModelConstants.KDTreeSearchDist;
             public const string OverlapRatio = "KDTreeOverlapRatio";
-            public const string MaxPointsToConsider = "KDTreeMaxPoints";
+            public const string MaxPointsToConsider = "KDTreeMaxPointsToConsider";
             public const string UseAdaptiveRadius = "KDTreeUseAdaptiveRadius";
             public const string AdaptiveRadiusFactor = "KDTreeAdaptiveRadiusFactor";
         }
