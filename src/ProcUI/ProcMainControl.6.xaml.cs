@@ -448,6 +448,7 @@ namespace ProcUI
                 options[OptionNames.TriangleChainOptions.BinSize] = _spatialCellSize;
                 options[OptionNames.TriangleChainOptions.CheckAdjacentBins] = _checkAdjacentCells;
                 options[OptionNames.TriangleChainOptions.MinChainLength] = _minTriangleChainLength;
+                if (double.TryParse(txtAngleSimilarityThreshold.Text, out double angleThreshold)) options[OptionNames.CommonOptions.AngleSimilarityThreshold] = angleThreshold;
             }
 
             // The prefilter level and the values of its advanced settings dialog
