@@ -217,7 +217,9 @@ namespace ProcUI
         private void UpdateTestPointsTabHeader()
         {
             int count = _procController.GetCorelTestPoints()?.Count(p => p.Status != PointStatus.Removed) ?? 0;
-            if (gEEquTppjV != null) gEEquTppjV.Header = count > 0 ? $"Test Points ({count})" : "Test Points";
+            // The tab keeps its title, which the tab routing matches, and shows the count after it
+            string title = (gEEquTppjV?.Header as string ?? string.Empty).Split(" (")[0];
+            if (gEEquTppjV != null) gEEquTppjV.Header = count > 0 ? $"{title} ({count})" : title;
         }
 
         private void ClearTestPointsStatus()
