@@ -125,7 +125,7 @@ namespace ProcUI
                     options["TestIncludeXrefs"] = chkTestIncludeXrefs.IsChecked ?? false;
 
                 // This stores the display text. The SelectionChanged handlers compare the same
-                // Content against "Entity".
+                // Content against "选择Entity点".
                 if (cboTestPointSource?.SelectedItem is ComboBoxItem testSourceItem)
                     options["TestPointSource"] = testSourceItem.Content.ToString();
 
@@ -307,12 +307,12 @@ namespace ProcUI
                 // This is an exact, case-sensitive match on the displayed Content. Any other
                 // source text collapses the expander.
                 expRefEntityOptions.Visibility = selectedItem.Content.ToString() ==
-                                                 "Entity"
+                                                 "选择Entity点"
                     ? System.Windows.Visibility.Visible
                     : System.Windows.Visibility.Collapsed;
 
                 // Load last-used reference options when switching to Entity source
-                if (selectedItem.Content.ToString() == "Entity")
+                if (selectedItem.Content.ToString() == "选择Entity点")
                     try
                     {
                         // Options must be registered before GetOption. Otherwise the reads below
@@ -368,12 +368,12 @@ namespace ProcUI
                 // This is an exact, case-sensitive match on the displayed Content. Any other
                 // source text collapses the test expander.
                 expTestEntityOptions.Visibility = selectedItem.Content.ToString() ==
-                                                  "Entity"
+                                                  "选择Entity点"
                     ? System.Windows.Visibility.Visible
                     : System.Windows.Visibility.Collapsed;
 
                 // Load last-used test options when switching to Entity source
-                if (selectedItem.Content.ToString() == "Entity")
+                if (selectedItem.Content.ToString() == "选择Entity点")
                     try
                     {
                         // Options must be registered before GetOption. Otherwise the reads below
