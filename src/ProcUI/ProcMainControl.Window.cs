@@ -96,9 +96,9 @@ namespace ProcUI
         /// </summary>
         private static readonly Dictionary<string, object> WindowOptionDefaults = new Dictionary<string, object>
         {
-            ["ModelType"] = "KDTreeTriangleMatching", ["ActiveModelId"] = "KDTreeTriangleMatching", ["DefaultModel"] = "mm",
+            ["ModelType"] = "KDTreeTriangleMatching",
             ["UseKDTree"] = true, ["UseTriangleChains"] = true, ["UsePrefilter"] = false, ["PrefilterLevel"] = PrefilterLevel.Standard,
-            ["KDTreeMaxDistance"] = 0.05, ["DefaultMaxDistance"] = 0.05, ["AngleSimilarityThreshold"] = 0.85,
+            ["KDTreeMaxDistance"] = 0.05, ["AngleSimilarityThreshold"] = 0.85,
             ["KDTreeOverlapRatio"] = 0.8, ["KDTreeMaxPointsToConsider"] = 15, ["KDTreeUseAdaptiveRadius"] = false, ["KDTreeAdaptiveRadiusFactor"] = 5.0,
             ["UseTriangleBinning"] = true, ["TriangleBinSize"] = 5.0, ["CheckAdjacentBins"] = true, ["MinChainLength"] = 2,
             ["BinSize"] = 100.0, ["MinMatchesPerBin"] = 2, ["DistanceTolerance"] = 0.1, ["MinPointsForAlignment"] = 5,
@@ -114,12 +114,7 @@ namespace ProcUI
             ["FuzzyTolerance"] = 0.1, ["OrientationTolerance"] = 5, ["FuzzyMaxPointDistance"] = 10.0, ["FuzzyScaleTolerancePercent"] = 5,
             ["UseKDTreeOptimization"] = false, ["UsePartialTriangleChainsPhase2"] = false, ["PartialChainAngleSimilarityThreshold"] = 0.85,
             ["MaxReasonableTranslation"] = 1000, ["KDTreeTolerance"] = 0.01, ["ConfidenceThreshold"] = 0.7, ["NumbersAlreadyNormalized"] = false,
-            ["RotationTolerance"] = 1.0, ["NGNCapture"] = 0.0, ["SearchRadius"] = 10, ["MaxScaleDistortion"] = 0.01, ["CapStrength"] = 1,
-            ["SignificanceLevel"] = 0.05, ["DefaultTriangleMaxSideDistance"] = 100.0, ["DefaultMatchThreshold"] = 0.8,
-            ["MissingPointPrefix"] = 0.0, ["MissingPointDigits"] = 4.0, ["ArrowScale"] = 1.0, ["IsDynamicSheets"] = false,
-            ["DynamicEastingAccuracy"] = 0.02, ["DynamicElevationAccuracy"] = 0.02, ["DynamicNorthingAccuracy"] = 0.02, ["DynamicSouthingAccuracy"] = 0.02,
-            ["isNonSquareTraverse"] = false, ["HorzUncertantieConfivence"] = 0.95, ["LevelUncertantieConfivence"] = 0.95,
-            ["UseCustomTolerance"] = false, ["CustomTolerance"] = 0.05,
+            ["RotationTolerance"] = 1.0,
             ["MinSharedEdges"] = 2, ["MinAvgSimilarity"] = 0.85, ["VerifyChainSimilarity"] = true, ["VerifyStructuralSimilarity"] = true,
             ["MaximumSideDistance"] = 100.0, ["KDTreeOptimizedSearch"] = true, ["KDTreePruningAngle"] = 45.0,
             ["KDTreeEarlyTermination"] = true, ["KDTreeFineTuning"] = false
