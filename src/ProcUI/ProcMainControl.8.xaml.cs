@@ -347,32 +347,32 @@ namespace ProcUI
 
             // These rectangles are kept in fields so other code can reach them after the legend is
             // built; no width is set here.
-            yFiOehlGpF = new Rectangle
+            _originalRectangle = new Rectangle
             {
                 Height = 20,
                 Fill = System.Windows.Media.Brushes.Blue,
                 Stroke = System.Windows.Media.Brushes.Black,
                 StrokeThickness = 1
             };
-            Canvas.SetLeft(yFiOehlGpF, 5);
-            Canvas.SetTop(yFiOehlGpF, 5);
+            Canvas.SetLeft(_originalRectangle, 5);
+            Canvas.SetTop(_originalRectangle, 5);
 
-            TZWOnRVvO5 = new Rectangle
+            _filteredRectangle = new Rectangle
             {
                 Height = 20,
                 Fill = System.Windows.Media.Brushes.Green,
                 Stroke = System.Windows.Media.Brushes.Black,
                 StrokeThickness = 1
             };
-            Canvas.SetLeft(TZWOnRVvO5, 5);
-            Canvas.SetTop(TZWOnRVvO5, 35);
+            Canvas.SetLeft(_filteredRectangle, 5);
+            Canvas.SetTop(_filteredRectangle, 35);
 
 
 
             // Rectangles are added before the text blocks, so the labels draw on top of the
             // swatches at the same positions.
-            legendCanvas.Children.Add(yFiOehlGpF);
-            legendCanvas.Children.Add(TZWOnRVvO5);
+            legendCanvas.Children.Add(_originalRectangle);
+            legendCanvas.Children.Add(_filteredRectangle);
             legendCanvas.Children.Add(textBlock1);
             legendCanvas.Children.Add(textBlock2);
 

@@ -33,8 +33,6 @@ namespace ProcUI
         private readonly List<Line> _renderedLines = new List<Line>();
         private Rectangle _originalRectangle;
         private Rectangle _filteredRectangle;
-        private Rectangle TZWOnRVvO5;
-        private Rectangle yFiOehlGpF;
         private Panel _scaleOptionsPanel;
         private Panel _triangleOptionsPanel;
         private Panel _residualsOptionsPanel;
