@@ -429,6 +429,7 @@ namespace ProcUI
                 if (double.TryParse(txtKDTreeDistance.Text, out maxDistance))
                 {
                     options["DefaultMaxDistance"] = maxDistance;
+                    options[CorrelationConstants.PARAM_DISTANCE_THRESHOLD] = maxDistance;
                 }
                 // New KD-tree parameters
                 options["KDTreeOptimizedSearch"] = _kdTreeOptimizedSearch;
