@@ -6,6 +6,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using PointPairing;
+using PointPairing.PointCorrelationModels;
 using Proc;
 using Proc_Data;
 using Xunit;
@@ -65,8 +66,10 @@ namespace ProcUI.Tests
             OpenDrawing("");
             var options = new Dictionary<string, object>
             {
-                { "UseTriangleChains", false }, { "UseKDTree", true }, { "UsePrefilter", false }, { "SelectedModel", "StepwiseMatching" },
-                { "DefaultMaxDistance", 0.05 }, { "KDTreeOptimizedSearch", true }, { "KDTreePruningAngle", 45.0 }
+                { "UseTriangleChains", true }, { "UseKDTree", true }, { "UsePrefilter", true }, { "SelectedModel", "StepwiseMatching" },
+                { "DefaultMaxDistance", 0.05 }, { "DistanceThreshold", 0.05 }, { "KDTreeOptimizedSearch", true }, { "KDTreePruningAngle", 45.0 },
+                { "KDTreeOverlapRatio", 0.8 }, { "KDTreeMaxPointsToConsider", 15 }, { "UseTriangleBinning", true }, { "TriangleBinSize", 5.0 },
+                { "AngleSimilarityThreshold", 0.85 }, { "PrefilterLevel", PrefilterLevel.Standard }, { "PrefilterBinSize", 100.0 }, { "PrefilterMinMatches", 2 }
             };
 
             var result = new PointCorrelationCoordinator().CorrelatePointsWithOptions(Points(1, 0, 0, 0), Points(101, 30, 500, -300), "StepwiseMatching", options);
