@@ -314,9 +314,9 @@ namespace ProcUI
             chkUsePrefilter.IsChecked = ModelRegistry.GetOption<bool>("UsePrefilter");
 
             // Also update the UI controls to match
-            EnableTriangle(chkUseKDTree.IsChecked.GetValueOrDefault());
-            EnablePrefilterControls(chkUseTriangleChains.IsChecked.GetValueOrDefault());
-            EnableTextContent(chkUsePrefilter.IsChecked.GetValueOrDefault());
+            EnableTriangle(chkUseTriangleChains.IsChecked.GetValueOrDefault());
+            EnablePrefilterControls(chkUsePrefilter.IsChecked.GetValueOrDefault());
+            EnableTextContent(chkUseKDTree.IsChecked.GetValueOrDefault());
         }
 
         // Switches options panel when model selection changes
