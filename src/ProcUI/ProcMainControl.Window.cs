@@ -128,6 +128,10 @@ namespace ProcUI
             _procController = new ProcController();
             EnsureWindowOptions();
             InitializeComponent();
+            // The advanced settings form is built in the control, so FindName finds its boxes, and
+            // is handed to its dialog as a resource
+            Resources["AdvancedSettingsForm"] = advancedSettingsHost.Content;
+            advancedSettingsHost.Content = null;
         }
 
         /// <summary>
