@@ -515,6 +515,7 @@ namespace ProcUI
             InitializeGraphicsOptionHandlers();
             ApplyGraphicsConfiguration();
             LoadCorrelationOptionFields();
+            SetupDataGridStyling();
         }
 
         /// <summary>
