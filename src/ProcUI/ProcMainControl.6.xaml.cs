@@ -429,6 +429,7 @@ namespace ProcUI
                 if (double.TryParse(txtKDTreeDistance.Text, out maxDistance))
                 {
                     options["DefaultMaxDistance"] = maxDistance;
+                    options[CorrelationConstants.PARAM_DISTANCE_THRESHOLD] = maxDistance;
                 }
                 // New KD-tree parameters
                 options["KDTreeOptimizedSearch"] = _kdTreeOptimizedSearch;
@@ -448,6 +449,17 @@ namespace ProcUI
                 options[OptionNames.TriangleChainOptions.BinSize] = _spatialCellSize;
                 options[OptionNames.TriangleChainOptions.CheckAdjacentBins] = _checkAdjacentCells;
                 options[OptionNames.TriangleChainOptions.MinChainLength] = _minTriangleChainLength;
+                if (double.TryParse(txtAngleSimilarityThreshold.Text, out double angleThreshold)) options[OptionNames.CommonOptions.AngleSimilarityThreshold] = angleThreshold;
+            }
+
+            // The prefilter level and the values of its advanced settings dialog
+            if (chkUsePrefilter.IsChecked.GetValueOrDefault())
+            {
+                options["PrefilterLevel"] = Enum.Parse<PrefilterLevel>(((ComboBoxItem)cboPrefilterLevel.SelectedItem).Tag.ToString());
+                options["PrefilterBinSize"] = ModelRegistry.GetOption<double>(OptionNames.LShapeOptions.BinSize);
+                options["PrefilterMinMatches"] = ModelRegistry.GetOption<int>(OptionNames.CommonOptions.MinimumMatches);
+                options["PrefilterDistanceTolerance"] = ModelRegistry.GetOption<double>(OptionNames.LShapeOptions.DistanceTolerance);
+                options["PrefilterMinPoints"] = ModelRegistry.GetOption<int>(OptionNames.CommonOptions.MinPoints);
             }
         }
 

@@ -33,8 +33,6 @@ namespace ProcUI
         private readonly List<Line> _renderedLines = new List<Line>();
         private Rectangle _originalRectangle;
         private Rectangle _filteredRectangle;
-        private Rectangle TZWOnRVvO5;
-        private Rectangle yFiOehlGpF;
         private Panel _scaleOptionsPanel;
         private Panel _triangleOptionsPanel;
         private Panel _residualsOptionsPanel;
@@ -50,7 +48,6 @@ namespace ProcUI
         private bool _checkAdjacentCells;
         private double _angleSimilarityThreshold;
         private int _minTriangleChainLength;
-        private double _kdTreeDistanceThreshold;
         private double _kdTreeOverlapRatio;
         private int _kdTreeMaxPoints;
         private bool _useAdaptiveRadius;
@@ -69,7 +66,6 @@ namespace ProcUI
 
         // Option mirrors loaded from the registry
         private bool lakqxFy3GG;
-        private double OroOzK8AIy;
         private bool lL0qsascNO;
         private double CA5qfmsPEN;
         private int iNjqITlXGG;
@@ -98,15 +94,15 @@ namespace ProcUI
         /// </summary>
         private static readonly Dictionary<string, object> WindowOptionDefaults = new Dictionary<string, object>
         {
-            ["ModelType"] = "KDTreeTriangleMatching", ["ActiveModelId"] = "KDTreeTriangleMatching", ["DefaultModel"] = "mm",
+            ["ModelType"] = "KDTreeTriangleMatching",
             ["UseKDTree"] = true, ["UseTriangleChains"] = true, ["UsePrefilter"] = false, ["PrefilterLevel"] = PrefilterLevel.Standard,
-            ["KDTreeMaxDistance"] = 0.05, ["DefaultMaxDistance"] = 0.05, ["AngleSimilarityThreshold"] = 0.85,
-            ["KDTreeOverlapRatio"] = 0.8, ["KDTreeMaxPoints"] = 15, ["KDTreeUseAdaptiveRadius"] = false, ["KDTreeAdaptiveRadiusFactor"] = 5.0,
+            ["KDTreeMaxDistance"] = 0.05, ["AngleSimilarityThreshold"] = 0.85,
+            ["KDTreeOverlapRatio"] = 0.8, ["KDTreeMaxPointsToConsider"] = 15, ["KDTreeUseAdaptiveRadius"] = false, ["KDTreeAdaptiveRadiusFactor"] = 5.0,
             ["UseTriangleBinning"] = true, ["TriangleBinSize"] = 5.0, ["CheckAdjacentBins"] = true, ["MinChainLength"] = 2,
             ["BinSize"] = 100.0, ["MinMatchesPerBin"] = 2, ["DistanceTolerance"] = 0.1, ["MinPointsForAlignment"] = 5,
             ["IncludeScale"] = false, ["AdvancedRefinementIterations"] = 5, ["AdvancedRefinementThreshold"] = 2.5,
             ["FilterMode"] = "MAD (Median Absolute Deviation)", ["NumberingOption"] = "Sequential", ["CustomStartNumber"] = 1, ["PointNumberingOption"] = 0,
-            ["RefTolerance"] = 0.01, ["RefIncludeXrefs"] = false, ["TestTolerance"] = 0.01, ["TestIncludeXrefs"] = false,
+            ["RefTolerance"] = 0.01, ["RefIncludeXrefs"] = false, ["TestTolerance"] = 0.01, ["TestIncludeXrefs"] = false, ["proc"] = 0.01, ["t1"] = 0.01,
             ["ShowGraphics"] = false, ["GraphicsSizeFactor"] = 1.0,
             ["IncludedColor"] = (short)3, ["RemovedColor"] = (short)1, ["ForcedColor"] = (short)5, ["ReferenceColor"] = (short)2,
             ["TestColor"] = (short)4, ["ConnectionColor"] = (short)7, ["UnassignedColor"] = (short)6,
@@ -116,12 +112,7 @@ namespace ProcUI
             ["FuzzyTolerance"] = 0.1, ["OrientationTolerance"] = 5, ["FuzzyMaxPointDistance"] = 10.0, ["FuzzyScaleTolerancePercent"] = 5,
             ["UseKDTreeOptimization"] = false, ["UsePartialTriangleChainsPhase2"] = false, ["PartialChainAngleSimilarityThreshold"] = 0.85,
             ["MaxReasonableTranslation"] = 1000, ["KDTreeTolerance"] = 0.01, ["ConfidenceThreshold"] = 0.7, ["NumbersAlreadyNormalized"] = false,
-            ["RotationTolerance"] = 1.0, ["NGNCapture"] = 0.0, ["SearchRadius"] = 10, ["MaxScaleDistortion"] = 0.01, ["CapStrength"] = 1,
-            ["SignificanceLevel"] = 0.05, ["DefaultTriangleMaxSideDistance"] = 100.0, ["DefaultMatchThreshold"] = 0.8,
-            ["MissingPointPrefix"] = 0.0, ["MissingPointDigits"] = 4.0, ["ArrowScale"] = 1.0, ["IsDynamicSheets"] = false,
-            ["DynamicEastingAccuracy"] = 0.02, ["DynamicElevationAccuracy"] = 0.02, ["DynamicNorthingAccuracy"] = 0.02, ["DynamicSouthingAccuracy"] = 0.02,
-            ["isNonSquareTraverse"] = false, ["HorzUncertantieConfivence"] = 0.95, ["LevelUncertantieConfivence"] = 0.95,
-            ["UseCustomTolerance"] = false, ["CustomTolerance"] = 0.05,
+            ["RotationTolerance"] = 1.0,
             ["MinSharedEdges"] = 2, ["MinAvgSimilarity"] = 0.85, ["VerifyChainSimilarity"] = true, ["VerifyStructuralSimilarity"] = true,
             ["MaximumSideDistance"] = 100.0, ["KDTreeOptimizedSearch"] = true, ["KDTreePruningAngle"] = 45.0,
             ["KDTreeEarlyTermination"] = true, ["KDTreeFineTuning"] = false
@@ -137,6 +128,10 @@ namespace ProcUI
             _procController = new ProcController();
             EnsureWindowOptions();
             InitializeComponent();
+            // The advanced settings form is built in the control, so FindName finds its boxes, and
+            // is handed to its dialog as a resource
+            Resources["AdvancedSettingsForm"] = advancedSettingsHost.Content;
+            advancedSettingsHost.Content = null;
         }
 
         /// <summary>
@@ -219,7 +214,9 @@ namespace ProcUI
         private void UpdateTestPointsTabHeader()
         {
             int count = _procController.GetCorelTestPoints()?.Count(p => p.Status != PointStatus.Removed) ?? 0;
-            if (gEEquTppjV != null) gEEquTppjV.Header = count > 0 ? $"Test Points ({count})" : "Test Points";
+            // The tab keeps its title, which the tab routing matches, and shows the count after it
+            string title = (gEEquTppjV?.Header as string ?? string.Empty).Split(" (")[0];
+            if (gEEquTppjV != null) gEEquTppjV.Header = count > 0 ? $"{title} ({count})" : title;
         }
 
         private void ClearTestPointsStatus()
@@ -518,6 +515,7 @@ namespace ProcUI
             InitializeGraphicsOptionHandlers();
             ApplyGraphicsConfiguration();
             LoadCorrelationOptionFields();
+            SetupDataGridStyling();
         }
 
         /// <summary>
