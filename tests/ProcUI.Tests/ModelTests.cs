@@ -14,7 +14,7 @@ namespace ProcUI.Tests
         // 12 well-spread reference points (ids 1-12); the test set is 8 of them (ids 101-108).
         static readonly double[,] Xy = { { 10, 12 }, { 35, 8 }, { 62, 15 }, { 88, 5 }, { 20, 40 }, { 48, 33 },
             { 75, 45 }, { 95, 38 }, { 5, 70 }, { 40, 65 }, { 68, 80 }, { 90, 92 } };
-        static readonly int[] Subset = { 0, 2, 3, 5, 6, 8, 9, 11 };
+        static readonly int[] Subset = { 0, 1, 2, 4, 5, 6, 9, 10 };
 
         static List<PointData> Reference() =>
             Enumerable.Range(0, 12).Select(i => new PointData(i + 1, new Point2d(Xy[i, 0], Xy[i, 1]))).ToList();
@@ -56,11 +56,50 @@ namespace ProcUI.Tests
         }
 
         [Fact]
+        public void APTriangleChain_PairsRotatedShiftedSubset() => AssertAllPaired(new APTriangleChainModel(), Test(30, 500, -300));
+
+        [Fact]
+        public void DelaunayWithKdTree_PairsRotatedShiftedSubset() => AssertAllPaired(new DelaunayTriangleChainModel { UseKDTree = true }, Test(30, 500, -300));
+
+        [Fact]
+        public void KeypointApt_PairsRotatedShiftedSubset() => AssertAllPaired(new KeypointAPTModel(), Test(30, 500, -300));
+
+        [Fact]
+        public void Prefilter_EachLevelGivesTheUnfilteredPairsAndCountsWhatItFiltered()
+        {
+            var random = new Random(7);
+            var refs = new List<PointData>();
+            while (refs.Count < 40)
+            {
+                var c = new Point2d(random.NextDouble() * 100, random.NextDouble() * 100);
+                if (refs.All(r => r.Coordinates.GetDistanceTo(c) > 6))
+                    refs.Add(new PointData(refs.Count + 1, c));
+            }
+            double a = Math.PI / 6;
+            var test = refs.Where((_, i) => i % 8 < 5).Select(r => new PointData(r.Id + 100, new Point2d(
+                r.Coordinates.X * Math.Cos(a) - r.Coordinates.Y * Math.Sin(a) + 500, r.Coordinates.X * Math.Sin(a) + r.Coordinates.Y * Math.Cos(a) - 300))).ToList();
+            string Pairs((List<PointData> ReferencePoints, List<PointData> TestPoints) r) =>
+                string.Join(" ", r.ReferencePoints.Select((p, i) => $"{p.Id}-{r.TestPoints[i].Id}").OrderBy(x => x));
+            var plain = new DelaunayTriangleChainModel { UseKDTree = true }.CorrelatePointSets(refs, test);
+            Assert.Equal(25, plain.ReferencePoints.Where((p, i) => p.Id + 100 == plain.TestPoints[i].Id).Count());
+            foreach (PrefilterLevel level in Enum.GetValues(typeof(PrefilterLevel)))
+            {
+                var decorator = new PrefilterModelDecorator(new DelaunayTriangleChainModel { UseKDTree = true }, new PointPairing.PrefilterCoordinator { FilterLevel = level });
+                Assert.Equal(Pairs(plain), Pairs(decorator.CorrelatePointSets(refs, test)));
+                if (level == PrefilterLevel.None)
+                    continue;
+                var stats = decorator.LastRunStatistics;
+                Assert.Equal((40, 25), (stats.OriginalReferencePointCount, stats.OriginalTestPointCount));
+                Assert.InRange(stats.FilteredReferencePointCount, 25, 40);
+            }
+        }
+
+        [Fact]
         public void Transformation_FromTwoSeedPairsLandsTestOnReference()
         {
             var refs = Reference();
             var test = Test(30, 500, -300);
-            var t = TriangleChainUtility.ComputeTransformation(new List<PointData> { refs[0], refs[2] }, test.Take(2).ToList(), false);
+            var t = TriangleChainUtility.ComputeTransformation(new List<PointData> { refs[Subset[0]], refs[Subset[1]] }, test.Take(2).ToList(), false);
             Assert.Equal(-30, t.Rotation * 180 / Math.PI, 9);
             var placed = TriangleChainUtility.ApplyTransformation(test, t);
             for (int i = 0; i < placed.Count; i++)

@@ -175,15 +175,18 @@ namespace PointPairing.PointCorrelationModels
                 if (chains.Count == 0)
                 {
                     ReportProgress("No triangle chains found, falling back to triangle matching");
-                    return (new List<PointData>(), new List<PointData>());
+                    (matchedReference, matchedTest) = DeriveCorrespondenceFromTriangles(
+                        triangleMatches, this.MinMappingOccurrences, this.RelativeFrequencyThreshold);
                 }
-
-                // Use the first/longest chain for deriving point correspondences
-                var bestChain = chains[0];
-                // Only the first chain is used; this relies on FindConsistentTriangleChains
-                // ordering its result with the preferred chain first.
-                this.longestChain = bestChain;
-                (matchedReference, matchedTest) = TriangleChainUtility.ExtractPointCorrespondences(bestChain);
+                else
+                {
+                    // Use the first/longest chain for deriving point correspondences
+                    var bestChain = chains[0];
+                    // Only the first chain is used; this relies on FindConsistentTriangleChains
+                    // ordering its result with the preferred chain first.
+                    this.longestChain = bestChain;
+                    (matchedReference, matchedTest) = TriangleChainUtility.ExtractPointCorrespondences(bestChain);
+                }
             }
             else
             {
