@@ -971,11 +971,13 @@ namespace PointPairing.PointCorrelationModels
         {
             var (refPoints, testPoints) = ExtractPointCorrespondences(chain);
             double totalResidual = 0;
+            // The test points are measured where the transformation fitted to the pairs places them.
+            var placedTestPoints = ApplyTransformation(testPoints, ComputeTransformation(refPoints, testPoints));
 
             for (int i = 0; i < refPoints.Count; i++)
             {
                 var refPoint = refPoints[i];
-                var testPoint = testPoints[i];
+                var testPoint = placedTestPoints[i];
 
                 double distance = refPoint.Coordinates.GetDistanceTo(testPoint.Coordinates);
                 totalResidual += distance;
