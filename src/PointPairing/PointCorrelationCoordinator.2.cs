@@ -301,11 +301,16 @@ namespace PointPairing
         }
 
         /// <summary>
-        /// Convenience overload with no lines and no options.
+        /// Asks for the model and its options on the active document's editor (RANSAC without
+        /// one), then correlates with no lines and no options dictionary.
         /// </summary>
         public CorrelationResult CorrelatePoints(List<PointData> referencePoints, List<PointData> testPoints)
         {
-            return CorrelatePointsWithOptions(referencePoints, testPoints, null, null);
+            ModelInitializer.EnsureInitialized();
+            var editor = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor;
+            IPointCorrelationModel model = PromptForModelType(editor);
+            PromptForCommonModelOptions(model, editor);
+            return CorrelatePointsWithOptions(referencePoints, testPoints, model.Name, null);
         }
     }
 }

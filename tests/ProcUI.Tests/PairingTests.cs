@@ -27,7 +27,7 @@ namespace ProcUI.Tests
         {
             string export = Path.Combine(Path.GetTempPath(), "pairing_export.txt");
             File.Delete(export);
-            string output = RunHost("", "CORRELATEPOINTS", "Oid", "Yes", "Oid", "Yes", "Yes", export);
+            string output = RunHost("", "CORRELATEPOINTS", "Oid", "Yes", "Oid", "", "", "", "", "Yes", "Yes", export);
 
             Assert.Contains("找到 10 对匹配点", output);
             // Yes to the visualisation draws a marker per pair.
@@ -41,7 +41,7 @@ namespace ProcUI.Tests
                 Point2d test = transformed.Single(p => p.Id == int.Parse(cells[0])).Coordinates;
                 Assert.Equal(test.X, double.Parse(cells[3]), 4);
                 Assert.Equal(test.Y, double.Parse(cells[4]), 4);
-                Assert.InRange(double.Parse(cells[5]), 0, 0.6);
+                Assert.InRange(double.Parse(cells[5]), 0, 0.1);
             }
         }
 

@@ -34,7 +34,7 @@ namespace ProcUI.Tests
         public void CorrelatePointsSourcesReturnTheirPoints()
         {
             const string drawing = "POINT 0 0\nPOINT 10 0\nPOINT 0 10\nLINE 20 0 30 0\nCOGO 7 100 100 5\nCOGO 8 110 100 5\nCOGO 9 100 110 5\nGROUP G1 7 8 9\n";
-            string output = RunHost(drawing, "CORRELATEPOINTS", "PickEntities", "WithSelection", "No", "", "ALL", "CivilPointGroup", "1");
+            string output = RunHost(drawing, "CORRELATEPOINTS", "PickEntities", "WithSelection", "No", "", "ALL", "CivilPointGroup", "1", "", "", "", "");
             Assert.Contains("已提取 3 个点, 参考点集", output);
             Assert.Contains("点编组中的点: ID=9, X=100.000, Y=110.000", output);
             Assert.Contains("找到 3 对匹配点", output);

@@ -41,7 +41,7 @@ namespace ProcUI.Tests
                 + "POINT 102.830127 55.098076\nPOINT 110.724356 60.464102\n";
             string pick = "PickEntities\nWithSelection\nNo\n\n";
             string output = Run(drawing, "PROC\nThreshold\n0.2\nFilter\nIQR\nAnalyze\n" + pick + "W 90,40 120,70\n"
-                + pick + "W -1,-1 15,11\nYes\nResults\n4\nForced\n4\n");
+                + pick + "W -1,-1 15,11\n\n\n\n\nYes\nResults\n4\nForced\n4\n");
             Assert.Contains("Rotation: 30.0000 degrees", output);
             Assert.Contains("Translation X: 100.0000", output);
             Assert.Contains("Translation Y: 50.0000", output);

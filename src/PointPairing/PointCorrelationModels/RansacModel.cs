@@ -20,7 +20,7 @@ namespace PointPairing.PointCorrelationModels
         /// <summary>
         /// Gets the description.
         /// </summary>
-        public string Description => "Finds the rigid transformation most point pairs agree with by random sample consensus";
+        public string Description => "Finds the similarity transformation most point pairs agree with by random sample consensus";
 
         /// <summary>
         /// Occurs when [progress changed].
@@ -77,7 +77,7 @@ namespace PointPairing.PointCorrelationModels
         }
 
         /// <summary>
-        /// Finds the rigid transformation (test onto reference) that the most test points agree with.
+        /// Finds the similarity transformation (test onto reference) that the most test points agree with.
         /// Each hypothesis is fitted from two test points and two reference points whose distances
         /// match. In Index mode any reference index may pair with any test index; in DistanceBased
         /// mode a test point pairs only with the reference points near it, within the distance
@@ -130,7 +130,7 @@ namespace PointPairing.PointCorrelationModels
 
                         var hypothesis = TriangleChainUtility.ComputeTransformation(
                             new List<PointData> { referencePoints[ra], referencePoints[rb] },
-                            new List<PointData> { testPoints[a], testPoints[b] }, false);
+                            new List<PointData> { testPoints[a], testPoints[b] });
                         int inliers = 0;
                         double cost = 0;
                         foreach (var placed in TriangleChainUtility.ApplyTransformation(testPoints, hypothesis))
@@ -162,7 +162,7 @@ namespace PointPairing.PointCorrelationModels
             // Refit on all the pairs that agree with the best hypothesis.
             var pairs = IcpModel.PairClosest(referenceTree, testPoints, best.Value, distanceThreshold);
             return pairs.Count < 2 ? best : TriangleChainUtility.ComputeTransformation(
-                pairs.Select(p => referencePoints[p.Ref]).ToList(), pairs.Select(p => testPoints[p.Test]).ToList(), false);
+                pairs.Select(p => referencePoints[p.Ref]).ToList(), pairs.Select(p => testPoints[p.Test]).ToList());
         }
 
         /// <summary>
