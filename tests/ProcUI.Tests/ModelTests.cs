@@ -47,6 +47,17 @@ namespace ProcUI.Tests
         public void Icp_PairsSlightlyMovedSubset() => AssertAllPaired(new IcpModel(), Test(1, 0.5, -0.3));
 
         [Fact]
+        public void CorrelatePoints_TheModelPromptRunsTheChosenModelWithItsOptions()
+        {
+            string Cogo(List<PointData> set, string group) => string.Concat(set.Select(p => $"COGO {p.Id} {p.Coordinates.X} {p.Coordinates.Y} 0\n"))
+                + $"GROUP {group} {string.Join(" ", set.Select(p => p.Id))}\n";
+            string output = PairingTests.RunHost(Cogo(Reference(), "REF") + Cogo(Test(1, 0.5, -0.3), "TEST"),
+                "CORRELATEPOINTS", "CivilPointGroup", "1", "CivilPointGroup", "2", "ICP", "", "", "0.5", "No", "No");
+            Assert.Contains("找到 8 对匹配点", output);
+            Assert.Equal(0.5, ((IcpModel)ModelRegistry.GetModel("ICP")).OverlapRatio);
+        }
+
+        [Fact]
         public void CorrespondenceModes_IndexIgnoresPositionDistanceBasedUsesIt()
         {
             var far = Test(30, 500, -300);
