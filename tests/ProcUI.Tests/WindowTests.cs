@@ -133,6 +133,25 @@ namespace ProcUI.Tests
             Assert.Contains("MAD", report);
         }
 
+        /// <summary>
+        /// The COGO point push first looks for existing COGO points within the tolerance of each point
+        /// (a square box) and for the next free run of point numbers; CreatePointsAndGroup itself shows
+        /// a WPF message box, so it is checked by reading.
+        /// </summary>
+        [Fact]
+        public void CogoPush_FindsPointsWithinToleranceAndTheNextFreeNumbers()
+        {
+            PairingTests.RunHost("COGO 1 100 200 10\nCOGO 2 150 200 10\nCOGO 4 300 300 10\n");
+            var points = new List<PointData> { new PointData(1, new Point2d(100.05, 199.95)), new PointData(2, new Point2d(150.2, 200)) };
+
+            var conflicts = C3DUtil.Civil3DPointUtilities.CheckForExistingPoints(points, 0.1);
+            var range = C3DUtil.Civil3DPointUtilities.ValidatePointNumberRange(Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument.CogoPoints, 2);
+
+            Assert.Equal(new[] { 1 }, conflicts.Select(c => c.ExistingPointNumber));
+            Assert.Equal((false, 3u), (range.isValid, range.startingNumber));
+            Assert.Equal(new[] { 4u }, range.conflictingNumbers);
+        }
+
         [Fact]
         public void EnableLogging_MakesLogWriteTheFile()
         {
