@@ -88,7 +88,7 @@ namespace PointPairing.PointCorrelationModels
 
                 double error = pairs.Average(p => p.Distance);
                 transformation = TriangleChainUtility.ComputeTransformation(
-                    pairs.Select(p => referencePoints[p.Ref]).ToList(), pairs.Select(p => testPoints[p.Test]).ToList(), false);
+                    pairs.Select(p => referencePoints[p.Ref]).ToList(), pairs.Select(p => testPoints[p.Test]).ToList());
                 if (Math.Abs(lastError - error) < convergenceThreshold)
                     break;
                 lastError = error;
