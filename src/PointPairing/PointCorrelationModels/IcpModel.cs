@@ -76,8 +76,8 @@ namespace PointPairing.PointCorrelationModels
             List<PointData> referencePoints, List<PointData> testPoints, KdTreeUtility referenceTree,
             (double OffsetX, double OffsetY, double Scale, double Rotation) transformation, double overlapRatio)
         {
-            int maxIterations = RansacModel.ReadOption("IcpMaxIterations", 50);
-            double convergenceThreshold = RansacModel.ReadOption("IcpConvergenceThreshold", 0.0001);
+            int maxIterations = ModelRegistry.GetOption("IcpMaxIterations", 50);
+            double convergenceThreshold = ModelRegistry.GetOption("IcpConvergenceThreshold", 0.0001);
             int keep = Math.Max(2, (int)Math.Ceiling(testPoints.Count * overlapRatio));
             double lastError = double.MaxValue;
             for (int iteration = 0; iteration < maxIterations; iteration++)

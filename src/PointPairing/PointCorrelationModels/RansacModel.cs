@@ -91,8 +91,8 @@ namespace PointPairing.PointCorrelationModels
             if (referencePoints.Count < 2 || testPoints.Count < 2)
                 return null;
 
-            bool msac = ReadOption("RansacAlgorithm", "MSAC") == "MSAC";
-            double confidence = ReadOption("RansacMainConfidence", 0.85);
+            bool msac = ModelRegistry.GetOption("RansacAlgorithm", "MSAC") == "MSAC";
+            double confidence = ModelRegistry.GetOption("RansacMainConfidence", 0.85);
 
             double radius = double.MaxValue;
             if (mode == CorrespondenceMode.DistanceBased)
@@ -163,15 +163,6 @@ namespace PointPairing.PointCorrelationModels
             var pairs = IcpModel.PairClosest(referenceTree, testPoints, best.Value, distanceThreshold);
             return pairs.Count < 2 ? best : TriangleChainUtility.ComputeTransformation(
                 pairs.Select(p => referencePoints[p.Ref]).ToList(), pairs.Select(p => testPoints[p.Test]).ToList());
-        }
-
-        /// <summary>
-        /// Reads a model option saved in the registry, or the fallback when it is not set.
-        /// </summary>
-        internal static T ReadOption<T>(string key, T fallback)
-        {
-            return ModelRegistry.LastUsedOptions != null && ModelRegistry.LastUsedOptions.TryGetValue(key, out var value) && value is T typed
-                ? typed : fallback;
         }
 
         private void ReportProgress(string message, int percentage)
