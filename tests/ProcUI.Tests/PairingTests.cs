@@ -68,6 +68,9 @@ namespace ProcUI.Tests
             // A rotated, shifted copy maps vertex to vertex.
             var moved = new Triangle(P(11, 10, 10), P(12, 10, 14), P(13, 7, 10), true);
             Assert.Equal(new Dictionary<int, int> { [2] = 12, [3] = 13, [1] = 11 }, t.CreatePointMapping(moved));
+            // SAS quality: the same keypoint angle with sides 5:5 instead of 4:5 loses the side-ratio share.
+            Assert.Equal(1, t.CalculateSASQuality(moved), 9);
+            Assert.Equal(0.92, t.CalculateSASQuality(new Triangle(P(21, 0, 0), P(22, 5, 0), P(23, 4, 3), true)), 9);
         }
 
         [Fact]
