@@ -19,12 +19,16 @@ namespace ProcUI.Tests
         static List<PointData> Reference() =>
             Enumerable.Range(0, 12).Select(i => new PointData(i + 1, new Point2d(Xy[i, 0], Xy[i, 1]))).ToList();
 
-        static List<PointData> Test(double degrees, double dx, double dy)
+        static List<PointData> Test(double degrees, double dx, double dy, double scale = 1, Random noise = null)
         {
             double a = degrees * Math.PI / 180;
+            double Noise() => noise == null ? 0 : (noise.NextDouble() * 2 - 1) * 0.05;
             return Subset.Select((k, i) => new PointData(101 + i, new Point2d(
-                Xy[k, 0] * Math.Cos(a) - Xy[k, 1] * Math.Sin(a) + dx, Xy[k, 0] * Math.Sin(a) + Xy[k, 1] * Math.Cos(a) + dy))).ToList();
+                scale * (Xy[k, 0] * Math.Cos(a) - Xy[k, 1] * Math.Sin(a)) + dx + Noise(), scale * (Xy[k, 0] * Math.Sin(a) + Xy[k, 1] * Math.Cos(a)) + dy + Noise()))).ToList();
         }
+
+        static string Cogo(List<PointData> set, string group) => string.Concat(set.Select(p => $"COGO {p.Id} {p.Coordinates.X} {p.Coordinates.Y} 0\n"))
+            + $"GROUP {group} {string.Join(" ", set.Select(p => p.Id))}\n";
 
         static void AssertAllPaired(IPointCorrelationModel model, List<PointData> test)
         {
@@ -49,12 +53,33 @@ namespace ProcUI.Tests
         [Fact]
         public void CorrelatePoints_TheModelPromptRunsTheChosenModelWithItsOptions()
         {
-            string Cogo(List<PointData> set, string group) => string.Concat(set.Select(p => $"COGO {p.Id} {p.Coordinates.X} {p.Coordinates.Y} 0\n"))
-                + $"GROUP {group} {string.Join(" ", set.Select(p => p.Id))}\n";
             string output = PairingTests.RunHost(Cogo(Reference(), "REF") + Cogo(Test(1, 0.5, -0.3), "TEST"),
                 "CORRELATEPOINTS", "CivilPointGroup", "1", "CivilPointGroup", "2", "ICP", "", "", "0.5", "No", "No");
             Assert.Contains("找到 8 对匹配点", output);
             Assert.Equal(0.5, ((IcpModel)ModelRegistry.GetModel("ICP")).OverlapRatio);
+        }
+
+        [Fact]
+        public void ScaledNoisySubset_PairsWithTheTolerancesGivenThroughTheCoordinator()
+        {
+            var test = Test(30, 500, -300, 1.05, new Random(1));
+            // APT through CORRELATEPOINTS: no preset, ratio tolerance 0.5, chain length, scale and distance at their defaults.
+            string export = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "apt_scaled_export.txt");
+            System.IO.File.Delete(export);
+            PairingTests.RunHost(Cogo(Reference(), "REF") + Cogo(test, "TEST"), "CORRELATEPOINTS", "CivilPointGroup", "1", "CivilPointGroup", "2",
+                new APTriangleChainModel().Name, "", "No", "0.5", "", "", "", "No", "Yes", export);
+            string[] rows = System.IO.File.ReadAllLines(export).Skip(1).ToArray();
+            Assert.Equal(8, rows.Length);
+            foreach (string[] cells in rows.Select(r => r.Split(',')))
+            {
+                var truth = test[Array.IndexOf(Subset, int.Parse(cells[0]) - 1)].Coordinates;
+                Assert.Equal(truth.X, double.Parse(cells[3]), 4);
+                Assert.Equal(truth.Y, double.Parse(cells[4]), 4);
+            }
+            // Delaunay through the coordinator's options: K-d refinement on, quality tolerance 1.
+            var result = new PointPairing.PointCorrelationCoordinator().CorrelatePointsWithOptions(Reference(), test, "UnorderedTriangleMatching",
+                new Dictionary<string, object> { ["UseKDTree"] = true, ["QualityTolerance"] = 1.0 });
+            Assert.Equal(8, result.ReferencePoints.Where((p, i) => Subset[result.TestPoints[i].Id - 101] + 1 == p.Id).Count());
         }
 
         [Fact]
