@@ -100,8 +100,8 @@ namespace ProcUI.Tests
         [Fact]
         public void KeypointApt_PairsRotatedShiftedSubset() => AssertAllPaired(new KeypointAPTModel(), Test(30, 500, -300));
 
-        [Fact]
-        public void Prefilter_EachLevelGivesTheUnfilteredPairsAndCountsWhatItFiltered()
+        // 40 spread reference points (ids 1-40) and 25 of them rotated 30 degrees and shifted (ids + 100).
+        static (List<PointData> Refs, List<PointData> Test) Forty()
         {
             var random = new Random(7);
             var refs = new List<PointData>();
@@ -112,8 +112,24 @@ namespace ProcUI.Tests
                     refs.Add(new PointData(refs.Count + 1, c));
             }
             double a = Math.PI / 6;
-            var test = refs.Where((_, i) => i % 8 < 5).Select(r => new PointData(r.Id + 100, new Point2d(
-                r.Coordinates.X * Math.Cos(a) - r.Coordinates.Y * Math.Sin(a) + 500, r.Coordinates.X * Math.Sin(a) + r.Coordinates.Y * Math.Cos(a) - 300))).ToList();
+            return (refs, refs.Where((_, i) => i % 8 < 5).Select(r => new PointData(r.Id + 100, new Point2d(
+                r.Coordinates.X * Math.Cos(a) - r.Coordinates.Y * Math.Sin(a) + 500, r.Coordinates.X * Math.Sin(a) + r.Coordinates.Y * Math.Cos(a) - 300))).ToList());
+        }
+
+        [Fact]
+        public void KeypointApt_VotingPathChosenInTheOptionsPairsForty()
+        {
+            // Triangle chains off through the coordinator's options: the point votes pair all 25 (the chains pair none right).
+            var (refs, test) = Forty();
+            var result = new PointPairing.PointCorrelationCoordinator().CorrelatePointsWithOptions(refs, test, "KeypointAPT",
+                new Dictionary<string, object> { ["UseTriangleChains"] = false });
+            Assert.Equal(25, result.ReferencePoints.Where((p, i) => p.Id + 100 == result.TestPoints[i].Id).Count());
+        }
+
+        [Fact]
+        public void Prefilter_EachLevelGivesTheUnfilteredPairsAndCountsWhatItFiltered()
+        {
+            var (refs, test) = Forty();
             string Pairs((List<PointData> ReferencePoints, List<PointData> TestPoints) r) =>
                 string.Join(" ", r.ReferencePoints.Select((p, i) => $"{p.Id}-{r.TestPoints[i].Id}").OrderBy(x => x));
             var plain = new DelaunayTriangleChainModel { UseKDTree = true }.CorrelatePointSets(refs, test);
