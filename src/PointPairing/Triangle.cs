@@ -722,9 +722,8 @@ public class Triangle
         OrderedPoints[0] = Point1; // The keypoint
         OrderedPoints[1] = Point2;
         OrderedPoints[2] = Point3;
-        // The two sides meeting at the keypoint, shorter over longer, so the ratio lies in 0-1.
-        double side12 = Point1.Coordinates.GetDistanceTo(Point2.Coordinates), side13 = Point1.Coordinates.GetDistanceTo(Point3.Coordinates);
-        SideRatio = Math.Min(side12, side13) / Math.Max(side12, side13);
+        // The two sides meeting at the keypoint (ab and ca), shorter over longer, so the ratio lies in 0-1.
+        SideRatio = Math.Min(SideLengths.ab, SideLengths.ca) / Math.Max(SideLengths.ab, SideLengths.ca);
     }
 
     /// <summary>
