@@ -159,6 +159,7 @@ namespace ProcUI
             try
             {
                 Log.Info("=== POPULATING CORRELATION POINTS ===", "ProcMainControl");
+                UpdateClearRejectionsButtonState();
 
                 // Clear any existing data in the processor
                 _procController.SetCorelRefPoints(new List<PointData>());

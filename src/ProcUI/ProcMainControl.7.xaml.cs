@@ -206,6 +206,7 @@ namespace ProcUI
 
                 // Zoom to selected point
                 HighlightCorrelatedPair();
+                UpdateRejectPairButtonState();
             }
             catch (Exception ex)
             {
