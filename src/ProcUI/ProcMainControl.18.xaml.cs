@@ -113,6 +113,8 @@ namespace ProcUI
                 // One size factor is shared by every style key, so all points and lines scale
                 // together.
                 double sizeRatio = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<double>("GraphicsSizeFactor");
+                // Labels are 1.2 times the marker size, as in the coordinator's default styles.
+                double textHeightRatio = sizeRatio * 1.2;
                 short includedColor = GetOption("IncludedColor");
                 short removedColor = GetOption("RemovedColor");
                 short forcedColor = GetOption("ForcedColor");
@@ -121,18 +123,18 @@ namespace ProcUI
                 short connectionColor = GetOption("ConnectionColor");
                 short unassignedColor = GetOption("UnassignedColor");
                 GraphicsCoordinator.Instance.ReconfigureAllStyles();
-                GraphicsCoordinator.Instance.SetStyleConfig("SYSTEM_GRAPHICS", "INCLUDED_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = includedColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("IncludedShape") });
-                GraphicsCoordinator.Instance.SetStyleConfig("SYSTEM_GRAPHICS", "REMOVED_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = removedColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("RemovedShape") });
-                GraphicsCoordinator.Instance.SetStyleConfig("SYSTEM_GRAPHICS", "FORCED_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = forcedColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("ForcedShape") });
+                GraphicsCoordinator.Instance.SetStyleConfig("SYSTEM_GRAPHICS", "INCLUDED_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, TextHeightRatio = textHeightRatio, ColorIndex = includedColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("IncludedShape") });
+                GraphicsCoordinator.Instance.SetStyleConfig("SYSTEM_GRAPHICS", "REMOVED_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, TextHeightRatio = textHeightRatio, ColorIndex = removedColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("RemovedShape") });
+                GraphicsCoordinator.Instance.SetStyleConfig("SYSTEM_GRAPHICS", "FORCED_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, TextHeightRatio = textHeightRatio, ColorIndex = forcedColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("ForcedShape") });
                 // Reference colour is set under both SYSTEM_GRAPHICS and REF_CORRELATION so
                 // reference points look the same in either group.
-                GraphicsCoordinator.Instance.SetStyleConfig("SYSTEM_GRAPHICS", "REF_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = referenceColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("ReferenceShape") });
-                GraphicsCoordinator.Instance.SetStyleConfig("REF_CORRELATION", "REF_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = referenceColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("ReferenceShape") });
-                GraphicsCoordinator.Instance.SetStyleConfig("REF_CORRELATION", "TEST_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = testColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("TestShape") });
-                GraphicsCoordinator.Instance.SetStyleConfig("REF_CORRELATION", "CORRELATION_LINES", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = connectionColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("ReferenceShape") });
+                GraphicsCoordinator.Instance.SetStyleConfig("SYSTEM_GRAPHICS", "REF_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, TextHeightRatio = textHeightRatio, ColorIndex = referenceColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("ReferenceShape") });
+                GraphicsCoordinator.Instance.SetStyleConfig("REF_CORRELATION", "REF_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, TextHeightRatio = textHeightRatio, ColorIndex = referenceColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("ReferenceShape") });
+                GraphicsCoordinator.Instance.SetStyleConfig("REF_CORRELATION", "TEST_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, TextHeightRatio = textHeightRatio, ColorIndex = testColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("TestShape") });
+                GraphicsCoordinator.Instance.SetStyleConfig("REF_CORRELATION", "CORRELATION_LINES", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, TextHeightRatio = textHeightRatio, ColorIndex = connectionColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("ReferenceShape") });
                 // The unassigned colour is read here but never written by SaveGraphicsOptions, so
                 // it keeps whatever value the registry already holds.
-                GraphicsCoordinator.Instance.SetStyleConfig("UNASSIGNED_POINTS", "UNASSIGNED_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, ColorIndex = unassignedColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("TestShape") });
+                GraphicsCoordinator.Instance.SetStyleConfig("UNASSIGNED_POINTS", "UNASSIGNED_POINTS", new GraphicsCoordinator.StyleConfig { SizeRatio = sizeRatio, TextHeightRatio = textHeightRatio, ColorIndex = unassignedColor, ShapeType = PointPairing.PointCorrelationModels.ModelRegistry.GetOption<string>("TestShape") });
                 Log.Info($"Graphics style configuration complete: SizeRatio={sizeRatio}", "ProcMainControl");
             }
             catch (Exception ex)

@@ -103,7 +103,7 @@ namespace ProcUI
             ["IncludeScale"] = false, ["AdvancedRefinementIterations"] = 5, ["AdvancedRefinementThreshold"] = 2.5,
             ["FilterMode"] = "MAD (Median Absolute Deviation)", ["NumberingOption"] = "Sequential", ["CustomStartNumber"] = 1, ["PointNumberingOption"] = 0,
             ["RefTolerance"] = 0.01, ["RefIncludeXrefs"] = false, ["TestTolerance"] = 0.01, ["TestIncludeXrefs"] = false, ["proc"] = 0.01, ["t1"] = 0.01,
-            ["ShowGraphics"] = false, ["GraphicsSizeFactor"] = 1.0,
+            ["ShowGraphics"] = false, ["GraphicsSizeFactor"] = 0.01,
             ["IncludedColor"] = (short)3, ["RemovedColor"] = (short)1, ["ForcedColor"] = (short)5, ["ReferenceColor"] = (short)2,
             ["TestColor"] = (short)4, ["ConnectionColor"] = (short)7, ["UnassignedColor"] = (short)6,
             ["IncludedShape"] = "Circle", ["RemovedShape"] = "Square", ["ForcedShape"] = "Diamond", ["ReferenceShape"] = "Circle", ["TestShape"] = "Square",
