@@ -85,6 +85,8 @@ namespace ProcUI
 
                     Log.Info($"Clearing {rejectedCount} rejected points by user request", "ProcMainControl");
 
+                    PopulateCorelRefPoints();
+
                     // Update residuals with newly added points
                     RefreshPointData();
 
