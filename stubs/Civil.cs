@@ -84,7 +84,7 @@ namespace Autodesk.Civil.DatabaseServices
 
         public Point3d Location => _location;
 
-        /// <summary>Settable in the stand-in so that the host example can load numbered points.</summary>
+        /// <summary>Settable, as the host example loads numbered points and the plug-in numbers the points it creates.</summary>
         public uint PointNumber
         {
             get => _pointNumber;

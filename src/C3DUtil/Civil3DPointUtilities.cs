@@ -251,8 +251,10 @@ namespace C3DUtil
                     
                     // STEP 3: Create each point individually
                     Log.Info($"[C3DPointUtil] Starting point creation loop", "PointCreation");
+                    uint nextPointNumber = startNumber;
                     foreach (var point in points)
                     {
+                        uint requestedPointNumber = nextPointNumber++;
                         try
                         {
                             Log.Debug($"[C3DPointUtil] Preparing point {point.Id}: ({point.Coordinates.X:F3}, {point.Coordinates.Y:F3})", "PointCreation");
@@ -275,6 +277,7 @@ namespace C3DUtil
                                 if (cogoPoint != null)
                                 {
                                     // Set Civil 3D point properties
+                                    cogoPoint.PointNumber = requestedPointNumber;
                                     cogoPoint.PointName = $"{pointSetType}{point.Id}";
                                     
                                     // Only the exact text "GROUND" gives "CP". Any other type,
@@ -439,8 +442,7 @@ namespace C3DUtil
                 var pointNumbers = new List<uint>();
                 foreach (var objectId in pointObjectIds)
                 {
-                    // Point numbers are read back from the created objects, because the numbers
-                    // were assigned by the collection rather than set directly.
+                    // Point numbers are read back from the created objects.
                     var cogoPoint = transaction.GetObject(objectId, OpenMode.ForRead) as CogoPoint;
                     if (cogoPoint != null)
                     {
