@@ -830,6 +830,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public Color Color { get; set; }
         public bool IsFrozen => false;
+        public bool IsOff => false;
     }
 
     public class AbstractViewTableRecord : SymbolTableRecord

@@ -91,13 +91,12 @@ namespace PointPairing
                         using (Transaction tr = m_db.TransactionManager.StartTransaction())
                         {
                             Entity ent = tr.GetObject(id, OpenMode.ForRead) as Entity;
-                            // Only elements that are visible and on a layer that is not frozen are
-                            // collected. Layers that are switched off but not frozen still pass
-                            // this check.
+                            // Only elements that are visible and on a layer that is neither frozen
+                            // nor switched off are collected.
                             if (ent != null && ent.Visible) 
                             {
                                 LayerTableRecord layer = tr.GetObject(ent.LayerId, OpenMode.ForRead) as LayerTableRecord;
-                                if (layer != null && !layer.IsFrozen) 
+                                if (layer != null && !layer.IsFrozen && !layer.IsOff) 
                                 {
                                     if (IsWanted(ent))
                                     {
@@ -159,7 +158,7 @@ namespace PointPairing
                         if (ent != null && ent.Visible) 
                         {
                             LayerTableRecord layer = tr.GetObject(ent.LayerId, OpenMode.ForRead) as LayerTableRecord;
-                            if (layer != null && !layer.IsFrozen) 
+                            if (layer != null && !layer.IsFrozen && !layer.IsOff) 
                             {
                                 if (IsWanted(ent))
                                 {
@@ -221,7 +220,7 @@ namespace PointPairing
                                 if (entity != null && entity.Visible) // 요소 레벨에서 Visible 검사
                                 {
                                     LayerTableRecord layer = tr.GetObject(entity.LayerId, OpenMode.ForRead) as LayerTableRecord;
-                                    if (layer != null && !layer.IsFrozen) // 레이어 가시성 검사
+                                    if (layer != null && !layer.IsFrozen && !layer.IsOff) // 레이어 가시성 검사
                                     {
                                         if (IsWanted(entity))
                                         {
@@ -306,22 +305,11 @@ namespace PointPairing
                         endpoints.Add(line.EndPoint);
                         break;
 
-                    // The arc ends are rebuilt from the centre, radius and angles in the XY plane
-                    // at the centre's Z. This matches the real ends only for arcs whose normal is
-                    // the Z axis.
+                    // The arc ends are taken from the arc's own start and end points, so they
+                    // match the real ends whatever the arc's normal is.
                     case Arc arc:
-                        double startAngle = arc.StartAngle;
-                        double endAngle = arc.EndAngle;
-                        Point3d center = arc.Center;
-                        double radius = arc.Radius;
-                        Point3d arcStart = new Point3d(
-                            center.X + radius * System.Math.Cos(startAngle),
-                            center.Y + radius * System.Math.Sin(startAngle),
-                            center.Z);
-                        Point3d arcEnd = new Point3d(
-                            center.X + radius * System.Math.Cos(endAngle),
-                            center.Y + radius * System.Math.Sin(endAngle),
-                            center.Z);
+                        Point3d arcStart = arc.StartPoint;
+                        Point3d arcEnd = arc.EndPoint;
                         endpoints.Add(arcStart);
                         endpoints.Add(arcEnd);
                         break;
