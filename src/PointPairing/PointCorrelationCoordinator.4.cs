@@ -99,8 +99,8 @@ namespace PointPairing
                 options.Keywords.Add("Cancel");
 
                 // Default to the keyword of the current correlation method
-                options.Keywords.Default = correlationMethod == "Distance" ? "DistanceMatch" :
-                                          correlationMethod == "Angle" ? "AngleMatch" :
+                options.Keywords.Default = correlationMethod == "Distance" || correlationMethod == "DistanceBased" ? "DistanceMatch" :
+                                          correlationMethod == "Angle" || correlationMethod == "AngleBased" ? "AngleMatch" :
                                           correlationMethod == "Bearing" ? "BearingMatch" :
                                           correlationMethod == "Combined" ? "CombinedMatch" : "RecommendedPattern";
 
