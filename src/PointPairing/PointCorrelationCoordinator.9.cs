@@ -81,7 +81,7 @@ namespace PointPairing
 
                     // The default keyword must equal one of the registered model names added
                     // above, or the prompt has no valid default.
-                    keywordOptions.Keywords.Default = "APT";
+                    keywordOptions.Keywords.Default = ModelRegistry.GetModel("APTriangleChain").Name;
                     keywordOptions.AllowNone = false;
 
                     PromptResult modelResult = ed.GetKeywords(keywordOptions);
