@@ -28,8 +28,8 @@ namespace PointPairing
         }
 
         /// <summary>
-        /// The own key is returned here and the caller also adds it, so the primary bin counts
-        /// twice; in Frequency mode this doubles counts from same-bin pairs.
+        /// The own key is returned here as well; the caller skips it so the primary bin
+        /// is checked once.
         /// </summary>
         public override List<int> GetAdjacentBinKeys(int binKey)
         {
@@ -119,7 +119,7 @@ namespace PointPairing
                 var binsToCheck = new List<int> { refBinKey };
                 if (CheckAdjacentBins)
                 {
-                    binsToCheck.AddRange(GetAdjacentBinKeys(refBinKey));
+                    binsToCheck.AddRange(GetAdjacentBinKeys(refBinKey).Where(k => k != refBinKey));
                 }
 
                 // Check all applicable bins
