@@ -152,7 +152,8 @@ namespace Proc
                 .Where(p =>
                 {
                     var original = testPoints.FirstOrDefault(op => op.Id == p.Id);
-                    return original != null && (original.Status == PointStatus.Included || original.Status == PointStatus.Forced);
+                    return original != null && (original.Status == PointStatus.Included || original.Status == PointStatus.Forced)
+                        && commonPointsData.Any(m => m.RefPoint.Id == p.Id);
                 }).ToList();
 
             if (includedTransformedPoints.Count > 0)

@@ -67,8 +67,11 @@ namespace ProcUI.Tests
                 test.Add(new PointData(i + 1, origin[i]));
             }
             test[3] = new PointData(4, new Point2d(9, 9)) { Status = PointStatus.Removed };
+            // An included test point without a reference point keeps its old residual, out of the statistics.
+            test.Add(new PointData(5, new Point2d(1, 1)) { Residual = 100 });
 
             ProcrustesResult fit = new ProcAnalysis().PerformAnalysis(reference, test);
+            Assert.Equal(0, fit.MaxResidual, 9);
             Assert.Equal(2, fit.Scale, 9);
             Assert.Equal(Math.PI / 2, fit.Rotation, 9);
             Assert.Equal(5, fit.Translation.X, 9);
