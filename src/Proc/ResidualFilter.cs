@@ -233,10 +233,15 @@ namespace Proc
             // Process points
             int processed = 0;
             List<object> excludedPoints = new List<object>();
-            // Every point is tested, including ones already Removed, so the returned count can
-            // include points that were Removed before this call.
+            // Points already Removed are skipped, so the returned count covers only points
+            // removed by this call.
             foreach (var point in points)
             {
+                if (getStatus(point) == PointStatus.Removed)
+                {
+                    continue;
+                }
+
                 // Can it be preserved?
                 if (options.PreserveForced && getStatus(point) == PointStatus.Forced)
                 {
@@ -347,11 +352,15 @@ namespace Proc
 
             // Process points
             int processed = 0;
-            // All points are tested, not only Included ones, so already removed points are set to
-            // Removed again and counted in the return value; Forced points are also tested when
-            // PreserveForced is false.
+            // Points already Removed are skipped, so only points removed by this call are counted
+            // in the return value; Forced points are also tested when PreserveForced is false.
             foreach (var point in points)
             {
+                if (getStatus(point) == PointStatus.Removed)
+                {
+                    continue;
+                }
+
                 // Can it be preserved?
                 if (options.PreserveForced && getStatus(point) == PointStatus.Forced)
                 {
@@ -424,6 +433,11 @@ namespace Proc
             int processed = 0;
             foreach (var point in points)
             {
+                if (getStatus(point) == PointStatus.Removed)
+                {
+                    continue;
+                }
+
                 // Can it be preserved?
                 if (options.PreserveForced && getStatus(point) == PointStatus.Forced)
                 {

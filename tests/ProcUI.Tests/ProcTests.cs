@@ -167,5 +167,17 @@ namespace ProcUI.Tests
             Assert.Equal(0, ResidualFilter.FilterPoints(points, new FilterOptions { MinRequiredPoints = 6 }));
             Assert.All(points, p => Assert.Equal(PointStatus.Included, p.Status));
         }
+
+        [Fact]
+        public void FiltersCountOnlyThePointsThisPassRemoves()
+        {
+            foreach (var method in new[] { FilterType.StdDev, FilterType.MAD, FilterType.IQR })
+            {
+                var points = Residuals(.01, .02, .015, .012, 5.0);
+                var options = new FilterOptions { FilterMethod = method, Threshold = 1 };
+                Assert.Equal(1, ResidualFilter.FilterPoints(points, options));
+                Assert.Equal(0, ResidualFilter.FilterPoints(points, options));
+            }
+        }
     }
 }
