@@ -197,7 +197,7 @@ namespace ProcUI {
             var style = GetStyle(context, pointType);
 
             // 根据图形类型选择绘制方法
-            switch (style.ShapeType.ToLower()) {
+            switch (style.ShapeType?.ToLower()) {
                 // Shape names are lowercased first, so matching ignores case. "Circle" and
                 // "circle" draw the same marker.
                 case "circle":

@@ -69,6 +69,18 @@ namespace ProcUI.Tests
         }
 
         [Fact]
+        public void CoordinatorDrawsACircleForAStyleWithoutAShape()
+        {
+            var output = new StringWriter();
+            AcApp.DocumentManager.MdiActiveDocument = new Document("styles", new Database(), new StringReader(""), output);
+            // The window saves its marker size before it draws.
+            PointPairing.PointCorrelationModels.ModelInitializer.EnsureInitialized();
+            PointPairing.PointCorrelationModels.ModelRegistry.SaveOptions(new System.Collections.Generic.Dictionary<string, object> { ["GraphicsSizeFactor"] = 0.01 });
+            ProcUI.GraphicsCoordinator.Instance.DisplayPoint(new Point3d(1, 1, 0), "rut_measurement", "index_circle");
+            Assert.Contains("[AddTransient] Circle center (1,1,0)", output.ToString());
+        }
+
+        [Fact]
         public void EachShapeBlinksInItsOwnModeAndIntervalUntilStopped()
         {
             TransientGraphicsManager manager = OpenManager();
