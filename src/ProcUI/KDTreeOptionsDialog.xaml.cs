@@ -87,7 +87,8 @@ public partial class KDTreeOptionsDialog : Window
         OverlapRatio = double.Parse(OverlapRatioTextBox.Text);
         MaxPointsToConsider = int.Parse(MaxPointsTextBox.Text);
         UseAdaptiveRadius = AdaptiveRadiusRadioButton.IsChecked.GetValueOrDefault();
-        AdaptiveRadiusFactor = double.Parse(AdaptiveRadiusFactorTextBox.Text);
+        if (double.TryParse(AdaptiveRadiusFactorTextBox.Text, out double adaptiveRadiusFactor))
+            AdaptiveRadiusFactor = adaptiveRadiusFactor;
         
         // Setting DialogResult closes a window opened with ShowDialog. The properties are assigned
         // only on this path, so callers should read them only after a true result.
