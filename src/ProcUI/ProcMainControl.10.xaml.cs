@@ -50,7 +50,7 @@ namespace ProcUI
                 }
 
                 // Count currently rejected points
-                int rejectedCount = _correlationResult.ReferencePoints.Count(p => p.Status == PointStatus.Removed);
+                int rejectedCount = _correlationResult.ReferencePoints.Zip(_correlationResult.TestPoints, (r, t) => r.Status == PointStatus.Removed || t.Status == PointStatus.Removed).Count(x => x);
 
                 if (rejectedCount == 0)
                 {
@@ -135,7 +135,7 @@ namespace ProcUI
                 }
 
                 // Count rejected points
-                int rejectedCount = _correlationResult.ReferencePoints.Count(p => p.Status == PointStatus.Removed);
+                int rejectedCount = _correlationResult.ReferencePoints.Zip(_correlationResult.TestPoints, (r, t) => r.Status == PointStatus.Removed || t.Status == PointStatus.Removed).Count(x => x);
 
                 // Enable/disable based on whether there are rejected points
                 btnClearRejections.IsEnabled = rejectedCount > 0;
