@@ -210,23 +210,22 @@ namespace ProcUI
                 int active = testPoints.Count(p => p.Found);
                 int excluded = testPoints.Count(p => p.IsExcluded);
                 int forced = testPoints.Count(p => p.ForceInclude);
+                int valid = testPoints.Count(p => p.Found && (!p.IsExcluded || p.ForceInclude));
 
                 StringBuilder stats = new StringBuilder();
                 stats.Append($"Total Points: {total}\r\n");
                 stats.Append($"Active Points: {active}/{total}\r\n");
                 stats.Append($"Excluded: {excluded}, Forced Include: {forced}\r\n");
-                // "Valid Points" is the sum of excluded and forced points, not of Found points; a
-                // point that is both excluded and force-included counts twice, so the header below
-                // can exceed Total.
-                stats.Append($"Valid Points: {excluded + forced}");
+                // "Valid Points" counts Found points that are not excluded or are force-included;
+                // each point counts at most once, so the header below never exceeds Total.
+                stats.Append($"Valid Points: {valid}");
 
                 JilqRV4jSx.Text = stats.ToString();
                 Log.Info($"Updated accuracy metrics: {stats.ToString()}", "UpdateAccuracyMetrics");
 
                 if (gEEquTppjV != null)
                 {
-                    int validTotal = excluded + forced;
-                    gEEquTppjV.Header = validTotal > 0 ? $"Point Analysis ({validTotal})" : "Point Analysis";
+                    gEEquTppjV.Header = valid > 0 ? $"Point Analysis ({valid})" : "Point Analysis";
                 }
             }
             catch (Exception ex)
