@@ -393,7 +393,7 @@ Provide another option for threshold and filter.";
 
         private void TextBox_LostFocus(TextBox sender)
         {
-            if (ErrorHandler.ShouldSkipExecution())
+            if (!ErrorHandler.ShouldSkipExecution())
             {
                 try
                 {
