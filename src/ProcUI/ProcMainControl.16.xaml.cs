@@ -150,6 +150,10 @@ namespace ProcUI
         /// </summary>
         private void ExportResults()
         {
+            // Nothing is exported until at least one iteration exists.
+            var existingResults = _procController.GetIterationResults();
+            if (existingResults == null || !existingResults.Any()) return;
+
             // Create a save file dialog
             SaveFileDialog saveFileDialog = new SaveFileDialog
             {
@@ -349,11 +353,13 @@ namespace ProcUI
                 {
                     // Critical safety check for Removed status
                     case PointStatus.Removed:
-                        // Removal must leave at least 3 points that are neither forced nor
-                        // selected. Example: 10 points, 2 forced, 6 selected leaves 2, so it is
-                        // blocked. Points already removed are not subtracted here, and selected
-                        // points are counted even if already removed.
-                        if (totalTestPoints - forcedPointsCount - selectedPointsCount < 3)
+                        // Removal must leave at least 3 points that are neither forced, removed
+                        // nor selected. Example: 10 points, 2 forced, 6 selected leaves 2, so it is
+                        // blocked. Each point is counted once, whatever its status.
+                        int remainingCount = acTestPointsDB.Count(p => p.Status != PointStatus.Removed
+                            && p.Status != PointStatus.Forced
+                            && !(selectedPoints?.Any(s => s.Id.Equals(p.Id)) ?? false));
+                        if (remainingCount < 3)
                         {
                             MessageBox.Show(
                                 "Cannot remove the selected points.\n\nThis would leave less than 3 control points available for transformation calculations, which will compromise the analysis.\n\nThe transformation requires at least 3 non-removed points to function properly.",
