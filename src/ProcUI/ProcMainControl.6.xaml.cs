@@ -346,10 +346,8 @@ namespace ProcUI
                         double structural;
                         if (structuralText != null && double.TryParse(structuralText.Text, out structural))
                         {
-                            // Here "VerifyStructuralSimilarity" is stored as a parsed double. If
-                            // triangle chains are checked, it is overwritten below by
-                            // _verifyStructuralSimilarity.
-                            options["VerifyStructuralSimilarity"] = structural;
+                            // Here "StructuralTolerance" is stored as a parsed double.
+                            options["StructuralTolerance"] = structural;
                         }
 
                         double angleTolerance;
