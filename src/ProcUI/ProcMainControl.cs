@@ -101,9 +101,15 @@ namespace ProcUI
                     foreach (var item in dgPoints.Items)
                     {
                         // ContainerFromItem returns null for rows not yet generated, such as rows
-                        // scrolled out of view under virtualization. Those rows are skipped, so
-                        // their checkboxes keep their old state.
+                        // scrolled out of view under virtualization. Such rows are brought into
+                        // view so that their row is generated before it is set.
                         var row = dgPoints.ItemContainerGenerator.ContainerFromItem(item) as DataGridRow;
+                        if (row == null)
+                        {
+                            dgPoints.ScrollIntoView(item);
+                            dgPoints.UpdateLayout();
+                            row = dgPoints.ItemContainerGenerator.ContainerFromItem(item) as DataGridRow;
+                        }
                         if (row != null)
                         {
                             // This takes the first CheckBox found under the row. If a row holds
