@@ -118,9 +118,9 @@ namespace ProcUI
         {
             try
             {
-                if (jjVqAYLt6w != null)
+                if (txtStatusBar != null)
                 {
-                    jjVqAYLt6w.Text = status;
+                    txtStatusBar.Text = status;
                     Log.Info($"Status updated: {status}", "UpdateStatus");
                 }
             }
@@ -164,7 +164,7 @@ namespace ProcUI
             {
                 var iterations = _procController.GetIterationResults();
                 // The iteration list fetched above is not used; whether results exist is decided
-                // only by iyUOinRdJE.
+                // only by HasIterationResults.
                 bool hasResults = HasIterationResults();
 
                 if (!hasResults)
@@ -199,7 +199,7 @@ namespace ProcUI
                 var testPoints = _procController.GetCorelTestPoints();
                 if (testPoints == null)
                 {
-                    JilqRV4jSx.Text = "No test points";
+                    txtAccuracyMetrics.Text = "No test points";
                     return;
                 }
 
@@ -220,12 +220,12 @@ namespace ProcUI
                 // each point counts at most once, so the header below never exceeds Total.
                 stats.Append($"Valid Points: {valid}");
 
-                JilqRV4jSx.Text = stats.ToString();
+                txtAccuracyMetrics.Text = stats.ToString();
                 Log.Info($"Updated accuracy metrics: {stats.ToString()}", "UpdateAccuracyMetrics");
 
-                if (gEEquTppjV != null)
+                if (tabPointAnalysis != null)
                 {
-                    gEEquTppjV.Header = valid > 0 ? $"Point Analysis ({valid})" : "Point Analysis";
+                    tabPointAnalysis.Header = valid > 0 ? $"Point Analysis ({valid})" : "Point Analysis";
                 }
             }
             catch (Exception ex)
@@ -255,7 +255,7 @@ namespace ProcUI
                     var iterationResults = _procController.GetIterationResults();
                     bool hasResults = HasIterationResults();
 
-                    // With results still present the view is kept through aSjfp4o1B4; otherwise
+                    // With results still present the view is kept through RefreshPointData; otherwise
                     // the panes are cleared while the preserve flag is false.
                     if (hasResults)
                     {
@@ -301,12 +301,12 @@ namespace ProcUI
                     txtCurrentTransform.Clear();
                     // This status block has no null check here, unlike in UpdateStatus; the header
                     // block below is guarded.
-                    jjVqAYLt6w.Text = string.Empty;
-                    JilqRV4jSx.Text = string.Empty;
+                    txtStatusBar.Text = string.Empty;
+                    txtAccuracyMetrics.Text = string.Empty;
 
-                    if (gEEquTppjV != null)
+                    if (tabPointAnalysis != null)
                     {
-                        gEEquTppjV.Header = "Point Analysis";
+                        tabPointAnalysis.Header = "Point Analysis";
                     }
 
                     Log.Info("Cleared all results", "ClearResults");

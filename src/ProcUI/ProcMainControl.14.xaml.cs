@@ -157,7 +157,7 @@ namespace ProcUI
                     txtInitialResults.Clear();
                     txtCurrentResiduals.Clear();
                     txtCurrentTransform.Clear();
-                    JilqRV4jSx.Text = string.Empty;
+                    txtAccuracyMetrics.Text = string.Empty;
                     SetButtonTooltip("No correlation created yet");
                     return;
                 }
@@ -369,17 +369,17 @@ Provide another option for threshold and filter.";
                 if (txtInitialResults != null) txtInitialResults.Clear();
                 if (txtCurrentResiduals != null) txtCurrentResiduals.Clear();
                 if (txtCurrentTransform != null) txtCurrentTransform.Clear();
-                if (jjVqAYLt6w != null) jjVqAYLt6w.Text = string.Empty;
+                if (txtStatusBar != null) txtStatusBar.Text = string.Empty;
 
                 // Clear last pair if exists
-                if (JilqRV4jSx != null) JilqRV4jSx.Text = string.Empty;
+                if (txtAccuracyMetrics != null) txtAccuracyMetrics.Text = string.Empty;
 
                 // Reset the points tab header
-                if (gEEquTppjV != null)
+                if (tabPointAnalysis != null)
                 {
                     // The header is reset to the plain label, dropping any count shown after a
                     // run.
-                    gEEquTppjV.Header = "Points";
+                    tabPointAnalysis.Header = "Points";
                 }
 
                 Log.Info("Completed ClearPreviousStatus");

@@ -126,7 +126,7 @@ namespace ProcUI
                 int refPointsCount = _correlationResult.ReferencePoints.Count(p => true);
 
                 // הכפתור מופעל רק אם יש 3+ נקודות ואין ניתוח פעיל
-                bool isEnabled = refPointsCount >= 3 && !n4WqZsBsZh;
+                bool isEnabled = refPointsCount >= 3 && !_protectionActive;
                 // Enabled only when there are at least 3 REF points and no analysis is running.
                 // For example, 5 points while an analysis is active gives false.
                 btnStartAnalysis.IsEnabled = isEnabled;

@@ -307,10 +307,10 @@ namespace ProcUI
         {
             // Repeated notifications of the same focus state are ignored, so restore and protect
             // steps run only on a real transition.
-            if (xiiqD8be6i == autoCADHasFocus)
+            if (_autoCADHasFocus == autoCADHasFocus)
                 return; // no change
 
-            xiiqD8be6i = autoCADHasFocus;
+            _autoCADHasFocus = autoCADHasFocus;
 
             if (autoCADHasFocus)
             {
@@ -345,12 +345,12 @@ namespace ProcUI
         {
             // Restoring runs only once per protection cycle; the flag is cleared before
             // RestoreState so a repeated focus event does nothing further.
-            if (!n4WqZsBsZh) return;
+            if (!_protectionActive) return;
 
             NotifySelectedTab();
             Log.Debug("Pair Manager: Restoring AutoCAD-side UI and editing after focus protection.", "ProcMainControl");
 
-            n4WqZsBsZh = false;
+            _protectionActive = false;
             RestoreState();
         }
 
@@ -365,17 +365,17 @@ namespace ProcUI
                 switch (header)
                 {
                     case "Point Pairing":
-                        FZdsgPFbEj("Restore Mode");
+                        SetCorrelationStatus("Restore Mode");
                         break;
 
                     case "Tests":
-                        Q8TfsmG1Zu("Restore Mode");
+                        SetPointSelectionStatus("Restore Mode");
                         break;
 
                     case "Settings":
                         // On the Settings tab the label is written directly and is skipped if the
                         // control is null.
-                        if (jjVqAYLt6w != null) jjVqAYLt6w.Text = "Restore Mode";
+                        if (txtStatusBar != null) txtStatusBar.Text = "Restore Mode";
                         break;
                 }
             }
@@ -399,31 +399,31 @@ namespace ProcUI
                 switch (header)
                 {
                     case "Point Pairing":
-                        FZdsgPFbEj("Protection Mode");
+                        SetCorrelationStatus("Protection Mode");
                         break;
 
                     case "Tests":
-                        Q8TfsmG1Zu("Protection Mode");
+                        SetPointSelectionStatus("Protection Mode");
                         break;
 
                     case "Settings":
-                        if (jjVqAYLt6w != null) jjVqAYLt6w.Text = "Protection Mode";
+                        if (txtStatusBar != null) txtStatusBar.Text = "Protection Mode";
                         break;
                 }
             }
         }
         private void NotifySelectedTab()
         {
-            Gc0qPGvs7N.coiVStHDJT(mainTabControl.SelectedItem as System.Windows.Controls.TabItem);
+            _savedTabState.SetTab(mainTabControl.SelectedItem as System.Windows.Controls.TabItem);
         }
         private void SelectCorrelationTab()
         {
             // The tab is selected only when it is non-null and belongs to this control; otherwise
             // the current selection stays.
-            if (Gc0qPGvs7N.eOJV0GgVWI() != null &&
-                mainTabControl.Items.Contains(Gc0qPGvs7N.eOJV0GgVWI()))
+            if (_savedTabState.GetTab() != null &&
+                mainTabControl.Items.Contains(_savedTabState.GetTab()))
             {
-                mainTabControl.SelectedItem = Gc0qPGvs7N.eOJV0GgVWI();
+                mainTabControl.SelectedItem = _savedTabState.GetTab();
             }
         }
         #endregion

@@ -32,9 +32,9 @@ namespace ProcUI
 				var rpCount = testPoints?.Count(tp => tp.IsIncluded) ?? 0;
 				// The header is rewritten only when at least one point is included. With zero, it
 				// keeps its previous text.
-				if (gEEquTppjV != null && rpCount > 0)
+				if (tabPointAnalysis != null && rpCount > 0)
 				{
-					gEEquTppjV.Header = $"Test Points ({rpCount})";
+					tabPointAnalysis.Header = $"Test Points ({rpCount})";
 				}
 			}
 			catch (Exception ex)

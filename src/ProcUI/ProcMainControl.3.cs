@@ -54,8 +54,8 @@ namespace ProcUI
             public bool WasEnabled { get; set; }
             public bool WasVisible { get; set; }
             public bool WasSelected { get; set; }
-            public void coiVStHDJT(TabItem tab) => Tab = tab;
-            public TabItem eOJV0GgVWI() => Tab;
+            public void SetTab(TabItem tab) => Tab = tab;
+            public TabItem GetTab() => Tab;
         }
     }
 }

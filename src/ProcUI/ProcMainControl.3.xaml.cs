@@ -26,35 +26,35 @@ namespace ProcUI
             ModelInitializer.EnsureInitialized();
             // These boxes are created in code and collapsed, so they never show on the panel;
             // their Text is the only copy the control keeps of these four tolerances.
-            sSlO53dU0H = new System.Windows.Controls.TextBox { Text = ModelRegistry.GetOption<double>("FuzzyTolerance").ToString(), Visibility = Visibility.Collapsed };
-            bXoOX9uMyC = new System.Windows.Controls.TextBox { Text = ModelRegistry.GetOption<int>("OrientationTolerance").ToString(), Visibility = Visibility.Collapsed };
-            vK4OlFdScH = new System.Windows.Controls.TextBox { Text = ModelRegistry.GetOption<double>("FuzzyMaxPointDistance").ToString(), Visibility = Visibility.Collapsed };
-            Ft1OtuoeWF = new System.Windows.Controls.TextBox { Text = ModelRegistry.GetOption<int>("FuzzyScaleTolerancePercent").ToString(), Visibility = Visibility.Collapsed };
+            txtFuzzyTolerance = new System.Windows.Controls.TextBox { Text = ModelRegistry.GetOption<double>("FuzzyTolerance").ToString(), Visibility = Visibility.Collapsed };
+            txtOrientationTolerance = new System.Windows.Controls.TextBox { Text = ModelRegistry.GetOption<int>("OrientationTolerance").ToString(), Visibility = Visibility.Collapsed };
+            txtFuzzyMaxPointDistance = new System.Windows.Controls.TextBox { Text = ModelRegistry.GetOption<double>("FuzzyMaxPointDistance").ToString(), Visibility = Visibility.Collapsed };
+            txtFuzzyScaleTolerancePercent = new System.Windows.Controls.TextBox { Text = ModelRegistry.GetOption<int>("FuzzyScaleTolerancePercent").ToString(), Visibility = Visibility.Collapsed };
             // The boxes join the visual tree only when the root content is a Panel; otherwise they
             // exist unattached and still hold their values.
             if (Content is System.Windows.Controls.Panel panel)
             {
                 // Each call adds four more collapsed boxes to the panel, so running this method
                 // again leaves earlier copies in the tree.
-                panel.Children.Add(sSlO53dU0H);
-                panel.Children.Add(bXoOX9uMyC);
-                panel.Children.Add(vK4OlFdScH);
-                panel.Children.Add(Ft1OtuoeWF);
+                panel.Children.Add(txtFuzzyTolerance);
+                panel.Children.Add(txtOrientationTolerance);
+                panel.Children.Add(txtFuzzyMaxPointDistance);
+                panel.Children.Add(txtFuzzyScaleTolerancePercent);
             }
             // These fields mirror registry options and are loaded again at the end of
             // InitialMatchPointFormValues, so both places must read the same keys.
-            lakqxFy3GG = ModelRegistry.GetOption<bool>("UseKDTreeOptimization");
+            _useKDTreeOptimization = ModelRegistry.GetOption<bool>("UseKDTreeOptimization");
             KDTreeMaxDistance = ModelRegistry.GetOption<double>("KDTreeMaxDistance");
-            lL0qsascNO = ModelRegistry.GetOption<bool>("UsePartialTriangleChainsPhase2");
+            _usePartialTriangleChainsPhase2 = ModelRegistry.GetOption<bool>("UsePartialTriangleChainsPhase2");
             // This value is read here but not in the later reload, so it keeps whatever was stored
             // when this method ran.
-            CA5qfmsPEN = ModelRegistry.GetOption<double>("PartialChainAngleSimilarityThreshold");
-            iNjqITlXGG = ModelRegistry.GetOption<int>("MaxReasonableTranslation");
-            bmYqO8xX0w = ModelRegistry.GetOption<double>("KDTreeTolerance");
-            GBVqqLyIW3 = ModelRegistry.GetOption<double>("ConfidenceThreshold");
-            RmqqVK7RSl = ModelRegistry.GetOption<int>("PointNumberingOption");
-            LGjqYfM8cQ = ModelRegistry.GetOption<bool>("NumbersAlreadyNormalized");
-            OW1qyjFY5q = ModelRegistry.GetOption<double>("RotationTolerance");
+            _partialChainAngleSimilarityThreshold = ModelRegistry.GetOption<double>("PartialChainAngleSimilarityThreshold");
+            _maxReasonableTranslation = ModelRegistry.GetOption<int>("MaxReasonableTranslation");
+            _kdTreeTolerance = ModelRegistry.GetOption<double>("KDTreeTolerance");
+            _confidenceThreshold = ModelRegistry.GetOption<double>("ConfidenceThreshold");
+            _pointNumberingOption = ModelRegistry.GetOption<int>("PointNumberingOption");
+            _numbersAlreadyNormalized = ModelRegistry.GetOption<bool>("NumbersAlreadyNormalized");
+            _rotationTolerance = ModelRegistry.GetOption<double>("RotationTolerance");
         }
         public bool AreGraphicsEnabled() => _graphicsEnabled;
         /// <summary>
@@ -130,7 +130,7 @@ namespace ProcUI
         {
             // Runs once per control: the flag is set only after every control has loaded, so a
             // failed pass is retried on the next call while a successful one is never repeated.
-            if (o2iqU8GvJD) return;
+            if (_formValuesLoaded) return;
             try
             {
                 Log.Info("Initializing UI elements from model values", "ProcMainControl");
@@ -318,31 +318,31 @@ namespace ProcUI
                     chkLogChainMetrics.IsChecked = ModelRegistry.GetOption<bool>("LogChainMetrics");
 
                 // Load values from ModelRegistry for the non-dialog controls
-                if (sSlO53dU0H != null)
-                    sSlO53dU0H.Text = ModelRegistry.GetOption<double>("FuzzyTolerance").ToString();
+                if (txtFuzzyTolerance != null)
+                    txtFuzzyTolerance.Text = ModelRegistry.GetOption<double>("FuzzyTolerance").ToString();
 
-                if (bXoOX9uMyC != null)
-                    bXoOX9uMyC.Text = ModelRegistry.GetOption<int>("OrientationTolerance").ToString();
+                if (txtOrientationTolerance != null)
+                    txtOrientationTolerance.Text = ModelRegistry.GetOption<int>("OrientationTolerance").ToString();
 
-                if (vK4OlFdScH != null)
-                    vK4OlFdScH.Text = ModelRegistry.GetOption<double>("FuzzyMaxPointDistance").ToString();
+                if (txtFuzzyMaxPointDistance != null)
+                    txtFuzzyMaxPointDistance.Text = ModelRegistry.GetOption<double>("FuzzyMaxPointDistance").ToString();
 
-                if (Ft1OtuoeWF != null)
-                    Ft1OtuoeWF.Text = ModelRegistry.GetOption<int>("FuzzyScaleTolerancePercent").ToString();
+                if (txtFuzzyScaleTolerancePercent != null)
+                    txtFuzzyScaleTolerancePercent.Text = ModelRegistry.GetOption<int>("FuzzyScaleTolerancePercent").ToString();
 
                 // Initialize local variables from ModelRegistry
-                lakqxFy3GG = ModelRegistry.GetOption<bool>("UseKDTreeOptimization");
+                _useKDTreeOptimization = ModelRegistry.GetOption<bool>("UseKDTreeOptimization");
                 KDTreeMaxDistance = ModelRegistry.GetOption<double>("KDTreeMaxDistance");
-                lL0qsascNO = ModelRegistry.GetOption<bool>("UsePartialTriangleChainsPhase2");
-                RmqqVK7RSl = ModelRegistry.GetOption<int>("PointNumberingOption");
-                iNjqITlXGG = ModelRegistry.GetOption<int>("MaxReasonableTranslation");
-                bmYqO8xX0w = ModelRegistry.GetOption<double>("KDTreeTolerance");
-                GBVqqLyIW3 = ModelRegistry.GetOption<double>("ConfidenceThreshold");
-                LGjqYfM8cQ = ModelRegistry.GetOption<bool>("NumbersAlreadyNormalized");
-                OW1qyjFY5q = ModelRegistry.GetOption<double>("RotationTolerance");
+                _usePartialTriangleChainsPhase2 = ModelRegistry.GetOption<bool>("UsePartialTriangleChainsPhase2");
+                _pointNumberingOption = ModelRegistry.GetOption<int>("PointNumberingOption");
+                _maxReasonableTranslation = ModelRegistry.GetOption<int>("MaxReasonableTranslation");
+                _kdTreeTolerance = ModelRegistry.GetOption<double>("KDTreeTolerance");
+                _confidenceThreshold = ModelRegistry.GetOption<double>("ConfidenceThreshold");
+                _numbersAlreadyNormalized = ModelRegistry.GetOption<bool>("NumbersAlreadyNormalized");
+                _rotationTolerance = ModelRegistry.GetOption<double>("RotationTolerance");
                 // Set last so that an exception anywhere above leaves the flag false and the next
                 // call loads the form again.
-                o2iqU8GvJD = true;
+                _formValuesLoaded = true;
                 Log.Info("Successfully initialized all UI elements", "ProcMainControl");
             }
             catch (Exception ex)

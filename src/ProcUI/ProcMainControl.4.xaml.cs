@@ -146,9 +146,9 @@ namespace ProcUI
                 UpdateMainResults();
 
                 // Switch to Output tab
-                if (mainTabControl != null && gEEquTppjV != null)
+                if (mainTabControl != null && tabPointAnalysis != null)
                 {
-                    mainTabControl.SelectedItem = gEEquTppjV;
+                    mainTabControl.SelectedItem = tabPointAnalysis;
                 }
 
                 if (_graphicsEnabled)

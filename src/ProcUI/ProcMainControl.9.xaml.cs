@@ -244,10 +244,10 @@ namespace ProcUI
                     result["MaxCorrelationDistance"] = spacing;
                 }
 
-                result["KDTreeMaxDistance"] = GBVqqLyIW3;
-                result["KDTreeKNeighbors"] = RmqqVK7RSl;     // kNeighbors
-                result["KDTreeIncludeKParams"] = LGjqYfM8cQ; // includeKParams
-                result["KDTreeMaxScaleDistortion"] = OW1qyjFY5q;
+                result["KDTreeMaxDistance"] = _confidenceThreshold;
+                result["KDTreeKNeighbors"] = _pointNumberingOption;     // kNeighbors
+                result["KDTreeIncludeKParams"] = _numbersAlreadyNormalized; // includeKParams
+                result["KDTreeMaxScaleDistortion"] = _rotationTolerance;
             }
 
             // Prefilter parameters from the prefilter grid
@@ -265,7 +265,7 @@ namespace ProcUI
                 // Get values from the 4 Textbox controls
 
                 //NGN Capture Parameter
-                if (!double.TryParse(sSlO53dU0H.Text, out var prefilterSpacing))
+                if (!double.TryParse(txtFuzzyTolerance.Text, out var prefilterSpacing))
                 {
                     prefilterSpacing = ModelRegistry.GetOption<double>("NGNCapture");
                 }
@@ -274,21 +274,21 @@ namespace ProcUI
                 result["NGNCapture"] = prefilterSpacing;
 
                 //Maximum Knn Search Points Parameter
-                if (!int.TryParse(bXoOX9uMyC.Text, out var prefilterMaxKnnSearchPoints))
+                if (!int.TryParse(txtOrientationTolerance.Text, out var prefilterMaxKnnSearchPoints))
                 {
                     prefilterMaxKnnSearchPoints = ModelRegistry.GetOption<int>("SearchRadius");
                 }
                 result["SearchRadius"] = prefilterMaxKnnSearchPoints;
 
                 //Max Distance from Last Match Parameter
-                if (!double.TryParse(vK4OlFdScH.Text, out var prefilterMaxDistFromLastMatch))
+                if (!double.TryParse(txtFuzzyMaxPointDistance.Text, out var prefilterMaxDistFromLastMatch))
                 {
                     prefilterMaxDistFromLastMatch = ModelRegistry.GetOption<double>("MaxScaleDistortion");
                 }
                 result["MaxScaleDistortion"] = prefilterMaxDistFromLastMatch;
 
                 //Kernel Neighbor Points
-                if (!int.TryParse(Ft1OtuoeWF.Text, out var prefilterKernelNeighborPoints))
+                if (!int.TryParse(txtFuzzyScaleTolerancePercent.Text, out var prefilterKernelNeighborPoints))
                 {
                     prefilterKernelNeighborPoints = ModelRegistry.GetOption<int>("CapStrength");
                 }
@@ -348,13 +348,13 @@ namespace ProcUI
             // Triangle chain parameters
             if (chkUseTriangleChains.IsChecked.GetValueOrDefault())
             {
-                result["TriagChainIterations"] = iNjqITlXGG; // nIterations
-                result["TriagChainSimilarityThreshold"] = CA5qfmsPEN; // similarityThreshold
-                result["TriagChainUseSignedAngles"] = lakqxFy3GG; // useSignedAngles
+                result["TriagChainIterations"] = _maxReasonableTranslation; // nIterations
+                result["TriagChainSimilarityThreshold"] = _partialChainAngleSimilarityThreshold; // similarityThreshold
+                result["TriagChainUseSignedAngles"] = _useKDTreeOptimization; // useSignedAngles
                 // Replaces any NGNCapture read from txtNGNCapture just above whenever triangle
                 // chains are on.
                 result["NGNCapture"] = KDTreeMaxDistance; // spacing
-                result["TriagChainUseLengthRatios"] = lL0qsascNO; // useLengthRatios
+                result["TriagChainUseLengthRatios"] = _usePartialTriangleChainsPhase2; // useLengthRatios
             }
         }
 
@@ -427,13 +427,13 @@ namespace ProcUI
             if (chkUseTriangleChains.IsChecked.GetValueOrDefault())
             {
                 result["UseTriangleChains"] = true;
-                result["TriagChainIterations"] = iNjqITlXGG; // nIterations
-                result["TriagChainSimilarityThreshold"] = CA5qfmsPEN; // similarityThreshold
-                result["TriagChainUseSignedAngles"] = lakqxFy3GG; // useSignedAngles
+                result["TriagChainIterations"] = _maxReasonableTranslation; // nIterations
+                result["TriagChainSimilarityThreshold"] = _partialChainAngleSimilarityThreshold; // similarityThreshold
+                result["TriagChainUseSignedAngles"] = _useKDTreeOptimization; // useSignedAngles
                 // Replaces the NGNCapture read from txtUpperTolerance above when triangle chains
                 // are on.
                 result["NGNCapture"] = KDTreeMaxDistance; // spacing
-                result["TriagChainUseLengthRatios"] = lL0qsascNO; // useLengthRatios
+                result["TriagChainUseLengthRatios"] = _usePartialTriangleChainsPhase2; // useLengthRatios
             }
             else
             {

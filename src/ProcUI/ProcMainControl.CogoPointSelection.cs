@@ -214,18 +214,18 @@ public partial class ProcMainControl : UserControl
                     // The second list is held until the next check-point request so both sets come
                     // from the same generation run; picking "自动生成点" for reference points is what
                     // fills it.
-                    L6NOdefPMV = testPointsResult;
+                    _cachedTestPoints = testPointsResult;
                     points = refPointsResult;
                 }
                 else
                 {
                     // 检验点请求时：直接用之前缓存的第二个列表作为测试点。
-                    if (L6NOdefPMV != null && L6NOdefPMV.Count > 0)
+                    if (_cachedTestPoints != null && _cachedTestPoints.Count > 0)
                     {
                         // Check points reuse the held list only once; it is cleared right after,
                         // so a second check request falls through to a fresh generation.
-                        points = L6NOdefPMV;
-                        L6NOdefPMV = null; // 清除缓存。
+                        points = _cachedTestPoints;
+                        _cachedTestPoints = null; // 清除缓存。
                     }
                     else
                     {
@@ -493,7 +493,7 @@ public partial class ProcMainControl : UserControl
 
             UpdatePointSelectionStatus("自动化变形计算完成");
             // 进行后续处理
-            YxusGUqgCH();
+            ShowAutoProcessResults();
         }
         catch (System.Exception ex)
         {

@@ -27,7 +27,7 @@ namespace ProcUI
         private PointCorrelationCoordinator.CorrelationResult _correlationResult;
         private List<PointData> _referencePoints;
         private List<PointData> _testPoints;
-        private List<PointData> L6NOdefPMV;
+        private List<PointData> _cachedTestPoints;
         private Stopwatch _correlateStopwatch = new Stopwatch();
         private bool _createReceivePoint;
         private readonly List<Line> _renderedLines = new List<Line>();
@@ -36,11 +36,11 @@ namespace ProcUI
         private Panel _scaleOptionsPanel;
         private Panel _triangleOptionsPanel;
         private Panel _residualsOptionsPanel;
-        private TextBox sSlO53dU0H;
-        private TextBox bXoOX9uMyC;
-        private TextBox vK4OlFdScH;
-        private TextBox Ft1OtuoeWF;
-        private readonly TabStateInfo Gc0qPGvs7N = new TabStateInfo();
+        private TextBox txtFuzzyTolerance;
+        private TextBox txtOrientationTolerance;
+        private TextBox txtFuzzyMaxPointDistance;
+        private TextBox txtFuzzyScaleTolerancePercent;
+        private readonly TabStateInfo _savedTabState = new TabStateInfo();
 
         // Values of the triangle chain and KD-tree option dialogs
         private bool _spatialIndexingEnabled;
@@ -65,18 +65,18 @@ namespace ProcUI
         private bool _kdTreeFineTuning;
 
         // Option mirrors loaded from the registry
-        private bool lakqxFy3GG;
-        private bool lL0qsascNO;
-        private double CA5qfmsPEN;
-        private int iNjqITlXGG;
-        private double bmYqO8xX0w;
-        private double GBVqqLyIW3;
-        private int RmqqVK7RSl;
-        private bool LGjqYfM8cQ;
-        private double OW1qyjFY5q;
-        private bool o2iqU8GvJD;
-        private bool n4WqZsBsZh;
-        private bool xiiqD8be6i;
+        private bool _useKDTreeOptimization;
+        private bool _usePartialTriangleChainsPhase2;
+        private double _partialChainAngleSimilarityThreshold;
+        private int _maxReasonableTranslation;
+        private double _kdTreeTolerance;
+        private double _confidenceThreshold;
+        private int _pointNumberingOption;
+        private bool _numbersAlreadyNormalized;
+        private double _rotationTolerance;
+        private bool _formValuesLoaded;
+        private bool _protectionActive;
+        private bool _autoCADHasFocus;
 
         // Values saved with the last-used options
         private double TriangleEdgeToleranceFactor { get; set; }
@@ -186,7 +186,7 @@ namespace ProcUI
 
         private void UpdateStatusBar()
         {
-            UpdateStatusBar(jjVqAYLt6w?.Text ?? string.Empty);
+            UpdateStatusBar(txtStatusBar?.Text ?? string.Empty);
         }
 
         private void SetButtonTooltip(string tooltip = null)
@@ -215,8 +215,8 @@ namespace ProcUI
         {
             int count = _procController.GetCorelTestPoints()?.Count(p => p.Status != PointStatus.Removed) ?? 0;
             // The tab keeps its title, which the tab routing matches, and shows the count after it
-            string title = (gEEquTppjV?.Header as string ?? string.Empty).Split(" (")[0];
-            if (gEEquTppjV != null) gEEquTppjV.Header = count > 0 ? $"{title} ({count})" : title;
+            string title = (tabPointAnalysis?.Header as string ?? string.Empty).Split(" (")[0];
+            if (tabPointAnalysis != null) tabPointAnalysis.Header = count > 0 ? $"{title} ({count})" : title;
         }
 
         private void ClearTestPointsStatus()
@@ -422,12 +422,12 @@ namespace ProcUI
             UpdateStatus(tabName + ": " + (tabName == "Settings" ? "graphics, markers and logging options" : tabName));
         }
 
-        private void FZdsgPFbEj(string mode)
+        private void SetCorrelationStatus(string mode)
         {
             if (txtCorrelationStatus != null) txtCorrelationStatus.Text = mode;
         }
 
-        private void Q8TfsmG1Zu(string mode)
+        private void SetPointSelectionStatus(string mode)
         {
             if (txtPointSelectionStatus != null) txtPointSelectionStatus.Text = mode;
         }
@@ -435,7 +435,7 @@ namespace ProcUI
         /// <summary>
         /// After the automatic run, shows the points and their residuals on the analysis tab
         /// </summary>
-        private void YxusGUqgCH()
+        private void ShowAutoProcessResults()
         {
             RefreshPointData();
             UpdateMainResults();

@@ -295,9 +295,9 @@ namespace ProcUI
                 if (btnForce != null) btnForce.IsEnabled = false;
                 
                 // Reset results tab if it exists
-                if (gEEquTppjV != null)
+                if (tabPointAnalysis != null)
                 {
-                    gEEquTppjV.Header = "Results";
+                    tabPointAnalysis.Header = "Results";
                 }
 
                 // Set UI state
