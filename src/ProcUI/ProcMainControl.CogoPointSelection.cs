@@ -178,7 +178,7 @@ public partial class ProcMainControl : UserControl
                     {
                         // Same rule for check points: only a positive parsed value replaces the
                         // registry option.
-                        tolerance = ModelRegistry.GetOption<double>(KnownModelPropertyKeys.TargetPointConfidenceLevel);
+                        tolerance = ModelRegistry.GetOption<double>(KnownModelPropertyKeys.TestDistanceToleranceValue);
                     }
                 }
                 

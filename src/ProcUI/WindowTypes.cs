@@ -80,7 +80,7 @@ namespace ProcUI
     public static class KnownModelPropertyKeys
     {
         public const string DistanceToleranceValue = "RefTolerance";
-        public const string TargetPointConfidenceLevel = "TestTolerance";
+        public const string TestDistanceToleranceValue = "TestTolerance";
     }
 
     /// <summary>
