@@ -86,10 +86,10 @@ namespace ProcUI
             return conflictingPoints;
         }
         /// <summary>
-        /// The parameter b selects the tolerance source. Only "EG" uses the reference tolerance
+        /// The parameter pointSetType selects the tolerance source. Only "EG" uses the reference tolerance
         /// box; every other value falls through to the test tolerance.
         /// </summary>
-        private void PushPointsToCivil3D(List<PointData> a, string b)
+        private void PushPointsToCivil3D(List<PointData> points, string pointSetType)
         {
             try
             {
@@ -99,32 +99,32 @@ namespace ProcUI
                 // Small delay
                 System.Threading.Thread.Sleep(100);
 
-                Log.Info($"Pushing {a.Count} {b} points to Civil 3D", "Civil3D");
+                Log.Info($"Pushing {points.Count} {pointSetType} points to Civil 3D", "Civil3D");
 
                 // Calculate tolerance based on point type
-                var c = EntityPointExtraction.GetToleranceForPointSet(
-                    b == "EG" ? txtRefTolerance?.Text : txtTestTolerance?.Text,
-                    b == "EG" ? "proc" : "t1");
+                var tolerance = EntityPointExtraction.GetToleranceForPointSet(
+                    pointSetType == "EG" ? txtRefTolerance?.Text : txtTestTolerance?.Text,
+                    pointSetType == "EG" ? "proc" : "t1");
 
                 // Check for existing points
-                var d = Civil3DPointUtilities.CheckForExistingPoints(a, c);
+                var existingPoints = Civil3DPointUtilities.CheckForExistingPoints(points, tolerance);
 
                 // Duplicates are only a warning. Choosing Yes goes on to create points at the same
                 // locations.
-                if (d.Count > 0)
+                if (existingPoints.Count > 0)
                 {
-                    Log.Warning($"Found {d.Count} existing points at same location", "Civil3D");
+                    Log.Warning($"Found {existingPoints.Count} existing points at same location", "Civil3D");
                     // The listed coordinates are the new point's coordinates rounded to 3
                     // decimals, not the existing point's location.
-                    var e = string.Join("\n", d.Select(dp => $"Point #{dp.ExistingPointNumber} at ({dp.NewPointCoordinates.X:F3}, {dp.NewPointCoordinates.Y:F3})"));
+                    var existingList = string.Join("\n", existingPoints.Select(dp => $"Point #{dp.ExistingPointNumber} at ({dp.NewPointCoordinates.X:F3}, {dp.NewPointCoordinates.Y:F3})"));
 
-                    var f = MessageBox.Show(
-                        $"The following point locations already have points assigned:\n\n{e}\n\nDo you want to continue creating duplicate points?",
+                    var answer = MessageBox.Show(
+                        $"The following point locations already have points assigned:\n\n{existingList}\n\nDo you want to continue creating duplicate points?",
                         "Duplicate Points Warning",
                         MessageBoxButton.YesNo,
                         MessageBoxImage.Warning);
 
-                    if (f == MessageBoxResult.No)
+                    if (answer == MessageBoxResult.No)
                     {
                         Log.Info("User cancelled due to existing points", "Civil3D");
                         return;
@@ -139,10 +139,10 @@ namespace ProcUI
                 System.Threading.Thread.Sleep(100);
 
                 // Get group ID
-                var g = GetGroupIdFromUser(a.Count);
+                var groupId = GetGroupIdFromUser(points.Count);
                 // Zero is the cancel signal from GetGroupIdFromUser, covering an empty entry,
                 // invalid input and errors alike.
-                if (g == 0)
+                if (groupId == 0)
                 {
                     Log.Info("User cancelled group selection", "Civil3D");
                     return;
@@ -160,7 +160,7 @@ namespace ProcUI
                         // The retry runs the whole creation call a second time. If the first
                         // attempt failed partway through, points it already created are not
                         // removed first.
-                        Civil3DPointUtilities.CreatePointsAndGroup(a, b == "EG" ? "GROUND" : "FEATURE", g);
+                        Civil3DPointUtilities.CreatePointsAndGroup(points, pointSetType == "EG" ? "GROUND" : "FEATURE", groupId);
                     }
                     catch (Exception ex2)
                     {
@@ -169,7 +169,7 @@ namespace ProcUI
                         {
                             // Short delay and retry
                             System.Threading.Thread.Sleep(500);
-                            Civil3DPointUtilities.CreatePointsAndGroup(a, b == "EG" ? "GROUND" : "FEATURE", g);
+                            Civil3DPointUtilities.CreatePointsAndGroup(points, pointSetType == "EG" ? "GROUND" : "FEATURE", groupId);
                         }
                         catch (Exception ex)
                         {
@@ -192,34 +192,34 @@ namespace ProcUI
         }
 
         /// <summary>
-        /// a is the number of points created, b the number moved to a new group, and c the point
-        /// set type. A nonzero b switches to the warning form of the summary.
+        /// createdCount is the number of points created, movedCount the number moved to a new group,
+        /// and pointSetType the point set type. A nonzero movedCount switches to the warning form of the summary.
         /// </summary>
-        private void ShowPointSummary(int a, int b, string c)
+        private void ShowPointSummary(int createdCount, int movedCount, string pointSetType)
         {
-            if (b == 0)
+            if (movedCount == 0)
             {
-                var d = c == "EG" ? "Existing Ground" : "Proposed";
-                var e = $"✔️ Success!\n\n{a} {d} points created";
+                var setName = pointSetType == "EG" ? "Existing Ground" : "Proposed";
+                var message = $"✔️ Success!\n\n{createdCount} {setName} points created";
 
                 // Show a message box
-                MessageBox.Show(e, "Job Complete", MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show(message, "Job Complete", MessageBoxButton.OK, MessageBoxImage.Information);
 
                 // Also write to command line
-                var f = $"{a} {d} points created in Civil 3D";
-                WriteCommandMessage(f);
+                var commandMessage = $"{createdCount} {setName} points created in Civil 3D";
+                WriteCommandMessage(commandMessage);
             }
             else
             {
-                var d = c == "EG" ? "Existing Ground" : "Proposed";
-                var e = $"⚠️ Attention!\n\n{a} {d} points created\n{b} points moved to a new Group.";
+                var setName = pointSetType == "EG" ? "Existing Ground" : "Proposed";
+                var message = $"⚠️ Attention!\n\n{createdCount} {setName} points created\n{movedCount} points moved to a new Group.";
 
                 // Show a message box
-                MessageBox.Show(e, "Job Complete With Warnings", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(message, "Job Complete With Warnings", MessageBoxButton.OK, MessageBoxImage.Warning);
 
                 // Also write to command line
-                var f = $"{a} {d} points created, {b} points moved to new Group";
-                WriteCommandMessage(f);
+                var commandMessage = $"{createdCount} {setName} points created, {movedCount} points moved to new Group";
+                WriteCommandMessage(commandMessage);
             }
         }
         /// <summary>
@@ -244,17 +244,17 @@ namespace ProcUI
         /// The input box gives an empty string on Cancel, which is indistinguishable from OK with
         /// an empty entry.
         /// </summary>
-        private uint GetGroupIdFromUser(int a)
+        private uint GetGroupIdFromUser(int pointCount)
         {
             try
             {
-                var b = "Full project metadata has not been captured!";
-                var c = $"Creating {a} points.\n\nPlease enter a Point Group ID number:";
-                var d = "";
+                var title = "Full project metadata has not been captured!";
+                var prompt = $"Creating {pointCount} points.\n\nPlease enter a Point Group ID number:";
+                var defaultResponse = "";
 
-                var e = Microsoft.VisualBasic.Interaction.InputBox(c, b, d);
+                var input = Microsoft.VisualBasic.Interaction.InputBox(prompt, title, defaultResponse);
 
-                if (string.IsNullOrEmpty(e))
+                if (string.IsNullOrEmpty(input))
                 {
                     Log.Info("User cancelled Group ID entry", "Civil3D");
                     return 0;
@@ -262,10 +262,10 @@ namespace ProcUI
 
                 // Input such as "-3", "1.5" or "0" fails this test and is rejected with the same
                 // message.
-                if (uint.TryParse(e, out var f) && f != 0)
+                if (uint.TryParse(input, out var groupId) && groupId != 0)
                 {
-                    Log.Info($"User entered Group ID: {f}", "Civil3D");
-                    return f;
+                    Log.Info($"User entered Group ID: {groupId}", "Civil3D");
+                    return groupId;
                 }
                 else
                 {
