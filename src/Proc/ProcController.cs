@@ -480,9 +480,9 @@ namespace Proc
                 Log.Info("  Translation = (" + result.Translation.X.ToString("F6") + ", " + result.Translation.Y.ToString("F6") + ")", "Procrustes");
                 Log.Info("  TranslationUser = (" + result.TranslationUser.X.ToString("F6") + ", " + result.TranslationUser.Y.ToString("F6") + ")", "Procrustes");
 
-                // Counts points whose status value is 0, or Forced, as taking part in the fit.
+                // Counts Included and Forced points as taking part in the fit.
                 // Removed points are left out.
-                int includedCount = result.TransformedPoints?.Count(p => (int)p.Status == 0 || p.Status == PointStatus.Forced) ?? 0;
+                int includedCount = result.TransformedPoints?.Count(p => p.Status == PointStatus.Included || p.Status == PointStatus.Forced) ?? 0;
                 int totalCount = result.TransformedPoints?.Count ?? 0;
                 int removedCount = result.RemovedPoints?.Count ?? 0;
                 Log.Info("  Points: " + includedCount + " included, " + removedCount + " removed, " + totalCount + " total", "Procrustes");
@@ -554,7 +554,7 @@ namespace Proc
                     // MinRequiredPoints = 3 and one forced plus one included point, iteration
                     // stops.
                     int min = filterOptions.MinRequiredPoints;
-                    int final = _corelTestPoints.Count(p => (int)p.Status == 0 || p.Status == PointStatus.Forced);
+                    int final = _corelTestPoints.Count(p => p.Status == PointStatus.Included || p.Status == PointStatus.Forced);
                     if (ed != null)
                         ed.WriteMessage("\n" + final + " test points remaining after filtering\n");
 
@@ -774,7 +774,7 @@ namespace Proc
             Autodesk.AutoCAD.EditorInput.Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
 
             List<PointData> includedOriginalTestPoints = _origTestPoints.Where(p => IsPointStatusIncludedOrForced(p)).ToList();
-            List<PointData> transformedTestPoints = _corelTestPoints.Where(p => (int)p.Status == 0 || p.Status == PointStatus.Forced).ToList();
+            List<PointData> transformedTestPoints = _corelTestPoints.Where(p => p.Status == PointStatus.Included || p.Status == PointStatus.Forced).ToList();
 
             // Requires at least two points in both the original set, checked through the Id
             // mapping, and the correlated set. Otherwise no transformation is returned.
@@ -978,7 +978,7 @@ namespace Proc
                 Log.Info("  Translation = (" + result.Translation.X.ToString("F6") + ", " + result.Translation.Y.ToString("F6") + ")", "ObjectTransformOverrule");
                 Log.Info("  TranslationUser = (" + result.TranslationUser.X.ToString("F6") + ", " + result.TranslationUser.Y.ToString("F6") + ")", "ObjectTransformOverrule");
 
-                int includedCount = result.TransformedPoints?.Count(p => (int)p.Status == 0 || p.Status == PointStatus.Forced) ?? 0;
+                int includedCount = result.TransformedPoints?.Count(p => p.Status == PointStatus.Included || p.Status == PointStatus.Forced) ?? 0;
                 int totalCount = result.TransformedPoints?.Count ?? 0;
                 Log.Info("  Points: " + includedCount + " included, " + totalCount + " total", "ObjectTransformOverrule");
                 Log.Info("DEBUG: Mean Residual = " + result.Mean.ToString("F4") + ", Std Dev = " + result.StdDev.ToString("F4") + ", Max Residual = " + result.MaxResidual.ToString("F4"), "ObjectTransformOverrule");
@@ -1367,9 +1367,9 @@ namespace Proc
             // several current Ids map to the same original Id, only the first pair found is used.
             int mappedCurrentId = GetIdMapping().FirstOrDefault(kvp => kvp.Value == p.Id).Key;
             PointData tp = _corelTestPoints.FirstOrDefault(candidate => candidate.Id == mappedCurrentId);
-            // A status whose integer value is 0 counts together with Forced. This is the same test
+            // Included counts together with Forced. This is the same test
             // used for included counts elsewhere in this class.
-            return (tp != null && ((int)tp.Status == 0 || tp.Status == PointStatus.Forced));
+            return (tp != null && (tp.Status == PointStatus.Included || tp.Status == PointStatus.Forced));
         }
 
     }
