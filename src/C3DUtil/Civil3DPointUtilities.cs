@@ -221,7 +221,7 @@ namespace C3DUtil
                     // STEP 2: Check point number range availability (handles existing points)
                     Log.Info($"[C3DPointUtil] Validating point number range availability", "PointCreation");
                     
-                    // ðŸ”§ UNQ-C3D-CONTINUATION-001: Start range check from requested startNumber, not from 1
+                    // Start range check from requested startNumber, not from 1
                     var conflictingNumbers = CheckPointRangeAvailability(cogoPoints, startNumber, points.Count);
                     
                     // If this check itself throws, it returns the conflicts found so far, which
