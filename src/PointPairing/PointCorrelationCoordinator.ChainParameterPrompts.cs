@@ -25,7 +25,7 @@ public partial class PointCorrelationCoordinator
     /// <summary>
     /// Prompts the user to configure Kp&AP algorithm parameters.
     /// </summary>
-    private void PromptForKeplerPinholeParameters(PointCorrelationModels.KeypointAPTModel model, Editor editor)
+    private void PromptForKeypointAptParameters(PointCorrelationModels.KeypointAPTModel model, Editor editor)
     {
         // Below this upgrade tier no prompt appears and the model keeps whatever values it already
         // holds, so callers must not rely on this method to fill it in.

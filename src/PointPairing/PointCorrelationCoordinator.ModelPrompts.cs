@@ -140,7 +140,7 @@ namespace PointPairing
                     PromptForTriangleChainParameters(delaunayTriangleModel, editor);
                     break;
                 case KeypointAPTModel keypointTrianglePatternModel:
-                    PromptForKeplerPinholeParameters(keypointTrianglePatternModel, editor);
+                    PromptForKeypointAptParameters(keypointTrianglePatternModel, editor);
                     break;
             }
         }

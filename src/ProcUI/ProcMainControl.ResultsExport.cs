@@ -299,7 +299,7 @@ namespace ProcUI
         /// </summary>
         /// <param name="actionName">A string describing the action (e.g. "Include Residual Points")</param>
         /// <returns>True if the user confirms, false otherwise.</returns>
-        private bool PrompRemodeVlues(string actionName)
+        private bool PromptIncludeRemovedPoints(string actionName)
         {
             try
             {
