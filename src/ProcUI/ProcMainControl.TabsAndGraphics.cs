@@ -123,7 +123,7 @@ namespace ProcUI
                 if (btnStartAnalysis == null || _correlationResult == null) return;
 
                 // ספירת נקודות התחלה ב-REF, ללא תלות בסטטוס
-                int refPointsCount = _correlationResult.ReferencePoints.Count(p => true);
+                int refPointsCount = _correlationResult.ReferencePoints.Count;
 
                 // הכפתור מופעל רק אם יש 3+ נקודות ואין ניתוח פעיל
                 bool isEnabled = refPointsCount >= 3 && !_protectionActive;
@@ -334,7 +334,7 @@ namespace ProcUI
                 if (refTab != null && _correlationResult != null)
                 {
                     // ספירת נקודות REF
-                    int refPointsCount = _correlationResult.ReferencePoints.Count(p => true);
+                    int refPointsCount = _correlationResult.ReferencePoints.Count;
 
                     if (refPointsCount > 0)
                     {
