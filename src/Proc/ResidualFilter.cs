@@ -113,6 +113,10 @@ namespace Proc
 
             Log.Info($"[ResidualFilter:FilterPoints] がwhd.");
 
+            // Points already Removed are left out, so each method counts only the points that
+            // this call removes.
+            var candidates = points.Where(p => getStatus(p) != PointStatus.Removed).ToList();
+
             int processed;
             // Each method recomputes its own statistics from the points' current status, so the
             // order of calls matters if this is run repeatedly: each pass works on the set the
@@ -121,21 +125,21 @@ namespace Proc
             {
                 case FilterType.MAD:
                     Log.Info("[ResidualFilter:FilterPoints] がwhd.");
-                    processed = FilterByMAD(points, getResidual, setStatus, getStatus, options);
+                    processed = FilterByMAD(candidates, getResidual, setStatus, getStatus, options);
                     break;
                 case FilterType.IQR:
                     Log.Info("[ResidualFilter:FilterPoints] がwhd.");
-                    processed = FilterByIQR(points, getResidual, setStatus, getStatus, options);
+                    processed = FilterByIQR(candidates, getResidual, setStatus, getStatus, options);
                     break;
                 case FilterType.StdDev:
                     Log.Info("[ResidualFilter:FilterPoints] がwhd.");
-                    processed = FilterByStdDev(points, getResidual, setStatus, getStatus, options);
+                    processed = FilterByStdDev(candidates, getResidual, setStatus, getStatus, options);
                     break;
                 // An unknown enum value falls back to standard deviation filtering rather than
                 // failing.
                 default:
                     Log.Warning($"[ResidualFilter:FilterPoints] がwhd.");
-                    processed = FilterByStdDev(points, getResidual, setStatus, getStatus, options);
+                    processed = FilterByStdDev(candidates, getResidual, setStatus, getStatus, options);
                     break;
             }
 
@@ -233,15 +237,8 @@ namespace Proc
             // Process points
             int processed = 0;
             List<object> excludedPoints = new List<object>();
-            // Points already Removed are skipped, so the returned count covers only points
-            // removed by this call.
             foreach (var point in points)
             {
-                if (getStatus(point) == PointStatus.Removed)
-                {
-                    continue;
-                }
-
                 // Can it be preserved?
                 if (options.PreserveForced && getStatus(point) == PointStatus.Forced)
                 {
@@ -352,15 +349,9 @@ namespace Proc
 
             // Process points
             int processed = 0;
-            // Points already Removed are skipped, so only points removed by this call are counted
-            // in the return value; Forced points are also tested when PreserveForced is false.
+            // Forced points are also tested when PreserveForced is false.
             foreach (var point in points)
             {
-                if (getStatus(point) == PointStatus.Removed)
-                {
-                    continue;
-                }
-
                 // Can it be preserved?
                 if (options.PreserveForced && getStatus(point) == PointStatus.Forced)
                 {
@@ -433,11 +424,6 @@ namespace Proc
             int processed = 0;
             foreach (var point in points)
             {
-                if (getStatus(point) == PointStatus.Removed)
-                {
-                    continue;
-                }
-
                 // Can it be preserved?
                 if (options.PreserveForced && getStatus(point) == PointStatus.Forced)
                 {
