@@ -28,13 +28,13 @@ namespace PointPairing
         }
 
         /// <summary>
-        /// The own key is returned here as well; the caller skips it so the primary bin
-        /// is checked once.
+        /// The neighbouring keys only; the caller adds the own key, so the primary bin is checked
+        /// once.
         /// </summary>
         public override List<int> GetAdjacentBinKeys(int binKey)
         {
             // For distance-based binning, we want to check adjacent distance bins
-            return new List<int> { binKey - 1, binKey, binKey + 1 };
+            return new List<int> { binKey - 1, binKey + 1 };
         }
 
         /// <summary>
@@ -119,7 +119,7 @@ namespace PointPairing
                 var binsToCheck = new List<int> { refBinKey };
                 if (CheckAdjacentBins)
                 {
-                    binsToCheck.AddRange(GetAdjacentBinKeys(refBinKey).Where(k => k != refBinKey));
+                    binsToCheck.AddRange(GetAdjacentBinKeys(refBinKey));
                 }
 
                 // Check all applicable bins
