@@ -333,14 +333,16 @@ namespace CadTransientGraphics
         }
 
         /// <summary>
-        /// An out-of-range index is ignored silently. The shape is not removed from the blink list
-        /// here.
+        /// An out-of-range index is ignored silently. A blinking shape also leaves the blink list,
+        /// so the timer never touches it once it is disposed.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void RemoveShapeAt(int index)
         {
             if (index >= 0 && index < _shapes.Count)
             {
                 var s = _shapes[index];
+                _flickeringShapes.Remove(s);
                 s.RemoveFromTransientManager(_manager);
                 s.Dispose();
                 _shapes.RemoveAt(index);
