@@ -98,7 +98,15 @@ namespace ProcUI.Tests
         public void DelaunayWithKdTree_PairsRotatedShiftedSubset() => AssertAllPaired(new DelaunayTriangleChainModel { UseKDTree = true }, Test(30, 500, -300));
 
         [Fact]
-        public void KeypointApt_PairsRotatedShiftedSubset() => AssertAllPaired(new KeypointAPTModel(), Test(30, 500, -300));
+        public void KeypointApt_PairsRotatedShiftedSubset()
+        {
+            AssertAllPaired(new KeypointAPTModel(), Test(30, 500, -300));
+            // Given only pre-generated lines, the K-d refinement (on by default) has no point lists to search: the chain's pairs stay.
+            var (refs, tests) = new KeypointAPTModel().CorrelatePointSets(null, null,
+                new PointPairing.LineHashBin().GenerateLinesFromPoints(Reference()), new PointPairing.LineHashBin().GenerateLinesFromPoints(Test(30, 500, -300)));
+            Assert.NotEmpty(refs);
+            Assert.All(refs.Zip(tests), pair => Assert.Equal(Subset[pair.Second.Id - 101] + 1, pair.First.Id));
+        }
 
         // 40 spread reference points (ids 1-40) and 25 of them rotated 30 degrees and shifted (ids + 100).
         static (List<PointData> Refs, List<PointData> Test) Forty()

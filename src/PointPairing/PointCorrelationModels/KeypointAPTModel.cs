@@ -189,8 +189,9 @@ namespace PointPairing.PointCorrelationModels
 
                 Log.Debug($"After main processing: Triangle chains={UseTriangleChains}, KD-tree={UseKDTree}", "KeypointAPTModel");
 
-                // Step 4: Apply KD-tree refinement if requested
-                if (UseKDTree && result.Item1.Count > 0)
+                // Step 4: Apply KD-tree refinement if requested. It searches the point lists, so
+                // a call given only pre-generated lines keeps the matches found so far.
+                if (UseKDTree && result.Item1.Count > 0 && referencePoints != null && testPoints != null)
                 {
                     ReportProgress("STAGE 5: Refining correspondences using KD-tree spatial matching...", 0);
 
