@@ -155,6 +155,20 @@ namespace ProcUI.Tests
         }
 
         [Fact]
+        public void ChainCorrespondences_RecoverAPointOutsideTheFirstTriangle()
+        {
+            PointData P(int id, double x, double y) => new PointData(id, new Point2d(x, y));
+            // The test set is the reference shifted by (100,100), with point 104 moved 0.5, so the angle votes of the second pair give 3->104 and 4->103: point 4 loses 103 to point 3, and its vertex slot gives it 104 back.
+            var chain = new TriangleChain(new List<(PointPairing.Triangle, PointPairing.Triangle)>
+            {
+                (new PointPairing.Triangle(P(1, 0, 0), P(2, 10, 0), P(3, 3, 7), true), new PointPairing.Triangle(P(101, 100, 100), P(102, 110, 100), P(103, 103, 107), true)),
+                (new PointPairing.Triangle(P(2, 10, 0), P(3, 3, 7), P(4, 16.9, 6.9), true), new PointPairing.Triangle(P(102, 110, 100), P(103, 103, 107), P(104, 116.9, 106.4), true)),
+            });
+            var (refs, tests) = TriangleChainUtility.ExtractPointCorrespondences(chain);
+            Assert.Equal(new[] { "1-101", "2-102", "3-103", "4-104" }, refs.Select((r, i) => $"{r.Id}-{tests[i].Id}").OrderBy(x => x));
+        }
+
+        [Fact]
         public void Transformation_FromTwoSeedPairsLandsTestOnReference()
         {
             var refs = Reference();

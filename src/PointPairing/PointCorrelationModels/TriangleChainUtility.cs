@@ -663,7 +663,7 @@ namespace PointPairing.PointCorrelationModels
 
             // Greedy assignment by vote count: the most frequent angle-based pairs are taken
             // first, each reference and each test id used at most once.
-            if (globalPointMappings.Count < chain.Triangles[0].Item1.GetPoints().Count / 2)
+            if (globalPointMappings.Count < refPoints.Count / 2)
             {
                 LogDebug("Mapping much smaller than expected number of points");
                 var sortedFrequency = mappingFrequency.OrderByDescending(kv => kv.Value).ToList();
@@ -713,14 +713,13 @@ namespace PointPairing.PointCorrelationModels
                 correlatedTestPointsPreTolerance.Add(testPoint);
             }
 
-            // GetPoints on the first reference triangle is taken as the expected point count for
-            // the whole chain. Recovery only adds entries to globalPointMappings;
-            // correlatedRefPoints is not rebuilt, so recovered points reach only the outlier
-            // check.
-            if (correlatedRefPoints.Count < chain.Triangles[0].Item1.GetPoints().Count)
+            // Every reference point of the chain is expected. Recovery only adds entries to
+            // globalPointMappings; correlatedRefPoints is not rebuilt, so recovered points reach
+            // only the outlier check.
+            if (correlatedRefPoints.Count < refPoints.Count)
             {
                 LogDebug("Too many points discarded");
-                var discardedPoints = chain.Triangles[0].Item1.GetPoints().Where(cp => !correlatedRefPoints.Any(p => p.Id == cp.Id)).ToList();
+                var discardedPoints = refPoints.Values.Where(cp => !correlatedRefPoints.Any(p => p.Id == cp.Id)).ToList();
                 LogDebug("Recovery attempt for missing points: " + string.Join(",", discardedPoints.Select(p => p.Id)));
                 foreach (var missingRefPoint in discardedPoints)
                 {
