@@ -169,8 +169,9 @@ namespace PointPairing
                                     // Weighted match quality calculation
                                     double matchQuality = 0.4 * sizeMatch + 0.6 * shapeMatch;
 
-                                    // Store match quality
-                                    testTriangle.MatchQuality = matchQuality;
+                                    // Store match quality; a test triangle matched by several
+                                    // references keeps its best
+                                    testTriangle.MatchQuality = Math.Max(testTriangle.MatchQuality, matchQuality);
 
                                     potentialMatches.Add((refTriangle, testTriangle));
                                 }

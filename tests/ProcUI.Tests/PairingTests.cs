@@ -87,6 +87,20 @@ namespace ProcUI.Tests
         }
 
         [Fact]
+        public void TriangleMatchingKeepsATestTrianglesBestQuality()
+        {
+            Triangle Make(int id, double height) => new Triangle(P(id, 0, 0), P(id + 1, 4, 0), P(id + 2, 0, height), true);
+            // The exact match comes first, a close one last: the test triangle keeps the exact match's quality.
+            var test = Make(11, 3);
+            var pairs = new TrianglePropertyBinner { BinSize = 0.1, AngleSimilarityThreshold = 0.5 }.FindPotentialMatches(new List<Triangle> { Make(1, 3), Make(4, 3.2) }, new List<Triangle> { test }, 0.1);
+            Assert.Equal(2, pairs.Count);
+            Assert.Equal(1, test.MatchQuality, 9);
+            test = Make(11, 3);
+            Assert.Equal(2, TriangleChainUtility.MatchTriangles(new List<Triangle> { Make(1, 3), Make(4, 3.2) }, new List<Triangle> { test }, TriangleComparisonProperty.APRatio, 0.1, 0.5).Count);
+            Assert.Equal(1, test.MatchQuality, 9);
+        }
+
+        [Fact]
         public void VoteAccumulationRules()
         {
             var votes = new MappingVoteAccumulator { MinVoteCount = 2, MaxTestPerRef = 2 };

@@ -117,7 +117,7 @@ namespace PointPairing.PointCorrelationModels
                 {
                     // FilterByProperty only sorts and does not prune, so this is a full cross
                     // product of both lists. A test triangle matched by several reference
-                    // triangles keeps only the quality of its last match.
+                    // triangles keeps the quality of its best match.
                     double difference = refTriangle.CompareTo(testTriangle, comparisonProperty);
 
                     if (difference <= tolerance)
@@ -135,7 +135,7 @@ namespace PointPairing.PointCorrelationModels
                             double matchQuality = 0.4 * propertyScore + 0.6 * angleSimilarity;
 
                             // Store the match quality directly in the test triangle
-                            testTriangle.MatchQuality = matchQuality;
+                            testTriangle.MatchQuality = Math.Max(testTriangle.MatchQuality, matchQuality);
 
                             matchedPairs.Add((refTriangle, testTriangle));
                         }
