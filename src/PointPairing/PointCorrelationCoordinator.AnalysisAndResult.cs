@@ -107,15 +107,23 @@ namespace PointPairing
                         throw new InvalidOperationException("Default model 'APTriangleChain' was not found in registry");
                 }
 
-                // This handler is added on every call, so a model reused across calls will write
-                // each progress message once per earlier subscription.
-                selectedModel.ProgressChanged += (sender, e) =>
+                // The handler is removed after the run, as the registered model is reused by
+                // later calls.
+                EventHandler<ProgressEventArgs> reportProgress = (sender, e) =>
                 {
                     ed?.WriteMessage($"\n{e.Message}");
                 };
+                selectedModel.ProgressChanged += reportProgress;
 
-
-                var result = selectedModel.CorrelatePointSets(referencePoints, testPoints);
+                (List<PointData> ReferencePoints, List<PointData> TestPoints) result;
+                try
+                {
+                    result = selectedModel.CorrelatePointSets(referencePoints, testPoints);
+                }
+                finally
+                {
+                    selectedModel.ProgressChanged -= reportProgress;
+                }
 
 
                 if (ed is not null)

@@ -87,6 +87,21 @@ namespace ProcUI.Tests
         }
 
         [Fact]
+        public void CorrelationAnalysisWritesEachRunsProgressOnce()
+        {
+            var output = new StringWriter();
+            // Enter takes the default model and options, in both runs.
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument = new Autodesk.AutoCAD.ApplicationServices.Document(
+                "analysis", new Autodesk.AutoCAD.DatabaseServices.Database(), new StringReader(new string('\n', 100)), output);
+            var refs = Enumerable.Range(0, 8).Select(i => P(i + 1, 10 * i + i * i, 7 * i % 5 * 9)).ToList();
+            var coordinator = new PointCorrelationCoordinator();
+            coordinator.PerformCorrelationAnalysis(refs, refs);
+            string first = output.ToString();
+            coordinator.PerformCorrelationAnalysis(refs, refs);
+            Assert.Equal(first.Trim(), output.ToString().Substring(first.Length).Trim());
+        }
+
+        [Fact]
         public void TriangleMatchingKeepsATestTrianglesBestQuality()
         {
             Triangle Make(int id, double height) => new Triangle(P(id, 0, 0), P(id + 1, 4, 0), P(id + 2, 0, height), true);
