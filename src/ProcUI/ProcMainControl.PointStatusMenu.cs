@@ -18,8 +18,8 @@ namespace ProcUI
 				SetStatusAfterAnalyze(true);
 				ClearCurrentRatingPointsGrid();
 				var hasResults = HasIterationResults();
-				if (clear) { UpdateStatus("Rating points updated."); RefreshPointData(); }
-				else { UpdateStatus("Rating points display reset."); }
+				if (clear) { UpdateStatus("Rating points display reset."); }
+				else { UpdateStatus("Rating points updated."); RefreshPointData(); }
 				// This dialog is modal, so it blocks the rest of the update until the user closes
 				// it.
 				if (!CheckAndShowDrawingLabels())
@@ -30,9 +30,8 @@ namespace ProcUI
 				var testPoints = _procController.GetCorelTestPoints();
 				// A null list counts as zero included points.
 				var rpCount = testPoints?.Count(tp => tp.IsIncluded) ?? 0;
-				// The header is rewritten only when at least one point is included. With zero, it
-				// keeps its previous text.
-				if (tabPointAnalysis != null && rpCount > 0)
+				// The header always shows the current count, zero included.
+				if (tabPointAnalysis != null)
 				{
 					tabPointAnalysis.Header = $"Test Points ({rpCount})";
 				}
