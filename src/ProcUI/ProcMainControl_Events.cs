@@ -344,7 +344,6 @@ namespace ProcUI
                 
                 // Add results list
                 var resultsListView = new ListView();
-                // The list view is never given items, so the columns bound below stay empty.
                 Grid.SetRow(resultsListView, 1);
                 
                 // Setup columns
@@ -402,6 +401,9 @@ namespace ProcUI
                             var (bestModel, results) = PointPairing.PointCorrelationModels.ModelRegistry.CompareModels(
                                 _referencePoints, _testPoints);
                             
+                            // One row per model, under the column names bound above
+                            resultsListView.ItemsSource = results.Select(r => new { ModelName = r.Model?.ModelName, r.MatchCount, r.QualityScore, ProcessingTime = r.ProcessingTimeMs }).ToList();
+
                             // Get the overall best match count
                             int bestMatchCount = results.Count > 0 ? results[0].MatchCount : 0;
                             // The match count and the result used below are taken from results[0],
