@@ -140,7 +140,7 @@ namespace ProcUI
                         var selectedItem = cboCorrelationModel.SelectedItem as ComboBoxItem;
                         if (selectedItem != null)
                         {
-                            modelTag = selectedItem.Tag.ToString();
+                            modelTag = selectedItem.Tag?.ToString();
                         }
                     });
 
@@ -165,11 +165,23 @@ namespace ProcUI
                     var timer = Stopwatch.StartNew();
                     // The stopwatch covers the whole correlation call, so TotalTimeMs includes any
                     // prefilter time reported separately as FilteringTimeMs.
-                    var correlationResult = coordinator.CorrelatePointsWithOptions(
-                        _referencePoints,
-                        _testPoints,
-                        modelTag,
-                        options);
+                    PointCorrelationCoordinator.CorrelationResult correlationResult;
+                    try
+                    {
+                        correlationResult = coordinator.CorrelatePointsWithOptions(
+                            _referencePoints,
+                            _testPoints,
+                            modelTag,
+                            options);
+                    }
+                    catch (Exception ex)
+                    {
+                        // A level that fails is reported and the remaining levels still run.
+                        Log.Error($"Prefilter level {level} failed: {ex.Message}", "btnAnaluzeOptions_Click");
+                        comparisonWindow.Dispatcher.Invoke(() => MessageBox.Show($"Prefilter level {level} failed: {ex.Message}",
+                            "Prefilter comparison", MessageBoxButton.OK, MessageBoxImage.Error));
+                        continue;
+                    }
                     timer.Stop();
 
                     // Get prefiltering stats if available
