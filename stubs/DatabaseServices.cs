@@ -1,7 +1,8 @@
 // Stand-in for the CAD host's API (Autodesk.AutoCAD.DatabaseServices): an in-memory drawing database
 // with transactions, symbol tables, model space and the entities the plug-in reads, with their
 // geometry. Only the members the plug-in calls are public, plus what the host example needs to
-// load a drawing. Entities are numbered 1, 2, 3, ...; tables, layers and other objects from 10000 (hex).
+// load a drawing and the tests to attach an external reference. Entities are numbered 1, 2, 3, ...;
+// tables, layers and other objects from 10000 (hex).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -76,6 +77,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override string ToString() => "(" + Handle + ")";
     }
 
+    public class ObjectIdCollection : IEnumerable
+    {
+        private readonly List<ObjectId> _items = new List<ObjectId>();
+
+        internal void Add(ObjectId value) => _items.Add(value);
+
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
     public struct Extents3d
     {
         internal Extents3d(Point3d minPoint, Point3d maxPoint)
@@ -121,6 +131,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public ObjectId BlockTableId { get; }
         public ObjectId LayerTableId { get; }
+
+        /// <summary>
+        /// An external-reference block of that name. The stand-in has no external drawings to
+        /// read: the file is not opened, and the caller appends the block's entities.
+        /// </summary>
+        public ObjectId AttachXref(string fileName, string blockName)
+        {
+            var blockTable = (BlockTable)GetObject(BlockTableId);
+            return blockTable.Insert(new BlockTableRecord { Name = blockName, IsFromExternalReference = true });
+        }
         public TransactionManager TransactionManager { get; }
 
         /// <summary>The Civil 3D document of this drawing, made on first use.</summary>
@@ -400,6 +420,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Transform(transform);
         }
 
+        /// <summary>A moved copy that belongs to no database.</summary>
+        public Entity GetTransformedCopy(Matrix3d transform)
+        {
+            var copy = (Entity)Copy();
+            copy.ObjectId = default;
+            copy.Transform(transform);
+            return copy;
+        }
+
         public void IntersectWith(Entity entityPointer, Intersect intersectType, Point3dCollection points, IntPtr thisGraphicSystemMarker, IntPtr otherGraphicSystemMarker)
         {
             bool extend = intersectType == Intersect.ExtendBoth;
@@ -662,14 +691,40 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class BlockReference : Entity
     {
         private Point3d _position;
+        private double _rotation;
+
+        public BlockReference(Point3d position, ObjectId blockTableRecord)
+        {
+            _position = position;
+            BlockTableRecord = blockTableRecord;
+        }
 
         public virtual Point3d Position => _position;
+
+        public ObjectId BlockTableRecord { get; }
+
+        public double Rotation
+        {
+            get => _rotation;
+            set
+            {
+                CheckWrite();
+                _rotation = value;
+            }
+        }
+
+        /// <summary>Places the block's own coordinates in the drawing: rotated, then moved to the position.</summary>
+        public Matrix3d BlockTransform => Matrix3d.Displacement(new Vector3d(_position.X, _position.Y, _position.Z)) * Matrix3d.Rotation(_rotation, Vector3d.ZAxis, new Point3d(0, 0, 0));
 
         internal override string DxfName => "INSERT";
 
         internal override List<Point3d> ExtremePoints() => new List<Point3d> { _position };
 
-        internal override void Transform(Matrix3d m) => _position = _position.TransformBy(m);
+        internal override void Transform(Matrix3d m)
+        {
+            _position = _position.TransformBy(m);
+            _rotation += m.RotationAngle;
+        }
     }
 
     public class DBText : Entity
@@ -808,7 +863,21 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         private readonly List<ObjectId> _entities = new List<ObjectId>();
 
-        public bool IsFromExternalReference => false;
+        public bool IsFromExternalReference { get; internal set; }
+
+        /// <summary>The references in the drawing that insert this block.</summary>
+        public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool forceValidity)
+        {
+            var references = new ObjectIdCollection();
+            foreach (ObjectId id in Database.ModelSpaceRecord)
+            {
+                if (Database.GetObject(id) is BlockReference reference && reference.BlockTableRecord.Equals(ObjectId))
+                {
+                    references.Add(id);
+                }
+            }
+            return references;
+        }
 
         public ObjectId AppendEntity(Entity entity)
         {

@@ -25,6 +25,7 @@ namespace PointPairing
         private Editor m_ed;
         private Database m_db;
         private int m_idCounter = 1; // 점 ID 생성을 위한 카운터
+        private readonly Dictionary<ObjectId, Matrix3d> m_xrefTransforms = new Dictionary<ObjectId, Matrix3d>(); // XREF 요소의 삽입 변환
 
         /// <summary>
         /// 점 요소(DBPoint)를 추출에 포함할지 여부
@@ -207,12 +208,19 @@ namespace PointPairing
 
                     // Every block definition is scanned, but only those flagged as external
                     // references contribute elements. Entities inside them are in the block's own
-                    // coordinates, not placed by any insertion.
+                    // coordinates; the first insertion of the reference places them in the drawing.
+                    m_xrefTransforms.Clear();
                     foreach (ObjectId btrId in bt)
                     {
                         BlockTableRecord btr = tr.GetObject(btrId, OpenMode.ForRead) as BlockTableRecord;
                         if (btr != null && btr.IsFromExternalReference)
                         {
+                            Matrix3d? placement = null;
+                            foreach (ObjectId refId in btr.GetBlockReferenceIds(true, false))
+                            {
+                                placement = ((BlockReference)tr.GetObject(refId, OpenMode.ForRead)).BlockTransform;
+                                break;
+                            }
                             // XREF 블록의 요소들 수집
                             foreach (ObjectId entityId in btr)
                             {
@@ -225,6 +233,7 @@ namespace PointPairing
                                         if (IsWanted(entity))
                                         {
                                             xrefEntities.Add(entityId);
+                                            if (placement.HasValue) m_xrefTransforms[entityId] = placement.Value;
                                         }
                                     }
                                 }
@@ -259,6 +268,8 @@ namespace PointPairing
                     foreach (ObjectId entityId in entityIds)
                     {
                         Entity entity = tr.GetObject(entityId, OpenMode.ForRead) as Entity;
+                        if (entity != null && m_xrefTransforms.TryGetValue(entityId, out Matrix3d placement))
+                            entity = entity.GetTransformedCopy(placement);
                         if (entity != null)
                         {
                             // Get endpoints
@@ -435,6 +446,8 @@ namespace PointPairing
                 foreach (ObjectId id in entityIds)
                 {
                     Entity ent = tr.GetObject(id, OpenMode.ForRead) as Entity;
+                    if (ent != null && m_xrefTransforms.TryGetValue(id, out Matrix3d placement))
+                        ent = ent.GetTransformedCopy(placement);
                     if (ent != null && EntityTypeFilter.IsTypeInFilter(ent, EntityTypeFilter.IntersectableEntities))
                     {
                         entities.Add(ent);

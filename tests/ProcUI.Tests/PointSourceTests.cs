@@ -1,7 +1,13 @@
+using System;
 using System.IO;
+using System.Linq;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using Proc_Data;
 using Xunit;
 using static ProcUI.Tests.PairingTests;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace ProcUI.Tests
 {
@@ -28,6 +34,27 @@ namespace ProcUI.Tests
             string with = RunHost(drawing, "EXTRACTPOINTS", "AllVisible", "Yes", "0.0001");
             Assert.Contains("Extracted 5 points from entities.", with);
             Assert.Contains("ID: 5, X: 50.000000, Y: 50.000000", with);
+        }
+
+        [Fact]
+        public void ExtractedXrefPointsArePlacedByTheXrefsInsertion()
+        {
+            var database = new Database();
+            Application.DocumentManager.MdiActiveDocument = new Document("xref", database, new StringReader(""), new StringWriter());
+            using (Transaction tr = database.TransactionManager.StartTransaction())
+            {
+                var xref = (BlockTableRecord)tr.GetObject(database.AttachXref("survey.dwg", "survey"), OpenMode.ForWrite);
+                xref.AppendEntity(new Line(new Point3d(0, 0, 0), new Point3d(10, 10, 0)));
+                xref.AppendEntity(new Line(new Point3d(0, 10, 0), new Point3d(10, 0, 0)));
+                var blockTable = (BlockTable)tr.GetObject(database.BlockTableId, OpenMode.ForRead);
+                var modelSpace = (BlockTableRecord)tr.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
+                modelSpace.AppendEntity(new BlockReference(new Point3d(100, 50, 0), xref.ObjectId) { Rotation = Math.PI / 2 });
+                tr.Commit();
+            }
+            var points = new PointPairing.EntityPointExtraction().ExtractPointsFromAllVisible(true, 0.001);
+            // A quarter turn, then moved to (100,50): the ends and the crossing (5,5) land at these points.
+            Assert.Equal(new[] { "100,50", "100,60", "90,50", "90,60", "95,55" },
+                points.Select(p => $"{Math.Round(p.Coordinates.X, 6)},{Math.Round(p.Coordinates.Y, 6)}").OrderBy(x => x));
         }
 
         [Fact]
