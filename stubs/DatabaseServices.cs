@@ -131,6 +131,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public ObjectId BlockTableId { get; }
         public ObjectId LayerTableId { get; }
+        public TransactionManager TransactionManager { get; }
 
         /// <summary>
         /// An external-reference block of that name. The stand-in has no external drawings to
@@ -141,7 +142,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var blockTable = (BlockTable)GetObject(BlockTableId);
             return blockTable.Insert(new BlockTableRecord { Name = blockName, IsFromExternalReference = true });
         }
-        public TransactionManager TransactionManager { get; }
 
         /// <summary>The Civil 3D document of this drawing, made on first use.</summary>
         internal object CivilDocument { get; set; }
@@ -714,7 +714,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         /// <summary>Places the block's own coordinates in the drawing: rotated, then moved to the position.</summary>
-        public Matrix3d BlockTransform => Matrix3d.Displacement(new Vector3d(_position.X, _position.Y, _position.Z)) * Matrix3d.Rotation(_rotation, Vector3d.ZAxis, new Point3d(0, 0, 0));
+        public Matrix3d BlockTransform => Matrix3d.Displacement(new Vector3d(_position.X, _position.Y, _position.Z)) * Matrix3d.Rotation(_rotation, Vector3d.ZAxis, Point3d.Origin);
 
         internal override string DxfName => "INSERT";
 
